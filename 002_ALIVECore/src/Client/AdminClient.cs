@@ -756,7 +756,7 @@ namespace ALIVE.Core.Client
             bool digits = PlayerQuery.Length > 0 && IsDigits(PlayerQuery);
             Send(new AdminPlayerSearchRequest
             {
-                QueryKind = digits ? PlayerMatch.PlatformId : PlayerMatch.Text,
+                QueryKind = digits ? AdminPlayerSearchRequest.ByPlatformId : AdminPlayerSearchRequest.ByNamePrefix,
                 Query = PlayerQuery.Trim(),
                 Limit = PageSize,
             }, "Looking up players…");
@@ -769,7 +769,7 @@ namespace ALIVE.Core.Client
             // Showing a player's quests switches the tab, so a later mutation refreshes the
             // quests.
             Tab = AdminTab.Quests;
-            _questScope = openOnly ? QuestScope.Open : QuestScope.All;
+            _questScope = openOnly ? AdminQuestOverviewRequest.ScopeOpen : AdminQuestOverviewRequest.ScopeAll;
             Send(new AdminQuestOverviewRequest
             {
                 PlatformId = QuestPlayer,
@@ -779,7 +779,7 @@ namespace ALIVE.Core.Client
         }
 
         /// <summary>Is the quests tab showing the cross-player "waiting for you" view?</summary>
-        public bool ShowingWaiting => _questScope == QuestScope.Waiting;
+        public bool ShowingWaiting => _questScope == AdminQuestOverviewRequest.ScopeWaiting;
 
         /// <summary>
         /// Every quest instance, on any player, that waits for an admin to check
@@ -791,10 +791,10 @@ namespace ALIVE.Core.Client
             // reloading one player's quests.
             QuestPlayer = string.Empty;
             Tab = AdminTab.Quests;
-            _questScope = QuestScope.Waiting;
+            _questScope = AdminQuestOverviewRequest.ScopeWaiting;
             Send(new AdminQuestOverviewRequest
             {
-                Scope = QuestScope.Waiting,
+                Scope = AdminQuestOverviewRequest.ScopeWaiting,
                 Limit = PageSize,
             }, "Loading what waits for you…");
         }
@@ -811,7 +811,7 @@ namespace ALIVE.Core.Client
             // it was. If nothing was sent, the line still says NotConnected.
             _waitingCountSeq = Send(new AdminQuestOverviewRequest
             {
-                Scope = QuestScope.Waiting,
+                Scope = AdminQuestOverviewRequest.ScopeWaiting,
                 Limit = PageSize,
             }, before);
         }
@@ -1108,7 +1108,7 @@ namespace ALIVE.Core.Client
 
             switch (type)
             {
-                case WireType.AdminPlayerSearchResult:
+                case MessageTypes.AdminPlayerSearchResult:
                     if (WireMessage.TryParse(payload, AdminPlayerSearchResult.Read, out var search, out _, out _))
                     {
                         Replace(_players, search.Players);
@@ -1116,7 +1116,7 @@ namespace ALIVE.Core.Client
                     }
                     break;
 
-                case WireType.AdminQuestOverviewResult:
+                case MessageTypes.AdminQuestOverviewResult:
                     if (WireMessage.TryParse(payload, AdminQuestOverviewResult.Read, out var overview, out _, out _))
                     {
                         // The count takes the number it came back with and does
@@ -1146,7 +1146,7 @@ namespace ALIVE.Core.Client
                     }
                     break;
 
-                case WireType.AdminLogSearchResult:
+                case MessageTypes.AdminLogSearchResult:
                     if (WireMessage.TryParse(payload, AdminLogSearchResult.Read, out var log, out _, out _))
                     {
                         // The server's clock is the only clock that agrees between
@@ -1157,7 +1157,7 @@ namespace ALIVE.Core.Client
                     }
                     break;
 
-                case WireType.AdminNpcListResult:
+                case MessageTypes.AdminNpcListResult:
                     if (WireMessage.TryParse(payload, AdminNpcListResult.Read, out var npcs, out _, out _))
                     {
                         Replace(_placements, npcs.Placements);
@@ -1220,7 +1220,7 @@ namespace ALIVE.Core.Client
                     }
                     break;
 
-                case WireType.AdminPlayerStateResult:
+                case MessageTypes.AdminPlayerStateResult:
                     // The answer must match both the request awaited and the player still open. An
                     // answer for a player the admin has since moved away from is dropped.
                     if (WireMessage.TryParse(payload, AdminPlayerStateResult.Read, out var state, out _, out _)
@@ -1241,28 +1241,28 @@ namespace ALIVE.Core.Client
                     }
                     break;
 
-                case WireType.AdminPicturesWanted:
+                case MessageTypes.AdminPicturesWanted:
                     if (WireMessage.TryParse(payload, AdminPicturesWanted.Read, out var wanted, out _, out _))
                     {
                         PicturesWanted?.Invoke(wanted.Kinds);
                     }
                     break;
 
-                case WireType.AdminPortraitsWanted:
+                case MessageTypes.AdminPortraitsWanted:
                     if (WireMessage.TryParse(payload, AdminPortraitsWanted.Read, out var drawn, out _, out _))
                     {
                         Portraits.Want(drawn.Looks);
                     }
                     break;
 
-                case WireType.AdminCreatureListResult:
+                case MessageTypes.AdminCreatureListResult:
                     if (WireMessage.TryParse(payload, AdminCreatureListResult.Read, out var creats, out _, out _))
                     {
                         OnCreatures(creats);
                     }
                     break;
 
-                case WireType.AdminPictureListResult:
+                case MessageTypes.AdminPictureListResult:
                     if (WireMessage.TryParse(payload,
                         AdminPictureListResult.Read, out var pictures, out _, out _))
                     {
@@ -1270,14 +1270,14 @@ namespace ALIVE.Core.Client
                     }
                     break;
 
-                case WireType.AdminDebugState:
+                case MessageTypes.AdminDebugState:
                     if (WireMessage.TryParse(payload, AdminDebugState.Read, out var debug, out _, out _))
                     {
                         OnDebug(debug);
                     }
                     break;
 
-                case WireType.AdminMutationResult:
+                case MessageTypes.AdminMutationResult:
                     if (!WireMessage.TryParse(payload, AdminMutationResult.Read, out var result, out _, out _)
                         || Pictures.Handle(result) || Portraits.Handle(result))
                     {
@@ -1632,7 +1632,7 @@ namespace ALIVE.Core.Client
                 else
                 {
                     // Reloads the same player with the same open/all scope that was showing.
-                    RefreshQuests(QuestPlayer, _questScope == QuestScope.Open);
+                    RefreshQuests(QuestPlayer, _questScope == AdminQuestOverviewRequest.ScopeOpen);
                 }
                 Status = told;
                 KeepStatus = true;
@@ -1854,7 +1854,7 @@ namespace ALIVE.Core.Client
         {
             // Unlisted codes read as "error N", N in invariant digits, so a new code still says
             // something.
-            return code switch
+            return (ErrorCode)code switch
             {
                 ErrorCode.Validation => "the server did not accept one of those values",
                 ErrorCode.NotFound => "the server could not find that",

@@ -18,7 +18,7 @@ public static class GatherWords
     /// Each token becomes "(N ready to hand in)", where N = min(gathered, carried). For example,
     /// gathered 5 and carried 3 gives "(3 ready to hand in)". When carried is 0 the token vanishes.
     /// </summary>
-    public static string Fill(string text, Func<string, int> carried)
+    public static string Fill(string text, Func<string, int> carried = null)
     {
         if (string.IsNullOrEmpty(text) || text.IndexOf(Open, StringComparison.Ordinal) < 0) return text ?? string.Empty;
 

@@ -409,7 +409,7 @@ namespace ALIVE.Core.Client
             _seq = 0;
             // The batch stays in _batch and is resent after at least a second. A hint of 300 ms
             // waits 1,000; a hint of 2,500 waits 2,500.
-            if (error.Code == ErrorCode.RateLimited)
+            if (error.Code == (ushort)ErrorCode.RateLimited)
             {
                 _nextAtMs = checked(_nowMs() + Math.Max(1000, (long)error.RetryAfterMs));
                 return true;

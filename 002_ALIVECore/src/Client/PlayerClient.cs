@@ -197,20 +197,20 @@ namespace ALIVE.Core.Client
         {
             switch (type)
             {
-                case MsgTypes.Dialogue:
+                case MessageTypes.DialogueNode:
                     // A payload that does not parse is dropped without a word.
                     if (WireMessage.TryParse(payload, DialogueNodeView.Read, out var node, out _, out _))
                     {
                         Show(node);
                     }
                     break;
-                case MsgTypes.DialogueEnd:
+                case MessageTypes.DialogueEnd:
                     if (WireMessage.TryParse(payload, DialogueEnd.Read, out var end, out _, out _))
                     {
                         Finish(end);
                     }
                     break;
-                case MsgTypes.PlayerTeleport:
+                case MessageTypes.PlayerTeleport:
                     if (WireMessage.TryParse(payload, PlayerTeleport.Read, out var place, out _, out _))
                     {
                         // Centimetres become metres: 12,345 becomes 123.45.
@@ -301,7 +301,7 @@ namespace ALIVE.Core.Client
             InConversation = false;
             ClearOptions();
             // Only Invalid gets fixed wording; other codes carry the correlation id for reference.
-            Closing = error.Code == ErrorCode.Invalid
+            Closing = error.Code == (ushort)ErrorCode.Invalid
                 ? "That is not something you can say."
                 : AdminClient.Explain(error.Code) + " (reference " + error.CorrelationId + ").";
         }

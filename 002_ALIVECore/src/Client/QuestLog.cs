@@ -208,7 +208,7 @@ namespace ALIVE.Core.Client
             }
             // These codes get their own wording here. Every other code falls back to
             // AdminClient.Explain.
-            const uint onlyInPerson = 4005, objectiveLeft = 5006, returnedAlready = 5011;
+            const ushort onlyInPerson = 4005, objectiveLeft = 5006, returnedAlready = 5011;
             var detail = error.Code switch
             {
                 onlyInPerson => "This has to be handed in in person.",
@@ -278,7 +278,7 @@ namespace ALIVE.Core.Client
         /// unless <paramref name="everything"/> is false.
         /// </summary>
         public void Refresh(bool everything = true)
-            => _send(new QuestListRequest { Scope = everything ? (byte)QuestListScope.OpenAndRecentlyFinished : (byte)QuestListScope.Open }, false);
+            => _send(new QuestListRequest { Scope = everything ? QuestListRequest.ScopeAll : QuestListRequest.ScopeOpen }, false);
 
         /// <summary>
         /// Fold one server message into the journal (quest list, or one quest's change). Silent
@@ -288,7 +288,7 @@ namespace ALIVE.Core.Client
         {
             switch (type)
             {
-                case AdminMessageTypes.QuestListResult:
+                case MessageTypes.QuestListResult:
                     // A payload that does not parse is dropped and the journal keeps its previous
                     // state.
                     if (WireMessage.TryParse(payload, QuestListResult.Read, out var list, out _, out _))
@@ -298,7 +298,7 @@ namespace ALIVE.Core.Client
                         Replace(list);
                     }
                     break;
-                case AdminMessageTypes.QuestUpdated:
+                case MessageTypes.QuestUpdated:
                     if (WireMessage.TryParse(payload, QuestUpdated.Read, out var update, out _, out _))
                     {
                         Apply(update, nowMs);

@@ -28,12 +28,12 @@ namespace ALIVE.Core.Client
         /// <summary>What that asks of the player; may be empty.</summary>
         public string Detail { get; }
 
-        /// <summary>1 started, 2 updated, 3 completed (<see cref="QuestView.Started"/>).</summary>
+        /// <summary>1 started, 2 updated, 3 completed (<see cref="QuestChange"/>).</summary>
         public byte Change { get; }
 
         public long ShownAtMs { get; }
 
         /// <summary>Every change but an update is a milestone.</summary>
-        public bool Milestone => Change != QuestView.Updated;
+        public bool Milestone => Change != (byte)QuestChange.Updated;
     }
 }

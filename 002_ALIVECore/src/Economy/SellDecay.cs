@@ -8,6 +8,9 @@ namespace ALIVE.Core.Economy;
 /// </summary>
 public sealed class SellDecay
 {
+    /// <summary>The whole price, in parts of 10 000.</summary>
+    public const int MostBps = 10000;
+
     public SellDecay(int rateBps, int floorBps, int bucket)
     {
         // The rate is kept at least 1, so one decay step never takes the whole price. 20000

@@ -11,6 +11,12 @@ namespace ALIVE.Core.Protocol;
 /// </remarks>
 public static class WireText
 {
+    /// <summary>Byte caps shared by both ends: shop and NPC ids, entry ids and unit names, grant ids, messages.</summary>
+    public const int MaxName = 128;
+    public const int MaxLabel = 64;
+    public const int MaxId = 64;
+    public const int MaxText = 256;
+
     /// <summary>
     /// Returns <paramref name="text"/> unchanged when it fits, otherwise its longest whole-character
     /// prefix within <paramref name="maxBytes"/> UTF-8 bytes. Empty or null is returned as empty.

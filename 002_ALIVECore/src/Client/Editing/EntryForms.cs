@@ -91,7 +91,7 @@ public sealed class LineForm : JsonForm
         if (count <= 0) { Root.Remove("limit_per_player"); return; }
         // An existing rule object is kept, so its clock survives a change of count or window. A
         // count of 0 or less removes the rule, clock included.
-        JObject rule = Child(Root, "limit_per_player", create: true)!;
+        JObject rule = Child(Root, "limit_per_player", make: true)!;
         rule["count"] = count;
         rule["window"] = string.IsNullOrEmpty(window) ? "day" : window;
     }
@@ -154,7 +154,7 @@ public sealed class TradeForm : JsonForm
         if (count <= 0) { Root.Remove("limit"); return; }
         // An existing rule object is kept, so its clock survives. A count of 0 or less removes the
         // rule, clock included.
-        JObject rule = Child(Root, "limit", create: true)!;
+        JObject rule = Child(Root, "limit", make: true)!;
         rule["count"] = count;
         rule["window"] = string.IsNullOrEmpty(window) ? "day" : window;
     }
@@ -180,7 +180,7 @@ public sealed class TradeForm : JsonForm
     // (currency lines) are kept at the end.
     private void SetItems(string field, System.Collections.Generic.IReadOnlyList<TradeItem> items)
     {
-        JArray array = ArrayOf(Root, field, create: true)!;
+        JArray array = ArrayOf(Root, field, make: true)!;
         // Both lists are taken before Clear, which empties the array they come from. Currency
         // lines go back after all item lines, so they end up at the end even if they were mixed in
         // before.

@@ -78,7 +78,7 @@ namespace ALIVE.Core.Client.Editing
             o?[name] is JValue v && v.Type == JTokenType.Boolean ? (bool)v! : fallback;
 
         // The object at name, made when absent and make is set.
-        protected private static JObject Child(JObject o, string name, bool make)
+        protected private static JObject Child(JObject o, string name, bool make = false)
         {
             if (o == null) throw new ArgumentNullException(nameof(o));
             // A value at name that is not an object counts as absent. With make set, it is
@@ -91,7 +91,7 @@ namespace ALIVE.Core.Client.Editing
             return found;
         }
 
-        protected private static JArray ArrayOf(JObject o, string name, bool make)
+        protected private static JArray ArrayOf(JObject o, string name, bool make = false)
         {
             if (o == null) throw new ArgumentNullException(nameof(o));
             // As with Child, a non-array value at name is replaced when make is set.

@@ -114,9 +114,9 @@ public static class CurrencyReader
         };
         // When "plural_name" is absent the plural is the display name plus "s". Concatenating with
         // null still gives a string, so the value is never null here.
-        var plural = reader.OptionalText(root, "plural_name", 64, trim: false)
+        var plural = reader.OptionalText(root, "plural_name", 64)
                      ?? envelope?.DisplayName + "s";
-        var symbol = reader.OptionalText(root, "symbol", 4, trim: false) ?? string.Empty;
+        var symbol = reader.OptionalText(root, "symbol", 4) ?? string.Empty;
         var icon = reader.GameName(root["icon"], "icon", "an icon name or item prefab", "Coins");
         // Whole units by default. At most two decimal places, which also limits the balances that
         // can be represented further down.
@@ -323,9 +323,9 @@ public static class CurrencyReader
 
         r.UnknownFields(object_, DecayFields, "\"decay\"");
 
-        var pct = r.NumberInRange(object_["pct_per_day"], "pct_per_day", 0, 0.5, required: false,
+        var pct = r.NumberInRange(object_["pct_per_day"], "pct_per_day", 0, 0.5, false,
             "Balances would shrink faster or slower than you intended, and players would lose money they expected to keep.",
-            token: object_, fallbackNoun: "the share lost per day");
+            purpose: "the share lost per day");
         // The floor cannot be negative, even if the balance can. With min -500 and max 1000, the
         // floor may be 0 to 1000 and defaults to 0.
         var floor = r.OptionalLongInRange(object_, "floor", Math.Max(min, 0), max, Math.Max(min, 0),
@@ -366,13 +366,13 @@ public static class CurrencyReader
             var to = r.Ref(entry["to"], "to", AliveIdKind.Currency,
                 "The \"worth about\" hint players see next to prices would be wrong or missing.", entry,
                 "which currency this is pegged to");
-            var rate = r.NumberInRange(entry["rate"], "rate", 0, 1e6, required: true,
-                "The \"worth about\" hint players see next to prices would be wrong or missing.", token: entry,
-                fallbackNoun: "the exchange rate");
+            var rate = r.NumberInRange(entry["rate"], "rate", 0, 1e6, false,
+                "The \"worth about\" hint players see next to prices would be wrong or missing.", parent: entry,
+                purpose: "the exchange rate");
             // An absent spread means 0. A bad spread is reported and turns into 0 below, but the
             // error count still rejects the currency.
             var spread = entry["spread"] is { Type: not JTokenType.Null } spreadToken
-                ? r.NumberInRange(spreadToken, "spread", 0, 0.9, required: false,
+                ? r.NumberInRange(spreadToken, "spread", 0, 0.9, false,
                     "The \"worth about\" hint players see next to prices would be wrong or missing.")
                 : 0;
             // Read before the skip below, so problems in "requires" are reported even when "to" or

@@ -155,43 +155,43 @@ namespace ALIVE.Core.Content.Economy
         public int HuntAndBringWeight { get; init; } = 2;
 
         /// <summary>The hunt rows a creature's healths fall past and the count its hunt asks, in order.</summary>
-        public IReadOnlyList<JobPoolHuntCount> HuntCounts { get; init; } = DefaultHuntCounts;
+        public IReadOnlyList<JobPoolHuntCount> HuntCounts { get; set; } = DefaultHuntCounts;
 
         /// <summary>The count range a pickup asks.</summary>
-        public JobPoolRange Pickups { get; init; } = new JobPoolRange(15, 30);
+        public JobPoolRange Pickups { get; set; } = new JobPoolRange(15, 30);
 
         /// <summary>The count range the randomised drop asks.</summary>
-        public JobPoolRange Drops { get; init; } = new JobPoolRange(8, 16);
+        public JobPoolRange Drops { get; set; } = new JobPoolRange(8, 16);
 
         /// <summary>What the chop-and-mine list holds.</summary>
-        public JobPoolRange ChoppedAndMined { get; init; } = new JobPoolRange(20, 40);
+        public JobPoolRange ChoppedAndMined { get; set; } = new JobPoolRange(20, 40);
 
         /// <summary>The creatures every hunt on the pool leaves out, in the order the file names them.</summary>
-        public IReadOnlyList<string> LeaveOutCreatures { get; init; } = Array.Empty<string>();
+        public IReadOnlyList<string> LeaveOutCreatures { get; set; } = Array.Empty<string>();
 
         /// <summary>The items every kind of job leaves out, in the order the file names them.</summary>
-        public IReadOnlyList<string> LeaveOutItems { get; init; } = Array.Empty<string>();
+        public IReadOnlyList<string> LeaveOutItems { get; set; } = Array.Empty<string>();
 
         /// <summary>The entries every pool carries from the file, in the order it names them.</summary>
-        public IReadOnlyList<JobPoolAdjust> Adjust { get; init; } = Array.Empty<JobPoolAdjust>();
+        public IReadOnlyList<JobPoolAdjust> Adjust { get; set; } = Array.Empty<JobPoolAdjust>();
 
         /// <summary>The entries the pack made fresh.</summary>
-        public IReadOnlyList<JobPoolAdd> Add { get; init; } = Array.Empty<JobPoolAdd>();
+        public IReadOnlyList<JobPoolAdd> Add { get; set; } = Array.Empty<JobPoolAdd>();
 
         /// <summary>The prefabs replaced with another before any lines are made, in the order the file names them.</summary>
-        public IReadOnlyList<JobPoolSwap> Swaps { get; init; } = Array.Empty<JobPoolSwap>();
+        public IReadOnlyList<JobPoolSwap> Swaps { get; set; } = Array.Empty<JobPoolSwap>();
 
         /// <summary>The game's hunt wording lines.</summary>
-        public IReadOnlyList<string> HuntWordings { get; init; } = DefaultHuntWordings;
+        public IReadOnlyList<string> HuntWordings { get; set; } = DefaultHuntWordings;
 
         /// <summary>The game's collect wording lines.</summary>
-        public IReadOnlyList<string> CollectWordings { get; init; } = DefaultCollectWordings;
+        public IReadOnlyList<string> CollectWordings { get; set; } = DefaultCollectWordings;
 
         /// <summary>The game's hunt-and-bring wording lines.</summary>
-        public IReadOnlyList<string> HuntAndBringWordings { get; init; } = DefaultHuntAndBringWordings;
+        public IReadOnlyList<string> HuntAndBringWordings { get; set; } = DefaultHuntAndBringWordings;
 
         /// <summary>The words of the jobs these rules tell, or <see cref="JobPoolWords.None"/>.</summary>
-        public JobPoolWords Words { get; init; } = JobPoolWords.None;
+        public JobPoolWords Words { get; set; } = JobPoolWords.None;
 
         public JobPoolRules() { }
 

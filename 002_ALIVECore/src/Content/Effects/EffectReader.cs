@@ -124,8 +124,8 @@ internal static class EffectReader
             return output;
 
         // With min 0 an empty array is accepted, while more than MaxEffects entries is rejected.
-        var list = r.Array(parent, field, min: 0, max: MaxEffects, required: false, what: "what happens",
-            eg: "\"" + field + "\": [ { \"type\": \"set_flag\", \"flag\": \"alive:flag/example\" } ]", impact: impact);
+        var list = r.Array(parent, field, min: 0, max: MaxEffects, required: false, purpose: "what happens",
+            example: "\"" + field + "\": [ { \"type\": \"set_flag\", \"flag\": \"alive:flag/example\" } ]", impact: impact);
         if (list == null)
             return null;
 

@@ -771,7 +771,7 @@ namespace ALIVE.Core.Content.Npcs {
                 // "from" is checked before the missing test so the message can name the hour. When
                 // "from" is absent, ReadDayEntryIn below is never reached.
                 double? from=o["from"] is Newtonsoft.Json.Linq.JToken ft && ft.Type!=Newtonsoft.Json.Linq.JTokenType.Null
-                    ? r.NumberInRange(ft, "from", 0, 23.99, false, impact, related:o, relatedKey:"the hour it starts") : null;
+                    ? r.NumberInRange(ft, "from", 0, 23.99, false, impact, parent:o, purpose:"the hour it starts") : null;
                 if (o["from"]==null || o["from"].Type==Newtonsoft.Json.Linq.JTokenType.Null) {
                     r.Missing(o, "from", "the hour it starts (0 to 23.99; 11.5 is 11:30)"); ok=false; continue;
                 }
@@ -823,9 +823,9 @@ namespace ALIVE.Core.Content.Npcs {
             // "do" is required. A missing or bad "do" gives a null act, and the entry is dropped
             // below.
             string doWord=r.Enum(e, "do", DayParts.Activities, null, required:true, impact, "what they do then");
-            AliveId? at=r.Ref(e["at"], "at", AliveIdKind.Spot, related:null,
+            AliveId? at=r.Ref(e["at"], "at", AliveIdKind.Spot, requiredIn:null,
                 impact:"They would stay where they are placed instead of going there.");
-            AliveId? route=r.Ref(e["by"], "by", AliveIdKind.Spot, related:null,
+            AliveId? route=r.Ref(e["by"], "by", AliveIdKind.Spot, requiredIn:null,
                 impact:"They would find the way there themselves instead of walking the route.");
             DayActivity? act=DayParts.Activity(doWord);
 

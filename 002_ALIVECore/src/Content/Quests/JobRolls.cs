@@ -6,10 +6,11 @@ using System.Runtime.CompilerServices;
 using ALIVE.Core.Content.Effects;
 using ALIVE.Core.Content.Ids;
 
-using Json = Newtonsoft.Json.Linq;
-
 namespace ALIVE.Core.Content.Quests
 {
+    // Inside the namespace, so ALIVE.Core.Content.Json does not hide it.
+    using Json = Newtonsoft.Json.Linq;
+
     /// <summary>
     /// Static helpers that turn a job roll into quest steps, pay and text. Rolled kinds are
     /// compared by ordinal string, so a new kind must be added to MakesSteps, Step, StepWords and
@@ -182,7 +183,7 @@ namespace ALIVE.Core.Content.Quests
         private static QuestDefinition MakeMadeUp(AliveId id)
         {
             ContentEnvelope env = new ContentEnvelope(
-                id, schemaVersion: 1, contentVersion: 1, name: MadeUpName, enabled: true,
+                id, schemaVersion: 1, contentVersion: 1, displayName: MadeUpName, enabled: true,
                 tags: global::System.Array.Empty<string>(), notes: string.Empty, allowOverride: false,
                 localization: new Dictionary<string, IReadOnlyDictionary<string, string>>(StringComparer.Ordinal),
                 folder: string.Empty);
@@ -329,9 +330,9 @@ namespace ALIVE.Core.Content.Quests
             ObjectiveCatalog.TypeInfo info = ObjectiveCatalog.Get(type);
             // Mandatory where the objective type's fallback says so; every other step stays optional.
             Verification verification = new Verification(
-                reliabilityTier: info.MaxTier,
-                mandatory: info.Fallback == ObjectiveCatalog.Fallback.Mandatory,
-                timeoutSeconds: 60d, distanceTolerance: 0.25, behaviorClass: "normal");
+                tier: info.MaxTier,
+                fallbackToC: info.Fallback == ObjectiveCatalog.Fallback.Mandatory,
+                creditRadius: 60d, contributionFloor: 0.25, plausibility: "normal");
             // The description is fixed text; StepWords builds the phrase the player sees.
             return new Objective(stepId, type, "The job", settings, null, false, false, null,
                 global::System.Array.Empty<Effect>(), null, verification, null, false);
@@ -511,7 +512,7 @@ namespace ALIVE.Core.Content.Quests
                 // Entries with an empty prefab or a count below 1 are skipped. A quality of 0 or
                 // below means no quality.
                 if (pay.Prefab.Length != 0 && pay.Count > 0)
-                    items.Add(new RewardItem(pay.Prefab, pay.Count, pay.Quality > 0 ? (int?)pay.Quality : null));
+                    items.Add(new RewardItem(pay.Prefab, pay.Count, pay.Quality > 0 ? (int?)pay.Quality : null, null));
             }
             // FlagsCleared and PovXp are not constructor arguments and must be carried by hand, as
             // in WithCoin.

@@ -19,6 +19,7 @@ namespace ALIVE.Core.Content.Quests
             None,
             Optional,
             Mandatory,
+            Unavailable = None,
         }
 
         /// <summary>

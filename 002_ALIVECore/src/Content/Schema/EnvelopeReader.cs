@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using ALIVE.Core.Content.Definitions;
 using ALIVE.Core.Content.Ids;
 using ALIVE.Core.Content.Validation;
 using Newtonsoft.Json.Linq;

@@ -69,7 +69,7 @@ namespace ALIVE.Core.Content.Schema
         /// one-letter spelling slip, into a fix the admin can make in one edit; a field that has
         /// been renamed since is named and pointed at what replaced it, not answered with a guess.
         /// </summary>
-        internal void UnknownFields(JObject obj, IReadOnlyCollection<string> known, string where,
+        internal void UnknownFields(JObject obj, IReadOnlyCollection<string> known, string what,
             IDictionary<string, string[]> retired = null)
         {
             foreach (JProperty p in obj.Properties())
@@ -91,7 +91,7 @@ namespace ALIVE.Core.Content.Schema
                 // remove the field or check the format.
                 string near = Suggest.Nearest(p.Name, known);
                 Add("VE_S1-005", p,
-                    "\"" + p.Name + "\" is not a field ALIVE understands in " + where +
+                    "\"" + p.Name + "\" is not a field ALIVE understands in " + what +
                     ", and is being ignored." + (near == null ? string.Empty : " Did you mean \"" + near + "\"?"),
                     "Whatever you meant this setting to do will not happen, and nothing else will tell you so.",
                     near == null
@@ -145,7 +145,7 @@ namespace ALIVE.Core.Content.Schema
         /// Optional text. A file that leaves the field out, or writes <c>null</c>, is the same as
         /// one that never mentioned it.
         /// </summary>
-        internal string OptionalText(JObject obj, string field, int max, bool allowNewlines)
+        internal string OptionalText(JObject obj, string field, int max, bool allowNewlines = false)
         {
             JToken t = obj[field];
             if (t == null || t.Type == JTokenType.Null)
@@ -159,11 +159,18 @@ namespace ALIVE.Core.Content.Schema
             return CheckText(t, field, s, max, allowNewlines) ? s : null;
         }
 
-        internal bool CheckText(JToken t, string field, string s, int max, bool allowNewlines)
+        internal bool CheckText(JToken t, string field, string s, int max, bool allowNewlines = false, bool requireWords = false)
         {
             // Every check runs even after one fails, so a single pass reports all of a value's
             // problems. A false result makes the callers drop the text.
             bool ok = true;
+            // requireWords refuses text that is only white space, as RequiredText does.
+            if (requireWords && string.IsNullOrWhiteSpace(s))
+            {
+                ok = false;
+                Add("VE_S1-001", t, "\"" + field + "\" is empty.",
+                    "Players would see a blank where this text should be.", "Write the text in \"" + field + "\", or remove it.");
+            }
             // Length comes from TextRules.Length, not string.Length, and that count is what the
             // admin is shown.
             int length = TextRules.Length(s);
@@ -205,7 +212,7 @@ namespace ALIVE.Core.Content.Schema
         /// Prefab and object names. The game finds these by exact, case-sensitive name, so a name
         /// with a stray space or newline in it is unfindable without the file ever failing to load.
         /// </summary>
-        internal string GameName(JToken t, string field, string what, string example, bool required, JObject parent = null)
+        internal string GameName(JToken t, string field, string what, string example, bool required = false, JObject parent = null)
         {
             // A missing required name is reported only when parent is given. Without a parent, the
             // null is returned with no diagnostic.
@@ -308,7 +315,7 @@ namespace ALIVE.Core.Content.Schema
             return LongInRange(t, field, min, max, impact, null);
         }
 
-        internal long? LongInRange(JToken t, string field, long min, long max, string impact, long? fallback)
+        internal long? LongInRange(JToken t, string field, long min, long max, string impact, long? fallback = null)
         {
             if (t.Type != JTokenType.Integer)
             {
@@ -406,7 +413,7 @@ namespace ALIVE.Core.Content.Schema
         // ---------------------------------------------------------------
 
         internal string Enum(JObject obj, string field, IReadOnlyList<string> allowed, string fallback,
-            bool required, string impact, string purpose)
+            bool required, string impact, string what)
         {
             JToken t = obj[field];
             // The fallback is returned both when the field is absent and when its value is
@@ -414,7 +421,7 @@ namespace ALIVE.Core.Content.Schema
             if (t == null || t.Type == JTokenType.Null)
             {
                 if (required)
-                    Missing(obj, field, purpose);
+                    Missing(obj, field, what);
                 return fallback;
             }
             return EnumValue(t, field, allowed, impact) ?? fallback;

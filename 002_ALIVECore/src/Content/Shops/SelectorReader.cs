@@ -71,10 +71,10 @@ internal static class SelectorReader
         switch (key)
         {
             case "prefab":
-                string pre = r.GameName(v, key, "an item's prefab name", "SwordIron", required: true, owner: o);
+                string pre = r.GameName(v, key, "an item's prefab name", "SwordIron", required: true, parent: o);
                 return pre != null ? new ItemSelector(ItemSelectorKind.Prefab, pre) : null;
             case "prefab_prefix":
-                string pfx = r.GameName(v, key, "the start of prefab names", "Trophy", required: true, owner: o);
+                string pfx = r.GameName(v, key, "the start of prefab names", "Trophy", required: true, parent: o);
                 return pfx != null ? new ItemSelector(ItemSelectorKind.PrefabPrefix, pfx) : null;
             case "item_type":
                 string ty = r.EnumValue(v, key, ItemTypes, impact);

@@ -60,7 +60,7 @@ namespace ALIVE.Core.Content.Trades
             }
 
             var r = new FieldReader(pack, file, "trade recipe", report,
-                impact: "it would be missing from the merchant's trade window",
+                missingTail: "it would be missing from the merchant's trade window",
                 failImpact: "The barter would not load and would be missing from the merchant's trade window.");
 
             // A null envelope does not stop the read. The remaining fields are still checked so
@@ -128,11 +128,11 @@ namespace ALIVE.Core.Content.Trades
                 ? "\"inputs\": [ { \"item\": \"DeerHide\", \"count\": 2 } ]"
                 : "\"outputs\": [ { \"item\": \"SurtlingCore\", \"count\": 1 } ]";
 
-            JArray array = r.Array(root, side, minCount: 1, maxCount: MaxComponents,
-                depends: true,
-                impact: isInput ? "what the player gives" : "what the player gets",
+            JArray array = r.Array(root, side, min: 1, max: MaxComponents,
+                required: true,
+                purpose: isInput ? "what the player gives" : "what the player gets",
                 example: example,
-                failImpact: r.FailImpact);
+                impact: r.FailImpact);
 
             if (array == null)
             {
@@ -204,7 +204,7 @@ namespace ALIVE.Core.Content.Trades
                     r.FailImpact,
                     "Add \"item\": \"DeerHide\" with a \"count\", or \"currency\": "
                     + "\"alive:currency/coin\" with an \"amount\".",
-                    anchor: JsonPointer.Child(JsonPointer.For(o), "item"));
+                    pointer: JsonPointer.Child(JsonPointer.For(o), "item"));
                 return null;
             }
 
@@ -219,7 +219,7 @@ namespace ALIVE.Core.Content.Trades
                         + "meant.", o);
                 // Range is 1 to 10^12 as a long; zero and negative amounts are refused.
                 long? amount = r.RequiredLongInRange(o, "amount", 1, 1_000_000_000_000L,
-                    what: "the amount",
+                    purpose: "the amount",
                     impact: "The trade would ask for or hand over something other than what you "
                         + "meant.");
 
@@ -307,7 +307,7 @@ namespace ALIVE.Core.Content.Trades
 
             // Short-circuits for outputs: they never read consume and are always true. On an
             // input, an absent consume means true.
-            bool consume = !isInput || r.OptionalBool(o, "consume", defaultValue: true);
+            bool consume = !isInput || r.OptionalBool(o, "consume", fallback: true);
 
             // Checked after the optional fields so their problems are reported in the same pass.
             if (item == null || count == null)
@@ -342,7 +342,7 @@ namespace ALIVE.Core.Content.Trades
                 what: "the reset window (ever, day or week)");
             // Clock defaults to game, and the fallback keeps it non-null. Only "real" selects the
             // real clock.
-            string clock = r.Enum(limit, "clock", Clocks, defaultValue: "game", required: false,
+            string clock = r.Enum(limit, "clock", Clocks, fallback: "game", required: false,
                 impact: "Players could make this trade far more or far less often than you "
                     + "intended.",
                 what: "which clock the day or week follows (game or real)") ?? "game";

@@ -10,7 +10,7 @@ using System.Linq;
 /// </summary>
 public sealed class AdminProtectRequest : IWireMessage
 {
-    public ushort MessageType => (ushort)MessageCode.AdminProtect;
+    public ushort MessageType => (ushort)MessageTypes.AdminProtectReq;
 
     public byte Action { get; init; }
     public const byte ProtectHere = 1;

@@ -16,6 +16,27 @@ namespace ALIVE.Core.Protocol.Messages
 
         /// <summary>Gone to someone else.</summary>
         Taken = 2,
+
+        /// <summary>This player's, done, and to be paid at this board.</summary>
+        ReadyHere = 3,
+
+        /// <summary>This player has done it this posting.</summary>
+        Done = 4,
+
+        /// <summary>Its gates, or its roll, keep this player from taking it.</summary>
+        Locked = 5,
+
+        /// <summary>This player holds as many jobs as the board allows.</summary>
+        TooMany = 6,
+
+        // The server's and the board panel's names for the same states.
+        Available = Open,
+        Mine = Held,
+        Accepted = Held,
+        Paid = ReadyHere,
+        Collected = Done,
+        Declined = Locked,
+        StoodDown = TooMany,
     }
 
     /// <summary>One notice as a board lists it.</summary>
@@ -58,7 +79,7 @@ namespace ALIVE.Core.Protocol.Messages
             w.WriteString(Pay, 256);
             w.WriteString(HandIn, 128);
             // Sent as the enum's byte value. Read casts the byte straight back, so a value outside
-            // 0–2 arrives as an unnamed BoardNoticeState.
+            // 0–6 arrives as an unnamed BoardNoticeState.
             w.WriteU8((byte)State);
             w.WriteString(Note, 256);
             w.WriteBool(Standing);

@@ -289,6 +289,18 @@ public sealed class DialogueChooseRequest : IWireMessage
 public sealed class DialogueEnd : IWireMessage
 {
     /// <summary>
+    /// End reasons as the server writes them. The client names the same values Quiet (nothing to
+    /// say), Walked (out of range) and Stale (gone idle).
+    /// </summary>
+    public const byte Completed = 1;
+    public const byte NoDialogue = 2;
+    public const byte OutOfRange = 3;
+    public const byte IdleTimeout = 4;
+    public const byte Quiet = NoDialogue;
+    public const byte Walked = OutOfRange;
+    public const byte Stale = IdleTimeout;
+
+    /// <summary>
     /// Must equal message_type 163 in the type_entry above.
     /// </summary>
     public ushort MessageType => 163;

@@ -133,7 +133,7 @@ namespace ALIVE.Core.Protocol.Messages
             writer.WriteCount(count, MaxFaces);
             for (var i = 0; i < count; i++)
             {
-                // Each layer is a u16 Lift followed by its File, with the File bounded at MaxFaces
+                // Each layer is a u16 At followed by its Face, with the Face bounded at MaxFaces
                 // like the Uid.
                 writer.WriteU16(Faces[i].Item1);
                 writer.WriteString(Faces[i].Item2, MaxFaces);
@@ -153,7 +153,7 @@ namespace ALIVE.Core.Protocol.Messages
         }
 
         /// <summary>The picture layers.</summary>
-        public IReadOnlyList<(ushort Lift, string File)> Faces { get; init; }
+        public IReadOnlyList<(ushort At, string Face)> Faces { get; init; }
             = Array.Empty<(ushort, string)>();
 
         /// <summary>

@@ -208,7 +208,7 @@ public sealed class QuestListRequest : IWireMessage
     /// <summary>All quests including history.</summary>
     public const byte ScopeAll = 2;
 
-    public ushort MessageType => (ushort)MessageCode.QuestList;
+    public ushort MessageType => (ushort)MessageTypes.QuestListReq;
 
     /// <summary>The scope to return (<see cref="ScopeOpen"/> or <see cref="ScopeAll"/>).</summary>
     public byte Scope { get; init; } = ScopeOpen;
@@ -232,7 +232,7 @@ public sealed class QuestListResult : IWireMessage
     /// <summary>The ceiling on quests returned in one reply.</summary>
     public const int MaxQuests = 100;
 
-    public ushort MessageType => (ushort)MessageCode.QuestListResult;
+    public ushort MessageType => (ushort)MessageTypes.QuestListResult;
 
     /// <summary>The request this answers.</summary>
     public uint InReplyToSeq { get; init; }
@@ -268,7 +268,7 @@ public sealed class QuestListResult : IWireMessage
 /// <summary>Pushed to one player when their quest changes.</summary>
 public sealed class QuestUpdated : IWireMessage
 {
-    public ushort MessageType => (ushort)MessageCode.QuestUpdated;
+    public ushort MessageType => (ushort)MessageTypes.QuestUpdated;
 
     /// <summary>What kind of change happened.</summary>
     public byte Change { get; init; }

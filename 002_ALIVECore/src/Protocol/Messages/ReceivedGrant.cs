@@ -156,6 +156,14 @@ public sealed class GrantAck : IWireMessage
 {
     public ushort MessageType => 97;
 
+    /// <summary>
+    /// The statuses GrantInbox sends: 1 delivered, 2 no room (the server keeps it), 3 not
+    /// delivered, 4 already delivered before.
+    /// </summary>
+    public const byte StatusOk = 1;
+    public const byte StatusInventoryFull = 2;
+    public const byte StatusAlreadyHeld = 4;
+
     public string GrantId { get; init; } = string.Empty;
 
     /// <summary>

@@ -5,7 +5,7 @@ using System;
 /// <summary>A request to remove a sentry, named by its uid and prefab.</summary>
 public sealed class SentryKill : IWireMessage
 {
-    public ushort MessageType => (ushort)MessageCode.SentryKill;
+    public ushort MessageType => (ushort)MessageTypes.SentryKill;
 
     /// <summary>The sentry's uid.</summary>
     public string Uid { get; init; } = string.Empty;

@@ -11,7 +11,7 @@ using System.Linq;
 /// <summary>HEARTBEAT, client→server, 0x0006.</summary>
 public sealed class Heartbeat : IWireMessage
 {
-    public ushort MessageType => (ushort)MessageCode.Heartbeat;
+    public ushort MessageType => (ushort)MessageTypes.Heartbeat;
 
     /// <summary>The client's UTC time, for the skew estimate.</summary>
     public ulong ClientUnixMs { get; init; }
@@ -40,7 +40,7 @@ public sealed class Heartbeat : IWireMessage
 /// <summary>HEARTBEAT_ACK, server→client, 0x0007.</summary>
 public sealed class HeartbeatAck : IWireMessage
 {
-    public ushort MessageType => (ushort)MessageCode.HeartbeatAck;
+    public ushort MessageType => (ushort)MessageTypes.HeartbeatAck;
 
     /// <summary>The server's UTC time, for the skew estimate.</summary>
     public ulong ServerUnixMs { get; init; }
@@ -78,7 +78,7 @@ public sealed class HeartbeatAck : IWireMessage
 /// <summary>GOODBYE, client→server, 0x0008, and server→client (kick).</summary>
 public sealed class Goodbye : IWireMessage
 {
-    public ushort MessageType => (ushort)MessageCode.Goodbye;
+    public ushort MessageType => (ushort)MessageTypes.Goodbye;
 
     /// <summary>Clean quit / client_quit / kick / server_shutdown.</summary>
     public byte Reason { get; init; }
@@ -109,10 +109,13 @@ public sealed class Notice : IWireMessage
     /// <summary>Each parameter's own byte ceiling, clipped at write and read alike.</summary>
     public const int MaxParamBytes = 512;
 
-    public ushort MessageType => (ushort)MessageCode.Notice;
+    public ushort MessageType => (ushort)MessageTypes.Notice;
 
     /// <summary>I=information, W=warning, E=error.</summary>
     public byte Severity { get; init; }
+
+    /// <summary>Severity 0 is information, 1 a warning and 2 an error.</summary>
+    public const byte SeverityError = 2;
 
     /// <summary>Localization key, e.g. "alive.notice.lease_almost_expired".</summary>
     public string MessageKey { get; init; } = string.Empty;
@@ -136,7 +139,7 @@ public sealed class Notice : IWireMessage
             writer,
             Params.Select(p => WireText.Clip(p, MaxParamBytes)).ToList(),
             maxCount: 16,
-            maxEach: MaxParamBytes);
+            maxBytes: MaxParamBytes);
         // CorrelationId is capped at 36 bytes here, in ErrorReply and in DenyReply alike.
         writer.WriteString(CorrelationId, 36);
     }
@@ -149,7 +152,7 @@ public sealed class Notice : IWireMessage
         {
             Severity = r.ReadU8(),
             MessageKey = r.ReadString(64),
-            Params = WireMessage.ReadStrings(r, maxCount: 16, maxEach: MaxParamBytes),
+            Params = WireMessage.ReadStrings(r, maxCount: 16, maxBytes: MaxParamBytes),
             CorrelationId = r.ReadString(36),
         };
     }
@@ -158,7 +161,7 @@ public sealed class Notice : IWireMessage
 /// <summary>SESSION_FLAGS, server→client, 0x000A.</summary>
 public sealed class SessionFlags : IWireMessage
 {
-    public ushort MessageType => (ushort)MessageCode.SessionFlags;
+    public ushort MessageType => (ushort)MessageTypes.SessionFlags;
 
     /// <summary>Advisory feature bits only.</summary>
     public uint FeatureFlags { get; init; }
@@ -185,7 +188,7 @@ public sealed class SessionFlags : IWireMessage
 /// <summary>ERROR_REPLY, server→client, 0x01F0. Code is a stable numeric family key; message is localized client-side by key.</summary>
 public sealed class ErrorReply : IWireMessage
 {
-    public ushort MessageType => (ushort)MessageCode.ErrorReply;
+    public ushort MessageType => (ushort)MessageTypes.Error;
 
     /// <summary>Echoes the failed request's header seq.</summary>
     public uint InReplyToSeq { get; init; }
@@ -221,7 +224,7 @@ public sealed class ErrorReply : IWireMessage
         writer.WriteString(MessageKey, 64);
         // Parameters here have a 128-byte ceiling each, not Notice's MaxParamBytes. Read uses the
         // same 16 and 128.
-        WireMessage.WriteStrings(writer, Params, maxCount: 16, maxEach: 128);
+        WireMessage.WriteStrings(writer, Params, maxCount: 16, maxBytes: 128);
         writer.WriteString(Detail, 512);
         // RetryAfterMs is written even when zero, so the layout is the same for every code.
         writer.WriteU32(RetryAfterMs);
@@ -238,7 +241,7 @@ public sealed class ErrorReply : IWireMessage
             Code = r.ReadU16(),
             Subcode = r.ReadU16(),
             MessageKey = r.ReadString(64),
-            Params = WireMessage.ReadStrings(r, maxCount: 16, maxEach: 128),
+            Params = WireMessage.ReadStrings(r, maxCount: 16, maxBytes: 128),
             Detail = r.ReadString(512),
             RetryAfterMs = r.ReadU32(),
             CorrelationId = r.ReadString(36),
@@ -249,7 +252,7 @@ public sealed class ErrorReply : IWireMessage
 /// <summary>DENY_REPLY, server→client, 0x01F1. A request refused for want of a permission.</summary>
 public sealed class DenyReply : IWireMessage
 {
-    public ushort MessageType => (ushort)MessageCode.DenyReply;
+    public ushort MessageType => (ushort)MessageTypes.Deny;
 
     /// <summary>Echoes the refused request's header seq.</summary>
     public uint InReplyToSeq { get; init; }
@@ -557,7 +560,7 @@ public sealed class ShopTradeView
 /// <summary>SHOP_OPEN_REQ, client→server, 0x0040. NpcId is the approached NPC's catalogue id.</summary>
 public sealed class ShopOpenRequest : IWireMessage
 {
-    public ushort MessageType => (ushort)MessageCode.ShopOpenReq;
+    public ushort MessageType => (ushort)MessageTypes.ShopOpenReq;
 
     /// <summary>The NPC's catalogue id — the merchant.</summary>
     public string NpcId { get; init; } = string.Empty;
@@ -589,7 +592,7 @@ public sealed class ShopState : IWireMessage
     public const int MaxTrades = 32;
     public const int MaxBarter = 12;
 
-    public ushort MessageType => (ushort)MessageCode.ShopState;
+    public ushort MessageType => (ushort)MessageTypes.ShopState;
 
     /// <summary>Echoes the request's header seq.</summary>
     public uint InReplyToSeq { get; init; }

@@ -21,7 +21,7 @@ public sealed class ShopBuyRequest : IWireMessage
     /// <summary>The stock version the buyer was shown.</summary>
     public ulong Etag { get; init; }
 
-    public ushort MessageType => WireType.RequestShopBuy;
+    public ushort MessageType => MessageTypes.ShopBuyReq;
 
     /// <summary>
     /// Write and Read must keep the same field order, since the payload is a bare run of values
@@ -68,7 +68,7 @@ public sealed class ShopResult : IWireMessage
     /// </summary>
     public ShopResult(ushort type)
     {
-        if (type != WireType.ShopSold && type != WireType.ShopBartered && type != WireType.ShopBought)
+        if (type != MessageTypes.ShopSellResult && type != MessageTypes.ShopBarterResult && type != MessageTypes.ShopBuyResult)
             throw new ArgumentOutOfRangeException(nameof(type));
         _type = type;
     }
@@ -111,9 +111,9 @@ public sealed class ShopResult : IWireMessage
     /// The payload does not say which outcome it is. The caller picks the reader that matches the
     /// wire type it received.
     /// </summary>
-    public static ShopResult ReadBuy(WireReader r) => Read(r, WireType.ShopBought);
-    public static ShopResult ReadBarter(WireReader r) => Read(r, WireType.ShopBartered);
-    public static ShopResult ReadSell(WireReader r) => Read(r, WireType.ShopSold);
+    public static ShopResult ReadBuy(WireReader r) => Read(r, MessageTypes.ShopBuyResult);
+    public static ShopResult ReadBarter(WireReader r) => Read(r, MessageTypes.ShopBarterResult);
+    public static ShopResult ReadSell(WireReader r) => Read(r, MessageTypes.ShopSellResult);
 
     private static ShopResult Read(WireReader r, ushort type)
     {
@@ -145,7 +145,7 @@ public sealed class ShopBarterRequest : IWireMessage
     public IReadOnlyList<ShopCost> Quoted { get; init; } = Array.Empty<ShopCost>();
     public ulong Etag { get; init; }
 
-    public ushort MessageType => WireType.RequestShopBarter;
+    public ushort MessageType => MessageTypes.ShopBarterReq;
 
     public void Write(WireWriter writer)
     {
@@ -179,7 +179,7 @@ public sealed class ShopClose : IWireMessage
 {
     public string ShopId { get; init; } = string.Empty;
 
-    public ushort MessageType => WireType.RequestShopClose;
+    public ushort MessageType => MessageTypes.ShopClose;
 
     public void Write(WireWriter writer)
     {
@@ -199,7 +199,7 @@ public sealed class ShopPayPreference : IWireMessage
 {
     public bool FromBank { get; init; }
 
-    public ushort MessageType => WireType.RequestShopPayPreference;
+    public ushort MessageType => MessageTypes.ShopPayPref;
 
     public void Write(WireWriter writer)
     {
@@ -230,7 +230,7 @@ public sealed class ShopSellRequest : IWireMessage
     /// <summary>The whole payment the seller was shown, what the merchant pays per stack times how many would go.</summary>
     public long QuotedVu { get; init; }
 
-    public ushort MessageType => WireType.RequestShopSell;
+    public ushort MessageType => MessageTypes.ShopSellReq;
 
     public void Write(WireWriter writer)
     {

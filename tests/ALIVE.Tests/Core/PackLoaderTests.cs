@@ -1,0 +1,56 @@
+using ALIVE.Core.Content.Ids;
+using ALIVE.Core.Content.Loading;
+using Xunit;
+
+namespace ALIVE.Tests.Core;
+
+/// <summary>Content packs read from folders on disk, loaded and validated.</summary>
+public class PackLoaderTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("alive-packs").FullName;
+
+    public void Dispose() => Directory.Delete(_root, true);
+
+    private void Write(string path, string text)
+    {
+        string full = Path.Combine(_root, path);
+        Directory.CreateDirectory(Path.GetDirectoryName(full)!);
+        File.WriteAllText(full, text);
+    }
+
+    private static string Manifest(string id, string version, string dependencies) => $$"""
+        { "kind": "pack", "id": "{{id}}", "pack_version": "{{version}}", "alive_schema_version": 1,
+          "name": "{{id}}", "author": "tests", "dependencies": [{{dependencies}}],
+          "content": { "currencies": ["currencies/*.json"] } }
+        """;
+
+    private static string Currency(string name) => $$"""
+        { "kind": "currency", "id": "alive:currency/{{name}}", "schema_version": 1, "display_name": "Mark",
+          "plural_name": "Marks", "symbol": "mk", "icon": "Coins", "settlement": "ledger" }
+        """;
+
+    private IEnumerable<PackSource> Sources() =>
+        Directory.GetDirectories(_root).OrderBy(d => d, StringComparer.Ordinal).Select(dir => new PackSource(
+            Path.GetFileName(dir),
+            Directory.GetFiles(dir, "*.json", SearchOption.AllDirectories).ToDictionary(
+                f => Path.GetRelativePath(dir, f).Replace('\\', '/'), File.ReadAllText)));
+
+    [Fact]
+    public void A_pack_whose_dependency_is_out_of_range_is_held_back_and_the_rest_load()
+    {
+        Write("base/pack.json", Manifest("base_pack", "1.4.0", ""));
+        Write("base/currencies/marks.json", Currency("marks"));
+        Write("addon/pack.json", Manifest("addon_pack", "1.0.0", "{ \"pack_id\": \"base_pack\", \"version_range\": \"^2.0.0\" }"));
+        Write("addon/currencies/shells.json", Currency("shells"));
+
+        var result = PackLoader.Load(Sources());
+
+        Assert.Contains(AliveId.Parse("alive:currency/marks"), result.Published.Keys);
+        Assert.DoesNotContain(AliveId.Parse("alive:currency/shells"), result.Published.Keys);
+        Assert.Equal(new[] { "addon" }, result.FailedPacks);
+        var refusal = Assert.Single(result.Report.WithCode("VE_S2-002"));
+        Assert.Equal("addon", refusal.Pack);
+        Assert.Equal("/dependencies/0", refusal.JsonPointer);
+        Assert.Contains("1.4.0 is installed", refusal.Message);
+    }
+}
