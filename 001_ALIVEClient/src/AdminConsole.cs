@@ -671,8 +671,8 @@ namespace ALIVE.Client
             GUILayout.Label("Accent", GUILayout.Width(160f));
             foreach (var accent in RuneSkin.Accents)
             {
-                string name = accent.Name;
-                if (RuneSkin.Swatch(accent.Deep, 22f, ConsolePrefs.Accent == name)) ConsolePrefs.Accent = name;
+                string name = accent.Id;
+                if (RuneSkin.Swatch(accent.Colour, 22f, ConsolePrefs.Accent == name)) ConsolePrefs.Accent = name;
                 GUILayout.Label(accent.Label, GUILayout.Width(62f));
             }
             GUILayout.EndHorizontal();
@@ -680,8 +680,8 @@ namespace ALIVE.Client
             GUILayout.Label("Text colour", GUILayout.Width(160f));
             foreach (var shade in RuneSkin.TextColours)
             {
-                string name = shade.Name;
-                if (RuneSkin.Swatch(shade.Color, 22f, ConsolePrefs.TextColour == name)) ConsolePrefs.TextColour = name;
+                string name = shade.Id;
+                if (RuneSkin.Swatch(shade.Colour, 22f, ConsolePrefs.TextColour == name)) ConsolePrefs.TextColour = name;
                 GUILayout.Label(shade.Label, GUILayout.Width(82f));
             }
             GUILayout.EndHorizontal();
@@ -1489,7 +1489,7 @@ namespace ALIVE.Client
                 // highlighted, but the event window keeps showing the row it was given.
                 bool chosen = ReferenceEquals(row, _detail);
                 GUILayout.BeginHorizontal(RuneSkin.Or(chosen ? RuneSkin.RowOn : RuneSkin.Row, GUI.skin.box));
-                GUILayout.Label(ActivityWords.ServerTime(row.AtUnixMs, _admin.ServerUtcOffsetMinutes), GUILayout.Width(146f));
+                GUILayout.Label(ActivityWords.ServerTime(row.AtUnixMs, _admin.ServerUtcOffsetMinutes, false), GUILayout.Width(146f));
                 RuneSkin.Line(ActivityWords.Title(row.Event), row.Severity >= 2 ? RuneSkin.Rust : row.Severity == 1 ? RuneSkin.Amber : RuneSkin.Parchment);
                 GUILayout.Space(0f);
                 GUILayout.EndHorizontal();

@@ -1601,7 +1601,7 @@ namespace ALIVE.Client
                     IAliveLog log = AliveProps.Log;
                     Stop();
                     // Arrives facing the way the player already faces.
-                    if (log != null) AdminTeleport.Begin(to, me.transform.eulerAngles.y, log);
+                    if (log != null) ContentTeleport.Begin(to, string.Empty, log, me.transform.eulerAngles.y);
                     Say("To " + spot.Name + ".", ok: true);
                     GUILayout.EndHorizontal();
                     return true;

@@ -113,7 +113,7 @@ namespace ALIVE.Client
 
             // Opening forces a fresh quest list and a mail request, bypassing the two-second
             // limit.
-            _quests.Refresh(force: true);
+            _quests.Refresh(everything: true);
             AskForMail(Environment.TickCount, force: true);
         }
 
@@ -557,7 +557,7 @@ namespace ALIVE.Client
                 // a delivery option names how much of its item they hold, so
                 // the cost is visible before choosing
                 string label = ItemNames(DeliveryWords.Label(option.OptionId, option.Label,
-                    Carried, ref named));
+                    Carried, out named));
                 UiKit.Say(_options[i],
                     option.Enabled ? label : label + "   (" + Reason(option) + ")");
                 // An answer stays unclickable while a choice is still waiting on the server, as

@@ -136,7 +136,7 @@ namespace ALIVE.Client
                 return false;
             }
 
-            _panel = UiKit.Panel(interactive: false, new UnityEngine.Vector2(0.5f, 0.5f), UnityEngine.Vector2.zero, 820f, 520f, keyboardInput: true);
+            _panel = UiKit.Panel(centred: false, new UnityEngine.Vector2(0.5f, 0.5f), UnityEngine.Vector2.zero, 820f, 520f, movable: true);
 
             _title = UiKit.Label(_panel, new UnityEngine.Vector2(0.5f, 1f), new UnityEngine.Vector2(0f, -18f),
                 700f, 28f, 22, UiKit.Heading, UnityEngine.TextAnchor.UpperCenter);

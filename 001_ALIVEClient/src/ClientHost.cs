@@ -333,7 +333,7 @@ namespace ALIVE.Client
 
                         admin.HandleDeny(d);
                     };
-                    host._admin.TeleportTo = (x, y, z, rot) => AdminTeleport.Begin(new Vector3((float)x, (float)y, (float)z), (float)rot, log);
+                    host._admin.TeleportTo = (x, y, z, rot) => ContentTeleport.Begin(new Vector3((float)x, (float)y, (float)z), string.Empty, log, (float)rot);
 
                     AdminPlacer placer = new AdminPlacer(host._admin, log);
                     host._placer = placer;
@@ -431,28 +431,28 @@ namespace ALIVE.Client
                     string why = default;
                     // A payload of one of these four types that fails to parse falls through to
                     // the clients below, just like any other type.
-                    if (type == 180 && WireMessage.TryParse<ProtectionState>(payload, ProtectionState.Read, ref protection, ref code, ref why))
+                    if (type == 180 && WireMessage.TryParse<ProtectionState>(payload, ProtectionState.Read, out protection, out code, out why))
                     {
                         Seen(type, protection);
                         host._protection.Apply(protection);
                         return;
                     }
 
-                    if (type == 182 && WireMessage.TryParse<ObjectsState>(payload, ObjectsState.Read, ref objects, ref code, ref why))
+                    if (type == 182 && WireMessage.TryParse<ObjectsState>(payload, ObjectsState.Read, out objects, out code, out why))
                     {
                         Seen(type, objects);
                         host._protection.ApplyObjects(objects);
                         return;
                     }
 
-                    if (type == 183 && WireMessage.TryParse<NpcSays>(payload, NpcSays.Read, ref says, ref code, ref why))
+                    if (type == 183 && WireMessage.TryParse<NpcSays>(payload, NpcSays.Read, out says, out code, out why))
                     {
                         Seen(type, says);
                         AliveNpcLife.Say(says);
                         return;
                     }
 
-                    if (type == 184 && WireMessage.TryParse<NpcHold>(payload, NpcHold.Read, ref hold, ref code, ref why))
+                    if (type == 184 && WireMessage.TryParse<NpcHold>(payload, NpcHold.Read, out hold, out code, out why))
                     {
                         Seen(type, hold);
                         NpcHolds.Apply(hold);
@@ -746,7 +746,6 @@ namespace ALIVE.Client
                 }
 
                 Keys();
-                AdminTeleport.Tick();
                 _placer?.Tick(InTheWorld(), _console?.Visible ?? false, UiIsOpen);
                 _pictures?.Tick();
                 _portraits?.Tick();

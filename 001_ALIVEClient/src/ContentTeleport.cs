@@ -4,7 +4,8 @@ using UnityEngine;
 namespace ALIVE.Client
 {
     /// <summary>
-    /// Manages taking the local player to a content block and getting them onto its ground afterwards.
+    /// Manages taking the local player to a content block, or an admin where they asked to go, and getting them onto
+    /// its ground afterwards.
     /// </summary>
     /// <remarks>
     /// The player is taken a little above the block through the game's own teleport. Once the teleport
@@ -36,7 +37,8 @@ namespace ALIVE.Client
         /// <param name="target">The block's origin: the player is first taken a little above it.</param>
         /// <param name="text">Written to the player, or left blank.</param>
         /// <param name="log">Where a reason is written, if one is needed.</param>
-        internal static void Begin (Vector3 target, string text, IAliveLog log)
+        /// <param name="yaw">The way the player faces on arrival; by default the way they already face.</param>
+        internal static void Begin (Vector3 target, string text, IAliveLog log, float? yaw = null)
         {
             // No local player, for example on the main menu, means nothing is started and no
             // earlier watch is touched.
@@ -65,7 +67,7 @@ namespace ALIVE.Client
                 player.Message (MessageHud.MessageType.Center, text);
             // Aimed 2 above the origin, so the player is not put inside the block before Tick
             // finds its ground.
-            player.TeleportTo (target + Vector3.up * 2f, player.transform.rotation, true);
+            player.TeleportTo (target + Vector3.up * 2f, yaw.HasValue ? Quaternion.Euler (0f, yaw.Value, 0f) : player.transform.rotation, true);
             log.Info ($"ALIVE: taken to { (int) target.x }, { (int) target.y }, { (int) target.z }.");
         }
 

@@ -242,7 +242,7 @@ namespace ALIVE.Client
                 // interact, where Open hands the key over.
                 var answer = view.TryOpen(Uid(__instance.gameObject), Carried, out var key);
                 if (answer == LockAnswer.Open) return true;
-                Say(answer == LockAnswer.Pay ? Ask(key) + " Use the portal to hand it over." : key.Message);
+                Say(answer == LockAnswer.HandOver ? Ask(key) + " Use the portal to hand it over." : key.Message);
                 return false;
             }
             catch (Exception e) { Failed(e); return true; }
@@ -274,7 +274,7 @@ namespace ALIVE.Client
                 result = false;
                 // Holding the key never offers a hand-over, so the offer comes once per press.
                 if (hold) return false;
-                if (answer == LockAnswer.Pay) ClientHost.Current?.HandOver(key, Ask(key));
+                if (answer == LockAnswer.HandOver) ClientHost.Current?.HandOver(key, Ask(key));
                 else Say(key.Message);
                 return false;
             }

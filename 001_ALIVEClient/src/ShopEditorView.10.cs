@@ -74,6 +74,25 @@ namespace ALIVE.Client
             Hint("Colours tint what is worn as a model — helmets, capes, belts, what they hold, and the parts of armour that stand out. Armour the game paints onto the body keeps its own colours.");
         }
 
+        /// <summary>Whether an item can be worn in a slot, by the game's own item type: the picker offers only these.</summary>
+        private static bool Fits(string slot, string prefab)
+        {
+            switch (slot)
+            {
+                case "helmet": return ItemCatalog.Is(prefab, ItemDrop.ItemData.ItemType.Helmet);
+                case "chest": return ItemCatalog.Is(prefab, ItemDrop.ItemData.ItemType.Chest);
+                case "legs": return ItemCatalog.Is(prefab, ItemDrop.ItemData.ItemType.Legs);
+                case "shoulder": return ItemCatalog.Is(prefab, ItemDrop.ItemData.ItemType.Shoulder);
+                case "utility": return ItemCatalog.Is(prefab, ItemDrop.ItemData.ItemType.Utility);
+                case "right_hand":
+                    return ItemCatalog.Is(prefab, ItemDrop.ItemData.ItemType.OneHandedWeapon, ItemDrop.ItemData.ItemType.TwoHandedWeapon,
+                        ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft, ItemDrop.ItemData.ItemType.Tool, ItemDrop.ItemData.ItemType.Torch);
+                case "left_hand":
+                    return ItemCatalog.Is(prefab, ItemDrop.ItemData.ItemType.Shield, ItemDrop.ItemData.ItemType.Bow, ItemDrop.ItemData.ItemType.Torch);
+                default: return false;
+            }
+        }
+
         private void DrawNpc(NpcForm npc)
         {
             Text("Subtitle", npc.Subtitle, 48, value => { npc.Subtitle = value; });

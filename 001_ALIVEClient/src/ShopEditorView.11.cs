@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using ALIVE.Core.Client.Editing;
-using ALIVE.Core.Client.Models;
 using ALIVE.Core.Content.Ids;
 using UnityEngine;
 

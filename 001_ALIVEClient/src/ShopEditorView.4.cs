@@ -169,7 +169,7 @@ internal sealed partial class ShopEditorView
         // so that it is not read from the field at that later time.
         var filter = _pickOnly;
         var choices = _pickModels
-            ? ModelCatalog.All().Select(m => new PopupChoice(m.Prefab, m.Group + " · " + m.Name + "   (" + m.Prefab + ")"))
+            ? ModelCatalog.All().Select(m => new PopupChoice(m.Prefab, m.Kind + " · " + m.Name + "   (" + m.Prefab + ")"))
             : ItemCatalog.All().Where(i => filter is null || filter(i.Prefab))
                 .Select(i => new PopupChoice(i.Prefab, i.Name + "   (" + i.Prefab + ")"));
         var noun = _pickModels ? " — type to search by name, prefab, or creature, character, item, building or object; then click one" : " — type to search by name or prefab, then click one";

@@ -28,7 +28,7 @@ namespace ALIVE.Client
             this._listScroll = GUILayout.BeginScrollView(this._listScroll, GUILayout.Height(420));
             this.Section("NPCs", AliveIdKind.Npc);
             GUILayout.EndScrollView();
-            this.Hint("A new NPC is placed from the NPCs page, or with the ALIVE Admin Tool. Any NPC can look like a creature, a character or an object: choose it under Looks like.");
+            Hint("A new NPC is placed from the NPCs page, or with the ALIVE Admin Tool. Any NPC can look like a creature, a character or an object: choose it under Looks like.");
         }
 
         /// <summary>
@@ -89,7 +89,7 @@ namespace ALIVE.Client
             GUILayout.EndHorizontal();
             if (mode == "daily" || mode == "weekly")
             {
-                this.Hint("Daily quests reset at 05:00 server time, weekly ones on Monday at 05:00, and never sooner than 8 hours after the last time.");
+                Hint("Daily quests reset at 05:00 server time, weekly ones on Monday at 05:00, and never sooner than 8 hours after the last time.");
             }
         }
 
@@ -110,7 +110,7 @@ namespace ALIVE.Client
             }
 
             GUILayout.EndHorizontal();
-            this.Hint("Publishing adds the quest to those NPCs' lists, and they offer it and take it back by themselves. Add its lines to a conversation (+ Quest lines) only to word it your own way.");
+            Hint("Publishing adds the quest to those NPCs' lists, and they offer it and take it back by themselves. Add its lines to a conversation (+ Quest lines) only to word it your own way.");
         }
 
         /// <summary>
@@ -123,7 +123,7 @@ namespace ALIVE.Client
             // themselves are still listed below.
             if (quest.Grouped)
             {
-                this.Hint("The steps are arranged in groups in the quest's file. The editor keeps them as they are:");
+                Hint("The steps are arranged in groups in the quest's file. The editor keeps them as they are:");
                 foreach (var line in quest.GroupLines)
                 {
                     RuneSkin.Line("    " + line, RuneSkin.Steel);
@@ -139,7 +139,7 @@ namespace ALIVE.Client
                 }
 
                 GUILayout.EndHorizontal();
-                this.Hint(quest.Sequential
+                Hint(quest.Sequential
                     ? "The player sees the next step once the one before it is done."
                     : "The player can do the steps in any order.");
             }
@@ -223,7 +223,7 @@ namespace ALIVE.Client
             // line and the greyed-out toggle below stay editable.
             if (quest.PrerequisitesCustom)
             {
-                this.Hint("Its prerequisites are written in the file, and are kept as they are.");
+                Hint("Its prerequisites are written in the file, and are kept as they are.");
             }
             else
             {
@@ -282,7 +282,7 @@ namespace ALIVE.Client
             // Only the on-hold outcome needs this explanation.
             if (quest.DeadlineMinutes > 0 && quest.OnDeadline == "pause")
             {
-                this.Hint("On hold, it carries on with the whole time again when the player speaks to the quest's NPC.");
+                Hint("On hold, it carries on with the whole time again when the player speaks to the quest's NPC.");
             }
         }
 
@@ -301,7 +301,7 @@ namespace ALIVE.Client
 
             if (quest.FailureCustom)
             {
-                this.Hint("What fails it is written in the file, and is kept as it is.");
+                Hint("What fails it is written in the file, and is kept as it is.");
             }
             else
             {

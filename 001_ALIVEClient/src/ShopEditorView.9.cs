@@ -312,7 +312,7 @@ internal sealed partial class ShopEditorView
         }
 
         // An id that does not parse is returned as it is rather than hidden.
-        return AliveId.TryParse(id, out AliveId parsed, out _) ? NameOf(parsed.Kind, id) : id;
+        return AliveId.TryParse(id, out AliveId parsed, out _) ? NameOf(parsed.Kind, id, id) : id;
     }
 
     /// <summary>
@@ -694,6 +694,6 @@ internal sealed partial class ShopEditorView
                     Say("They are an object now: no size, hair, colours or clothes. Choose a man or a woman to have those back.");
                 }
             });
-        }, () => _menu = string.Empty, string.Empty, leftAlign: false);
+        }, () => _menu = string.Empty, string.Empty);
     }
 }

@@ -775,7 +775,7 @@ namespace ALIVE.Client
             List<PopupButton> buttons = new List<PopupButton>();
             if (Editor.ConfirmingDelete)
             {
-                buttons.Add(new PopupButton("Delete it for good", () => Editor.Delete(_admin.Reason), !Editor.Busy, attention: true));
+                buttons.Add(new PopupButton("Delete it for good", () => Editor.Delete(_admin.Reason), !Editor.Busy, danger: true));
             }
 
             // With no confirmation pending, this single button only closes the box. Editor.KeepIt

@@ -890,18 +890,18 @@ namespace ALIVE.Client
         /// </summary>
         private static string TradePicture(ShopTradeView trade)
         {
-            // An item received is preferred. Failing that, the first item or Any cost given is
-            // used. Otherwise the result is an empty id.
+            // An item received is preferred. Failing that, the first item given is used.
+            // Otherwise the result is an empty id.
             foreach (ShopCost cost in trade.Gets)
             {
-                if (cost.Kind == CostKind.Item)
+                if (cost.Kind == ShopCostKind.Item)
                 {
                     return cost.Id;
                 }
             }
             foreach (ShopCost cost in trade.Gives)
             {
-                if (cost.Kind == CostKind.Item || cost.Kind == CostKind.Any)
+                if (cost.Kind == ShopCostKind.Item)
                 {
                     return cost.Id;
                 }

@@ -293,7 +293,7 @@ public sealed class ServerHost : IDisposable
             // name with ordinal comparison, so the grant lists them in a fixed order whatever
             // order the dictionary holds them in.
             var payments = new TillPayments(log, clock) { Returns = (who, items, label) => grants.Give(
-                who, GrantReasons.TillReturn, "till", Guid.NewGuid().ToString("D"), label,
+                who, GrantReason.TillReturn, "till", Guid.NewGuid().ToString("D"), label,
                 items.OrderBy(i => i.Key, StringComparer.Ordinal).Select(i => new GrantItem { Prefab = i.Key, Count = i.Value }).ToList()) };
             var shops = new ShopService(store, content, conditions, ledger, grants, placements, payments, log, clock) { Locks = grantLocks };
             var bank = new BankService(ledger, grants, placements, payments, store, log, clock);
@@ -323,8 +323,8 @@ public sealed class ServerHost : IDisposable
             var watch = new QuestWatch(quests, store, content, placements, lifecycle, log, clock, steps);
             var work = new QuestWork(quests, store, content, placements, lifecycle, log, clock) { Testing = killCredit.TestKills };
             // Ledger postings and shop trades are reported to the watch from here on.
-            ledger.Posted = watch.Posted;
-            shops.Traded = watch.Traded;
+            ledger.Posted = legs => watch.Posted(legs);
+            shops.Traded = trade => watch.Traded(trade);
 
             var host = new ServerHost(paths, store, content, roster, new Authorizer(roster, store, log, clock), ledger, quests, questViews, dialogue, killCredit, placements, grants, rewards, shops, payments, bank, objectives, lifecycle, gates, effects, conditions, watch, work);
             // This captures the host, so Notes is only built when a story variable's start is
@@ -607,7 +607,7 @@ public sealed class ServerHost : IDisposable
             Lifecycle.SessionEnded(who);
             Watch.SessionEnded(who);
             Places.SessionEnded(who);
-            Dialogue.CloseFor(who, EndReasons.MapChange);
+            Dialogue.CloseFor(who, DialogueEnd.OutOfRange);
             Shops.Close(who);
             Shops.ForgetPayFromBank(who);
             Payments.Cancel(who);

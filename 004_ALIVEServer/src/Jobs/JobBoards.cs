@@ -27,26 +27,26 @@ namespace ALIVE.Server.Jobs;
 /// </summary>
 public sealed class JobBoards : IDisposable
 {
-    private static readonly AliveId EconomyId = new("core", ContentKinds.Economy, "economy");
+    private static readonly AliveId EconomyId = AliveId.Parse("alive:economy/server");
 
     /// <summary>
     /// LandKeys and LandNames are read by index alongside Lands. Entry i of each belongs to
     /// Lands[i].
     /// </summary>
-    private static readonly string[] Lands;
+    private static readonly string[] Lands = { "Meadows", "BlackForest", "Swamp", "Mountain", "Plains", "Mistlands", "AshLands", "DeepNorth" };
 
     /// <summary>
     /// A null key means the land needs no unlocking and is always open.
     /// </summary>
-    private static readonly string?[] LandKeys;
+    private static readonly string?[] LandKeys = { null, "defeated_eikthyr", "defeated_gdking", "defeated_bonemass", "defeated_dragon", "defeated_goblinking", "defeated_queen", "defeated_fader" };
 
-    private static readonly string[] LandNames;
+    private static readonly string[] LandNames = { "Meadows", "Black Forest", "Swamp", "Mountains", "Plains", "Mistlands", "Ashlands", "Deep North" };
 
-    private static readonly QuestState[] OpenStates;
+    private static readonly QuestState[] OpenStates = { QuestState.Offered, QuestState.Active, QuestState.ReadyToClaim, QuestState.Paused, QuestState.Stale };
 
-    private static readonly QuestState[] HandedStates;
+    private static readonly QuestState[] HandedStates = { QuestState.Complete, QuestState.Cooldown };
 
-    private static readonly QuestState[] OverStates;
+    private static readonly QuestState[] OverStates = { QuestState.Complete, QuestState.Cooldown, QuestState.Failed, QuestState.Abandoned };
 
     private readonly IAliveStore _store;
     private readonly ContentService _content;
@@ -1011,7 +1011,7 @@ public sealed class JobBoards : IDisposable
         var handIn = HandInFor(quest, placed, rolled);
 
         var offer = _lifecycle.OfferFor(rolled == null ? quest
-            : JobRolls.View(quest, rolled), platformId, snapshot: true);
+            : JobRolls.View(quest, rolled), platformId, active: true);
 
         var job = new JobTake
         {

@@ -339,7 +339,7 @@ namespace ALIVE.Server.Jobs
                     instance.PlatformId,
                     new Notice
                     {
-                        Severity = (byte)NoticeSeverity.Info,
+                        Severity = 0,
                         MessageKey = "alive.say",
                         Params = new[] { WireText.Clip(line, 512), "top_left" },
                     });

@@ -6,10 +6,10 @@ using ALIVE.Server.Sessions;
 namespace ALIVE.Server.Jobs;
 
 /// <summary>
-/// The requests a job board adds: <see cref="MessageType.BoardOpenRequest"/> asks for the sheet;
-/// <see cref="MessageType.BoardTakeRequest"/> takes a posted one; <see cref="MessageType.BoardCollectRequest"/>,
-/// <see cref="MessageType.BoardHandInRequest"/> and <see cref="MessageType.BoardParcelRequest"/> act on a
-/// job this player holds; <see cref="MessageType.JobGiveUpRequest"/> drops one. A refusal at a board
+/// The requests a job board adds: <see cref="MessageTypes.BoardOpenReq"/> asks for the sheet;
+/// <see cref="MessageTypes.BoardTakeReq"/> takes a posted one; <see cref="MessageTypes.BoardCollectReq"/>,
+/// <see cref="MessageTypes.BoardHandInReq"/> and <see cref="MessageTypes.BoardParcelReq"/> act on a
+/// job this player holds; <see cref="MessageTypes.JobGiveUpReq"/> drops one. A refusal at a board
 /// goes back as a <see cref="BoardState"/> carrying its reason.
 /// </summary>
 public static class JobRequests
@@ -31,7 +31,7 @@ public static class JobRequests
         if (jobs == null)
             throw new ArgumentNullException(nameof(jobs));
 
-        gateway.Register(MessageType.BoardOpenRequest, null, OpenPerMinute, "board.open",
+        gateway.Register(MessageTypes.BoardOpenReq, null, OpenPerMinute, "board.open",
             ctx => {
                 var request = ctx.Parse(BoardOpenRequest.Read);
                 // A null sheet means the board refused; the reason then goes back as a board state
@@ -40,8 +40,8 @@ public static class JobRequests
                     ?? Refused(ctx.Seq, request.ObjectId, why);
             });
 
-        gateway.Register(MessageType.BoardTakeRequest, null, ActPerMinute, "board.take",
-            replays: true,
+        gateway.Register(MessageTypes.BoardTakeReq, null, ActPerMinute, "board.take",
+            mutation: true,
             ctx => {
                 var request = ctx.Parse(BoardTakeRequest.Read);
                 // An empty quest id is refused as a bad request before the board is asked, and
@@ -54,8 +54,8 @@ public static class JobRequests
                     ?? Refused(ctx.Seq, request.ObjectId, why);
             });
 
-        gateway.Register(MessageType.BoardCollectRequest, null, ActPerMinute, "board.collect",
-            replays: true,
+        gateway.Register(MessageTypes.BoardCollectReq, null, ActPerMinute, "board.collect",
+            mutation: true,
             ctx => {
                 var request = ctx.Parse(BoardCollectRequest.Read);
                 return jobs.Collect(ctx.PlatformId, request.ObjectId, request.InstanceId, ctx.Seq,
@@ -63,8 +63,8 @@ public static class JobRequests
                     ?? Refused(ctx.Seq, request.ObjectId, why);
             });
 
-        gateway.Register(MessageType.BoardHandInRequest, null, ActPerMinute, "board.hand_in",
-            replays: true,
+        gateway.Register(MessageTypes.BoardHandInReq, null, ActPerMinute, "board.hand_in",
+            mutation: true,
             ctx => {
                 var request = ctx.Parse(BoardHandInRequest.Read);
                 return jobs.HandIn(ctx.PlatformId, request.ObjectId, request.InstanceId, ctx.Seq,
@@ -72,8 +72,8 @@ public static class JobRequests
                     ?? Refused(ctx.Seq, request.ObjectId, why);
             });
 
-        gateway.Register(MessageType.BoardParcelRequest, null, ActPerMinute, "board.parcel",
-            replays: true,
+        gateway.Register(MessageTypes.BoardParcelReq, null, ActPerMinute, "board.parcel",
+            mutation: true,
             ctx => {
                 var request = ctx.Parse(BoardParcelRequest.Read);
                 return jobs.Parcel(ctx.PlatformId, request.ObjectId, request.InstanceId, ctx.Seq,
@@ -81,8 +81,8 @@ public static class JobRequests
                     ?? Refused(ctx.Seq, request.ObjectId, why);
             });
 
-        gateway.Register(MessageType.JobGiveUpRequest, null, ActPerMinute, "board.give_up",
-            replays: true,
+        gateway.Register(MessageTypes.JobGiveUpReq, null, ActPerMinute, "board.give_up",
+            mutation: true,
             ctx => {
                 var request = ctx.Parse(JobGiveUpRequest.Read);
 

@@ -293,16 +293,16 @@ namespace ALIVE.Server.Persistence
             }
         }
 
-        public IReadOnlyList<NpcPlacementRecord> Placements(bool includeRemoved = false)
+        public IReadOnlyList<NpcPlacementRecord> Placements(bool includeDisabled = false)
         {
             lock (_gate)
             {
                 ThrowIfDisposed();
                 using (SqliteCommand cmd = _connection.CreateCommand())
                 {
-                    // Newest first. Without includeRemoved, only rows with enabled = 1 are
+                    // Newest first. Without includeDisabled, only rows with enabled = 1 are
                     // returned.
-                    cmd.CommandText = PlacementSelect + (includeRemoved ? string.Empty : " WHERE enabled = 1") + " ORDER BY placement_id DESC;";
+                    cmd.CommandText = PlacementSelect + (includeDisabled ? string.Empty : " WHERE enabled = 1") + " ORDER BY placement_id DESC;";
                     return ReadPlacements(cmd);
                 }
             }

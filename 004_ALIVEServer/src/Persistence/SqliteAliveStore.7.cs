@@ -277,7 +277,7 @@ public sealed partial class SqliteAliveStore : IAliveStore
         lock (_gate)
         {
             ThrowIfDisposed();
-            return ReadInstance(instanceId);
+            return ReadInstance(instanceId, null);
         }
     }
 
@@ -294,13 +294,13 @@ public sealed partial class SqliteAliveStore : IAliveStore
         lock (_gate)
         {
             ThrowIfDisposed();
-            var playerId = PlayerIdOf(platformId);
+            var playerId = PlayerIdOf(platformId, null);
             if (playerId == 0)
             {
                 return null;
             }
             var instanceId = OpenInstanceId(playerId, questId, null);
-            return instanceId == 0 ? null : ReadInstance(instanceId);
+            return instanceId == 0 ? null : ReadInstance(instanceId, null);
         }
     }
 
@@ -365,7 +365,7 @@ public sealed partial class SqliteAliveStore : IAliveStore
                     ids.Add(reader.GetInt64(0));
                 }
             }
-            return ids.Select(id => ReadInstance(id)!).ToList();
+            return ids.Select(id => ReadInstance(id, null)!).ToList();
         }
     }
 

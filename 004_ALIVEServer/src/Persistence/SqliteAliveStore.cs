@@ -8,9 +8,6 @@ using System.IO;
 using System.Text;
 using ALIVE.Core;
 using ALIVE.Core.Abstractions;
-using ALIVE.Core.Encounter;
-using ALIVE.Core.Journal;
-using ALIVE.Core.Quest;
 using ALIVE.Core.Storage;
 using Microsoft.Data.Sqlite;
 

@@ -48,7 +48,7 @@ public static class ServerSnapshot
         // Without a gateway the online line is left out altogether.
         if (gateway is not null)
         {
-            IReadOnlyList<SessionListItem> online = gateway.Sessions(includeClosed: false);
+            IReadOnlyList<SessionListItem> online = gateway.Sessions(includeAttestation: false);
             // Only ClientRole 2 shows as admin; any other value shows as player. An empty name is
             // omitted and an empty mod version shows as "?".
             yield return "online: " + (online.Count == 0 ? "nobody"
@@ -60,7 +60,7 @@ public static class ServerSnapshot
 
         // Disabled placements are included. The count covers all of them, but only MostPlacements
         // are listed, ordered by NpcId then PlacementId.
-        IReadOnlyList<NpcPlacementRecord> placements = host.Store.Placements(enabledOnly: false);
+        IReadOnlyList<NpcPlacementRecord> placements = host.Store.Placements(includeDisabled: true);
         yield return "npc placements: " + placements.Count.ToString(CultureInfo.InvariantCulture);
         foreach (NpcPlacementRecord p in placements.OrderBy(p => p.NpcId, StringComparer.Ordinal).ThenBy(p => p.PlacementId).Take(MostPlacements))
         {

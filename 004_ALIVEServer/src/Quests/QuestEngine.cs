@@ -19,7 +19,15 @@ namespace ALIVE.Server.Quests;
 public sealed class QuestEngine
 {
     /// <summary>Which states may be entered from which. The path a quest takes, drawn in code.</summary>
-    private static readonly Dictionary<QuestState, QuestState[]> Allowed;
+    private static readonly Dictionary<QuestState, QuestState[]> Allowed = new()
+    {
+        [QuestState.Offered] = new[] { QuestState.InProgress, QuestState.Abandoned, QuestState.Stale },
+        [QuestState.InProgress] = new[] { QuestState.ReadyForTurnIn, QuestState.Completed, QuestState.Failed, QuestState.Abandoned, QuestState.Paused, QuestState.Stale },
+        [QuestState.ReadyForTurnIn] = new[] { QuestState.Completed, QuestState.Failed, QuestState.Abandoned, QuestState.Stale },
+        [QuestState.Paused] = new[] { QuestState.InProgress, QuestState.Failed, QuestState.Abandoned, QuestState.Stale },
+        [QuestState.Stale] = new[] { QuestState.Abandoned },
+        [QuestState.Completed] = new[] { QuestState.CooldownActive },
+    };
 
     private readonly IAliveStore _store;
     private readonly IAliveLog _log;
@@ -237,7 +245,7 @@ public sealed class QuestEngine
                 AtUnixMs = now,
                 CompletedMs = now,
                 Progress = settled.Count > 0 ? settled : null,
-                Clock = instance.Clock.With(pausedMs: null, accumulatedMs: null, deadlineMs: null, paused: ""),
+                Clock = instance.Clock.With(deadlineMs: null, leftMs: null, worldDeadlineS: null, hold: ""),
                 Correlation = correlationId,
             }, true);
         }
@@ -358,7 +366,7 @@ public sealed class QuestEngine
             Detail = why,
             AtUnixMs = UnixMs(),
             CooldownUntilMs = retryAtMs,
-            Clock = instance.Clock.With(pausedMs: null, accumulatedMs: null, deadlineMs: null, paused: ""),
+            Clock = instance.Clock.With(deadlineMs: null, leftMs: null, worldDeadlineS: null, hold: ""),
             Correlation = correlationId,
         };
         return Move(instance, transition);

@@ -30,7 +30,7 @@ using ALIVE.Server.Runtime;
 /// Failure conditions are read at the moment of the check, never from a value cached when the quest began.
 /// </para>
 /// </remarks>
-public sealed class QuestLifecycle : IQuestEffects, IDisposable
+public sealed partial class QuestLifecycle : IQuestEffects, IDisposable
 {
     /// <summary>The completion replay window, in ms: 24 hours (SPEC §16.7).</summary>
     public const long ReplayWindowMs = 86_400_000;

@@ -55,7 +55,6 @@ namespace ALIVE.Server.Quests
             switch (record.State)
             {
                 case QuestState.Completed:
-                case QuestState.TurnedIn:
                     detail = "already handed in";
                     return ErrorCode.QuestNotInTurnInAvailable;
                 case QuestState.Active:

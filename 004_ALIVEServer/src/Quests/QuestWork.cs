@@ -845,7 +845,7 @@ namespace ALIVE.Server.Quests
                         }
 
                         _guards[guardKey] = guard = new Guard(measured.Current);
-                        Record(instance.PlatformId, "quest.guard_started", quest.QuestId, objective.ObjectiveId, measured.Pieces.ToString(CultureInfo.InvariantCulture) + " piece(s)", 0);
+                        Record(instance.PlatformId, "quest.guard_started", instance.QuestId, objective.ObjectiveId, measured.Pieces.ToString(CultureInfo.InvariantCulture) + " piece(s)", 0);
                     }
 
                     // Loss is a fraction of the first baseline, and healing above it counts as 0.

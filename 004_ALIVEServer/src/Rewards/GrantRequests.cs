@@ -24,8 +24,8 @@ public static class GrantRequests
         }
 
         gateway.Register(
-            (ushort)GrantMessageType.Ack,
-            minVersion: null, AckPerMinute, "grant.ack",
+            (ushort)MessageTypes.GrantAck,
+            permission: null, AckPerMinute, "grant.ack",
             ctx =>
             {
                 var request = ctx.Parse(GrantAck.Read);
@@ -37,19 +37,19 @@ public static class GrantRequests
                 // Only GrantNotFound is refused. Success and every other result send nothing back.
                 var error = grants.Acknowledge(ctx.PlatformId, request);
                 // A foreign grant id is the one answer a well-behaved client cannot
-                // cause, so it earns the same restore hint as any other inventory probe.
+                // cause, so it is refused as a hard signal.
                 if (error == ErrorCode.GrantNotFound)
                 {
                     throw new RequestRefusedException(
                         ErrorCode.GrantNotFound, "acknowledged a grant that is not theirs",
-                        sendRetryHint: true);
+                        hardSignal: true);
                 }
                 return null;
             });
 
         gateway.Register(
-            (ushort)GrantMessageType.MailListRequest,
-            minVersion: null, MailListPerMinute, "mail.list",
+            (ushort)MessageTypes.MailListReq,
+            permission: null, MailListPerMinute, "mail.list",
             ctx =>
             {
                 // The parsed request is not used. The list depends only on the player and the

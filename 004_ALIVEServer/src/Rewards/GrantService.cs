@@ -98,7 +98,7 @@ namespace ALIVE.Server.Rewards
             if (ack.Status == GrantAck.StatusOk || ack.Status == GrantAck.StatusAlreadyHeld)
             {
                 _store.MoveGrant(grant.GrantId, GrantState.Delivering, GrantState.Delivered, NowMs(),
-                    detail: ack.Status == GrantAck.StatusAlreadyHeld ? "already delivered" : string.Empty);
+                    countAttempt: false, detail: ack.Status == GrantAck.StatusAlreadyHeld ? "already delivered" : string.Empty);
                 _log.Info("ALIVE grants: " + Describe(grant) + " delivered to " + platformId + ".");
                 return null;
             }
@@ -297,7 +297,7 @@ namespace ALIVE.Server.Rewards
             if (missing != null)
             {
                 if (_store.MoveGrant(grant.GrantId, from, GrantState.Stalled, NowMs(),
-                        detail: "item '" + missing.Prefab + "' no longer exists"))
+                        countAttempt: false, detail: "item '" + missing.Prefab + "' no longer exists"))
                 {
                     _log.Warning("ALIVE grants: " + Describe(grant) + " for " + grant.PlatformId + " holds '"
                         + missing.Prefab + "', which this game does not have. An admin needs to replace it.");
@@ -361,7 +361,7 @@ namespace ALIVE.Server.Rewards
             GrantState next = countFailure && current.Attempts >= _options.MaxAttempts
                 ? GrantState.Stalled
                 : GrantState.Mailbox;
-            if (!_store.MoveGrant(current.GrantId, current.State, next, NowMs(), detail: why))
+            if (!_store.MoveGrant(current.GrantId, current.State, next, NowMs(), countAttempt: false, detail: why))
                 return false;
 
             _log.Info("ALIVE grants: " + Describe(current) + " for " + current.PlatformId + " is "

@@ -69,8 +69,8 @@ public static partial class PlayerRequests
 
         // No floor: any client may open a tree.
         gateway.Register(
-            (ushort)DialogueMessageType.OpenRequest,
-            minVersion: null, DialogueOpenPerMinute, "dialogue.open",
+            (ushort)MessageTypes.DialogueOpenReq,
+            permission: null, DialogueOpenPerMinute, "dialogue.open",
             ctx =>
             {
                 var request = ctx.Parse(DialogueOpenRequest.Read);
@@ -86,8 +86,8 @@ public static partial class PlayerRequests
 
         // No floor, and authenticated because a choice is the player acting.
         gateway.Register(
-            (ushort)DialogueMessageType.ChooseRequest,
-            minVersion: null, DialogueChoosePerMinute, "dialogue.choose", authenticated: true,
+            (ushort)MessageTypes.DialogueChooseReq,
+            permission: null, DialogueChoosePerMinute, "dialogue.choose", mutation: true,
             ctx =>
             {
                 var request = ctx.Parse(DialogueChooseRequest.Read);
@@ -106,18 +106,18 @@ public static partial class PlayerRequests
                 if (invalid)
                 {
                     // Unlike the ctx.Refuse refusals, this one is built directly so that it
-                    // carries the retry hint.
+                    // carries a hard signal.
                     throw new RequestRefusedException(
                         ErrorCode.OutOfStateOrder, "chose an option the server did not offer",
-                        sendRetryHint: true);
+                        hardSignal: true);
                 }
                 return Answer(step, ctx.Seq);
             });
 
         // No floor. Any scope other than the town's is answered as the hint list.
         gateway.Register(
-            (ushort)QuestMessageType.ListRequest,
-            minVersion: null, QuestListPerMinute, "quest.list",
+            (ushort)MessageTypes.QuestListReq,
+            permission: null, QuestListPerMinute, "quest.list",
             ctx =>
             {
                 var request = ctx.Parse(QuestListRequest.Read);
@@ -133,8 +133,8 @@ public static partial class PlayerRequests
         // they carry. Ten a minute: a hand-in is the one call that pays, so it is the
         // tightest seat ceiling there is, with headroom for a queue.
         gateway.Register(
-            (ushort)QuestMessageType.TurnInRequest,
-            minVersion: null, QuestTurnInPerMinute, "quest.turn_in", authenticated: true,
+            (ushort)MessageTypes.QuestTurnInReq,
+            permission: null, QuestTurnInPerMinute, "quest.turn_in", mutation: true,
             ctx =>
             {
                 var request = ctx.Parse(QuestTurnInRequest.Read);
@@ -165,8 +165,8 @@ public static partial class PlayerRequests
         }
 
         gateway.Register(
-            (ushort)QuestMessageType.Pickups,
-            minVersion: null, QuestPickupsPerMinute, "quest.pickups",
+            (ushort)MessageTypes.QuestPickups,
+            permission: null, QuestPickupsPerMinute, "quest.pickups",
             ctx =>
             {
                 var report = ctx.Parse(QuestPickups.Read);
@@ -198,8 +198,8 @@ public static partial class PlayerRequests
         }
 
         gateway.Register(
-            (ushort)QuestMessageType.SentryKill,
-            minVersion: null, SentryKillsPerMinute, "sentry.kill",
+            (ushort)MessageTypes.SentryKill,
+            permission: null, SentryKillsPerMinute, "sentry.kill",
             ctx =>
             {
                 var report = ctx.Parse(SentryKill.Read);

@@ -159,13 +159,10 @@ public sealed class StoryWords
             case QuestState.Offered:
                 return "offered";
             case QuestState.Accepted:
-            case QuestState.InProgress:
-            case QuestState.Repeating:
                 return "under way";
             case QuestState.Ready:
                 return "ready to hand in";
             case QuestState.TurnedIn:
-            case QuestState.Closed:
                 return "done";
             case QuestState.Failed:
                 return "failed";

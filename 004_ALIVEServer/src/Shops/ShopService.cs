@@ -963,16 +963,16 @@ public sealed class ShopService
         {
             case BarterFit.Empty:
                 return "Choose what to pay with.";
-            case BarterFit.Short:
+            case BarterFit.TooLittle:
                 return "That makes " + points.ToString(CultureInfo.InvariantCulture) + " of the "
                     + price.Owed.ToString(CultureInfo.InvariantCulture) + " barter points.";
-            case BarterFit.Over:
+            case BarterFit.TooMuch:
                 return price.Owed > 0
                     ? "That is more than the price needs: take out one " + item + "."
                     : "Your credit here covers it; nothing more is needed.";
-            case BarterFit.NotTaken:
+            case BarterFit.NotOnList:
                 return "This merchant does not take " + item + " in barter.";
-            case BarterFit.Exact:
+            case BarterFit.Covers:
                 // The cost lists items in ladder order, highest value first, whatever order the
                 // player offered them in.
                 foreach (var (ladderItem, _) in ladder)
@@ -994,7 +994,7 @@ public sealed class ShopService
                 // text reports them. Example: credit 30, all of it used, and 110 points offered
                 // against 70 owed gives 0 + 40 before the limit.
                 creditAfter = BarterMath.CreditAfter(
-                    checked(credit - price.CreditUsed), checked(points - price.Owed), shop.Denomination?.CreditLimit, ref lost);
+                    checked(credit - price.CreditUsed), checked(points - price.Owed), shop.Denomination?.CreditLimit, out lost);
                 return string.Empty;
             default:
                 return changed;
@@ -1144,7 +1144,7 @@ public sealed class ShopService
                 EntryId = entry.EntryId,
                 Qty = entry.Stock.Initial,
                 RestockedMs = now
-            });
+            }, null);
             // The first row of a capped entry starts at Initial. It is read back so the returned
             // row is the stored one.
             return _store.ShopStock(shopId, entry.EntryId);
@@ -1337,7 +1337,7 @@ public sealed class ShopService
         Money money = default;
         // Converts the amount to minor units by the currency's decimals. An amount that does not
         // fit refuses the buy.
-        if (!CurrencyUnits.TryToMoney(owed, currency.Decimals, ref money))
+        if (!CurrencyUnits.TryToMoney(owed, currency.Decimals, out money))
         {
             return Priced.No("That is more than anyone can pay.");
         }
@@ -1603,7 +1603,7 @@ public sealed class ShopService
             };
         }
         Money money = default;
-        if (!CurrencyUnits.TryToMoney(component.Amount, currency.Decimals, ref money))
+        if (!CurrencyUnits.TryToMoney(component.Amount, currency.Decimals, out money))
         {
             why = "the amount of " + currencyId + " is out of range";
             return null;
@@ -1811,7 +1811,7 @@ public sealed class ShopService
         string? error = null;
         // Content that is not loaded or an id that does not parse gives null, the same as an
         // unknown id.
-        if (content is null || !AliveId.TryParse(id ?? string.Empty, ref parsed, ref error))
+        if (content is null || !AliveId.TryParse(id ?? string.Empty, out parsed, out error))
         {
             return null;
         }
@@ -2431,7 +2431,7 @@ public sealed class ShopService
             };
         }
         Money money = default;
-        if (!CurrencyUnits.TryToMoney(vu, currency.Decimals, ref money))
+        if (!CurrencyUnits.TryToMoney(vu, currency.Decimals, out money))
         {
             return null;
         }

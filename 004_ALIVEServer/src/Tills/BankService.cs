@@ -113,7 +113,7 @@ namespace ALIVE.Server.Tills
             {
                 return State(platformId, npc, seq, ok: false, text: "You are too far away.");
             }
-            if (request.Kind == BankActionKind.List)
+            if (request.Kind == BankRequestKind.Look)
             {
                 return State(platformId, npc, seq, ok: true, text: string.Empty);
             }
@@ -140,7 +140,7 @@ namespace ALIVE.Server.Tills
             string what = n.ToString(CultureInfo.InvariantCulture) + " "
                 + (n == 1 ? currency.Envelope.DisplayName : currency.PluralName);
 
-            if (request.Kind == BankActionKind.Withdraw)
+            if (request.Kind == BankRequestKind.Withdraw)
             {
                 // One fresh group id per move; the grant below reuses it as its reference, tying
                 // the item to the debit that paid for it.

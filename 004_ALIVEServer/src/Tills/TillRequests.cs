@@ -31,7 +31,7 @@ namespace ALIVE.Server.Tills
                 throw new ArgumentNullException(nameof(bank));
             }
 
-            gateway.Register(74, limitPerMinute: PaidPerMinute, limitReason: "till.paid", activeOnly: true, handler: ctx =>
+            gateway.Register(74, null, PaidPerMinute, "till.paid", true, ctx =>
             {
                 var made = ctx.Parse(PaymentMade.Read);
                 // An answer with no payment id is refused here, before the payment service sees
@@ -41,18 +41,18 @@ namespace ALIVE.Server.Tills
                     throw ctx.Refuse(ErrorCode.BadRequest, "that is not a payment");
                 }
 
-                // Only an answer to another player's payment disconnects. An unknown or lapsed id
-                // is quietly ignored.
+                // Only an answer to another player's payment is refused, as a hard signal. An unknown
+                // or lapsed id is quietly ignored.
                 if (payments.Made(ctx.PlatformId, made) == ErrorCode.NotYourSession)
                 {
-                    throw new RequestRefusedException(ErrorCode.NotYourSession, "answered a payment that is not theirs", disconnect: true);
+                    throw new RequestRefusedException(ErrorCode.NotYourSession, "answered a payment that is not theirs", hardSignal: true);
                 }
 
                 // No reply.
                 return null;
             });
 
-            gateway.Register(76, limitPerMinute: BankPerMinute, limitReason: "bank.request", activeOnly: true, handler: ctx =>
+            gateway.Register(76, null, BankPerMinute, "bank.request", true, ctx =>
             {
                 var request = ctx.Parse(BankRequest.Read);
                 if (request.NpcId.Length == 0)

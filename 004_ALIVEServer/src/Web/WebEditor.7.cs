@@ -246,7 +246,7 @@ private static LocalResponse ContentGetResponse(ContentAuthoring authoring, stri
         Id = id ?? string.Empty,
         PublishedOnly = published,
     }, Context());
-    return LocalResponse.Json(StatusCodes.Success, new JObject
+    return LocalResponse.Json(200, new JObject
     {
         ["id"] = result.Id, ["kind"] = AliveId.KindToken((AliveIdKind)result.Kind),
         ["pack"] = result.PackId, ["file"] = result.File, ["state"] = result.State,

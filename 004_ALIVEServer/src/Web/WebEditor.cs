@@ -69,7 +69,7 @@ namespace ALIVE.Server.Web
         private const int ReputationNoteMost = 200;
         private const int AuditedPathMost = 120;
 
-        private static readonly (string, char, string)[] WorldLists;
+        private static readonly (string, char, string)[] WorldLists = { ("places", 'p', "place"), ("locks", 'l', "lock"), ("objects", 'o', "object"), ("spots", 's', "spot") };
 
         public ServerHost Host { get; set; }
 
@@ -250,8 +250,7 @@ namespace ALIVE.Server.Web
             // Only the exact value "1" selects the published copy; any other value, or none,
             // leaves PublishedOnly false.
             bool published = request.Query.TryGetValue("published", out string v) && v == "1";
-            return Answer(() => authoring.Get(
-                new AdminContentGetRequest { Id = id, PublishedOnly = published }, Context()));
+            return Answer(() => ContentGetResponse(authoring, id, published));
         }
 
         /// <summary>Preview when dry_run, Upsert when publishing.</summary>
@@ -270,9 +269,9 @@ namespace ALIVE.Server.Web
                     return Problem(400, ErrorCode.Validation_RequiredFieldMissing, "\"with\" lists content ids: " + widened);
                 with.Add(other);
             }
-            return Answer(() => dryRun
+            return Answer(() => Outcome(dryRun
                 ? authoring.Preview(id, definition, with)
-                : authoring.Upsert(new AdminContentUpsertRequest { Id = id.ToString(), DefinitionJson = body.ToString(Formatting.None) }, Context()));
+                : authoring.Upsert(new AdminContentUpsertRequest { Id = id.ToString(), BodyJson = definition.ToString(Formatting.None) }, Context())));
         }
 
         /// <summary>Draft save (or discard when discard is set). Optimistic
@@ -300,11 +299,11 @@ namespace ALIVE.Server.Web
             long? expected = expectedValue != null && expectedValue.Type == JTokenType.Integer ? (long)expectedValue : (long?)null;
             return Answer(() =>
                 {
-                    if (discard) return authoring.DiscardDraft(id, expected);
+                    if (discard) return Outcome(authoring.DiscardDraft(id, expected));
                     // The definition is checked before the draft is written, so a refused body
                     // never reaches the draft store.
                     authoring.RefuseIfUnsaveable(id, definition);
-                    return Host.Drafts.Save(id, definition, who: Who, expectedSavedUnixMs: expected);
+                    return Outcome(authoring.SaveDraft(new AdminContentDraftRequest { Id = id.ToString(), BodyJson = definition.ToString(Formatting.None) }, Context(), expected));
                 });
         }
 
@@ -319,7 +318,7 @@ namespace ALIVE.Server.Web
             // boolean. A missing key, a string such as "false", or a number all count as a dry
             // run, so nothing is removed by accident.
             bool dryRun = dryValue == null || dryValue.Type != JTokenType.Boolean || (bool)dryValue;
-            return Answer(() => authoring.Delete(id, dryRun, Context()));
+            return Answer(() => Outcome(authoring.Delete(id, dryRun, Context())));
         }
 
 

@@ -36,10 +36,10 @@ public static class KillHits
         // The limit counts frames, not hits. Every valid uid in an allowed frame is passed on, and
         // a repeated uid is passed once for each time it appears.
         gateway.Register(
-            (ushort)MessageType.CreatureHits,
-            account: null,
+            (ushort)MessageTypes.CreatureHits,
+            permission: null,
             perMinute: PerMinute,
-            who: "creature.hits",
+            action: "creature.hits",
             ctx =>
             {
                 var hits = ctx.Parse(CreatureHits.Read);

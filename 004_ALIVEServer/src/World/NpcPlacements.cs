@@ -17,7 +17,7 @@ namespace ALIVE.Server.World;
 ///
 /// A placement's identity is its id. Removing one is a logical delete,
 /// so who placed, moved or removed what stays in the store.</summary>
-public sealed class NpcPlacements
+public sealed partial class NpcPlacements
 {
     /// <summary>How much further than the talking range somebody may be
     /// standing and still talk.</summary>

@@ -214,7 +214,7 @@ public static class PlaceJson
 			if (line["conditions"] is not null && line["conditions"]!.Type != JTokenType.Null)
 			{
 				IReadOnlyList<string> theirs = null!;
-				readWhen = WorldConditions.Read(line["conditions"], "the message of " + name, ref theirs);
+				readWhen = WorldConditions.Read(line["conditions"], "the message of " + name, out theirs);
 				if (theirs.Count > 0)
 				{
 					return Fail($"{shown}: {theirs[0]}", out problem);
@@ -411,7 +411,7 @@ public static class PlaceJson
 		if (o["conditions"] is not null && o["conditions"]!.Type != JTokenType.Null)
 		{
 			IReadOnlyList<string> theirs = null!;
-			when = WorldConditions.Read(o["conditions"], "the lock " + shown, ref theirs);
+			when = WorldConditions.Read(o["conditions"], "the lock " + shown, out theirs);
 			if (theirs.Count > 0)
 			{
 				return Fail<LockRecord>($"{shown}: {theirs[0]}", out problem);

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 
@@ -9,7 +8,7 @@ namespace ALIVE.Core.Content.Packs
 	/// A semantic version, major.minor.patch with an optional -pre-release and +build, ordered by
 	/// semver precedence (the build is ignored).
 	/// </summary>
-	public sealed class SemVer : IComparable<SemVer>, IEquatable<SemVer>
+	public sealed class SemVer : IComparable<SemVer>
 	{
 		private SemVer(int major, int minor, int patch, string[] pre, string build)
 		{
@@ -17,20 +16,17 @@ namespace ALIVE.Core.Content.Packs
 			Minor = minor;
 			Patch = patch;
 			_pre = pre;
-			Build = build;
+			_build = build;
 		}
 
+		/// <summary>The dot-separated pre-release identifiers; empty for a release.</summary>
 		private readonly string[] _pre;
+		/// <summary>The build metadata; empty when there is none.</summary>
+		private readonly string _build;
 
 		public int Major { get; }
 		public int Minor { get; }
 		public int Patch { get; }
-
-		/// <summary>The dot-separated pre-release identifiers; empty for a release.</summary>
-		public IReadOnlyList<string> PreRelease => _pre;
-
-		/// <summary>The build metadata; empty when there is none.</summary>
-		public string Build { get; }
 
 		/// <summary>
 		/// Three numbers with no leading zeros; a pre-release and build of [0-9A-Za-z-] identifiers.
@@ -90,17 +86,11 @@ namespace ALIVE.Core.Content.Packs
 			return _pre.Length.CompareTo(other._pre.Length);
 		}
 
-		public bool Equals(SemVer? other) => other is not null && CompareTo(other) == 0;
-
-		public override bool Equals(object? obj) => obj is SemVer other && Equals(other);
-
-		public override int GetHashCode() => HashCode.Combine(Major, Minor, Patch, string.Join(".", _pre));
-
 		public override string ToString()
 			=> Major.ToString(CultureInfo.InvariantCulture) + "." + Minor.ToString(CultureInfo.InvariantCulture) + "."
 			   + Patch.ToString(CultureInfo.InvariantCulture)
 			   + (_pre.Length > 0 ? "-" + string.Join(".", _pre) : string.Empty)
-			   + (Build.Length > 0 ? "+" + Build : string.Empty);
+			   + (_build.Length > 0 ? "+" + _build : string.Empty);
 
 		internal SemVer NextMajor() => new SemVer(checked(Major + 1), 0, 0, Array.Empty<string>(), string.Empty);
 		internal SemVer NextMinor() => new SemVer(Major, checked(Minor + 1), 0, Array.Empty<string>(), string.Empty);

@@ -97,33 +97,33 @@ namespace ALIVE.Core.Content.Quests
             ["kill"] = new TypeInfo(VerificationTier.B, Fallback.Optional, true, "optional", new[] {
                 Param.GameOrTag("target", "a creature's prefab name", "Greydwarf"),
                 Count(),
-                Param.Int("level_min", 1, 10),
-                Param.Choice("weapon_class", Skills)}),
+                Param.Int("level_min", 1, 10, false),
+                Param.Choice("weapon_class", Skills, false)}),
             ["defeat_boss"] = new TypeInfo(VerificationTier.A, Fallback.None, false, "no", new[] {
                 Param.Game("boss", "the boss's world key", "defeated_eikthyr"),
                 Param.Int("count", 1, 1).WithDefault(1L)}),
             ["collect"] = new TypeInfo(VerificationTier.C, Fallback.None, true, "no", new[] {
                 Param.Game("target", "an item's prefab name", "TrophyGreydwarf"),
                 Count(),
-                Param.Int("quality_min", 1, 4),
+                Param.Int("quality_min", 1, 4, false),
                 Param.Bool("consume_on_turn_in", true)}),
             ["deliver"] = new TypeInfo(VerificationTier.B, Fallback.None, true, "no", new[] {
                 Param.Ref("target", ALIVE.Core.Content.Ids.AliveIdKind.Npc, true),
                 Param.Game("target_item", "an item's prefab name", "DeerHide"),
                 Count(),
-                Param.Int("quality_min", 1, 4),
-                Param.Number("durability_min", 0, 1),
+                Param.Int("quality_min", 1, 4, false),
+                Param.Number("durability_min", 0, 1, false),
                 Param.Bool("consume_on_turn_in", true),
                 Param.Bool("soulbound", false)}),
             ["harvest_node"] = new TypeInfo(VerificationTier.B, Fallback.Optional, true, "optional", new[] {
                 Param.Game("item", "an item's prefab name", "Wood").AsOptional(),
                 Param.GameOrTag("node", "a resource node's prefab name", "rock4_copper").AsOptional(),
                 Count(),
-                Param.Ref("hand_in_to", ALIVE.Core.Content.Ids.AliveIdKind.Npc)}),
+                Param.Ref("hand_in_to", ALIVE.Core.Content.Ids.AliveIdKind.Npc, false)}),
             ["craft"] = new TypeInfo(VerificationTier.C, Fallback.None, true, "no", new[] {
                 Param.Game("target", "an item's prefab name", "AxeBronze"),
                 Count(),
-                Param.Int("quality", 1, 4),
+                Param.Int("quality", 1, 4, false),
                 Param.Game("station", "a crafting station's prefab name", "forge").AsOptional()}),
             ["refine"] = new TypeInfo(VerificationTier.B, Fallback.Mandatory, true, "no", new[] {
                 Param.Game("station", "a station's prefab name", "smelter"),
@@ -137,7 +137,7 @@ namespace ALIVE.Core.Content.Quests
                 Param.Int("must_persist_seconds", 0, 86400).WithDefault(300L),
                 Param.Bool("requires_ground", false)}),
             ["protect_structure"] = new TypeInfo(VerificationTier.B, Fallback.None, true, "optional", new[] {
-                Param.Int("target_zdo", long.MinValue, long.MaxValue),
+                Param.Int("target_zdo", long.MinValue, long.MaxValue, false),
                 Param.Int("duration_seconds", 10, 86400, true),
                 Param.Number("max_damage_pct", 0, 1, true)}),
             ["visit_area"] = new TypeInfo(VerificationTier.A, Fallback.None, true, "required", new[] {
@@ -185,23 +185,23 @@ namespace ALIVE.Core.Content.Quests
                 Param.RefList("targets", ALIVE.Core.Content.Ids.AliveIdKind.Npc, 2, MaxUseTargets),
                 Count(MaxUseTargets)}),
             ["reach_relationship"] = new TypeInfo(VerificationTier.A, Fallback.None, false, "no", new[] {
-                Param.Ref("npc", ALIVE.Core.Content.Ids.AliveIdKind.Npc),
-                Param.Ref("place", ALIVE.Core.Content.Ids.AliveIdKind.Landmark),
+                Param.Ref("npc", ALIVE.Core.Content.Ids.AliveIdKind.Npc, false),
+                Param.Ref("place", ALIVE.Core.Content.Ids.AliveIdKind.Landmark, false),
                 Param.Int("value", -100, 100, true)}),
             ["complete_jobs"] = new TypeInfo(VerificationTier.A, Fallback.None, true, "no", new[] { Count() }),
             ["spend_currency"] = new TypeInfo(VerificationTier.A, Fallback.None, true, "no", new[] {
                 Param.Ref("currency", ALIVE.Core.Content.Ids.AliveIdKind.Currency, true),
                 Param.Int("amount", 1, 1000000000000L, true),
-                Param.Ref("at_shop", ALIVE.Core.Content.Ids.AliveIdKind.Shop)}),
+                Param.Ref("at_shop", ALIVE.Core.Content.Ids.AliveIdKind.Shop, false)}),
             ["earn_currency"] = new TypeInfo(VerificationTier.A, Fallback.None, true, "no", new[] {
                 Param.Ref("currency", ALIVE.Core.Content.Ids.AliveIdKind.Currency, true),
                 Param.Int("amount", 1, 1000000000000L, true),
                 Param.ChoiceList("source_filter", EarnSources, true)}),
             ["trade_value"] = new TypeInfo(VerificationTier.A, Fallback.None, true, "no", new[] {
-                Param.Ref("shop", ALIVE.Core.Content.Ids.AliveIdKind.Shop),
+                Param.Ref("shop", ALIVE.Core.Content.Ids.AliveIdKind.Shop, false),
                 Param.Choice("direction", TradeDirections).WithDefault("any"),
                 Param.Int("value_units", 1, 1000000L, true),
-                Param.Int("distinct_items", 1, 50)}),
+                Param.Int("distinct_items", 1, 50, false)}),
             ["tame"] = new TypeInfo(VerificationTier.B, Fallback.None, true, "no", new[] {
                 Param.Game("creature", "a creature's prefab name", "Boar"),
                 Count(),
@@ -209,11 +209,11 @@ namespace ALIVE.Core.Content.Quests
             ["travel_distance"] = new TypeInfo(VerificationTier.A, Fallback.None, true, "no", new[] {
                 Param.Choice("mode", TravelModes).WithDefault("any"),
                 Param.Number("distance_m", 10, 100000, true),
-                Param.Choice("biome", Conditions.ConditionReader.Biomes),
+                Param.Choice("biome", Conditions.ConditionReader.Biomes, false),
                 Param.Bool("contiguous", false)}),
             ["custom_manual"] = new TypeInfo(VerificationTier.Attested, Fallback.None, true, "no", new[] {
                 Param.Choice("resolution", Resolutions, true),
-                Param.Ref("flag", ALIVE.Core.Content.Ids.AliveIdKind.Flag),
+                Param.Ref("flag", ALIVE.Core.Content.Ids.AliveIdKind.Flag, false),
                 Param.Text("instructions", 300),
                 Param.Text("admin_hint", 300).AsOptional(),
                 Param.Int("admin_timeout_seconds", 3600, 2592000).WithDefault(604800L),

@@ -83,7 +83,7 @@ namespace ALIVE.Core.Content.Schema
         /// array.
         /// </summary>
         internal Param AsOptional() { var p = (Param)MemberwiseClone(); p.Required = false; return p; }
-        internal Param WithDefault(object value) { var p = (Param)MemberwiseClone(); p.DefaultValue = value; return p; }
+        internal Param WithDefault(object value) { var p = (Param)MemberwiseClone(); p.DefaultValue = value; p.Required = false; return p; }
 
         // A vanilla emote, or the id of an emote a pack declares.
         internal static Param Emote(string name) =>

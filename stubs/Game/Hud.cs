@@ -1,0 +1,220 @@
+// Stand-in for the game: its screens and input (hud, messages, chat, console, menus, popups, camera, localization,
+// input) and small helpers (Utils, Version). Messages shown to the player go to the console; no screen is open.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+using UnityEngine.UI;
+
+public class Hud : MonoBehaviour
+{
+    public static Hud instance;
+
+    public Text m_hoverName;
+    public Image m_crosshair;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Awake()
+    {
+        instance = this;
+        m_hoverName = new GameObject("HoverName", typeof(RectTransform)).AddComponent<Text>();
+        m_crosshair = new GameObject("Crosshair", typeof(RectTransform)).AddComponent<Image>();
+    }
+
+    public static bool IsUserHidden() => false;
+    public static bool InRadial() => false;
+    public static bool IsPieceSelectionVisible() => false;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateCrosshair(Player player, float bowDrawPercentage) { }
+}
+
+public class MessageHud : MonoBehaviour
+{
+    public enum MessageType { TopLeft = 1, Center }
+
+    public static MessageHud instance;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Awake() => instance = this;
+
+    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool showNotification = false) =>
+        Debug.Log("[Message " + type + "] " + Localization.instance.Localize(text) + (amount > 0 ? " x" + amount : string.Empty));
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ShowBiomeFoundMsg(string text, bool playStinger) => Debug.Log("[Banner] " + Localization.instance.Localize(text));
+}
+
+public class EnemyHud : MonoBehaviour
+{
+    public static EnemyHud instance;
+
+    public GameObject m_hudRoot;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Awake()
+    {
+        instance = this;
+        m_hudRoot = new GameObject("EnemyHudRoot");
+    }
+}
+
+public class Chat : MonoBehaviour
+{
+    public static Chat instance;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Awake() => instance = this;
+
+    public bool HasFocus() => false;
+
+    /// <summary>A line said above an NPC: written to the console.</summary>
+    public void SetNpcText(GameObject talker, Vector3 offset, float cullDistance, float ttl, string topic, string text, bool large) =>
+        Debug.Log("[Npc " + (talker == null ? string.Empty : talker.name) + "] " + Localization.instance.Localize(text));
+}
+
+public class Console : MonoBehaviour
+{
+    public static Console instance;
+
+    public static bool IsVisible() => false;
+}
+
+public class TextInput : MonoBehaviour
+{
+    public static TextInput instance;
+
+    public static bool IsVisible() => false;
+}
+
+public class Minimap : MonoBehaviour
+{
+    public static Minimap instance;
+
+    public static bool InTextInput() => false;
+    public static bool IsOpen() => false;
+}
+
+public class InventoryGui : MonoBehaviour
+{
+    public static InventoryGui instance;
+
+    public static bool IsVisible() => false;
+}
+
+public class Menu : MonoBehaviour
+{
+    public static Menu instance;
+
+    public static bool IsVisible() => false;
+}
+
+public class TextViewer : MonoBehaviour
+{
+    public static TextViewer instance;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Awake() => instance = this;
+
+    public bool IsVisible() => false;
+}
+
+public abstract class PopupBase
+{
+}
+
+/// <summary>A yes/no question: the stand-in writes it to the console and leaves it unanswered.</summary>
+public class YesNoPopup : PopupBase
+{
+    public YesNoPopup(string header, string text, Action yesCallback, Action noCallback, bool localizeText = true, bool yesDefault = true)
+    {
+        Header = header;
+        Text = text;
+        Yes = yesCallback;
+        No = noCallback;
+    }
+
+    public string Header { get; }
+    public string Text { get; }
+    public Action Yes { get; }
+    public Action No { get; }
+}
+
+public class UnifiedPopup : MonoBehaviour
+{
+    private static readonly Stack<PopupBase> s_popups = new Stack<PopupBase>();
+
+    public static bool IsAvailable() => true;
+    public static bool IsVisible() => s_popups.Count > 0;
+
+    public static void Push(PopupBase popup)
+    {
+        s_popups.Push(popup);
+        if (popup is YesNoPopup question) Debug.Log("[Popup] " + question.Header + ": " + question.Text);
+    }
+
+    public static void Pop()
+    {
+        if (s_popups.Count > 0) s_popups.Pop();
+    }
+}
+
+public class GameCamera : MonoBehaviour
+{
+    public static GameCamera instance;
+
+    public float m_zoomSens = 10f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Awake() => instance = this;
+}
+
+public class Localization
+{
+    public static Localization instance { get; } = new Localization();
+
+    /// <summary>"$token" words have no table here: they read as the token without its "$".</summary>
+    public string Localize(string text)
+    {
+        if (string.IsNullOrEmpty(text) || text.IndexOf('$') < 0) return text ?? string.Empty;
+        var words = new System.Text.StringBuilder(text.Length);
+        foreach (char c in text) if (c != '$') words.Append(c);
+        return words.ToString();
+    }
+}
+
+public static class ZInput
+{
+    public static bool GetButtonDown(string name) => false;
+    public static bool GetButton(string name) => false;
+    public static bool GetButtonUp(string name) => false;
+    public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
+    public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
+    public static bool GetMouseButtonDown(int button) => Input.GetMouseButtonDown(button);
+    public static bool GetMouseButton(int button) => Input.GetMouseButton(button);
+    public static float GetMouseScrollWheel() => Input.mouseScrollDelta.y;
+    public static bool IsGamepadActive() => false;
+}
+
+public static class Utils
+{
+    /// <summary>The name without the "(Clone)" an instance gets.</summary>
+    public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject == null ? string.Empty : gameObject.name);
+
+    public static string GetPrefabName(string name)
+    {
+        int clone = name.IndexOf("(Clone)", StringComparison.Ordinal);
+        return clone >= 0 ? name.Substring(0, clone) : name;
+    }
+
+    public static Camera GetMainCamera() => Camera.main;
+
+    public static Vector3 WorldToScreenPointScaled(Camera camera, Vector3 point) => camera.WorldToScreenPoint(point);
+
+    public static float DistanceXZ(Vector3 v0, Vector3 v1) => new Vector2(v1.x - v0.x, v1.z - v0.z).magnitude;
+}
+
+public static class Version
+{
+    public static string GetVersionString(bool includeMercurialHash = false) => "0.0.0 (stand-in)";
+}

@@ -1,0 +1,146 @@
+// Stand-in for the host: the game's start. Makes the game's own objects once the plug-ins have woken (as the game
+// does when a world loads): the item database and scene with a few base prefabs, the environment, the networking
+// (a listening server, or a client that joins with its platform id and character), then raises the modding
+// library's events. On a client it also makes the screens and the local player.
+using System;
+using UnityEngine;
+using UnityEngine.EventSystems;
+
+namespace ALIVE.Stubs
+{
+    public static class GameWorld
+    {
+        private static GameObject _prefabRoot;
+
+        /// <summary>A dedicated server for the named world, listening on the loopback port (0: any free port).</summary>
+        public static int StartServer(int port, string worldName)
+        {
+            var uid = NewUid();
+            ZNet.SetIdentity(uid, new World { m_name = worldName, m_seedName = worldName, m_seed = worldName.GetStableHashCode(), m_uid = uid });
+            var main = MakeGame();
+            new WorldGenerator(ZNet.World);
+            var net = main.AddComponent<ZNet>();
+            net.m_isServer = true;
+            new ZRoutedRpc(true).SetUID(uid);
+            net.m_network = Network.Listen(port);
+            Ready(false);
+            Debug.Log("Dedicated server for world '" + worldName + "' listening on 127.0.0.1:" + net.m_network.Port + " (peer " + uid + ")");
+            return net.m_network.Port;
+        }
+
+        /// <summary>A game client whose player is in the world and who has joined the server at host:port.</summary>
+        public static void StartClient(string address, string platformId, string characterName)
+        {
+            var uid = NewUid();
+            ZNet.SetIdentity(uid, new World());
+            var main = MakeGame();
+            foreach (var screen in new[] { typeof(Hud), typeof(MessageHud), typeof(EnemyHud), typeof(Chat), typeof(TextViewer), typeof(GameCamera), typeof(EventSystem) })
+                main.AddComponent(screen);
+            EventSystem.current = main.GetComponent<EventSystem>();
+            var camera = new GameObject("Main Camera") { tag = "MainCamera" };
+            camera.AddComponent<Camera>();
+            camera.transform.SetParent(main.GetComponent<GameCamera>().transform, false);
+            var net = main.AddComponent<ZNet>();
+            new ZRoutedRpc(false).SetUID(uid);
+            Ready(true);
+            var player = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), Vector3.zero, Quaternion.identity).GetComponent<Player>();
+            player.SetPlayerName(characterName);
+            player.name = "Player";
+            Player.m_localPlayer = player;
+            net.m_network = Network.Connect(address, uid, platformId, characterName, player.GetZDOID(), player.transform.position, out net.m_netTime);
+            Debug.Log("Joined " + address + " as " + platformId + " (" + characterName + ", peer " + uid + ")");
+        }
+
+        private static long NewUid()
+        {
+            long uid;
+            do uid = BitConverter.ToInt64(Guid.NewGuid().ToByteArray(), 0) & long.MaxValue;
+            while (uid == 0L);
+            return uid;
+        }
+
+        // The objects every game has: scene, item database, environment, zones, events.
+        private static GameObject MakeGame()
+        {
+            new ZDOMan();
+            var main = new GameObject("_GameMain");
+            foreach (var part in new[] { typeof(Game), typeof(ObjectDB), typeof(EnvMan), typeof(ZoneSystem), typeof(RandEventSystem), typeof(Pathfinding) })
+                main.AddComponent(part);
+            BasePrefabs();
+            // The scene wakes after the item database is filled, as a world's scene does.
+            var scene = new GameObject("_NetScene");
+            scene.SetActive(false);
+            var netScene = scene.AddComponent<ZNetScene>();
+            netScene.m_prefabs.AddRange(ObjectDB.instance.m_items);
+            foreach (Transform prefab in _prefabRoot.transform)
+                if (!netScene.m_prefabs.Contains(prefab.gameObject)) netScene.m_prefabs.Add(prefab.gameObject);
+            scene.SetActive(true);
+            Engine.Awaken(netScene);
+            return main;
+        }
+
+        // The modding library's events, once the game's prefabs exist; the custom GUI on a client.
+        private static void Ready(bool client)
+        {
+            Jotunn.Managers.PrefabManager.VanillaPrefabsAvailable();
+            if (client) Jotunn.Managers.GUIManager.CustomGUIAvailable();
+        }
+
+        // The prefabs the plug-ins clone from: a player, a chest, a sign, a tool and coins. They sit under an
+        // inactive root, so they never wake; their copies do.
+        private static void BasePrefabs()
+        {
+            _prefabRoot = new GameObject("_Prefabs");
+            _prefabRoot.SetActive(false);
+
+            var player = Prefab("Player", typeof(ZNetView), typeof(Rigidbody), typeof(CapsuleCollider), typeof(Skills), typeof(VisEquipment), typeof(Player));
+            player.GetComponent<Player>().m_name = "Human";
+            player.GetComponent<Player>().m_faction = Character.Faction.Players;
+            player.GetComponent<ZNetView>().m_persistent = true;
+            var visual = new GameObject("Visual");
+            visual.transform.SetParent(player.transform, false);
+            visual.AddComponent<Animator>();
+            visual.AddComponent<SkinnedMeshRenderer>();
+
+            var chest = Prefab("piece_chest_wood", typeof(ZNetView), typeof(BoxCollider), typeof(Piece), typeof(Container), typeof(WearNTear));
+            chest.GetComponent<Piece>().m_name = "$piece_chestwood";
+            chest.GetComponent<Container>().m_name = "$piece_chestwood";
+            chest.GetComponent<ZNetView>().m_persistent = true;
+            var lid = new GameObject("New");
+            lid.transform.SetParent(chest.transform, false);
+            lid.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "chest" };
+            lid.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "chest" };
+            chest.GetComponent<WearNTear>().m_new = lid;
+
+            var sign = Prefab("sign", typeof(ZNetView), typeof(BoxCollider), typeof(Piece), typeof(Sign), typeof(WearNTear));
+            sign.GetComponent<Piece>().m_name = "$piece_sign";
+            sign.GetComponent<ZNetView>().m_persistent = true;
+
+            var hammer = Prefab("Hammer", typeof(ZNetView), typeof(Rigidbody), typeof(ItemDrop));
+            var tool = hammer.GetComponent<ItemDrop>().m_itemData;
+            tool.m_shared.m_name = "$item_hammer";
+            tool.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Tool;
+            tool.m_shared.m_useDurability = true;
+            tool.m_dropPrefab = hammer;
+
+            var coins = Prefab("Coins", typeof(ZNetView), typeof(Rigidbody), typeof(ItemDrop));
+            var coin = coins.GetComponent<ItemDrop>().m_itemData;
+            coin.m_shared.m_name = "$item_coins";
+            coin.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Material;
+            coin.m_shared.m_maxStackSize = 999;
+            coin.m_shared.m_weight = 0.01f;
+            coin.m_dropPrefab = coins;
+
+            ObjectDB.instance.m_items.Add(hammer);
+            ObjectDB.instance.m_items.Add(coins);
+        }
+
+        private static GameObject Prefab(string name, params Type[] components)
+        {
+            var prefab = new GameObject(name);
+            prefab.transform.SetParent(_prefabRoot.transform, false);
+            foreach (var c in components) prefab.AddComponent(c);
+            return prefab;
+        }
+    }
+}

@@ -1,0 +1,260 @@
+// Stand-in for the host: Unity's runtime services (Time, Application, Screen, Cursor, Input, Debug, Resources)
+// and the physics queries. Time advances with the host's frame loop; there is no physics world, so queries find nothing.
+using System;
+using System.Linq;
+using ALIVE.Stubs;
+
+namespace UnityEngine
+{
+    public static class Time
+    {
+        public static float time { get; private set; }
+        public static float deltaTime { get; private set; }
+        public static float unscaledTime { get; private set; }
+        public static float unscaledDeltaTime { get; private set; }
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float timeScale { get; set; } = 1f;
+        public static int frameCount { get; private set; }
+        public static float realtimeSinceStartup => (float)Engine.Realtime;
+        public static double realtimeSinceStartupAsDouble => Engine.Realtime;
+        public static double timeAsDouble => time;
+
+        internal static void Advance(double realtime)
+        {
+            float now = (float)realtime;
+            unscaledDeltaTime = frameCount == 0 ? 0f : now - unscaledTime;
+            unscaledTime = now;
+            deltaTime = unscaledDeltaTime * timeScale;
+            time += deltaTime;
+            frameCount++;
+        }
+    }
+
+    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, OSXPlayer = 1 }
+
+    public static class Application
+    {
+        /// <summary>True on a dedicated server; the host sets it at start.</summary>
+        public static bool isBatchMode { get; set; }
+        public static bool isPlaying => true;
+        public static bool isFocused => true;
+        public static string version => "stand-in";
+        public static string productName { get; set; } = "stand-in";
+        public static string dataPath { get; set; } = AppContext.BaseDirectory;
+        public static string persistentDataPath { get; set; } = AppContext.BaseDirectory;
+        public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : RuntimePlatform.LinuxPlayer;
+        public static int targetFrameRate { get; set; } = 30;
+        public static bool runInBackground { get; set; } = true;
+
+        /// <summary>Asked before quitting; any false keeps the application running.</summary>
+        public static event Func<bool> wantsToQuit;
+        public static event Action quitting;
+
+        /// <summary>Set by Quit; the host's frame loop ends when it is.</summary>
+        public static bool QuitAsked { get; private set; }
+
+        public static void Quit() => Quit(0);
+
+        public static void Quit(int exitCode)
+        {
+            var asked = wantsToQuit;
+            if (asked != null && asked.GetInvocationList().Cast<Func<bool>>().Any(f => !f())) return;
+            QuitAsked = true;
+            quitting?.Invoke();
+        }
+
+        /// <summary>A URL is written to the console: the stand-in opens no browser.</summary>
+        public static void OpenURL(string url) => System.Console.WriteLine("[Info   : Unity] OpenURL " + url);
+    }
+
+    public static class Screen
+    {
+        public static int width { get; set; } = 1920;
+        public static int height { get; set; } = 1080;
+        public static float dpi => 96f;
+        public static bool fullScreen { get; set; }
+    }
+
+    public enum CursorLockMode { None, Locked, Confined }
+
+    public static class Cursor
+    {
+        public static bool visible { get; set; } = true;
+        public static CursorLockMode lockState { get; set; }
+    }
+
+    public static class Input
+    {
+        public static Vector3 mousePosition => Vector3.zero;
+        public static Vector2 mouseScrollDelta => Vector2.zero;
+        public static string inputString => string.Empty;
+        public static bool anyKey => false;
+        public static bool anyKeyDown => false;
+        public static bool GetKey(KeyCode key) => false;
+        public static bool GetKeyDown(KeyCode key) => false;
+        public static bool GetKeyUp(KeyCode key) => false;
+        public static bool GetMouseButton(int button) => false;
+        public static bool GetMouseButtonDown(int button) => false;
+        public static bool GetMouseButtonUp(int button) => false;
+        public static float GetAxis(string axisName) => 0f;
+    }
+
+    public static class Debug
+    {
+        public static void Log(object message) => System.Console.WriteLine("[Info   : Unity] " + message);
+        public static void LogWarning(object message) => System.Console.WriteLine("[Warning: Unity] " + message);
+        public static void LogError(object message) => System.Console.Error.WriteLine("[Error  : Unity] " + message);
+        public static void LogException(Exception exception) => System.Console.Error.WriteLine("[Error  : Unity] " + exception);
+    }
+
+    public static class Resources
+    {
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Engine.Live.OfType<T>().Where(o => o).ToArray();
+        public static T Load<T>(string path) where T : Object => null;
+    }
+
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+
+    public struct RaycastHit
+    {
+        public Vector3 point { get; set; }
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public Collider collider { get; set; }
+        public Transform transform => collider?.transform;
+        public Rigidbody rigidbody => collider?.attachedRigidbody;
+    }
+
+    /// <summary>No physics world runs in the stand-in: nothing is ever hit.</summary>
+    public static class Physics
+    {
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) { hitInfo = default; return false; }
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) { hitInfo = default; return false; }
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance) { hitInfo = default; return false; }
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => false;
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask) { hitInfo = default; return false; }
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask) { hitInfo = default; return false; }
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask, QueryTriggerInteraction queryTriggerInteraction) { hitInfo = default; return false; }
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask) => false;
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => false;
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask) => false;
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => false;
+        public static Collider[] OverlapSphere(Vector3 position, float radius) => Array.Empty<Collider>();
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) => Array.Empty<Collider>();
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Array.Empty<Collider>();
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => Array.Empty<RaycastHit>();
+    }
+
+    public struct Ray
+    {
+        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
+        public Vector3 origin { get; set; }
+        public Vector3 direction { get; set; }
+        public Vector3 GetPoint(float distance) => origin + direction * distance;
+    }
+
+    public class Collider : Component
+    {
+        public bool enabled { get; set; } = true;
+        public bool isTrigger { get; set; }
+        public Bounds bounds => new Bounds(transform.position, Vector3.zero);
+        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
+        public PhysicsMaterial material { get; set; }
+    }
+
+    public class PhysicsMaterial : Object { }
+    public class BoxCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+    }
+    public class SphereCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+    }
+    public class CapsuleCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        public float height { get; set; } = 2f;
+        public int direction { get; set; } = 1;
+    }
+    public class MeshCollider : Collider
+    {
+        public Mesh sharedMesh { get; set; }
+        public bool convex { get; set; }
+    }
+
+    [Flags]
+    public enum RigidbodyConstraints { None = 0, FreezeRotation = 112, FreezeAll = 126 }
+
+    public class Rigidbody : Component
+    {
+        public bool isKinematic { get; set; }
+        public bool useGravity { get; set; } = true;
+        public float mass { get; set; } = 1f;
+        public Vector3 velocity { get; set; }
+        public Vector3 linearVelocity { get => velocity; set => velocity = value; }
+        public Vector3 angularVelocity { get; set; }
+        public RigidbodyConstraints constraints { get; set; }
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+    }
+
+    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+
+    public class AnimatorControllerParameter
+    {
+        public string name { get; set; }
+        public AnimatorControllerParameterType type { get; set; }
+        public int nameHash => Animator.StringToHash(name);
+    }
+
+    public class RuntimeAnimatorController : Object { }
+
+    /// <summary>Keeps the parameters it is given; no animation plays.</summary>
+    public class Animator : Behaviour
+    {
+        private readonly System.Collections.Generic.Dictionary<string, object> _values = new System.Collections.Generic.Dictionary<string, object>();
+
+        public AnimatorControllerParameter[] parameters => Array.Empty<AnimatorControllerParameter>();
+        public bool applyRootMotion { get; set; }
+        public AnimatorCullingMode cullingMode { get; set; }
+        public float speed { get; set; } = 1f;
+        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+
+        public static int StringToHash(string name) => (name ?? string.Empty).GetHashCode(StringComparison.Ordinal);
+        public void SetTrigger(string name) => _values[name] = true;
+        public void ResetTrigger(string name) => _values.Remove(name);
+        public void SetBool(string name, bool value) => _values[name] = value;
+        public void SetFloat(string name, float value) => _values[name] = value;
+        public void SetInteger(string name, int value) => _values[name] = value;
+        public bool GetBool(string name) => _values.TryGetValue(name, out var v) && v is bool b && b;
+        public float GetFloat(string name) => _values.TryGetValue(name, out var v) && v is float f ? f : 0f;
+        public int GetInteger(string name) => _values.TryGetValue(name, out var v) && v is int i ? i : 0;
+        public void Rebind() => _values.Clear();
+        public void Update(float deltaTime) { }
+    }
+
+    public class AudioClip : Object
+    {
+        public float length { get; set; }
+    }
+
+    public class AudioSource : Behaviour
+    {
+        public AudioClip clip { get; set; }
+        public bool playOnAwake { get; set; } = true;
+        public float spatialBlend { get; set; }
+        public float volume { get; set; } = 1f;
+        public float pitch { get; set; } = 1f;
+        public bool loop { get; set; }
+        public bool isPlaying => false;
+        public void Play() { }
+        public void Stop() { }
+        public void PlayOneShot(AudioClip clip) { }
+        public void PlayOneShot(AudioClip clip, float volumeScale) { }
+    }
+}
