@@ -150,17 +150,43 @@ public class CraftingStation : MonoBehaviour
 
 public class CookingStation : MonoBehaviour
 {
+    [Serializable]
+    public class ItemConversion
+    {
+        public ItemDrop m_from;
+        public ItemDrop m_to;
+    }
+
     public string m_name = string.Empty;
+    public Transform[] m_slots = Array.Empty<Transform>();
+    public List<ItemConversion> m_conversion = new List<ItemConversion>();
 }
 
 public class Fermenter : MonoBehaviour
 {
+    [Serializable]
+    public class ItemConversion
+    {
+        public ItemDrop m_from;
+        public ItemDrop m_to;
+        public int m_producedItems = 4;
+    }
+
     public string m_name = string.Empty;
+    public List<ItemConversion> m_conversion = new List<ItemConversion>();
 }
 
 public class Smelter : MonoBehaviour
 {
+    [Serializable]
+    public class ItemConversion
+    {
+        public ItemDrop m_from;
+        public ItemDrop m_to;
+    }
+
     public string m_name = string.Empty;
+    public List<ItemConversion> m_conversion = new List<ItemConversion>();
 }
 
 public class Trader : MonoBehaviour

@@ -1,5 +1,4 @@
 using System.Net;
-using ALIVE.Core.Abstractions;
 using ALIVE.Core.Web;
 using Xunit;
 
@@ -7,13 +6,6 @@ namespace ALIVE.Tests.Core;
 
 public class LocalHttpServerTests
 {
-    private sealed class NoLog : IAliveLog
-    {
-        public void Info(string message) { }
-        public void Warning(string message) { }
-        public void Failure(string message, Exception? exception = null) { }
-    }
-
     [Fact]
     public async Task Answers_a_request_on_loopback_off_the_callers_thread()
     {
@@ -27,7 +19,7 @@ public class LocalHttpServerTests
             var response = LocalResponse.Json(201, "{\"ok\":true}");
             response.Headers["X-Test"] = "yes";
             return response;
-        }, new NoLog());
+        }, new TestLog());
         server.Start(0);
         Assert.NotEqual(0, server.Port);
 
