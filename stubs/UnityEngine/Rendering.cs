@@ -327,9 +327,14 @@ namespace UnityEngine
         /// <summary>An 8-bit RGBA PNG of the pixels, rows from the top as PNG wants them.</summary>
         public byte[] EncodeToPNG() => Png.Encode(width, height, m_pixels);
 
+        // A PNG is decoded; a JPEG takes its size and a flat grey, as nothing is drawn from it here.
         internal bool Decode(byte[] data)
         {
-            if (!Png.Decode(data, out int w, out int h, out Color[] pixels)) return false;
+            if (!Png.Decode(data, out int w, out int h, out Color[] pixels))
+            {
+                if (!Png.JpegSize(data, out w, out h)) return false;
+                pixels = Enumerable.Repeat(Color.gray, w * h).ToArray();
+            }
             width = w;
             height = h;
             m_pixels = pixels;
@@ -385,7 +390,7 @@ namespace UnityEngine
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
     }
 
-    // PNG for the textures: 8-bit RGB or RGBA, not interlaced.
+    // PNG for the textures: 8-bit RGB or RGBA, not interlaced; a JPEG's size only.
     internal static class Png
     {
         private static readonly byte[] Signature = { 137, 80, 78, 71, 13, 10, 26, 10 };
@@ -474,6 +479,27 @@ namespace UnityEngine
                 (previous, row) = (row, previous);
             }
             return true;
+        }
+
+        // The size from a JPEG's start-of-frame marker.
+        internal static bool JpegSize(byte[] data, out int width, out int height)
+        {
+            width = height = 0;
+            if (data == null || data.Length < 4 || data[0] != 0xFF || data[1] != 0xD8) return false;
+            for (int at = 2; at + 9 < data.Length;)
+            {
+                if (data[at] != 0xFF) return false;
+                int marker = data[at + 1];
+                int length = data[at + 2] << 8 | data[at + 3];
+                if (marker >= 0xC0 && marker <= 0xCF && marker != 0xC4 && marker != 0xC8 && marker != 0xCC)
+                {
+                    height = data[at + 5] << 8 | data[at + 6];
+                    width = data[at + 7] << 8 | data[at + 8];
+                    return width > 0 && height > 0;
+                }
+                at += 2 + length;
+            }
+            return false;
         }
 
         private static int Paeth(int a, int b, int c)

@@ -812,7 +812,7 @@ namespace ALIVE.Server.Adapter
         /// The lowest client version that can show ALIVE's creatures;
         /// a creature is only made near players whose clients have it.
         /// </summary>
-        internal static readonly Version CreatureClient = new Version(0, 46);
+        internal static readonly System.Version CreatureClient = new System.Version(0, 46);
 
         // Creature Level & Loot Control's switches, each its own API
         // method, with the name they are reported by.

@@ -275,7 +275,8 @@ namespace ALIVE.Server.Adapter
                 // NetPatches and CatalogSources are not wrapped: if either fails, the outer catch
                 // stops the whole plugin. The groups that follow go through PatchServerGame and
                 // only warn.
-                _harmony = Harmony.CreateAndPatchAll(typeof(NetPatches), "com.calronex.alive.server");
+                _harmony = new Harmony("com.calronex.alive.server");
+                _harmony.PatchAll(typeof(NetPatches));
                 // _patchGroups counts groups attempted, failed ones included. The names of failed
                 // groups go to _patchGroupsOff for the ready line.
                 _patchGroups++;
@@ -511,6 +512,7 @@ namespace ALIVE.Server.Adapter
             _harmony = null;
             _creatures?.Stop();
             _work?.Stop();
+            _work = null;
             _creatures = null;
             _npcs?.Stop();
             _npcs = null;

@@ -269,7 +269,7 @@ namespace ALIVE.Server.Adapter
 
         private static string Uid(long user, uint id) => user.ToString(CultureInfo.InvariantCulture) + ":" + id.ToString(CultureInfo.InvariantCulture);
 
-        private static bool TryId(string uid, out long user, out uint id)
+        internal static bool TryId(string uid, out long user, out uint id)
         {
             user = 0;
             id = 0;
