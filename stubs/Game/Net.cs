@@ -148,7 +148,8 @@ public class ZNet : MonoBehaviour
 
     private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     internal bool m_isServer;
-    internal double m_netTime = 2040.0;
+    // The world clock in seconds: a new world starts on the morning of its second day.
+    internal double m_netTime = 1560.0;
     internal ALIVE.Stubs.Network m_network;
 
     public static World World => _world;

@@ -115,6 +115,11 @@ namespace ALIVE.Stubs
             var sign = Prefab("sign", typeof(ZNetView), typeof(BoxCollider), typeof(Piece), typeof(Sign), typeof(WearNTear));
             sign.GetComponent<Piece>().m_name = "$piece_sign";
             sign.GetComponent<ZNetView>().m_persistent = true;
+            var board = new GameObject("New");
+            board.transform.SetParent(sign.transform, false);
+            board.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "sign" };
+            board.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "sign" };
+            sign.GetComponent<WearNTear>().m_new = board;
 
             var hammer = Prefab("Hammer", typeof(ZNetView), typeof(Rigidbody), typeof(ItemDrop));
             var tool = hammer.GetComponent<ItemDrop>().m_itemData;

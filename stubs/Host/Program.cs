@@ -22,7 +22,7 @@ internal static class Program
         ["admin"] = "ALIVE.Client.Admin.dll",
     };
 
-    private static int Main(string[] args)
+    internal static int Main(string[] args)
     {
         if (args.Length == 0 || !PluginFiles.TryGetValue(args[0], out var file))
             return Usage("say server, player or admin first");

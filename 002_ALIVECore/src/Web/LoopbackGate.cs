@@ -72,7 +72,7 @@ public static class LoopbackGate
     public static LocalResponse Opened(string key)
     {
         var response = new LocalResponse(303, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes("Opening the editor…"));
-        response.Headers["Set-Cookie"] = KeyCookie + "=" + key + "; Path=/; SameSite=Strict";
+        response.Headers["Set-Cookie"] = KeyCookie + "=" + key + "; Path=/; SameSite=Lax";
         response.Headers["Location"] = "/";
         response.Headers["Cache-Control"] = "no-store";
         return response;
