@@ -75,10 +75,10 @@ public sealed partial class ContentAuthoring
 
         LoadedDefinition existing = Find(id).Loaded;
         uint version = VersionOf(existing);
-        // The version the writer opened: the request's, or, where it says none, the one the body carries. Zero asks
-        // for a new definition, which must not be there yet.
+        // The version the writer opened: the request's, or, where it says none, the one the body carries (a body
+        // with none is at 1, as the envelope reads it). Zero asks for a new definition, which must not be there yet.
         uint expected = request.ExpectedVersion != 0 || existing == null ? request.ExpectedVersion
-            : body["content_version"] is JValue carried && carried.Type == JTokenType.Integer ? (uint)Math.Max(0L, Math.Min(uint.MaxValue, (long)carried)) : 0u;
+            : body["content_version"] is JValue carried && carried.Type == JTokenType.Integer ? (uint)Math.Max(0L, Math.Min(uint.MaxValue, (long)carried)) : 1u;
         if (expected != version)
             throw ctx.Refuse(ErrorCode.Conflict, id.ToString() + " is at version " + version.ToString(CultureInfo.InvariantCulture)
                 + " now, not " + expected.ToString(CultureInfo.InvariantCulture) + ": someone changed it since it was opened. Open it again.");

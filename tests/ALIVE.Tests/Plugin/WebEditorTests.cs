@@ -75,4 +75,23 @@ public class WebEditorTests(ServerPluginFixture server)
         var content = JObject.Parse(await browser.GetStringAsync(Url("/api/content")));
         Assert.Contains(content["definitions"]!, d => (string?)d["id"] == id);
     }
+
+    [Fact]
+    public async Task An_edit_of_a_published_definition_is_published_at_its_next_version()
+    {
+        using var browser = Browser(opened: true);
+        var id = "alive:currency/marks";
+        var opened = JObject.Parse(await browser.GetStringAsync(Url("/api/definition?id=" + id)));
+        var body = (JObject)opened["body"]!;
+        body["display_name"] = "Silver mark";
+
+        var publish = await Change(browser, "/api/publish", new JObject { ["id"] = id, ["body"] = body });
+        Assert.True(publish.IsSuccessStatusCode, await publish.Content.ReadAsStringAsync());
+
+        var now = JObject.Parse(await browser.GetStringAsync(Url("/api/definition?id=" + id)));
+        Assert.Equal("Silver mark", (string?)now["body"]!["display_name"]);
+        Assert.Equal(2, (int)now["version"]!);
+        var stale = await Change(browser, "/api/publish", new JObject { ["id"] = id, ["body"] = body });
+        Assert.Equal(HttpStatusCode.Conflict, stale.StatusCode);
+    }
 }
