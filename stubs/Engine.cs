@@ -1,8 +1,7 @@
 // Stand-in for the host: the engine's player loop. It keeps the live objects, calls Unity's messages
 // (Awake, Start, Update, LateUpdate, OnGUI, OnDestroy, OnApplicationQuit) on every MonoBehaviour that has
-// them, runs coroutines and Invoke, destroys at the end of the frame and advances Time. The host program drives it.
+// them, destroys at the end of the frame and advances Time. The host program drives it.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
@@ -17,7 +16,6 @@ namespace ALIVE.Stubs
         private static readonly List<UnityEngine.Object> _live = new List<UnityEngine.Object>();
         private static readonly List<UnityEngine.Object> _doomed = new List<UnityEngine.Object>();
         private static readonly Dictionary<(Type, string), MethodInfo> _messages = new Dictionary<(Type, string), MethodInfo>();
-        private static readonly List<(MonoBehaviour Owner, string Method, float At, float Repeat)> _invokes = new List<(MonoBehaviour, string, float, float)>();
         private static readonly Stopwatch _clock = Stopwatch.StartNew();
 
         /// <summary>Messages that throw are written here; the frame goes on, as in the engine.</summary>
@@ -72,16 +70,6 @@ namespace ALIVE.Stubs
 
         internal static void Awaken(MonoBehaviour b) => Send(b, "Awake");
 
-        internal static void Later(MonoBehaviour owner, string method, float delay, float repeat)
-        {
-            lock (_invokes) _invokes.Add((owner, method, Time.time + delay, repeat));
-        }
-
-        internal static void Cancel(MonoBehaviour owner)
-        {
-            lock (_invokes) _invokes.RemoveAll(i => ReferenceEquals(i.Owner, owner));
-        }
-
         // Instantiate: the object, its components (fields copied) and its children.
         internal static UnityEngine.Object Clone(UnityEngine.Object original, Transform parent)
         {
@@ -110,7 +98,7 @@ namespace ALIVE.Stubs
                 copy.Attach(made);
                 made.m_destroyed = false;
                 Track(made);
-                if (made is MonoBehaviour b) { b.m_started = false; b.m_coroutines.Clear(); awake.Add(b); }
+                if (made is MonoBehaviour b) { b.m_started = false; awake.Add(b); }
             }
             foreach (var child in g.transform.m_children.ToList()) CloneObject(child.gameObject, copy.transform, false);
             if (copy.activeInHierarchy) foreach (var b in awake) Awaken(b);
@@ -144,8 +132,7 @@ namespace ALIVE.Stubs
             if (method == null) return;
             try
             {
-                var result = method.Invoke(b, null);
-                if (result is IEnumerator routine) b.StartCoroutine(routine);
+                method.Invoke(b, null);
             }
             catch (TargetInvocationException e)
             {
@@ -166,15 +153,6 @@ namespace ALIVE.Stubs
                 Send(b, "Start");
             }
             foreach (var b in Running()) if (b) Send(b, "Update");
-            foreach (var b in Running()) if (b) Step(b);
-            List<(MonoBehaviour Owner, string Method, float At, float Repeat)> due;
-            lock (_invokes)
-            {
-                due = _invokes.Where(i => i.At <= Time.time).ToList();
-                _invokes.RemoveAll(i => i.At <= Time.time);
-                foreach (var i in due.Where(i => i.Repeat > 0f)) _invokes.Add((i.Owner, i.Method, Time.time + i.Repeat, i.Repeat));
-            }
-            foreach (var i in due) if (i.Owner) Send(i.Owner, i.Method);
             foreach (var b in Running()) if (b) Send(b, "LateUpdate");
             Event.current = new Event { type = EventType.Repaint, mousePosition = Input.mousePosition };
             foreach (var b in Running()) if (b) Send(b, "OnGUI");
@@ -190,36 +168,6 @@ namespace ALIVE.Stubs
                 _doomed.Clear();
             }
             foreach (var o in doomed) DestroyNow(o);
-        }
-
-        // Coroutines: a yield of null waits a frame, WaitForSeconds waits its time, a nested routine runs first.
-        private static void Step(MonoBehaviour b)
-        {
-            foreach (var c in b.m_coroutines.ToList())
-            {
-                if (c.m_waitUntil > Time.time) continue;
-                try
-                {
-                    while (c.m_stack.Count > 0)
-                    {
-                        var top = c.m_stack.Peek();
-                        if (!top.MoveNext())
-                        {
-                            c.m_stack.Pop();
-                            continue;
-                        }
-                        if (top.Current is IEnumerator nested) { c.m_stack.Push(nested); continue; }
-                        if (top.Current is WaitForSeconds wait) c.m_waitUntil = Time.time + wait.m_seconds;
-                        break;
-                    }
-                }
-                catch (Exception e)
-                {
-                    c.m_stack.Clear();
-                    Failed(b.GetType().FullName + " coroutine", e);
-                }
-                if (c.m_stack.Count == 0) b.m_coroutines.Remove(c);
-            }
         }
 
         /// <summary>The end: OnApplicationQuit on every behaviour, then everything is destroyed (OnDestroy).</summary>

@@ -8,7 +8,4 @@ namespace JetBrains.Annotations
 
     [AttributeUsage(AttributeTargets.All)]
     public sealed class NotNullAttribute : Attribute { }
-
-    [AttributeUsage(AttributeTargets.All)]
-    public sealed class UsedImplicitlyAttribute : Attribute { }
 }

@@ -30,7 +30,6 @@ public class EffectList
     public EffectData[] m_effectPrefabs = Array.Empty<EffectData>();
 
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1) => Array.Empty<GameObject>();
-    public bool HasEffects() => m_effectPrefabs.Any(e => e.m_enabled && e.m_prefab != null);
 }
 
 public class HitData
@@ -93,8 +92,6 @@ public class HitData
         var go = ZNetScene.instance.FindInstance(m_attacker);
         return go == null ? null : go.GetComponent<Character>();
     }
-
-    public void SetAttacker(Character attacker) => m_attacker = attacker == null ? ZDOID.None : attacker.GetZDOID();
 
     public HitData Clone() => (HitData)MemberwiseClone();
 
@@ -184,21 +181,13 @@ public class Character : MonoBehaviour
     public bool IsBoss() => m_boss;
     public virtual bool IsTamed() => GetComponent<Tameable>() != null && GetComponent<Tameable>().IsTamed();
     public Faction GetFaction() => m_faction;
-    public string GetGroup() => m_group;
     public BaseAI GetBaseAI() => m_baseAI;
     public virtual bool InAttack() => false;
-    public virtual bool IsBlocking() => m_blocking;
     public int GetLevel() => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().GetInt(ZDOVars.s_level, m_level) : m_level;
-    public void SetLevel(int level)
-    {
-        m_level = level;
-        m_nview?.GetZDO()?.Set(ZDOVars.s_level, level);
-    }
     public string GetHoverName() => Localization.instance.Localize(m_name);
 
     public float GetHealth() => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, GetMaxHealth()) : m_health;
     public float GetMaxHealth() => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().GetFloat(ZDOVars.s_maxHealth, m_health) : m_health;
-    public float GetHealthPercentage() => GetMaxHealth() <= 0f ? 0f : GetHealth() / GetMaxHealth();
     public void SetHealth(float health) => m_nview?.GetZDO()?.Set(ZDOVars.s_health, Math.Max(0f, health));
     public void SetMaxHealth(float health) => m_nview?.GetZDO()?.Set(ZDOVars.s_maxHealth, health);
     public bool IsDead() => GetHealth() <= 0f || (m_nview?.GetZDO()?.GetBool(ZDOVars.s_dead) ?? false);
@@ -304,15 +293,7 @@ public class Humanoid : Character
         if (m_utilityItem == item) m_utilityItem = null;
     }
 
-    public void UnequipAllItems()
-    {
-        foreach (var item in m_inventory.GetAllItems()) UnequipItem(item, false);
-    }
-
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && item.m_equipped;
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
-    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool StartAttack(Character target, bool secondaryAttack) => m_rightItem != null;
@@ -375,12 +356,10 @@ public class Player : Humanoid
     public override bool IsPlayer() => true;
     public string GetPlayerName() => m_playerName;
     public void SetPlayerName(string name) => m_playerName = name ?? string.Empty;
-    public long GetPlayerID() => m_nview?.GetZDO()?.GetOwner() ?? 0L;
     public GameObject GetHoverObject() => m_hovering;
     /// <summary>Whether everything carried may pass a portal, or everything at all.</summary>
     public bool IsTeleportable(bool teleportAll = false) => teleportAll || m_inventory.GetAllItems().All(i => i.m_shared.m_teleportable);
     public bool IsTeleporting() => m_teleporting;
-    public bool InPlaceMode() => m_placementGhost != null;
 
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
@@ -394,8 +373,6 @@ public class Player : Humanoid
     {
         if (m_skills != null) m_skills.RaiseSkill(skill, value);
     }
-
-    public Skills GetSkills() => m_skills;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TryPlacePiece(Piece piece) => piece != null;
@@ -480,8 +457,6 @@ public class BaseAI : MonoBehaviour
     protected bool m_patrol;
     protected bool m_alerted;
 
-    public static List<BaseAI> GetAllInstances() => s_instances.Where(a => a).ToList();
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
     {
@@ -507,7 +482,6 @@ public class BaseAI : MonoBehaviour
     }
 
     public bool IsAggravated() => m_nview != null && m_nview.GetZDO() != null && m_nview.GetZDO().GetBool("aggravated");
-    public bool IsAlerted() => m_alerted;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetAlerted(bool alert) => m_alerted = alert;
@@ -520,7 +494,6 @@ public class BaseAI : MonoBehaviour
     }
 
     public void SetPatrolPoint() => SetPatrolPoint(transform.position);
-    public void ResetPatrolPoint() => m_patrol = false;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool MoveTowards(Vector3 dir, bool run) => dir.sqrMagnitude > 0f;
@@ -557,10 +530,6 @@ public class MonsterAI : BaseAI
         canSeeTarget = false;
         m_timeSinceSensedTargetCreature += dt;
     }
-
-    public Character GetTargetCreature() => m_targetCreature;
-    public StaticTarget GetStaticTarget() => m_targetStatic;
-    public void SetTarget(Character attacker) => m_targetCreature = attacker;
 }
 
 public class AnimalAI : BaseAI
@@ -619,7 +588,6 @@ public class VisEquipment : MonoBehaviour
     public void SetLeftItem(int hash, int variant, int unused) => SetLeftItem(hash, variant);
     public void SetRightItem(int hash) => m_rightItem = hash;
     public void SetRightItem(int hash, int unused) => SetRightItem(hash);
-    public int GetModelIndex() => m_modelIndex;
 }
 
 public class CharacterDrop : MonoBehaviour

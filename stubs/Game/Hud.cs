@@ -186,8 +186,6 @@ public class Localization
 public static class ZInput
 {
     public static bool GetButtonDown(string name) => false;
-    public static bool GetButton(string name) => false;
-    public static bool GetButtonUp(string name) => false;
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
     public static bool GetMouseButtonDown(int button) => Input.GetMouseButtonDown(button);
@@ -210,8 +208,6 @@ public static class Utils
     public static Camera GetMainCamera() => Camera.main;
 
     public static Vector3 WorldToScreenPointScaled(Camera camera, Vector3 point) => camera.WorldToScreenPoint(point);
-
-    public static float DistanceXZ(Vector3 v0, Vector3 v1) => new Vector2(v1.x - v0.x, v1.z - v0.z).magnitude;
 }
 
 public static class Version

@@ -73,10 +73,7 @@ public class ItemDrop : MonoBehaviour
 
         public float GetMaxDurability() => GetMaxDurability(m_quality);
         public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Math.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
-        public float GetWeight() => m_shared.m_weight * m_stack;
         public bool IsWeapon() => m_shared.m_itemType == ItemType.OneHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeaponLeft || m_shared.m_itemType == ItemType.Bow || m_shared.m_itemType == ItemType.Torch;
-        public bool IsEquipable() => m_shared.m_itemType != ItemType.Material && m_shared.m_itemType != ItemType.Misc && m_shared.m_itemType != ItemType.Trophy;
-        public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
     }
 
     public ItemData m_itemData = new ItemData();
@@ -91,7 +88,6 @@ public class ItemDrop : MonoBehaviour
     }
 
     public ZNetView GetNView() => m_nview;
-    public bool CanPickup(bool autoPickupDelay = true) => true;
 
     public static void SaveToZDO(ItemData itemData, ZDO zdo)
     {
@@ -125,16 +121,6 @@ public class ItemDrop : MonoBehaviour
         itemData.m_customData.Clear();
         for (int i = 0; i < count; i++) itemData.m_customData[zdo.GetString("data_" + i, string.Empty)] = zdo.GetString("data__" + i, string.Empty);
     }
-
-    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
-    {
-        if (item.m_dropPrefab == null) return null;
-        var made = Instantiate(item.m_dropPrefab, position, rotation).GetComponent<ItemDrop>();
-        if (made == null) return null;
-        made.m_itemData = item.Clone();
-        if (amount > 0) made.m_itemData.m_stack = amount;
-        return made;
-    }
 }
 
 public class PieceTable : MonoBehaviour
@@ -160,18 +146,14 @@ public class Inventory
     }
 
     public string GetName() => m_name;
-    public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int NrOfItems() => m_inventory.Count;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
-    public bool HaveEmptySlot() => GetEmptySlots() > 0;
-    public float GetTotalWeight() => m_inventory.Sum(i => i.GetWeight());
 
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true) =>
         m_inventory.Where(i => (name == null || i.m_shared.m_name == name) && (quality < 0 || i.m_quality == quality)).Sum(i => i.m_stack);
 
-    public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false) =>
         m_inventory.FirstOrDefault(i => (isPrefabName ? i.m_dropPrefab != null && i.m_dropPrefab.name == name : i.m_shared.m_name == name) && (quality < 0 || i.m_quality == quality));
 
@@ -326,7 +308,6 @@ public class ObjectDB : MonoBehaviour
     public static ObjectDB instance;
 
     public List<GameObject> m_items = new List<GameObject>();
-    public List<Recipe> m_recipes = new List<Recipe>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake() => instance = this;
@@ -339,16 +320,6 @@ public class ObjectDB : MonoBehaviour
 
     public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(i => i != null && i.name == name);
     public GameObject GetItemPrefab(int hash) => m_items.FirstOrDefault(i => i != null && i.name.GetStableHashCode() == hash);
-    public ItemDrop.ItemData GetItemByName(string name) => m_items.Select(i => i == null ? null : i.GetComponent<ItemDrop>()).FirstOrDefault(d => d != null && d.m_itemData.m_shared.m_name == name)?.m_itemData;
-    public Recipe GetRecipe(ItemDrop.ItemData item) => m_recipes.FirstOrDefault(r => r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
-}
-
-public class Recipe : ScriptableObject
-{
-    public ItemDrop m_item;
-    public int m_amount = 1;
-    public bool m_enabled = true;
-    public Piece.Requirement[] m_resources = Array.Empty<Piece.Requirement>();
 }
 
 [Serializable]
@@ -369,7 +340,6 @@ public class DropTable
     public bool m_oneOfEach;
 
     public bool IsEmpty() => m_drops.Count == 0;
-    public List<GameObject> GetDropList() => m_drops.Where(d => d.m_item != null).Select(d => d.m_item).ToList();
 }
 
 public class Pickable : MonoBehaviour

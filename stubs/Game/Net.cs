@@ -34,8 +34,6 @@ public class ZRpc : IDisposable
 
     public ZRpc(ISocket socket) => m_socket = socket;
 
-    public ISocket GetSocket() => m_socket;
-
     public bool IsConnected() => m_socket.IsConnected();
 
     /// <summary>A call by name: its handler gets the package of the call's parameters.</summary>
@@ -153,7 +151,6 @@ public class ZNet : MonoBehaviour
     internal ALIVE.Stubs.Network m_network;
 
     public static World World => _world;
-    public static bool IsSinglePlayer => false;
 
     internal static void SetIdentity(long uid, World world)
     {
@@ -171,25 +168,16 @@ public class ZNet : MonoBehaviour
     }
 
     public bool IsServer() => m_isServer;
-    public bool IsDedicated() => m_isServer && Application.isBatchMode;
     public DateTime GetTime() => new DateTime((long)(m_netTime * 1000.0) * 10000L);
     public double GetTimeSeconds() => m_netTime;
-    public float GetWrappedDayTimeSeconds() => (float)(m_netTime % (EnvMan.instance != null && EnvMan.instance.m_dayLengthSec > 0 ? EnvMan.instance.m_dayLengthSec : 1200L));
     public string GetWorldName() => _world?.m_name ?? string.Empty;
     public List<ZNetPeer> GetPeers() => m_peers.ToList();
-    public List<ZNetPeer> GetConnectedPeers() => m_peers.Where(p => p.IsReady()).ToList();
-    public int GetNrOfPlayers() => m_peers.Count + (m_isServer && !IsDedicated() ? 1 : 0);
-    public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.FirstOrDefault(p => p.m_server);
     public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid);
     public ZNetPeer GetPeer(ZRpc rpc) => m_peers.FirstOrDefault(p => p.m_rpc == rpc);
-    public ZNetPeer GetPeerByPlayerName(string name) => m_peers.FirstOrDefault(p => p.m_playerName == name);
-    public ZNetPeer GetPeerByHostName(string endpoint) => m_peers.FirstOrDefault(p => p.m_socket.GetHostName() == endpoint);
     public bool IsConnected(long uid) => uid == _uid || GetPeer(uid) != null;
 
     /// <summary>The ids in adminlist.txt at the root, one a line ("//" starts a comment).</summary>
     public List<string> GetAdminList() => ReadList("adminlist.txt");
-    public List<string> GetBanList() => ReadList("bannedlist.txt");
-    public List<string> GetPermittedList() => ReadList("permittedlist.txt");
     public bool IsAdmin(string hostName) => GetAdminList().Contains(hostName);
 
     private static List<string> ReadList(string file)
@@ -478,7 +466,6 @@ namespace ALIVE.Stubs
     public sealed class Network : IDisposable
     {
         private readonly ConcurrentQueue<ZNetPeer> _joining = new ConcurrentQueue<ZNetPeer>();
-        private readonly ConcurrentQueue<ZNetPeer> _lost = new ConcurrentQueue<ZNetPeer>();
         private TcpListener _listener;
 
         /// <summary>A server: each client's first package says its peer id, platform id, character name and character.</summary>

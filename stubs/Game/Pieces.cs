@@ -24,10 +24,6 @@ public class Piece : MonoBehaviour
     private ZNetView m_nview;
 
     public void Awake() => m_nview = GetComponent<ZNetView>();
-
-    public long GetCreator() => m_nview?.GetZDO()?.GetLong(ZDOVars.s_creator) ?? 0L;
-    public void SetCreator(long uid) => m_nview?.GetZDO()?.Set(ZDOVars.s_creator, uid);
-    public bool IsPlacedByPlayer() => GetCreator() != 0L;
 }
 
 public class WearNTear : MonoBehaviour
@@ -122,11 +118,9 @@ public class TerrainOp : MonoBehaviour
 public class Sign : MonoBehaviour
 {
     public string m_name = "Sign";
-    public string m_defaultText = string.Empty;
     private ZNetView m_nview;
 
     public void Awake() => m_nview = GetComponent<ZNetView>();
-    public string GetText() => m_nview?.GetZDO()?.GetString("text", m_defaultText) ?? m_defaultText;
     public void SetText(string text) => m_nview?.GetZDO()?.Set("text", text);
 }
 

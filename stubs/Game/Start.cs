@@ -11,6 +11,8 @@ namespace ALIVE.Stubs
     public static class GameWorld
     {
         private static GameObject _prefabRoot;
+        private static Action _join;
+        private static bool _saidWaiting;
 
         /// <summary>A dedicated server for the named world, listening on the loopback port (0: any free port).</summary>
         public static int StartServer(int port, string worldName)
@@ -47,8 +49,33 @@ namespace ALIVE.Stubs
             player.SetPlayerName(characterName);
             player.name = "Player";
             Player.m_localPlayer = player;
-            net.m_network = Network.Connect(address, uid, platformId, characterName, player.GetZDOID(), player.transform.position, out net.m_netTime);
-            Debug.Log("Joined " + address + " as " + platformId + " (" + characterName + ", peer " + uid + ")");
+            _join = () =>
+            {
+                net.m_network = Network.Connect(address, uid, platformId, characterName, player.GetZDOID(), player.transform.position, out net.m_netTime);
+                Debug.Log("Joined " + address + " as " + platformId + " (" + characterName + ", peer " + uid + ")");
+            };
+            TryJoin();
+        }
+
+        /// <summary>
+        /// Joins the client's server if it is there yet; until then the game runs on and waits for one, as the
+        /// game's own menu does. True once joined.
+        /// </summary>
+        public static bool TryJoin()
+        {
+            if (_join == null) return true;
+            try
+            {
+                _join();
+                _join = null;
+                return true;
+            }
+            catch (System.Net.Sockets.SocketException e)
+            {
+                if (!_saidWaiting) Debug.Log("No server to join yet (" + e.Message + "); waiting for one.");
+                _saidWaiting = true;
+                return false;
+            }
         }
 
         private static long NewUid()

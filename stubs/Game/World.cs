@@ -11,8 +11,6 @@ public class Heightmap : MonoBehaviour
     [Flags]
     // The lands the plug-ins name, one bit each, and the sea.
     public enum Biome { None = 0, Meadows = 1, BlackForest = 2, Plains = 4, Mistlands = 8, Ocean = 16 }
-
-    public enum BiomeArea { Edge = 1, Median = 2, Everything = 3 }
 }
 
 public class WorldGenerator
@@ -29,7 +27,6 @@ public class WorldGenerator
 
     public Heightmap.Biome GetBiome(Vector3 point) => GetBiome(point.x, point.z);
     public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => Heightmap.Biome.Meadows;
-    public Heightmap.BiomeArea GetBiomeArea(Vector3 point) => Heightmap.BiomeArea.Median;
     public Heightmap.Biome GetBiomeSector(Vector3 point, bool oneCenter) => GetBiome(point);
     public float GetHeight(float wx, float wy) => ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel + 10f : 40f;
     public static float GetForestFactor(Vector3 pos) => 1f;
@@ -84,7 +81,6 @@ public class ZoneSystem : MonoBehaviour
     }
 
     public static Vector2i GetZone(Vector3 point) => new Vector2i(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
-    public static Vector3 GetZonePos(Vector2i id) => new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
 
     public ICollection<LocationInstance> GetLocationList() => m_locationInstances.Values;
     public bool IsZoneLoaded(Vector3 point) => true;
@@ -100,8 +96,6 @@ public class ZoneSystem : MonoBehaviour
 
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name ?? string.Empty);
     public void SetGlobalKey(string name) => m_globalKeys.Add(name ?? string.Empty);
-    public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name ?? string.Empty);
-    public List<string> GetGlobalKeys() => m_globalKeys.ToList();
 }
 
 public class EnvSetup
@@ -143,10 +137,6 @@ public class EnvMan : MonoBehaviour
         return fraction >= 0.25 && fraction < 0.75;
     }
 
-    public static bool IsNight() => !IsDay();
-
-    public float GetDayFraction() => ZNet.instance == null || m_dayLengthSec <= 0 ? 0.5f : (float)(ZNet.instance.GetTimeSeconds() % m_dayLengthSec / m_dayLengthSec);
-
     public List<EnvEntry> GetAvailableEnvironments(Heightmap.Biome biome) =>
         m_environments.Select(e => new EnvEntry { m_environment = e.m_name, m_env = e }).ToList();
 
@@ -162,8 +152,6 @@ public class EnvMan : MonoBehaviour
         }
         return environments.LastOrDefault()?.m_env;
     }
-
-    public EnvSetup GetCurrentEnvironment() => m_environments.FirstOrDefault();
 }
 
 public class RandomEvent

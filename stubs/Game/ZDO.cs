@@ -41,7 +41,6 @@ public class ZDO
     public void SetOwner(long uid) { m_owner = uid; OwnerRevision++; }
     public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner == ZNet.GetUID();
-    public void SetLocal() => SetOwner(ZNet.GetUID());
 
     private static int H(string name) => name.GetStableHashCode();
 
@@ -204,8 +203,6 @@ public class ZDOMan
             else sectorObjects.Add(zdo);
         }
     }
-
-    public int NrOfObjects() => m_objectsByID.Count;
 }
 
 public class ZNetView : MonoBehaviour
@@ -240,9 +237,6 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null && m_zdo.Valid;
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
     public bool HasOwner() => m_zdo != null && m_zdo.HasOwner();
-    public void ClaimOwnership() => m_zdo?.SetLocal();
-    public void SetLocalScale(Vector3 scale) => transform.localScale = scale;
-    public void ResetZDO() => m_zdo = null;
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = (sender, pkg) => f(sender);
     public void Register(string name, Action<long, ZPackage> f) => m_functions[name.GetStableHashCode()] = f;
@@ -306,8 +300,6 @@ public class ZNetScene : MonoBehaviour
         return view == null ? null : view.gameObject;
     }
 
-    public bool HaveInstance(ZDO zdo) => FindInstance(zdo) != null;
-
     /// <summary>Destroys the object and its saved object.</summary>
     public void Destroy(GameObject go)
     {
@@ -320,6 +312,4 @@ public class ZNetScene : MonoBehaviour
         }
         if (go != null) UnityEngine.Object.Destroy(go);
     }
-
-    public bool IsAreaReady(Vector3 point) => true;
 }

@@ -121,22 +121,15 @@ public class ZPackage
 
     public ZDOID ReadZDOID() => new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());
     public bool ReadBool() => m_reader.ReadBoolean();
-    public char ReadChar() => m_reader.ReadChar();
     public byte ReadByte() => m_reader.ReadByte();
-    public sbyte ReadSByte() => m_reader.ReadSByte();
-    public short ReadShort() => m_reader.ReadInt16();
-    public ushort ReadUShort() => m_reader.ReadUInt16();
     public int ReadInt() => m_reader.ReadInt32();
     public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
-    public ulong ReadULong() => m_reader.ReadUInt64();
     public float ReadSingle() => m_reader.ReadSingle();
-    public float ReadFloat() => m_reader.ReadSingle();
     public double ReadDouble() => m_reader.ReadDouble();
     public string ReadString() => m_reader.ReadString();
     public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
     public Vector2i ReadVector2i() => new Vector2i(m_reader.ReadInt32(), m_reader.ReadInt32());
-    public Quaternion ReadQuaternion() => new Quaternion(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
 
     public ZPackage ReadPackage()
     {
@@ -145,8 +138,6 @@ public class ZPackage
     }
 
     public void ReadPackage(ref ZPackage pkg) => pkg = ReadPackage();
-
-    public byte[] ReadByteArray() => ReadExactly(m_reader.ReadInt32());
 
     private byte[] ReadExactly(int count)
     {
@@ -168,12 +159,6 @@ public class ZPackage
     {
         m_writer.Flush();
         return (int)m_stream.Length;
-    }
-
-    public byte[] GenerateHash()
-    {
-        using var sha = System.Security.Cryptography.SHA512.Create();
-        return sha.ComputeHash(GetArray());
     }
 }
 

@@ -86,6 +86,8 @@ internal static class Program
         var clock = System.Diagnostics.Stopwatch.StartNew();
         for (long frame = 0; !stop && !Application.QuitAsked && (frames <= 0 || frame < frames); frame++)
         {
+            // A client with no server yet tries again each second.
+            if (frame % FramesPerSecond == 0) GameWorld.TryJoin();
             Engine.Frame();
             long due = (frame + 1) * 1000 / FramesPerSecond;
             long wait = due - clock.ElapsedMilliseconds;

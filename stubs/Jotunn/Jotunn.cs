@@ -43,16 +43,7 @@ namespace Jotunn.Configs
         public string Name { get; set; }
         public KeyCode Key { get; set; }
         public ConfigEntry<KeyCode> Config { get; set; }
-        public bool ActiveInGUI { get; set; }
         public bool ActiveInCustomGUI { get; set; }
-        public string HintToken { get; set; }
-    }
-
-    public class ItemConfig
-    {
-        public string Name { get; set; }
-        public string Description { get; set; }
-        public bool Enabled { get; set; } = true;
     }
 }
 
@@ -148,14 +139,6 @@ namespace Jotunn.Managers
             return prefab;
         }
 
-        public GameObject CreateEmptyPrefab(string name, bool addZNetView = true)
-        {
-            var made = new GameObject(name);
-            made.transform.SetParent(Main.RootObject.transform, false);
-            if (addZNetView) made.AddComponent<ZNetView>();
-            return made;
-        }
-
         public GameObject CreateClonedPrefab(string name, string baseName)
         {
             var source = GetPrefab(baseName);
@@ -177,7 +160,6 @@ namespace Jotunn.Managers
         private readonly List<CustomItem> _items = new List<CustomItem>();
 
         public static ItemManager Instance { get; } = new ItemManager();
-        public static event Action OnItemsRegistered;
 
         internal IEnumerable<CustomItem> Items => _items;
 
@@ -306,7 +288,6 @@ namespace Jotunn.Managers
             public int Height { get; set; } = 128;
             public Quaternion Rotation { get; set; } = Quaternion.identity;
             public float FieldOfView { get; set; } = 0.5f;
-            public float DistanceMultiplier { get; set; } = 1f;
             public bool UseCache { get; set; }
         }
 

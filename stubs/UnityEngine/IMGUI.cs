@@ -22,20 +22,16 @@ namespace UnityEngine
         public static Event current { get; set; } = new Event { type = EventType.Layout };
 
         public EventType type { get; set; }
-        public EventType rawType => type;
         public KeyCode keyCode { get; set; }
         public char character { get; set; }
         public Vector2 mousePosition { get; set; }
         public Vector2 delta { get; set; }
         public int button { get; set; }
-        public int clickCount { get; set; }
         public EventModifiers modifiers { get; set; }
         public bool shift => (modifiers & EventModifiers.Shift) != 0;
         public bool control => (modifiers & EventModifiers.Control) != 0;
         public bool alt => (modifiers & EventModifiers.Alt) != 0;
         public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag || type == EventType.ContextClick;
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-        public bool isScrollWheel => type == EventType.ScrollWheel;
 
         public void Use() => type = EventType.Used;
 
@@ -165,7 +161,6 @@ namespace UnityEngine
             return lines * lineHeight + padding.vertical;
         }
 
-        public void CalcMinMaxWidth(GUIContent content, out float minWidth, out float maxWidth) => minWidth = maxWidth = CalcSize(content).x;
         public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { }
     }
 
@@ -173,7 +168,6 @@ namespace UnityEngine
     {
         public Color selectionColor { get; set; } = Color.blue;
         public Color cursorColor { get; set; } = Color.white;
-        public bool doubleClickSelectsWord { get; set; } = true;
     }
 
     public sealed class GUISkin : ScriptableObject
@@ -186,20 +180,11 @@ namespace UnityEngine
         public GUIStyle textField { get; set; } = new GUIStyle { name = "textfield" };
         public GUIStyle textArea { get; set; } = new GUIStyle { name = "textarea" };
         public GUIStyle toggle { get; set; } = new GUIStyle { name = "toggle" };
-        public GUIStyle scrollView { get; set; } = new GUIStyle { name = "scrollview" };
-        public GUIStyle horizontalSlider { get; set; } = new GUIStyle { name = "horizontalslider" };
-        public GUIStyle horizontalSliderThumb { get; set; } = new GUIStyle { name = "horizontalsliderthumb" };
-        public GUIStyle verticalSlider { get; set; } = new GUIStyle { name = "verticalslider" };
-        public GUIStyle verticalSliderThumb { get; set; } = new GUIStyle { name = "verticalsliderthumb" };
         public GUIStyle horizontalScrollbar { get; set; } = new GUIStyle { name = "horizontalscrollbar" };
         public GUIStyle horizontalScrollbarThumb { get; set; } = new GUIStyle { name = "horizontalscrollbarthumb" };
         public GUIStyle verticalScrollbar { get; set; } = new GUIStyle { name = "verticalscrollbar" };
         public GUIStyle verticalScrollbarThumb { get; set; } = new GUIStyle { name = "verticalscrollbarthumb" };
         public GUISettings settings { get; } = new GUISettings();
-        public GUIStyle[] customStyles { get; set; } = Array.Empty<GUIStyle>();
-
-        public GUIStyle GetStyle(string styleName) => FindStyle(styleName) ?? new GUIStyle { name = styleName };
-        public GUIStyle FindStyle(string styleName) => Array.Find(customStyles, s => s.name == styleName);
     }
 
     public sealed class GUILayoutOption
@@ -213,7 +198,6 @@ namespace UnityEngine
     {
         private static GUISkin _skin;
         private static string _nextName = string.Empty;
-        private static readonly Dictionary<int, string> _names = new Dictionary<int, string>();
 
         public delegate void WindowFunction(int id);
 
@@ -246,7 +230,6 @@ namespace UnityEngine
         public static void DragWindow(Rect position) { }
         public static void BringWindowToFront(int windowID) { }
         public static void FocusWindow(int windowID) { }
-        public static void UnfocusWindow() { }
 
         public static void Box(Rect position, string text) { }
         public static void Box(Rect position, string text, GUIStyle style) { }
@@ -281,7 +264,6 @@ namespace UnityEngine
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius) { }
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
 
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) => scrollPosition;
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical) => scrollPosition;
@@ -289,8 +271,6 @@ namespace UnityEngine
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar) => scrollPosition;
         public static void EndScrollView() { }
         public static void EndScrollView(bool handleScrollWheel) { }
-        public static void BeginGroup(Rect position) { }
-        public static void EndGroup() { }
 
         // The name given by SetNextControlName goes to the next text control; focus is a name.
         private static string Named(string text)
@@ -309,8 +289,6 @@ namespace UnityEngine
     {
         public static GUILayoutOption Width(float width) => new GUILayoutOption("Width", width);
         public static GUILayoutOption Height(float height) => new GUILayoutOption("Height", height);
-        public static GUILayoutOption MinWidth(float minWidth) => new GUILayoutOption("MinWidth", minWidth);
-        public static GUILayoutOption MaxWidth(float maxWidth) => new GUILayoutOption("MaxWidth", maxWidth);
         public static GUILayoutOption MinHeight(float minHeight) => new GUILayoutOption("MinHeight", minHeight);
         public static GUILayoutOption MaxHeight(float maxHeight) => new GUILayoutOption("MaxHeight", maxHeight);
         public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption("ExpandWidth", expand);
@@ -326,7 +304,6 @@ namespace UnityEngine
         public static void EndVertical() { }
         public static void BeginArea(Rect screenRect) { }
         public static void BeginArea(Rect screenRect, GUIStyle style) { }
-        public static void EndArea() { }
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
         public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle style, params GUILayoutOption[] options) => scrollPosition;
         public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, params GUILayoutOption[] options) => scrollPosition;
@@ -364,8 +341,6 @@ namespace UnityEngine
         public static string TextArea(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) => text;
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => value;
         public static float HorizontalSlider(float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb, params GUILayoutOption[] options) => value;
-        public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options) => selected;
-        public static int SelectionGrid(int selected, string[] texts, int xCount, params GUILayoutOption[] options) => selected;
         public static void Space(float pixels) { }
         public static void FlexibleSpace() { }
     }
@@ -399,10 +374,5 @@ namespace UnityEngine
         public static int GetControlID(FocusType focus) => ++_nextId;
         public static int GetControlID(int hint, FocusType focus) => ++_nextId;
         public static int GetControlID(int hint, FocusType focus, Rect position) => ++_nextId;
-        public static void ExitGUI() => throw new ExitGUIException();
-        public static Vector2 GUIToScreenPoint(Vector2 guiPoint) => guiPoint;
-        public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) => screenPoint;
-        public static void ScaleAroundPivot(Vector2 scale, Vector2 pivotPoint) { }
-        public static void RotateAroundPivot(float angle, Vector2 pivotPoint) { }
     }
 }

@@ -186,17 +186,7 @@ namespace UnityEngine
         }
 
         public static GameObject Find(string name) => Engine.Live.OfType<GameObject>().FirstOrDefault(g => g && g.name == name);
-        public static GameObject CreatePrimitive(PrimitiveType type)
-        {
-            var g = new GameObject(type.ToString());
-            g.AddComponent<MeshFilter>();
-            g.AddComponent<MeshRenderer>();
-            g.AddComponent<BoxCollider>();
-            return g;
-        }
     }
-
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
     public class Component : Object
     {
@@ -223,42 +213,12 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject != null && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
     {
         internal bool m_started;
-        internal readonly List<Coroutine> m_coroutines = new List<Coroutine>();
-
-        public Coroutine StartCoroutine(System.Collections.IEnumerator routine)
-        {
-            var c = new Coroutine(routine);
-            m_coroutines.Add(c);
-            return c;
-        }
-
-        public void StopCoroutine(Coroutine routine) => m_coroutines.Remove(routine);
-        public void StopAllCoroutines() => m_coroutines.Clear();
-        public void Invoke(string methodName, float time) => Engine.Later(this, methodName, time, 0f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.Later(this, methodName, time, repeatRate);
-        public void CancelInvoke() => Engine.Cancel(this);
     }
-
-    public sealed class Coroutine
-    {
-        internal readonly Stack<System.Collections.IEnumerator> m_stack = new Stack<System.Collections.IEnumerator>();
-        internal float m_waitUntil;
-        internal Coroutine(System.Collections.IEnumerator routine) => m_stack.Push(routine);
-    }
-
-    public class YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float m_seconds;
-        public WaitForSeconds(float seconds) => m_seconds = seconds;
-    }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
 
     public class ScriptableObject : Object
     {
@@ -291,7 +251,6 @@ namespace UnityEngine
         }
 
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => _localRotation = Quaternion.Euler(value); }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
@@ -329,18 +288,6 @@ namespace UnityEngine
             for (var t = this; t != null; t = t._parent) if (t == p) return true;
             return false;
         }
-        public void SetAsLastSibling()
-        {
-            if (_parent == null) return;
-            _parent.m_children.Remove(this);
-            _parent.m_children.Add(this);
-        }
-        public void SetAsFirstSibling()
-        {
-            if (_parent == null) return;
-            _parent.m_children.Remove(this);
-            _parent.m_children.Insert(0, this);
-        }
         public void LookAt(Transform target) => LookAt(target.position);
         public void LookAt(Vector3 worldPosition)
         {
@@ -358,8 +305,6 @@ namespace UnityEngine
             var local = Quaternion.Inverse(rotation) * (p - position);
             return new Vector3(s.x == 0 ? 0 : local.x / s.x, s.y == 0 ? 0 : local.y / s.y, s.z == 0 ? 0 : local.z / s.z);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public IEnumerator<Transform> GetEnumerator() => m_children.ToList().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
@@ -375,10 +320,4 @@ namespace UnityEngine
         public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) => m_Type1 = requiredComponent2;
         public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) : this(requiredComponent, requiredComponent2) => m_Type2 = requiredComponent3;
     }
-
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class DisallowMultipleComponent : Attribute { }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute { }
 }

@@ -45,8 +45,6 @@ namespace UnityEngine
         public bool allowHDR { get; set; }
         public bool allowMSAA { get; set; }
         public bool useOcclusionCulling { get; set; }
-        public bool orthographic { get; set; }
-        public float orthographicSize { get; set; } = 5f;
         public int pixelWidth => targetTexture?.width ?? Screen.width;
         public int pixelHeight => targetTexture?.height ?? Screen.height;
 
@@ -75,7 +73,6 @@ namespace UnityEngine
     public static class RenderSettings
     {
         public static bool fog { get; set; }
-        public static Color ambientLight { get; set; }
     }
 
     public class Renderer : Component
@@ -86,7 +83,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public Bounds bounds => new Bounds(transform.position, Vector3.zero);
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
         public Material sharedMaterial { get => _materials.FirstOrDefault(); set => _materials = new[] { value }; }
         public Material[] sharedMaterials { get => _materials.ToArray(); set => _materials = value?.ToArray() ?? Array.Empty<Material>(); }
@@ -106,7 +102,6 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
-        public Transform rootBone { get; set; }
         public Transform[] bones { get; set; } = Array.Empty<Transform>();
     }
 
@@ -133,8 +128,6 @@ namespace UnityEngine
             foreach (var v in vertices) b.Encapsulate(v);
             bounds = b;
         }
-
-        public void RecalculateNormals() => normals = vertices.Select(_ => Vector3.up).ToArray();
     }
 
     public class Shader : Object
@@ -208,28 +201,20 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => _values[name] = value;
         public void SetFloat(int nameID, float value) => SetFloat(Shader.NameOf(nameID), value);
         public int GetInt(string name) => (int)GetFloat(name);
-        public void SetInt(string name, int value) => SetFloat(name, value);
         public Texture GetTexture(string name) => Get<Texture>(name, null);
         public Texture GetTexture(int nameID) => GetTexture(Shader.NameOf(nameID));
         public void SetTexture(string name, Texture value) => _values[name] = value;
         public void SetTexture(int nameID, Texture value) => SetTexture(Shader.NameOf(nameID), value);
         public Vector2 GetTextureScale(string name) => Get(name + "_ST_scale", Vector2.one);
-        public void SetTextureScale(string name, Vector2 value) => _values[name + "_ST_scale"] = value;
-        public Vector2 GetTextureOffset(string name) => Get(name + "_ST_offset", Vector2.zero);
-        public void SetTextureOffset(string name, Vector2 value) => _values[name + "_ST_offset"] = value;
-        public Vector4 GetVector(string name) => Get(name, default(Vector4));
-        public void SetVector(string name, Vector4 value) => _values[name] = value;
         public string[] GetTexturePropertyNames() => _values.Where(kv => kv.Value is Texture || kv.Key == "_MainTex").Select(kv => kv.Key).ToArray();
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public sealed class MaterialPropertyBlock
     {
         private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
 
-        public bool isEmpty => _values.Count == 0;
         public void Clear() => _values.Clear();
         public void SetColor(string name, Color value) => _values[name] = value;
         public void SetColor(int nameID, Color value) => SetColor(Shader.NameOf(nameID), value);
@@ -291,8 +276,6 @@ namespace UnityEngine
             m_pixels = new Color[width * height];
         }
 
-        public bool Reinitialize(int width, int height) { Resize(width, height); return true; }
-
         public Color GetPixel(int x, int y) => m_pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixel(int x, int y, Color color)
         {
@@ -306,9 +289,7 @@ namespace UnityEngine
                 for (int i = 0; i < blockWidth; i++) block[j * blockWidth + i] = GetPixel(x + i, y + j);
             return block;
         }
-        public Color32[] GetPixels32() => m_pixels.Select(c => (Color32)c).ToArray();
         public void SetPixels(Color[] colors) => Array.Copy(colors, m_pixels, Math.Min(colors.Length, m_pixels.Length));
-        public void SetPixels32(Color32[] colors) => SetPixels(colors.Select(c => (Color)c).ToArray());
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
@@ -387,7 +368,6 @@ namespace UnityEngine
         public Font() { }
         public Font(string name) => this.name = name;
         public int fontSize { get; set; } = 14;
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
     }
 
     // PNG for the textures: 8-bit RGB or RGBA, not interlaced; a JPEG's size only.

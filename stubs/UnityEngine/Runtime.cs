@@ -12,12 +12,9 @@ namespace UnityEngine
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
         public static float realtimeSinceStartup => (float)Engine.Realtime;
-        public static double realtimeSinceStartupAsDouble => Engine.Realtime;
-        public static double timeAsDouble => time;
 
         internal static void Advance(double realtime)
         {
@@ -39,12 +36,7 @@ namespace UnityEngine
         public static bool isPlaying => true;
         public static bool isFocused => true;
         public static string version => "stand-in";
-        public static string productName { get; set; } = "stand-in";
-        public static string dataPath { get; set; } = AppContext.BaseDirectory;
-        public static string persistentDataPath { get; set; } = AppContext.BaseDirectory;
         public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : RuntimePlatform.LinuxPlayer;
-        public static int targetFrameRate { get; set; } = 30;
-        public static bool runInBackground { get; set; } = true;
 
         /// <summary>Asked before quitting; any false keeps the application running.</summary>
         public static event Func<bool> wantsToQuit;
@@ -71,8 +63,6 @@ namespace UnityEngine
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi => 96f;
-        public static bool fullScreen { get; set; }
     }
 
     public enum CursorLockMode { None, Locked, Confined }
@@ -87,16 +77,10 @@ namespace UnityEngine
     {
         public static Vector3 mousePosition => Vector3.zero;
         public static Vector2 mouseScrollDelta => Vector2.zero;
-        public static string inputString => string.Empty;
-        public static bool anyKey => false;
-        public static bool anyKeyDown => false;
         public static bool GetKey(KeyCode key) => false;
         public static bool GetKeyDown(KeyCode key) => false;
-        public static bool GetKeyUp(KeyCode key) => false;
         public static bool GetMouseButton(int button) => false;
         public static bool GetMouseButtonDown(int button) => false;
-        public static bool GetMouseButtonUp(int button) => false;
-        public static float GetAxis(string axisName) => 0f;
     }
 
     public static class Debug
@@ -104,7 +88,6 @@ namespace UnityEngine
         public static void Log(object message) => System.Console.WriteLine("[Info   : Unity] " + message);
         public static void LogWarning(object message) => System.Console.WriteLine("[Warning: Unity] " + message);
         public static void LogError(object message) => System.Console.Error.WriteLine("[Error  : Unity] " + message);
-        public static void LogException(Exception exception) => System.Console.Error.WriteLine("[Error  : Unity] " + exception);
     }
 
     public static class Resources
@@ -142,7 +125,6 @@ namespace UnityEngine
         public static Collider[] OverlapSphere(Vector3 position, float radius) => Array.Empty<Collider>();
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) => Array.Empty<Collider>();
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Array.Empty<Collider>();
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => Array.Empty<RaycastHit>();
     }
 
     public struct Ray
@@ -150,13 +132,11 @@ namespace UnityEngine
         public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
         public Vector3 origin { get; set; }
         public Vector3 direction { get; set; }
-        public Vector3 GetPoint(float distance) => origin + direction * distance;
     }
 
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
         public Bounds bounds => new Bounds(transform.position, Vector3.zero);
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         public PhysicsMaterial material { get; set; }
@@ -168,11 +148,6 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
     }
-    public class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-    }
     public class CapsuleCollider : Collider
     {
         public Vector3 center { get; set; }
@@ -180,24 +155,10 @@ namespace UnityEngine
         public float height { get; set; } = 2f;
         public int direction { get; set; } = 1;
     }
-    public class MeshCollider : Collider
-    {
-        public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
-    }
-
-    [Flags]
-    public enum RigidbodyConstraints { None = 0, FreezeRotation = 112, FreezeAll = 126 }
 
     public class Rigidbody : Component
     {
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public float mass { get; set; } = 1f;
         public Vector3 velocity { get; set; }
-        public Vector3 linearVelocity { get => velocity; set => velocity = value; }
-        public Vector3 angularVelocity { get; set; }
-        public RigidbodyConstraints constraints { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
     }
@@ -209,10 +170,7 @@ namespace UnityEngine
     {
         public string name { get; set; }
         public AnimatorControllerParameterType type { get; set; }
-        public int nameHash => Animator.StringToHash(name);
     }
-
-    public class RuntimeAnimatorController : Object { }
 
     /// <summary>Keeps the parameters it is given; no animation plays.</summary>
     public class Animator : Behaviour
@@ -223,9 +181,7 @@ namespace UnityEngine
         public bool applyRootMotion { get; set; }
         public AnimatorCullingMode cullingMode { get; set; }
         public float speed { get; set; } = 1f;
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
 
-        public static int StringToHash(string name) => (name ?? string.Empty).GetHashCode(StringComparison.Ordinal);
         public void SetTrigger(string name) => _values[name] = true;
         public void ResetTrigger(string name) => _values.Remove(name);
         public void SetBool(string name, bool value) => _values[name] = value;
@@ -233,8 +189,6 @@ namespace UnityEngine
         public void SetInteger(string name, int value) => _values[name] = value;
         public bool GetBool(string name) => _values.TryGetValue(name, out var v) && v is bool b && b;
         public float GetFloat(string name) => _values.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public int GetInteger(string name) => _values.TryGetValue(name, out var v) && v is int i ? i : 0;
-        public void Rebind() => _values.Clear();
         public void Update(float deltaTime) { }
     }
 

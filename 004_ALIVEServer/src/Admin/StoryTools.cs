@@ -64,7 +64,7 @@ public sealed class StoryTools(ContentService content, IAliveStore store, AdminR
         if (gateway == null) throw new ArgumentNullException(nameof(gateway));
         // The story tools ask quest.write, like the console's other writes on story state.
         gateway.Register(MessageTypes.AdminStoryToolsReq, "quest.write", ToolsPerMinute, "story.tools", true,
-            ctx => Use(ctx.Parse<AdminStoryToolsRequest>(AdminStoryToolsRequest.Read), ctx));
+            ctx => Use(ctx.Parse(AdminStoryToolsRequest.Read), ctx));
     }
 
     /// <summary>One tool on one target. The NPC and flag tools act on the admin asking, never on other players.</summary>
@@ -82,11 +82,11 @@ public sealed class StoryTools(ContentService content, IAliveStore store, AdminR
             case AdminStoryToolsRequest.SwitchOn:
             case AdminStoryToolsRequest.SwitchOff:
                 if (!IsSwitchName(target))
-                    throw ctx.Refuse(ErrorCode.Unavailable, "a switch's name is 1 to 64 lower-case letters, digits, '_' or '-'.");
+                    throw ctx.Refuse(ErrorCode.InvalidArgument, "a switch's name is 1 to 64 lower-case letters, digits, '_' or '-'.");
                 IReadOnlyList<string> lines = SetSwitch(ctx.PlatformId, target, request.Action == AdminStoryToolsRequest.SwitchOn, reason, ctx.CorrelationId, out long audited);
                 return Done(ctx, audited, lines);
             default:
-                throw ctx.Refuse(ErrorCode.Unavailable, "there is no story tool " + request.Action.ToString(CultureInfo.InvariantCulture) + ".");
+                throw ctx.Refuse(ErrorCode.InvalidArgument, "there is no story tool " + request.Action.ToString(CultureInfo.InvariantCulture) + ".");
         }
     }
 
@@ -97,7 +97,7 @@ public sealed class StoryTools(ContentService content, IAliveStore store, AdminR
     private AdminMutationResult ForgetNpc(string target, string reason, RequestContext ctx)
     {
         if (!AliveId.TryParse(target, out AliveId npcId, out _) || npcId.Kind != AliveIdKind.Npc)
-            throw ctx.Refuse(ErrorCode.Unavailable, "\"" + target + "\" is not an NPC's id.");
+            throw ctx.Refuse(ErrorCode.InvalidArgument, "\"" + target + "\" is not an NPC's id.");
         PackLoadResult current = _content.Current;
         if (current == null || !current.Published.TryGetValue(npcId, out LoadedDefinition loaded) || !(loaded.Definition is NpcDefinition npc))
             throw ctx.Refuse(ErrorCode.NotFound, "there is no NPC " + target + " on this server.");
@@ -138,11 +138,11 @@ public sealed class StoryTools(ContentService content, IAliveStore store, AdminR
     /// <summary>Gives the admin a flag, or takes one away from them.</summary>
     private AdminMutationResult OwnFlag(string target, bool give, string reason, RequestContext ctx)
     {
-        if (target.Length == 0) throw ctx.Refuse(ErrorCode.Unavailable, "name the flag.");
+        if (target.Length == 0) throw ctx.Refuse(ErrorCode.InvalidArgument, "name the flag.");
         // The prefix is added only when missing, so "x" and "alive:flag/x" name the same flag.
         string flag = target.IndexOf(':') < 0 ? FlagPrefix + target : target;
         if (!AliveId.TryParse(flag, out AliveId id, out _) || id.Kind != AliveIdKind.Flag)
-            throw ctx.Refuse(ErrorCode.Unavailable, "\"" + target + "\" is not a flag's name (lower-case letters and digits, as the editors write them).");
+            throw ctx.Refuse(ErrorCode.InvalidArgument, "\"" + target + "\" is not a flag's name (lower-case letters and digits, as the editors write them).");
         bool changed = give
             ? _store.GiveFlag(ctx.PlatformId, flag, NowMs())
             : _store.ClearFlags(ctx.PlatformId, new[] { flag }).Count > 0;

@@ -1,4 +1,5 @@
 using System;
+using ALIVE.Core;
 
 namespace ALIVE.Server.Sessions;
 
@@ -6,7 +7,7 @@ namespace ALIVE.Server.Sessions;
 public static class AliveGuid
 {
     private const string Prefix = "com.calronex.alive.";
-    // The ids before 0.61.0; their settings are still carried over.
+    // The ids before 0.61.0 (AliveOldGuid); their settings are still carried over.
     private const string OldPrefix = "net.melralia.alive.";
     private const string Player = "client.player";
     private const string Admin = "client.admin";
@@ -16,7 +17,7 @@ public static class AliveGuid
 
     public static bool IsOld(string id) => id != null && id.StartsWith(OldPrefix, StringComparison.Ordinal);
 
-    public static bool IsPlayer(string id) => id == Prefix + Player || id == OldPrefix + Player;
+    public static bool IsPlayer(string id) => id == Prefix + Player || id == AliveOldGuid.Player;
 
-    public static bool IsAdmin(string id) => id == Prefix + Admin || id == OldPrefix + Admin;
+    public static bool IsAdmin(string id) => id == Prefix + Admin || id == AliveOldGuid.Admin;
 }

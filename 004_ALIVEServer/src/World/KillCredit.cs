@@ -338,8 +338,7 @@ public sealed class KillCredit
         List<string> near = (players ?? Array.Empty<PlayerAt>())
             .Where(p => Distance(p.X, p.Y, p.Z, last.X, last.Y, last.Z) <= Options.CreditRadius)
             .Select(p => p.PlatformId).Distinct(StringComparer.Ordinal).ToList();
-        List<string> owners = !Options.RequireHit || !TamesCount ? new List<string>()
-            : TameFollowersNear(last.Uid, last.Prefab, last.X, last.Y, last.Z, near).ToList();
+        List<string> owners = TameFollowersNear(last.Uid, last.Prefab, last.X, last.Y, last.Z, near).ToList();
         ForgetHits(last.Uid);
         if (near.Count == 0) return new KillVerdict(false, "nobody near", Array.Empty<string>(), 0, near);
 
@@ -481,7 +480,8 @@ public sealed class KillCredit
                 break;
             }
         }
-        if (moved > 0) _recent[key].Enqueue(now);
+        // A test kill is under no ceiling, and fills none.
+        if (moved > 0 && !TestKills(platformId)) _recent[key].Enqueue(now);
         if (moved > 0) Record(platformId, said, prefab, uid, moved + " quest step(s)" + (jobsOnly ? ", jobs only (a tame's kill)" : string.Empty));
         else if (why.Count > 0)
         {

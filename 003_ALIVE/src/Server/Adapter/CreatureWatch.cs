@@ -488,7 +488,7 @@ namespace ALIVE.Server.Adapter
             }
         }
 
-        private static global::UnityEngine.Vector3 Position(global::ZNetPeer peer)
+        internal static global::UnityEngine.Vector3 Position(global::ZNetPeer peer)
         {
             global::ZDO body = peer.m_characterID.IsNone() ? null : global::ZDOMan.instance.GetZDO(peer.m_characterID);
             // The character's own position is preferred, and the peer's reference position is used

@@ -309,7 +309,7 @@ namespace ALIVE.Server.Adapter
             foreach (global::ZNetPeer peer in global::ZNet.instance.GetPeers())
             {
                 if (peer == null || !peer.IsReady()) continue;
-                global::Vector2i zone = global::ZoneSystem.GetZone(Position(peer));
+                global::Vector2i zone = global::ZoneSystem.GetZone(CreatureWatch.Position(peer));
                 int area = peer.m_simulationDistance;
                 _near.Clear();
                 // Distant objects (the big pieces among them) are looked at too.
@@ -476,7 +476,7 @@ namespace ALIVE.Server.Adapter
                 if (peer == null || !peer.IsReady()) continue;
                 string owner = _gateway.PlatformIdOf(peer.m_uid);
                 if (string.IsNullOrEmpty(owner)) continue;
-                global::UnityEngine.Vector3 at = Position(peer);
+                global::UnityEngine.Vector3 at = CreatureWatch.Position(peer);
                 _players.Add(new PlayerAt(owner, at.x, at.y, at.z));
             }
         }
@@ -511,12 +511,6 @@ namespace ALIVE.Server.Adapter
         {
             double dx = p.X - at.x, dy = p.Y - at.y, dz = p.Z - at.z;
             return Math.Sqrt(dx * dx + dy * dy + dz * dz);
-        }
-
-        private static global::UnityEngine.Vector3 Position(global::ZNetPeer peer)
-        {
-            global::ZDO body = peer.m_characterID.IsNone() ? null : global::ZDOMan.instance.GetZDO(peer.m_characterID);
-            return body?.GetPosition() ?? peer.GetRefPos();
         }
 
         private static global::ZDO Find(string uid) =>
