@@ -474,17 +474,20 @@ namespace ALIVE.Server.Adapter
         }
 
         /// <summary>Each ready peer's platform id and where it is, read once per scan so the rule works from a snapshot rather than the game mid-update.</summary>
-        private void Players()
+        private void Players() => Players(_gateway, _players);
+
+        /// <summary>Where each ready player stands, into players.</summary>
+        internal static void Players(SessionGateway gateway, List<PlayerAt> players)
         {
-            _players.Clear();
+            players.Clear();
             foreach (global::ZNetPeer peer in global::ZNet.instance.GetPeers())
             {
                 if (peer == null || !peer.IsReady()) continue;
-                string owner = _gateway.PlatformIdOf(peer.m_uid);
+                string owner = gateway.PlatformIdOf(peer.m_uid);
                 // A peer with no platform id never counts as a player near a death.
                 if (string.IsNullOrEmpty(owner)) continue;
                 global::UnityEngine.Vector3 at = Position(peer);
-                _players.Add(new PlayerAt(owner, at.x, at.y, at.z));
+                players.Add(new PlayerAt(owner, at.x, at.y, at.z));
             }
         }
 

@@ -468,18 +468,7 @@ namespace ALIVE.Server.Adapter
         }
 
         /// <summary>Each ready peer's platform id and where it is, read once per scan.</summary>
-        private void Players()
-        {
-            _players.Clear();
-            foreach (global::ZNetPeer peer in global::ZNet.instance.GetPeers())
-            {
-                if (peer == null || !peer.IsReady()) continue;
-                string owner = _gateway.PlatformIdOf(peer.m_uid);
-                if (string.IsNullOrEmpty(owner)) continue;
-                global::UnityEngine.Vector3 at = CreatureWatch.Position(peer);
-                _players.Add(new PlayerAt(owner, at.x, at.y, at.z));
-            }
-        }
+        private void Players() => CreatureWatch.Players(_gateway, _players);
 
         /// <summary>Whoever runs the object, or when the server runs it itself, the nearest player beside it.</summary>
         private string WhoDid(global::ZDO zdo, global::UnityEngine.Vector3 at)
