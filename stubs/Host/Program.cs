@@ -83,11 +83,27 @@ internal static class Program
             return 4;
         }
 
+        if (options.TryGetValue("script", out var script))
+        {
+            try { Script.Load(script); }
+            catch (Exception e) when (e is IOException || e is ScriptException)
+            {
+                System.Console.Error.WriteLine("The script could not be read: " + e.Message);
+                Engine.Quit();
+                return 5;
+            }
+        }
+
         var clock = System.Diagnostics.Stopwatch.StartNew();
         for (long frame = 0; !stop && !Application.QuitAsked && (frames <= 0 || frame < frames); frame++)
         {
             // A client with no server yet tries again each second.
             if (frame % FramesPerSecond == 0) GameWorld.TryJoin();
+            if (!Script.Tick())
+            {
+                Engine.Quit();
+                return 6;
+            }
             Engine.Frame();
             long due = (frame + 1) * 1000 / FramesPerSecond;
             long wait = due - clock.ElapsedMilliseconds;
@@ -133,7 +149,7 @@ internal static class Program
     private static int Usage(string why)
     {
         System.Console.Error.WriteLine(why);
-        System.Console.Error.WriteLine("usage: ALIVE.Host server|player|admin --root DIR [--port N] [--connect 127.0.0.1:N] [--id PLATFORMID] [--name CHARACTER] [--frames N] [--plugins DIR] [--world NAME]");
+        System.Console.Error.WriteLine("usage: ALIVE.Host server|player|admin --root DIR [--port N] [--connect 127.0.0.1:N] [--id PLATFORMID] [--name CHARACTER] [--frames N] [--plugins DIR] [--world NAME] [--script FILE]");
         return 1;
     }
 }
