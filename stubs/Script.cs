@@ -81,6 +81,30 @@ namespace ALIVE.Stubs
             return Failure == null;
         }
 
+        /// <summary>The live object nearest the local player (or the world's centre) whose name, prefab or hover text
+        /// contains the name (case aside) and that has a T; null when there is none.</summary>
+        public static T Nearest<T>(string name) where T : Component
+        {
+            var from = Player.m_localPlayer ? Player.m_localPlayer.transform.position : Vector3.zero;
+            return Engine.Live.OfType<T>()
+                .Where(c => c && c.gameObject && c.gameObject.activeInHierarchy && c.gameObject != (Player.m_localPlayer ? Player.m_localPlayer.gameObject : null))
+                .Where(c => Names(c.gameObject).Any(n => n != null && n.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0))
+                .OrderBy(c => Vector3.Distance(c.transform.position, from))
+                .FirstOrDefault();
+        }
+
+        private static IEnumerable<string> Names(GameObject go)
+        {
+            yield return go.name;
+            var view = go.GetComponentInParent<ZNetView>();
+            if (view != null && view.GetZDO() != null) yield return ZNetScene.instance?.GetPrefab(view.GetZDO().GetPrefab())?.name;
+            foreach (var hover in go.GetComponentsInParent<Hoverable>())
+            {
+                yield return hover.GetHoverName();
+                yield return hover.GetHoverText();
+            }
+        }
+
         private static bool Fail(int line, string word, string text, string why)
         {
             Failure = "Script line " + line + " (" + word + " " + text + ") could not be done: " + why;
