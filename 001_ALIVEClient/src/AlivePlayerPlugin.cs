@@ -10,8 +10,8 @@ namespace ALIVE.Client
     /// </summary>
     [BepInPlugin("com.calronex.alive.client.player", "ALIVE Player", "0.61.0")]
     [BepInDependency(Jotunn.Main.ModGuid, BepInDependency.DependencyFlags.HardDependency)]
-    [BepInDependency("modmaker.pathofvalheiman", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("othermodmaker.elitecreaturesreborn", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(ALIVE.Core.Content.Mods.PovTerms.PluginId, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(EliteLink.PluginId, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInIncompatibility("com.calronex.alive.client.admin")]
     [BepInIncompatibility("net.melralia.alive.client.player")]
     [BepInIncompatibility("net.melralia.alive.client.admin")]

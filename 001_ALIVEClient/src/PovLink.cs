@@ -47,7 +47,7 @@ namespace ALIVE.Client
                     return null;
                 }
                 // Empty when the plugin's metadata is not listed under this id.
-                var mod = Chainloader.PluginInfos.TryGetValue("prirazo.pathofvalheiman", out var info)
+                var mod = Chainloader.PluginInfos.TryGetValue(PovTerms.PluginId, out var info)
                     ? info.Metadata.Version.ToString()
                     : string.Empty;
                 // ApiVersion wins over Version; empty when neither is offered.
@@ -397,7 +397,7 @@ namespace ALIVE.Client
         {
             // Without this plugin id nothing is found, even if the type is loaded; Find then
             // reports PoV as absent.
-            if (!Chainloader.PluginInfos.TryGetValue("prirazo.pathofvalheiman", out var info))
+            if (!Chainloader.PluginInfos.TryGetValue(PovTerms.PluginId, out var info))
             {
                 return null;
             }

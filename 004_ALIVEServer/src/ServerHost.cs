@@ -156,7 +156,7 @@ public sealed class ServerHost : IDisposable
     /// Valheiman grants it, and their client has the plugin and is recent enough.
     /// </summary>
     public bool PovXpTo(string platformId) => (Pov?.Has("grant") ?? false)
-        && Gateway != null && Gateway.HasPlugin(platformId, "treextr.pathofvalheiman")
+        && Gateway != null && Gateway.HasPlugin(platformId, PovTerms.PluginId)
         && Gateway.ClientAtLeast(platformId, PovXpSince);
 
     /// <summary>

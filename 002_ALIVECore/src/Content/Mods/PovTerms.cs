@@ -11,7 +11,7 @@ namespace ALIVE.Core.Content.Mods
     public static class PovTerms
     {
         /// <summary>The mod's plugin id.</summary>
-        public const string PluginId = "example.pathofvalheiman";
+        public const string PluginId = "prirazo.pathofvalheiman";
 
         /// <summary>The name players know it by.</summary>
         public const string Name = "Path of Valheiman";

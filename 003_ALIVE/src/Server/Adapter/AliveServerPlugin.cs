@@ -29,9 +29,9 @@ namespace ALIVE.Server.Adapter
     /// </summary>
     [BepInPlugin("com.calronex.alive.server", "ALIVE Server", "0.61.0")]
     [BepInDependency("com.jotunn.jotunn")]
-    [BepInDependency("treextr.pathofvalheiman", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("gglasgow.elitecreaturesreborn", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("chazman.RunicProduction", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(ALIVE.Core.Content.Mods.PovTerms.PluginId, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(EliteLink.PluginId, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(PickFix.RunicProduction, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInIncompatibility("com.calronex.alive.client.player")]
     [BepInIncompatibility("com.calronex.alive.client.admin")]
     [BepInIncompatibility("net.melralia.alive.server")]
