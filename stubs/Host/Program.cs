@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace ALIVE.Stubs.Host;
 
-internal static class Program
+internal static partial class Program
 {
     private const int FramesPerSecond = 30;
 
@@ -59,7 +59,9 @@ internal static class Program
 
         // The modding library is the stand-in's own, so it counts as loaded.
         Chainloader.Provide(Jotunn.Main.ModGuid, Jotunn.Main.ModName, Jotunn.Main.Version, typeof(Jotunn.Main));
-        var plugins = Load(pluginPath);
+        var mods = Mods(pluginFolder, options.GetValueOrDefault("with", string.Empty));
+        if (mods == null) return 2;
+        var plugins = Load(pluginPath, mods);
         if (plugins.Count == 0)
         {
             System.Console.Error.WriteLine("No plug-in in " + pluginPath + " could be loaded.");
@@ -115,7 +117,7 @@ internal static class Program
 
     // Loads the plug-in's assembly; what it needs comes from its own folder (its .deps.json), except what the host
     // itself has loaded (the stand-in and the patching library), which it shares.
-    private static List<BaseUnityPlugin> Load(string pluginPath)
+    private static List<BaseUnityPlugin> Load(string pluginPath, List<Type> mods)
     {
         var resolver = new AssemblyDependencyResolver(pluginPath);
         string folder = Path.GetDirectoryName(pluginPath)!;
@@ -140,16 +142,18 @@ internal static class Program
         {
             if (type.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(type) || type.GetCustomAttribute<BepInPlugin>() == null)
                 continue;
+            LoadMods(mods, type);
             var plugin = Chainloader.Load(type);
             if (plugin != null) loaded.Add(plugin);
         }
+        LoadMods(mods, null);
         return loaded;
     }
 
     private static int Usage(string why)
     {
         System.Console.Error.WriteLine(why);
-        System.Console.Error.WriteLine("usage: ALIVE.Host server|player|admin --root DIR [--port N] [--connect 127.0.0.1:N] [--id PLATFORMID] [--name CHARACTER] [--frames N] [--plugins DIR] [--world NAME] [--script FILE]");
+        System.Console.Error.WriteLine("usage: ALIVE.Host server|player|admin --root DIR [--port N] [--connect 127.0.0.1:N] [--id PLATFORMID] [--name CHARACTER] [--frames N] [--plugins DIR] [--world NAME] [--script FILE] [--with MOD,MOD]");
         return 1;
     }
 }
