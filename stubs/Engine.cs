@@ -143,7 +143,8 @@ namespace ALIVE.Stubs
         private static List<MonoBehaviour> Running() =>
             Live.OfType<MonoBehaviour>().Where(b => b && b.enabled && b.gameObject != null && b.gameObject.activeInHierarchy).ToList();
 
-        /// <summary>One frame: Time moves on, then Start, Update, coroutines, Invoke, LateUpdate, OnGUI and the end-of-frame destroys.</summary>
+        /// <summary>One frame: Time moves on, then Start, Update, coroutines, Invoke, LateUpdate, OnGUI (a layout pass, then
+        /// the event, for a pressed key, a click and the repaint) and the end-of-frame destroys.</summary>
         public static void Frame()
         {
             Time.Advance(Realtime);
@@ -154,8 +155,13 @@ namespace ALIVE.Stubs
             }
             foreach (var b in Running()) if (b) Send(b, "Update");
             foreach (var b in Running()) if (b) Send(b, "LateUpdate");
-            Event.current = new Event { type = EventType.Repaint, mousePosition = Input.mousePosition };
-            foreach (var b in Running()) if (b) Send(b, "OnGUI");
+            foreach (var e in Person.GuiEvents())
+            {
+                Event.current = e;
+                Person.Pass(e);
+                foreach (var b in Running()) if (b) Send(b, "OnGUI");
+            }
+            Person.EndFrame();
             EndOfFrame();
         }
 

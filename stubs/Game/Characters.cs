@@ -331,7 +331,7 @@ public class Player : Humanoid
 
     private string m_playerName = string.Empty;
     private GameObject m_placementGhost;
-    private GameObject m_hovering;
+    internal GameObject m_hovering;
     private bool m_teleporting;
     private Skills m_skills;
 

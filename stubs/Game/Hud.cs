@@ -1,5 +1,6 @@
 // Stand-in for the game: its screens and input (hud, messages, chat, console, menus, popups, camera, localization,
-// input) and small helpers (Utils, Version). Messages shown to the player go to the console; no screen is open.
+// input) and small helpers (Utils, Version). Messages shown to the player go to the console and to a script's screen;
+// none of the game's own screens is open.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -25,6 +26,12 @@ public class Hud : MonoBehaviour
     public static bool InRadial() => false;
     public static bool IsPieceSelectionVisible() => false;
 
+    /// <summary>Each frame the crosshair and the hover name follow what the local player looks at.</summary>
+    public void Update()
+    {
+        if (Player.m_localPlayer) UpdateCrosshair(Player.m_localPlayer, 0f);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateCrosshair(Player player, float bowDrawPercentage) { }
 }
@@ -38,11 +45,19 @@ public class MessageHud : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake() => instance = this;
 
-    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool showNotification = false) =>
-        Debug.Log("[Message " + type + "] " + Localization.instance.Localize(text) + (amount > 0 ? " x" + amount : string.Empty));
+    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool showNotification = false)
+    {
+        string shown = Localization.instance.Localize(text) + (amount > 0 ? " x" + amount : string.Empty);
+        Debug.Log("[Message " + type + "] " + shown);
+        ALIVE.Stubs.Person.Hud(type + ": " + shown);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ShowBiomeFoundMsg(string text, bool playStinger) => Debug.Log("[Banner] " + Localization.instance.Localize(text));
+    public void ShowBiomeFoundMsg(string text, bool playStinger)
+    {
+        Debug.Log("[Banner] " + Localization.instance.Localize(text));
+        ALIVE.Stubs.Person.Hud("Banner: " + Localization.instance.Localize(text));
+    }
 }
 
 public class EnemyHud : MonoBehaviour
@@ -185,7 +200,9 @@ public class Localization
 
 public static class ZInput
 {
-    public static bool GetButtonDown(string name) => false;
+    /// <summary>A button added through the modding library is down when its bound key is.</summary>
+    public static bool GetButtonDown(string name) =>
+        Jotunn.Managers.InputManager.Instance.m_buttons.TryGetValue(name, out var button) && Input.GetKeyDown(button.Config?.Value ?? button.Key);
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
     public static bool GetMouseButtonDown(int button) => Input.GetMouseButtonDown(button);

@@ -1,8 +1,10 @@
 // Stand-in for the host: Unity's immediate-mode GUI (GUI, GUILayout, GUIStyle, GUISkin, Event ...), so the plug-ins'
-// OnGUI code runs in the host's frame loop. Nothing is drawn and no input arrives: buttons stay unpressed and
-// fields hand back the text they were given; windows call their window function as the engine does.
+// OnGUI code runs in the host's frame loop. Nothing is drawn: what each pass would draw goes to the person's record
+// (ALIVE.Stubs.Person), which presses the button or toggle a script clicks and fills the field it types into; other
+// buttons stay unpressed and fields hand back the text they were given. Windows call their window function at once.
 using System;
 using System.Collections.Generic;
+using ALIVE.Stubs;
 
 namespace UnityEngine
 {
@@ -220,7 +222,7 @@ namespace UnityEngine
         public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent content) => Window(id, clientRect, func, content, skin.window);
         public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent title, GUIStyle style)
         {
-            func?.Invoke(id);
+            Person.Window(title?.text ?? string.Empty, () => func?.Invoke(id));
             return clientRect;
         }
         public static Rect ModalWindow(int id, Rect clientRect, WindowFunction func, string text) => Window(id, clientRect, func, text);
@@ -231,33 +233,33 @@ namespace UnityEngine
         public static void BringWindowToFront(int windowID) { }
         public static void FocusWindow(int windowID) { }
 
-        public static void Box(Rect position, string text) { }
-        public static void Box(Rect position, string text, GUIStyle style) { }
-        public static void Box(Rect position, GUIContent content) { }
-        public static void Box(Rect position, GUIContent content, GUIStyle style) { }
+        public static void Box(Rect position, string text) => Person.Label(text);
+        public static void Box(Rect position, string text, GUIStyle style) => Person.Label(text);
+        public static void Box(Rect position, GUIContent content) => Person.Label(content?.text);
+        public static void Box(Rect position, GUIContent content, GUIStyle style) => Person.Label(content?.text);
         public static void Box(Rect position, Texture image) { }
         public static void Box(Rect position, Texture image, GUIStyle style) { }
-        public static bool Button(Rect position, string text) => false;
-        public static bool Button(Rect position, string text, GUIStyle style) => false;
-        public static bool Button(Rect position, GUIContent content) => false;
-        public static bool Button(Rect position, GUIContent content, GUIStyle style) => false;
-        public static bool Button(Rect position, Texture image) => false;
-        public static bool Button(Rect position, Texture image, GUIStyle style) => false;
-        public static void Label(Rect position, string text) { }
-        public static void Label(Rect position, string text, GUIStyle style) { }
-        public static void Label(Rect position, GUIContent content) { }
-        public static void Label(Rect position, GUIContent content, GUIStyle style) { }
+        public static bool Button(Rect position, string text) => Person.Button(text);
+        public static bool Button(Rect position, string text, GUIStyle style) => Person.Button(text);
+        public static bool Button(Rect position, GUIContent content) => Person.Button(content?.text);
+        public static bool Button(Rect position, GUIContent content, GUIStyle style) => Person.Button(content?.text);
+        public static bool Button(Rect position, Texture image) => Person.Button(image?.name);
+        public static bool Button(Rect position, Texture image, GUIStyle style) => Person.Button(image?.name);
+        public static void Label(Rect position, string text) => Person.Label(text);
+        public static void Label(Rect position, string text, GUIStyle style) => Person.Label(text);
+        public static void Label(Rect position, GUIContent content) => Person.Label(content?.text);
+        public static void Label(Rect position, GUIContent content, GUIStyle style) => Person.Label(content?.text);
         public static void Label(Rect position, Texture image) { }
         public static void Label(Rect position, Texture image, GUIStyle style) { }
-        public static string TextField(Rect position, string text) => Named(text);
-        public static string TextField(Rect position, string text, GUIStyle style) => Named(text);
-        public static string TextField(Rect position, string text, int maxLength) => Named(text);
-        public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => Named(text);
-        public static string TextArea(Rect position, string text) => Named(text);
-        public static string TextArea(Rect position, string text, GUIStyle style) => Named(text);
-        public static bool Toggle(Rect position, bool value, string text) => value;
-        public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => value;
-        public static bool Toggle(Rect position, bool value, GUIContent content, GUIStyle style) => value;
+        public static string TextField(Rect position, string text) => Field(text);
+        public static string TextField(Rect position, string text, GUIStyle style) => Field(text);
+        public static string TextField(Rect position, string text, int maxLength) => Field(text);
+        public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => Field(text);
+        public static string TextArea(Rect position, string text) => Field(text);
+        public static string TextArea(Rect position, string text, GUIStyle style) => Field(text);
+        public static bool Toggle(Rect position, bool value, string text) => Person.Toggle(value, text);
+        public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => Person.Toggle(value, text);
+        public static bool Toggle(Rect position, bool value, GUIContent content, GUIStyle style) => Person.Toggle(value, content?.text);
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) => value;
         public static void DrawTexture(Rect position, Texture image) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
@@ -273,10 +275,11 @@ namespace UnityEngine
         public static void EndScrollView(bool handleScrollWheel) { }
 
         // The name given by SetNextControlName goes to the next text control; focus is a name.
-        private static string Named(string text)
+        internal static string Field(string text)
         {
+            string name = _nextName;
             _nextName = string.Empty;
-            return text;
+            return Person.Field(name, text);
         }
 
         private static string _focused = string.Empty;
@@ -311,34 +314,34 @@ namespace UnityEngine
         public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar, GUIStyle background, params GUILayoutOption[] options) => scrollPosition;
         public static void EndScrollView() { }
 
-        public static bool Button(string text, params GUILayoutOption[] options) => false;
-        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => false;
-        public static bool Button(GUIContent content, params GUILayoutOption[] options) => false;
-        public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => false;
-        public static bool Button(Texture image, params GUILayoutOption[] options) => false;
-        public static bool Button(Texture image, GUIStyle style, params GUILayoutOption[] options) => false;
-        public static void Label(string text, params GUILayoutOption[] options) { }
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
-        public static void Label(GUIContent content, params GUILayoutOption[] options) { }
-        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) { }
+        public static bool Button(string text, params GUILayoutOption[] options) => Person.Button(text);
+        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => Person.Button(text);
+        public static bool Button(GUIContent content, params GUILayoutOption[] options) => Person.Button(content?.text);
+        public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => Person.Button(content?.text);
+        public static bool Button(Texture image, params GUILayoutOption[] options) => Person.Button(image?.name);
+        public static bool Button(Texture image, GUIStyle style, params GUILayoutOption[] options) => Person.Button(image?.name);
+        public static void Label(string text, params GUILayoutOption[] options) => Person.Label(text);
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => Person.Label(text);
+        public static void Label(GUIContent content, params GUILayoutOption[] options) => Person.Label(content?.text);
+        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => Person.Label(content?.text);
         public static void Label(Texture image, params GUILayoutOption[] options) { }
         public static void Label(Texture image, GUIStyle style, params GUILayoutOption[] options) { }
-        public static void Box(string text, params GUILayoutOption[] options) { }
-        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) { }
+        public static void Box(string text, params GUILayoutOption[] options) => Person.Label(text);
+        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => Person.Label(text);
         public static void Box(Texture image, params GUILayoutOption[] options) { }
         public static void Box(Texture image, GUIStyle style, params GUILayoutOption[] options) { }
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => value;
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => value;
-        public static bool Toggle(bool value, GUIContent content, params GUILayoutOption[] options) => value;
-        public static bool Toggle(bool value, GUIContent content, GUIStyle style, params GUILayoutOption[] options) => value;
-        public static string TextField(string text, params GUILayoutOption[] options) => text;
-        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => text;
-        public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => text;
-        public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) => text;
-        public static string TextArea(string text, params GUILayoutOption[] options) => text;
-        public static string TextArea(string text, GUIStyle style, params GUILayoutOption[] options) => text;
-        public static string TextArea(string text, int maxLength, params GUILayoutOption[] options) => text;
-        public static string TextArea(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) => text;
+        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => Person.Toggle(value, text);
+        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => Person.Toggle(value, text);
+        public static bool Toggle(bool value, GUIContent content, params GUILayoutOption[] options) => Person.Toggle(value, content?.text);
+        public static bool Toggle(bool value, GUIContent content, GUIStyle style, params GUILayoutOption[] options) => Person.Toggle(value, content?.text);
+        public static string TextField(string text, params GUILayoutOption[] options) => GUI.Field(text);
+        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Field(text);
+        public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => GUI.Field(text);
+        public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) => GUI.Field(text);
+        public static string TextArea(string text, params GUILayoutOption[] options) => GUI.Field(text);
+        public static string TextArea(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Field(text);
+        public static string TextArea(string text, int maxLength, params GUILayoutOption[] options) => GUI.Field(text);
+        public static string TextArea(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) => GUI.Field(text);
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => value;
         public static float HorizontalSlider(float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb, params GUILayoutOption[] options) => value;
         public static void Space(float pixels) { }

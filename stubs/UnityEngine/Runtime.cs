@@ -77,8 +77,9 @@ namespace UnityEngine
     {
         public static Vector3 mousePosition => Vector3.zero;
         public static Vector2 mouseScrollDelta => Vector2.zero;
-        public static bool GetKey(KeyCode key) => false;
-        public static bool GetKeyDown(KeyCode key) => false;
+        // A script's key goes down and comes up within one frame.
+        public static bool GetKey(KeyCode key) => Person.KeyDown(key);
+        public static bool GetKeyDown(KeyCode key) => Person.KeyDown(key);
         public static bool GetMouseButton(int button) => false;
         public static bool GetMouseButtonDown(int button) => false;
     }
