@@ -192,6 +192,7 @@ public class ZNet : MonoBehaviour
     {
         if (peer == null) return;
         Debug.Log("Kicking " + peer.m_playerName);
+        peer.m_rpc.Invoke("Kicked");
         Disconnect(peer);
     }
 
@@ -207,6 +208,7 @@ public class ZNet : MonoBehaviour
     internal void AddPeer(ZNetPeer peer)
     {
         m_peers.Add(peer);
+        if (peer.m_server) peer.m_rpc.Register("Kicked", (rpc, pkg) => ALIVE.Stubs.GameWorld.Kicked());
         ZRoutedRpc.instance?.AddPeer(peer);
     }
 
@@ -217,7 +219,11 @@ public class ZNet : MonoBehaviour
         m_netTime += Time.deltaTime;
         m_network?.Pump(this);
         foreach (var peer in m_peers.ToList())
-            if (!peer.m_rpc.Update(Time.deltaTime)) Disconnect(peer);
+            if (!peer.m_rpc.Update(Time.deltaTime))
+            {
+                Disconnect(peer);
+                if (peer.m_server) ALIVE.Stubs.GameWorld.Lost();
+            }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

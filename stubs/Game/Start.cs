@@ -12,7 +12,9 @@ namespace ALIVE.Stubs
     {
         private static GameObject _prefabRoot;
         private static Action _join;
+        private static Action _joinAgain;
         private static bool _saidWaiting;
+        private static bool _kicked;
 
         /// <summary>A dedicated server for the named world, listening on the loopback port (0: any free port).</summary>
         public static int StartServer(int port, string worldName)
@@ -49,7 +51,7 @@ namespace ALIVE.Stubs
             player.SetPlayerName(characterName);
             player.name = "Player";
             Player.m_localPlayer = player;
-            _join = () =>
+            _join = _joinAgain = () =>
             {
                 net.m_network = Network.Connect(address, uid, platformId, characterName, player.GetZDOID(), player.transform.position, out net.m_netTime);
                 Debug.Log("Joined " + address + " as " + platformId + " (" + characterName + ", peer " + uid + ")");
@@ -77,6 +79,18 @@ namespace ALIVE.Stubs
                 return false;
             }
         }
+
+        /// <summary>The server's connection dropped: unless the server kicked this game, the player joins again once the
+        /// server is back, as a person would from the game's menu.</summary>
+        internal static void Lost()
+        {
+            Debug.Log(_kicked ? "Kicked by the server." : "The connection to the server was lost; joining again once it is back.");
+            if (_kicked) return;
+            _join = _joinAgain;
+            _saidWaiting = false;
+        }
+
+        internal static void Kicked() => _kicked = true;
 
         private static long NewUid()
         {

@@ -20,12 +20,14 @@ internal static class Program
         ["server"] = "ALIVE.Server.Plugin.dll",
         ["player"] = "ALIVE.Client.Player.dll",
         ["admin"] = "ALIVE.Client.Admin.dll",
+        // A game with no plug-in at all.
+        ["vanilla"] = string.Empty,
     };
 
     internal static int Main(string[] args)
     {
         if (args.Length == 0 || !PluginFiles.TryGetValue(args[0], out var file))
-            return Usage("say server, player or admin first");
+            return Usage("say server, player, admin or vanilla first");
         string role = args[0];
         var options = new Dictionary<string, string>(StringComparer.Ordinal);
         for (int i = 1; i < args.Length; i++)
@@ -43,7 +45,7 @@ internal static class Program
         Paths.SetRoot(root);
         string pluginFolder = Path.GetFullPath(options.GetValueOrDefault("plugins", Paths.PluginPath));
         string pluginPath = Path.Combine(pluginFolder, file);
-        if (!File.Exists(pluginPath))
+        if (file.Length > 0 && !File.Exists(pluginPath))
         {
             System.Console.Error.WriteLine("No " + file + " in " + pluginFolder + ": build the plug-in into it (see stubs/README.md) or give --plugins.");
             return 2;
@@ -59,8 +61,8 @@ internal static class Program
 
         // The modding library is the stand-in's own, so it counts as loaded.
         Chainloader.Provide(Jotunn.Main.ModGuid, Jotunn.Main.ModName, Jotunn.Main.Version, typeof(Jotunn.Main));
-        var plugins = Load(pluginPath);
-        if (plugins.Count == 0)
+        var plugins = file.Length > 0 ? Load(pluginPath) : null;
+        if (plugins?.Count == 0)
         {
             System.Console.Error.WriteLine("No plug-in in " + pluginPath + " could be loaded.");
             return 3;
@@ -149,7 +151,7 @@ internal static class Program
     private static int Usage(string why)
     {
         System.Console.Error.WriteLine(why);
-        System.Console.Error.WriteLine("usage: ALIVE.Host server|player|admin --root DIR [--port N] [--connect 127.0.0.1:N] [--id PLATFORMID] [--name CHARACTER] [--frames N] [--plugins DIR] [--world NAME] [--script FILE]");
+        System.Console.Error.WriteLine("usage: ALIVE.Host server|player|admin|vanilla --root DIR [--port N] [--connect 127.0.0.1:N] [--id PLATFORMID] [--name CHARACTER] [--frames N] [--plugins DIR] [--world NAME] [--script FILE]");
         return 1;
     }
 }
