@@ -208,7 +208,6 @@ public class ZNet : MonoBehaviour
     internal void AddPeer(ZNetPeer peer)
     {
         m_peers.Add(peer);
-        if (peer.m_server) peer.m_rpc.Register("Kicked", (rpc, pkg) => ALIVE.Stubs.GameWorld.Kicked());
         ZRoutedRpc.instance?.AddPeer(peer);
     }
 
@@ -538,6 +537,7 @@ namespace ALIVE.Stubs
             var welcome = socket.ReadOne() ?? throw new IOException("The server closed the connection.");
             if (welcome.ReadString() != "welcome") throw new IOException("The server did not welcome this client.");
             var peer = new ZNetPeer(socket, true) { m_uid = welcome.ReadLong(), m_playerName = "server" };
+            peer.m_rpc.Register("Kicked", (rpc, pkg) => GameWorld.Kicked());
             serverTime = welcome.ReadDouble();
             socket.StartReading();
             var network = new Network();
