@@ -117,7 +117,6 @@ namespace ALIVE.Stubs
             {
                 text = _typeText;
                 _done = true;
-                GUI.changed = true;
                 if (name.Length > 0) GUI.FocusControl(name);
             }
             _labelSeen = false;
@@ -130,7 +129,6 @@ namespace ALIVE.Stubs
             var e = Event.current;
             if (_click == null || _done || !GUI.enabled || e == null || e.type != EventType.MouseUp || !Contains(text, _click)) return false;
             _done = true;
-            GUI.changed = true;
             e.Use();
             return true;
         }
