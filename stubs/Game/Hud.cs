@@ -32,8 +32,14 @@ public class Hud : MonoBehaviour
         if (Player.m_localPlayer) UpdateCrosshair(Player.m_localPlayer, 0f);
     }
 
+    /// <summary>The hover name shows what the player looks at, as its Hoverable tells it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateCrosshair(Player player, float bowDrawPercentage) { }
+    public void UpdateCrosshair(Player player, float bowDrawPercentage)
+    {
+        var hover = player.GetHoverObject();
+        var hoverable = hover == null ? null : hover.GetComponentInParent<Hoverable>();
+        m_hoverName.text = hoverable == null ? string.Empty : Localization.instance.Localize(hoverable.GetHoverText());
+    }
 }
 
 public class MessageHud : MonoBehaviour
