@@ -167,6 +167,12 @@ public class Character : MonoBehaviour
         m_baseAI = GetComponent<BaseAI>();
         if (m_nview != null && m_nview.GetZDO() != null && m_nview.GetZDO().GetFloat(ZDOVars.s_maxHealth, -1f) < 0f)
             m_nview.GetZDO().Set(ZDOVars.s_maxHealth, m_health);
+        m_nview?.Register("RPC_Damage", (sender, pkg) =>
+        {
+            var hit = new HitData();
+            hit.Deserialize(ref pkg);
+            RPC_Damage(sender, hit);
+        });
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -195,6 +201,12 @@ public class Character : MonoBehaviour
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
         if (IsPlayer() && this == Player.m_localPlayer) MessageHud.instance?.ShowMessage(type, msg, amount, icon);
+    }
+
+    /// <summary>A blow: sent to the character's owner, wherever it is.</summary>
+    public void Damage(HitData hit)
+    {
+        if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RPC_Damage", hit);
     }
 
     /// <summary>A blow arrives: the owner applies it.</summary>
@@ -294,6 +306,7 @@ public class Humanoid : Character
     }
 
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && item.m_equipped;
+    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool StartAttack(Character target, bool secondaryAttack) => m_rightItem != null;

@@ -84,7 +84,13 @@ public class ItemDrop : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null) m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject));
-        if (m_nview != null && m_nview.GetZDO() != null) SaveToZDO(m_itemData, m_nview.GetZDO());
+        // Its own data, not its prefab's; an item that already is (made elsewhere) reads its object.
+        m_itemData = m_itemData.Clone();
+        if (m_nview != null && m_nview.GetZDO() != null)
+        {
+            if (m_nview.GetZDO().GetInt(ZDOVars.s_stack, 0) > 0) LoadFromZDO(m_itemData, m_nview.GetZDO());
+            else SaveToZDO(m_itemData, m_nview.GetZDO());
+        }
     }
 
     public ZNetView GetNView() => m_nview;
@@ -349,7 +355,11 @@ public class Pickable : MonoBehaviour
     public DropTable m_extraDrops = new DropTable();
     private ZNetView m_nview;
 
-    public void Awake() => m_nview = GetComponent<ZNetView>();
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_nview?.Register("RPC_Pick", (sender, pkg) => RPC_Pick(sender, pkg.ReadInt()));
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Pick(long sender, int bonus)

@@ -138,7 +138,7 @@ public class World
     public long m_uid;
 }
 
-public class ZNet : MonoBehaviour
+public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     private static long _uid;
@@ -200,6 +200,7 @@ public class ZNet : MonoBehaviour
         if (!m_peers.Contains(peer)) return;
         ZRoutedRpc.instance?.RemovePeer(peer);
         m_peers.Remove(peer);
+        LeaveWorld(peer);
         peer.m_socket.Close();
         peer.Dispose();
     }
@@ -207,6 +208,7 @@ public class ZNet : MonoBehaviour
     internal void AddPeer(ZNetPeer peer)
     {
         m_peers.Add(peer);
+        JoinWorld(peer);
         ZRoutedRpc.instance?.AddPeer(peer);
     }
 
@@ -218,6 +220,7 @@ public class ZNet : MonoBehaviour
         m_network?.Pump(this);
         foreach (var peer in m_peers.ToList())
             if (!peer.m_rpc.Update(Time.deltaTime)) Disconnect(peer);
+        SyncWorld();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -554,6 +557,8 @@ namespace ALIVE.Stubs
                         zdo.SetOwner(peer.m_uid);
                         zdo.Persistent = true;
                         zdo.Set("playerName", peer.m_playerName);
+                        // Until the game's own object for it arrives, which is newer.
+                        zdo.DataRevision = 0;
                     }
                     var welcome = new ZPackage();
                     welcome.Write("welcome");

@@ -35,7 +35,16 @@ public class WearNTear : MonoBehaviour
     public HitData.DamageModifiers m_damages;
     private ZNetView m_nview;
 
-    public void Awake() => m_nview = GetComponent<ZNetView>();
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_nview?.Register("RPC_Damage", (sender, pkg) =>
+        {
+            var hit = new HitData();
+            hit.Deserialize(ref pkg);
+            RPC_Damage(sender, hit);
+        });
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit)

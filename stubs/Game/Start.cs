@@ -90,6 +90,7 @@ namespace ALIVE.Stubs
         private static GameObject MakeGame()
         {
             new ZDOMan();
+            WorldSteps.Add();
             var main = new GameObject("_GameMain");
             foreach (var part in new[] { typeof(Game), typeof(ObjectDB), typeof(EnvMan), typeof(ZoneSystem), typeof(RandEventSystem), typeof(Pathfinding) })
                 main.AddComponent(part);
@@ -113,7 +114,7 @@ namespace ALIVE.Stubs
             if (client) Jotunn.Managers.GUIManager.CustomGUIAvailable();
         }
 
-        // The prefabs the plug-ins clone from: a player, a chest, a sign, a tool and coins. They sit under an
+        // The prefabs the plug-ins clone from: a player, a chest, a sign, a tool, coins, a club, meat and a boar. They sit under an
         // inactive root, so they never wake; their copies do.
         private static void BasePrefabs()
         {
@@ -163,8 +164,34 @@ namespace ALIVE.Stubs
             coin.m_shared.m_weight = 0.01f;
             coin.m_dropPrefab = coins;
 
+            var club = Prefab("Club", typeof(ZNetView), typeof(Rigidbody), typeof(ItemDrop));
+            var weapon = club.GetComponent<ItemDrop>().m_itemData;
+            weapon.m_shared.m_name = "$item_club";
+            weapon.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+            weapon.m_shared.m_skillType = Skills.SkillType.Clubs;
+            weapon.m_shared.m_damages.m_blunt = 6f;
+            weapon.m_shared.m_useDurability = true;
+            weapon.m_dropPrefab = club;
+
+            var meat = Prefab("RawMeat", typeof(ZNetView), typeof(Rigidbody), typeof(ItemDrop));
+            var raw = meat.GetComponent<ItemDrop>().m_itemData;
+            raw.m_shared.m_name = "$item_meat_raw";
+            raw.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Material;
+            raw.m_shared.m_maxStackSize = 50;
+            raw.m_dropPrefab = meat;
+
+            // A creature of the wilds, for the content's hunts: it drops meat.
+            var boar = Prefab("Boar", typeof(ZNetView), typeof(Rigidbody), typeof(CapsuleCollider), typeof(Character), typeof(MonsterAI), typeof(CharacterDrop));
+            boar.GetComponent<Character>().m_name = "$enemy_boar";
+            boar.GetComponent<Character>().m_faction = Character.Faction.AnimalsVeg;
+            boar.GetComponent<Character>().m_health = 10f;
+            boar.GetComponent<ZNetView>().m_persistent = true;
+            boar.GetComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = meat });
+
             ObjectDB.instance.m_items.Add(hammer);
             ObjectDB.instance.m_items.Add(coins);
+            ObjectDB.instance.m_items.Add(club);
+            ObjectDB.instance.m_items.Add(meat);
         }
 
         private static GameObject Prefab(string name, params Type[] components)

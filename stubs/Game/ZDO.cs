@@ -1,12 +1,12 @@
 // Stand-in for the game: its saved objects (ZDO), their manager, the views that tie them to GameObjects
-// (ZNetView) and the scene of prefabs (ZNetScene). Each process keeps its own objects; they are not synced.
+// (ZNetView) and the scene of prefabs (ZNetScene). Sync.cs shares the objects between the server and its games.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class ZDO
+public partial class ZDO
 {
     public enum ObjectType : sbyte { Default, Prioritized, Solid, Terrain }
 
@@ -132,7 +132,7 @@ public static class ZDOVars
     public static readonly int s_picked = "picked".GetStableHashCode();
 }
 
-public class ZDOMan
+public partial class ZDOMan
 {
     public static ZDOMan instance;
 
@@ -178,6 +178,7 @@ public class ZDOMan
     public void DestroyZDO(ZDO zdo)
     {
         if (zdo == null || !m_objectsByID.Remove(zdo.m_uid)) return;
+        Forget(zdo);
         m_onZDODestroyed?.Invoke(zdo);
     }
 
@@ -205,7 +206,7 @@ public class ZDOMan
     }
 }
 
-public class ZNetView : MonoBehaviour
+public partial class ZNetView : MonoBehaviour
 {
     public static bool m_forceDisableInit;
 
@@ -219,6 +220,14 @@ public class ZNetView : MonoBehaviour
     public void Awake()
     {
         if (m_forceDisableInit || ZDOMan.instance == null) return;
+        if (s_initZDO != null)
+        {
+            // Made for an object that already is (ZNetScene.CreateObjects): bound to it, as it is.
+            m_zdo = s_initZDO;
+            s_initZDO = null;
+            ZNetScene.instance?.AddInstance(m_zdo, this);
+            return;
+        }
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
         m_zdo.Persistent = m_persistent;
         m_zdo.Distant = m_distant;
@@ -261,7 +270,7 @@ public class ZNetView : MonoBehaviour
     }
 }
 
-public class ZNetScene : MonoBehaviour
+public partial class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
 

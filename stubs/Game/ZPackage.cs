@@ -130,6 +130,9 @@ public class ZPackage
     public string ReadString() => m_reader.ReadString();
     public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
     public Vector2i ReadVector2i() => new Vector2i(m_reader.ReadInt32(), m_reader.ReadInt32());
+    public ushort ReadUShort() => m_reader.ReadUInt16();
+    public Quaternion ReadQuaternion() => new Quaternion(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
+    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
 
     public ZPackage ReadPackage()
     {
