@@ -212,7 +212,7 @@ public partial class ZNet : MonoBehaviour
         ZRoutedRpc.instance?.AddPeer(peer);
     }
 
-    /// <summary>Each frame: new connections join, every peer's calls are handled, lost ones leave, the clock moves on.</summary>
+    /// <summary>Each frame: new connections join, every peer's calls are handled, lost ones leave, the clock moves on, the world is shared.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {

@@ -90,7 +90,6 @@ namespace ALIVE.Stubs
         private static GameObject MakeGame()
         {
             new ZDOMan();
-            WorldSteps.Add();
             var main = new GameObject("_GameMain");
             foreach (var part in new[] { typeof(Game), typeof(ObjectDB), typeof(EnvMan), typeof(ZoneSystem), typeof(RandEventSystem), typeof(Pathfinding) })
                 main.AddComponent(part);

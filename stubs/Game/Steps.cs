@@ -3,14 +3,15 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 namespace ALIVE.Stubs
 {
     public static class WorldSteps
     {
-        /// <summary>From the game's start.</summary>
-        public static void Add()
+        [ModuleInitializer]
+        internal static void Add()
         {
             Script.Steps["hit"] = Hit;
             Script.Steps["pickup"] = Pickup;
@@ -33,6 +34,7 @@ namespace ALIVE.Stubs
                 run.Why = "there is no " + name + " near the player";
                 return struck > 0;
             }
+            if (!InReach(player, target, name, run)) return false;
             var weapon = player.GetCurrentWeapon();
             var character = target as Character;
             if (!player.StartAttack(character, false) || weapon == null)
@@ -58,6 +60,20 @@ namespace ALIVE.Stubs
             return struck >= times;
         }
 
+        // Within a person's reach along the ground (the player then faces it), else the step waits.
+        private static bool InReach(Player player, Component target, string name, StepRun run)
+        {
+            var to = target.transform.position - player.transform.position;
+            to.y = 0f;
+            if (to.magnitude > Person.Reach)
+            {
+                run.Why = "the nearest " + name + " is " + to.magnitude.ToString("0", CultureInfo.InvariantCulture) + " m away";
+                return false;
+            }
+            if (to.sqrMagnitude > 0f) player.transform.rotation = Quaternion.LookRotation(to);
+            return true;
+        }
+
         private static Character Alive(Character c) => c != null && !c.IsDead() ? c : null;
 
         // pickup NAME: the nearest item NAME into the inventory, or the nearest pickable NAME picked.
@@ -65,6 +81,7 @@ namespace ALIVE.Stubs
         {
             var player = Me();
             var item = Script.Nearest<ItemDrop>(text);
+            if (item != null && !InReach(player, item, text, run)) return false;
             if (item != null)
             {
                 string what = item.m_itemData.m_stack + " " + Utils.GetPrefabName(item.gameObject) + " " + item.GetNView()?.GetZDO()?.m_uid;

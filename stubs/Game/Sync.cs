@@ -218,6 +218,7 @@ public partial class ZNetScene
             if (!zdo.Valid)
             {
                 m_instances.Remove(zdo);
+                Debug.Log("ZNetScene: " + Utils.GetPrefabName(view.gameObject) + " for object " + zdo.m_uid + " is gone with its object");
                 Object.Destroy(view.gameObject);
                 continue;
             }
@@ -284,7 +285,16 @@ public partial class ZNet
     private void JoinWorld(ZNetPeer peer)
     {
         ZDOMan.instance?.AddPeer(peer);
-        if (!m_isServer) peer.m_rpc.Register("NetTime", (rpc, pkg) => m_netTime = pkg.ReadDouble());
+        if (!m_isServer) peer.m_rpc.Register("NetTime", (rpc, pkg) => RPC_NetTime(pkg.ReadDouble()));
+    }
+
+    private void RPC_NetTime(double time)
+    {
+        // A jump (the server's clock set) is said; the steady ticks are not.
+        if (System.Math.Abs(time - m_netTime) > 5.0)
+            Debug.Log("ZNet: the server's clock is at " + time.ToString("0", System.Globalization.CultureInfo.InvariantCulture) + " s"
+                + (EnvMan.instance != null ? " (day " + (long)(time / EnvMan.instance.m_dayLengthSec) + ")" : string.Empty));
+        m_netTime = time;
     }
 
     private void LeaveWorld(ZNetPeer peer) => ZDOMan.instance?.RemovePeer(peer, m_isServer);
