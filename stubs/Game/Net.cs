@@ -192,6 +192,7 @@ public partial class ZNet : MonoBehaviour
     {
         if (peer == null) return;
         Debug.Log("Kicking " + peer.m_playerName);
+        peer.m_rpc.Invoke("Kicked");
         Disconnect(peer);
     }
 
@@ -219,7 +220,11 @@ public partial class ZNet : MonoBehaviour
         m_netTime += Time.deltaTime;
         m_network?.Pump(this);
         foreach (var peer in m_peers.ToList())
-            if (!peer.m_rpc.Update(Time.deltaTime)) Disconnect(peer);
+            if (!peer.m_rpc.Update(Time.deltaTime))
+            {
+                Disconnect(peer);
+                if (peer.m_server) ALIVE.Stubs.GameWorld.Lost();
+            }
         SyncWorld();
     }
 
@@ -535,6 +540,7 @@ namespace ALIVE.Stubs
             var welcome = socket.ReadOne() ?? throw new IOException("The server closed the connection.");
             if (welcome.ReadString() != "welcome") throw new IOException("The server did not welcome this client.");
             var peer = new ZNetPeer(socket, true) { m_uid = welcome.ReadLong(), m_playerName = "server" };
+            peer.m_rpc.Register("Kicked", (rpc, pkg) => GameWorld.Kicked());
             serverTime = welcome.ReadDouble();
             socket.StartReading();
             var network = new Network();
