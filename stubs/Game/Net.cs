@@ -138,7 +138,7 @@ public class World
     public long m_uid;
 }
 
-public class ZNet : MonoBehaviour
+public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     private static long _uid;
@@ -201,6 +201,7 @@ public class ZNet : MonoBehaviour
         if (!m_peers.Contains(peer)) return;
         ZRoutedRpc.instance?.RemovePeer(peer);
         m_peers.Remove(peer);
+        LeaveWorld(peer);
         peer.m_socket.Close();
         peer.Dispose();
     }
@@ -208,10 +209,11 @@ public class ZNet : MonoBehaviour
     internal void AddPeer(ZNetPeer peer)
     {
         m_peers.Add(peer);
+        JoinWorld(peer);
         ZRoutedRpc.instance?.AddPeer(peer);
     }
 
-    /// <summary>Each frame: new connections join, every peer's calls are handled, lost ones leave, the clock moves on.</summary>
+    /// <summary>Each frame: new connections join, every peer's calls are handled, lost ones leave, the clock moves on, the world is shared.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
@@ -223,6 +225,7 @@ public class ZNet : MonoBehaviour
                 Disconnect(peer);
                 if (peer.m_server) ALIVE.Stubs.GameWorld.Lost();
             }
+        SyncWorld();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -560,6 +563,8 @@ namespace ALIVE.Stubs
                         zdo.SetOwner(peer.m_uid);
                         zdo.Persistent = true;
                         zdo.Set("playerName", peer.m_playerName);
+                        // Until the game's own object for it arrives, which is newer.
+                        zdo.DataRevision = 0;
                     }
                     var welcome = new ZPackage();
                     welcome.Write("welcome");
