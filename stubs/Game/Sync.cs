@@ -94,7 +94,6 @@ public partial class ZDOMan
     // What each peer is known to hold of each object (its data and owner revisions), and the destroys it is owed.
     private readonly Dictionary<long, Dictionary<ZDOID, (uint, ushort)>> m_peerHas = new Dictionary<long, Dictionary<ZDOID, (uint, ushort)>>();
     private readonly Dictionary<long, List<ZDOID>> m_peerDestroys = new Dictionary<long, List<ZDOID>>();
-    private readonly HashSet<ZDOID> m_deadZDOs = new HashSet<ZDOID>();
 
     internal IEnumerable<ZDO> Objects() => m_objectsByID.Values.ToList();
 
@@ -108,12 +107,17 @@ public partial class ZDOMan
     }
 
     /// <summary>A peer leaves. On the server its character leaves the world with it, and the server takes over the
-    /// other objects it ran.</summary>
+    /// other objects it ran. A game that loses its server leaves its world, all but its player.</summary>
     internal void RemovePeer(ZNetPeer peer, bool server)
     {
         m_peerHas.Remove(peer.m_uid);
         m_peerDestroys.Remove(peer.m_uid);
-        if (!server) return;
+        if (!server)
+        {
+            var me = Player.m_localPlayer ? Player.m_localPlayer.GetZDOID() : ZDOID.None;
+            foreach (var zdo in Objects().Where(z => z.m_uid != me)) DestroyZDO(zdo);
+            return;
+        }
         foreach (var zdo in Objects().Where(z => z.GetOwner() == peer.m_uid))
         {
             if (zdo.m_uid == peer.m_characterID) DestroyZDO(zdo);
@@ -121,10 +125,10 @@ public partial class ZDOMan
         }
     }
 
-    // From DestroyZDO: every peer that holds the object is told.
+    // From DestroyZDO: every peer that holds the object is told, the one that told this process too: should its data
+    // have been on the way here meanwhile, the copy made of it goes as well.
     private void Forget(ZDO zdo)
     {
-        m_deadZDOs.Add(zdo.m_uid);
         foreach (var peer in m_peerHas)
             if (peer.Value.Remove(zdo.m_uid)) m_peerDestroys[peer.Key].Add(zdo.m_uid);
     }
@@ -173,10 +177,8 @@ public partial class ZDOMan
             var id = pkg.ReadZDOID();
             var zdo = GetZDO(id);
             bool isNew = zdo == null;
-            // One destroyed here stays destroyed, though its data was on the way.
             if (isNew) zdo = new ZDO { m_uid = id };
             zdo.Read(pkg, isNew, out uint dataRevision, out ushort ownerRevision);
-            if (isNew && m_deadZDOs.Contains(id)) continue;
             if (isNew) m_objectsByID[id] = zdo;
             if (has != null) has[id] = (dataRevision, ownerRevision);
         }
@@ -185,12 +187,7 @@ public partial class ZDOMan
     private void RPC_DestroyZDO(ZNetPeer peer, ZPackage pkg)
     {
         int count = pkg.ReadInt();
-        for (int i = 0; i < count; i++)
-        {
-            var id = pkg.ReadZDOID();
-            if (m_peerHas.TryGetValue(peer.m_uid, out var has)) has.Remove(id);
-            DestroyZDO(GetZDO(id));
-        }
+        for (int i = 0; i < count; i++) DestroyZDO(GetZDO(pkg.ReadZDOID()));
     }
 }
 
