@@ -542,6 +542,11 @@ namespace ALIVE.Stubs
             var peer = new ZNetPeer(socket, true) { m_uid = welcome.ReadLong(), m_playerName = "server" };
             peer.m_rpc.Register("Kicked", (rpc, pkg) => GameWorld.Kicked());
             serverTime = welcome.ReadDouble();
+            // The server's world, so the game's ground is the server's.
+            var world = new World { m_name = welcome.ReadString(), m_seed = welcome.ReadInt() };
+            world.m_seedName = world.m_name;
+            ZNet.SetIdentity(uid, world);
+            new WorldGenerator(world);
             socket.StartReading();
             var network = new Network();
             network._joining.Enqueue(peer);
@@ -570,6 +575,8 @@ namespace ALIVE.Stubs
                     welcome.Write("welcome");
                     welcome.Write(ZNet.GetUID());
                     welcome.Write(net.GetTimeSeconds());
+                    welcome.Write(ZNet.World.m_name);
+                    welcome.Write(ZNet.World.m_seed);
                     peer.m_socket.Send(welcome);
                     ((LoopbackSocket)peer.m_socket).StartReading();
                     Debug.Log("Got connection from " + peer.m_socket.GetHostName() + " (" + peer.m_playerName + ", peer " + peer.m_uid + ")");

@@ -54,6 +54,11 @@ namespace ALIVE.Stubs
             _join = _joinAgain = () =>
             {
                 net.m_network = Network.Connect(address, uid, platformId, characterName, player.GetZDOID(), player.transform.position, out net.m_netTime);
+                // The character stands on the ground of the server's world, as at the game's spawn point.
+                var at = player.transform.position;
+                at.y = Mathf.Max(at.y, ZoneSystem.instance.GetGroundHeight(at));
+                player.transform.position = at;
+                player.GetNView()?.GetZDO()?.SetPosition(at);
                 Debug.Log("Joined " + address + " as " + platformId + " (" + characterName + ", peer " + uid + ")");
             };
             TryJoin();
