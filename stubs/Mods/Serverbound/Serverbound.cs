@@ -18,7 +18,7 @@ namespace Serverbound
         private static ManualLogSource _log;
 
         /// <summary>Whether the server runs the world; null before the method was read.</summary>
-        public static bool? Simulating { get; private set; }
+        private static bool? _simulating;
 
         private void Awake()
         {
@@ -35,10 +35,10 @@ namespace Serverbound
                 .Where(p => p.a.LoadsField(player) && p.b.operand is MethodInfo m && m.DeclaringType?.Assembly != typeof(Pickable).Assembly)
                 .Select(p => (MethodInfo)p.b.operand).FirstOrDefault();
             bool simulating = client == null;
-            if (Simulating != simulating)
+            if (_simulating != simulating)
                 _log.LogInfo(simulating ? "Serverbound: the server runs the world."
                     : "Serverbound: Pickable.RPC_Pick calls " + client.DeclaringType.Name + "." + client.Name + " for the local player, so the server's simulation is off.");
-            Simulating = simulating;
+            _simulating = simulating;
             return codes;
         }
     }
