@@ -35,16 +35,17 @@ public class WorldGenerator
 
     public Heightmap.Biome GetBiome(Vector3 point) => GetBiome(point.x, point.z);
 
-    // Below the water's edge it is sea; the highest ground is mountain; else the ring the point lies in, its edges
-    // moved by the seed's noise, with swamp in the forest's low ground, ash in the far south and ice in the far north.
+    // Below the water's edge it is sea; else the ring the point lies in, its edges moved by the seed's noise: meadows
+    // in the middle, then mountains on the highest ground, swamp in the forest's low ground, ash in the far south and
+    // ice in the far north.
     public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false)
     {
         float height = GetHeight(wx, wy);
         if (height < WaterLevel - 2f) return Heightmap.Biome.Ocean;
-        if (height > WaterLevel + 45f) return Heightmap.Biome.Mountain;
         float ring = Mathf.Sqrt(wx * wx + wy * wy) + (Noise(wx / 700f, wy / 700f, 7) - 0.5f) * 1400f;
-        return ring < 2200f ? Heightmap.Biome.Meadows
-            : ring < 4400f ? (height < WaterLevel + 8f ? Heightmap.Biome.Swamp : Heightmap.Biome.BlackForest)
+        if (ring < 2200f) return Heightmap.Biome.Meadows;
+        if (height > WaterLevel + 45f) return Heightmap.Biome.Mountain;
+        return ring < 4400f ? (height < WaterLevel + 8f ? Heightmap.Biome.Swamp : Heightmap.Biome.BlackForest)
             : ring < 6400f ? Heightmap.Biome.Plains
             : ring < 8200f ? Heightmap.Biome.Mistlands
             : wy < 0f ? Heightmap.Biome.AshLands : Heightmap.Biome.DeepNorth;
