@@ -138,7 +138,7 @@ public class World
     public long m_uid;
 }
 
-public class ZNet : MonoBehaviour
+public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     private static long _uid;
@@ -192,6 +192,7 @@ public class ZNet : MonoBehaviour
     {
         if (peer == null) return;
         Debug.Log("Kicking " + peer.m_playerName);
+        peer.m_rpc.Invoke("Kicked");
         Disconnect(peer);
     }
 
@@ -200,6 +201,7 @@ public class ZNet : MonoBehaviour
         if (!m_peers.Contains(peer)) return;
         ZRoutedRpc.instance?.RemovePeer(peer);
         m_peers.Remove(peer);
+        LeaveWorld(peer);
         peer.m_socket.Close();
         peer.Dispose();
     }
@@ -207,17 +209,23 @@ public class ZNet : MonoBehaviour
     internal void AddPeer(ZNetPeer peer)
     {
         m_peers.Add(peer);
+        JoinWorld(peer);
         ZRoutedRpc.instance?.AddPeer(peer);
     }
 
-    /// <summary>Each frame: new connections join, every peer's calls are handled, lost ones leave, the clock moves on.</summary>
+    /// <summary>Each frame: new connections join, every peer's calls are handled, lost ones leave, the clock moves on, the world is shared.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
         m_netTime += Time.deltaTime;
         m_network?.Pump(this);
         foreach (var peer in m_peers.ToList())
-            if (!peer.m_rpc.Update(Time.deltaTime)) Disconnect(peer);
+            if (!peer.m_rpc.Update(Time.deltaTime))
+            {
+                Disconnect(peer);
+                if (peer.m_server) ALIVE.Stubs.GameWorld.Lost();
+            }
+        SyncWorld();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -532,6 +540,7 @@ namespace ALIVE.Stubs
             var welcome = socket.ReadOne() ?? throw new IOException("The server closed the connection.");
             if (welcome.ReadString() != "welcome") throw new IOException("The server did not welcome this client.");
             var peer = new ZNetPeer(socket, true) { m_uid = welcome.ReadLong(), m_playerName = "server" };
+            peer.m_rpc.Register("Kicked", (rpc, pkg) => GameWorld.Kicked());
             serverTime = welcome.ReadDouble();
             socket.StartReading();
             var network = new Network();
@@ -554,6 +563,8 @@ namespace ALIVE.Stubs
                         zdo.SetOwner(peer.m_uid);
                         zdo.Persistent = true;
                         zdo.Set("playerName", peer.m_playerName);
+                        // Until the game's own object for it arrives, which is newer.
+                        zdo.DataRevision = 0;
                     }
                     var welcome = new ZPackage();
                     welcome.Write("welcome");

@@ -12,7 +12,9 @@ namespace ALIVE.Stubs
     {
         private static GameObject _prefabRoot;
         private static Action _join;
+        private static Action _joinAgain;
         private static bool _saidWaiting;
+        private static bool _kicked;
 
         /// <summary>A dedicated server for the named world, listening on the loopback port (0: any free port).</summary>
         public static int StartServer(int port, string worldName)
@@ -50,7 +52,7 @@ namespace ALIVE.Stubs
             player.SetPlayerName(characterName);
             player.name = "Player";
             Player.m_localPlayer = player;
-            _join = () =>
+            _join = _joinAgain = () =>
             {
                 net.m_network = Network.Connect(address, uid, platformId, characterName, player.GetZDOID(), player.transform.position, out net.m_netTime);
                 Debug.Log("Joined " + address + " as " + platformId + " (" + characterName + ", peer " + uid + ")");
@@ -78,6 +80,18 @@ namespace ALIVE.Stubs
                 return false;
             }
         }
+
+        /// <summary>The server's connection dropped: unless the server kicked this game, the player joins again once the
+        /// server is back, as a person would from the game's menu.</summary>
+        internal static void Lost()
+        {
+            Debug.Log(_kicked ? "Kicked by the server." : "The connection to the server was lost; joining again once it is back.");
+            if (_kicked) return;
+            _join = _joinAgain;
+            _saidWaiting = false;
+        }
+
+        internal static void Kicked() => _kicked = true;
 
         private static long NewUid()
         {
@@ -114,7 +128,7 @@ namespace ALIVE.Stubs
             if (client) Jotunn.Managers.GUIManager.CustomGUIAvailable();
         }
 
-        // The prefabs the plug-ins clone from: a player, a chest, a sign, a tool and coins. They sit under an
+        // The prefabs the plug-ins clone from: a player, a chest, a sign, a tool, coins, a club, meat and a boar. They sit under an
         // inactive root, so they never wake; their copies do.
         private static void BasePrefabs()
         {
@@ -164,8 +178,34 @@ namespace ALIVE.Stubs
             coin.m_shared.m_weight = 0.01f;
             coin.m_dropPrefab = coins;
 
+            var club = Prefab("Club", typeof(ZNetView), typeof(Rigidbody), typeof(ItemDrop));
+            var weapon = club.GetComponent<ItemDrop>().m_itemData;
+            weapon.m_shared.m_name = "$item_club";
+            weapon.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+            weapon.m_shared.m_skillType = Skills.SkillType.Clubs;
+            weapon.m_shared.m_damages.m_blunt = 6f;
+            weapon.m_shared.m_useDurability = true;
+            weapon.m_dropPrefab = club;
+
+            var meat = Prefab("RawMeat", typeof(ZNetView), typeof(Rigidbody), typeof(ItemDrop));
+            var raw = meat.GetComponent<ItemDrop>().m_itemData;
+            raw.m_shared.m_name = "$item_meat_raw";
+            raw.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Material;
+            raw.m_shared.m_maxStackSize = 50;
+            raw.m_dropPrefab = meat;
+
+            // A creature of the wilds, for the content's hunts: it drops meat.
+            var boar = Prefab("Boar", typeof(ZNetView), typeof(Rigidbody), typeof(CapsuleCollider), typeof(Character), typeof(MonsterAI), typeof(CharacterDrop));
+            boar.GetComponent<Character>().m_name = "$enemy_boar";
+            boar.GetComponent<Character>().m_faction = Character.Faction.AnimalsVeg;
+            boar.GetComponent<Character>().m_health = 10f;
+            boar.GetComponent<ZNetView>().m_persistent = true;
+            boar.GetComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = meat });
+
             ObjectDB.instance.m_items.Add(hammer);
             ObjectDB.instance.m_items.Add(coins);
+            ObjectDB.instance.m_items.Add(club);
+            ObjectDB.instance.m_items.Add(meat);
         }
 
         private static GameObject Prefab(string name, params Type[] components)
