@@ -2,7 +2,7 @@
 // events). The stand-in world (the server's, and each client's by the world's name) is a round island fixed by its
 // seed: lands in rings out from the centre with seeded noise on their edges and in the ground's height, mountains on
 // its highest ground, sea beyond 10 km and in its low spots; and a few locations, laid out from the seed in the lands
-// they belong to. No vegetation unless added.
+// they belong to; a zone controller whose spawner holds the world's spawn table. No vegetation unless added.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -140,8 +140,31 @@ public class ZoneSystem : MonoBehaviour
     private bool m_locationsGenerated;
     private readonly HashSet<string> m_globalKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
+    // The world's spawn table: which of the game's creatures live in which land.
+    private static readonly (string Prefab, Heightmap.Biome Biome)[] SpawnTable = { ("Boar", Heightmap.Biome.Meadows) };
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake() => instance = this;
+
+    // Once the scene has its prefabs: the zone controller's prefab, whose spawner holds the spawn table, and the
+    // controller of the zone the world starts in, live.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Update()
+    {
+        if (m_zoneCtrlPrefab != null || ZNetScene.instance == null) return;
+        var shelf = new GameObject("_ZonePrefabs");
+        shelf.SetActive(false);
+        m_zoneCtrlPrefab = new GameObject("_ZoneCtrl");
+        m_zoneCtrlPrefab.transform.SetParent(shelf.transform, false);
+        var table = m_zoneCtrlPrefab.AddComponent<SpawnSystemList>();
+        foreach (var (prefab, biome) in SpawnTable)
+        {
+            var creature = ZNetScene.instance.GetPrefab(prefab);
+            if (creature != null) table.m_spawners.Add(new SpawnSystem.SpawnData { m_name = prefab, m_prefab = creature, m_biome = biome });
+        }
+        m_zoneCtrlPrefab.AddComponent<SpawnSystem>().m_spawnLists.Add(table);
+        Instantiate(m_zoneCtrlPrefab);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDestroy()

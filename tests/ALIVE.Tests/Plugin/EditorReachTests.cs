@@ -41,6 +41,23 @@ public class EditorReachTests(ServerPluginFixture server)
     }
 
     [Fact]
+    public async Task The_job_pools_lands_are_read_from_the_live_spawner_of_the_worlds_zones()
+    {
+        using var browser = Browser();
+
+        var lands = JObject.Parse(await browser.GetStringAsync(Url("/api/jobs/pool/land?land=Meadows")));
+        for (var until = DateTime.UtcNow.AddSeconds(30); !((string)lands["read_from"]!).Contains("live spawner's") && DateTime.UtcNow < until; await Task.Delay(250))
+        {
+            lands = JObject.Parse(await browser.GetStringAsync(Url("/api/jobs/pool/land?land=Meadows")));
+        }
+
+        Assert.Contains("live spawner's", (string?)lands["read_from"]);
+        var boar = Assert.Single(lands["creatures"]!);
+        Assert.Equal("Boar", (string?)boar["prefab"]);
+        Assert.Equal("RawMeat", (string?)boar["drops"]![0]!["item"]);
+    }
+
+    [Fact]
     public async Task The_page_has_a_control_for_every_route_the_editor_serves()
     {
         using var browser = Browser();
