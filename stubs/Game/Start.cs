@@ -109,6 +109,9 @@ namespace ALIVE.Stubs
             foreach (var part in new[] { typeof(Game), typeof(ObjectDB), typeof(EnvMan), typeof(ZoneSystem), typeof(RandEventSystem), typeof(Pathfinding) })
                 main.AddComponent(part);
             BasePrefabs();
+            // What the game draws of each: a blank placeholder where the stand-in made nothing to draw.
+            foreach (Transform prefab in _prefabRoot.transform)
+                if (prefab.GetComponentsInChildren<Renderer>(true).Length == 0) prefab.gameObject.AddComponent<MeshRenderer>();
             // The scene wakes after the item database is filled, as a world's scene does.
             var scene = new GameObject("_NetScene");
             scene.SetActive(false);

@@ -38,6 +38,8 @@ public class EditorReachTests(ServerPluginFixture server)
         Assert.Equal("image/png", map.Content.Headers.ContentType!.MediaType);
         Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, (await map.Content.ReadAsByteArrayAsync()).Take(4));
         Assert.True(catalog["entries"]!.Count(e => (string?)e["kind"] == "location") >= 3);
+        Assert.Contains(catalog["entries"]!, e => (string?)e["kind"] == "creature" && (string?)e["prefab"] == "Boar");
+        Assert.Contains(catalog["entries"]!, e => (string?)e["kind"] == "item" && (string?)e["prefab"] == "Coins");
     }
 
     [Fact]
