@@ -32,13 +32,12 @@ namespace ALIVE.Stubs
             return net.m_network.Port;
         }
 
-        /// <summary>A game client whose player is in the world (the server's, by its name) and who has joined the server at host:port.</summary>
-        public static void StartClient(string address, string platformId, string characterName, string worldName)
+        /// <summary>A game client whose player is in the world and who has joined the server at host:port.</summary>
+        public static void StartClient(string address, string platformId, string characterName)
         {
             var uid = NewUid();
-            ZNet.SetIdentity(uid, new World { m_name = worldName, m_seedName = worldName, m_seed = worldName.GetStableHashCode() });
+            ZNet.SetIdentity(uid, new World());
             var main = MakeGame();
-            new WorldGenerator(ZNet.World);
             foreach (var screen in new[] { typeof(Hud), typeof(MessageHud), typeof(EnemyHud), typeof(Chat), typeof(TextViewer), typeof(GameCamera), typeof(EventSystem) })
                 main.AddComponent(screen);
             EventSystem.current = main.GetComponent<EventSystem>();

@@ -1,5 +1,5 @@
 // Stand-in for the game: its world (generator, biomes, zones and locations, environment and day length, random
-// events). The stand-in world (the server's, and each client's by the world's name) is a round island fixed by its
+// events). The stand-in world (the server's, and a game's once it has joined) is a round island fixed by its
 // seed: lands in rings out from the centre with seeded noise on their edges and in the ground's height, mountains on
 // its highest ground, sea beyond 10 km and in its low spots; and a few locations, laid out from the seed in the lands
 // they belong to; a zone controller whose spawner holds the world's spawn table. No vegetation unless added.

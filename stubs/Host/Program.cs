@@ -76,7 +76,7 @@ internal static class Program
             else
                 GameWorld.StartClient(options.GetValueOrDefault("connect", "127.0.0.1:" + port),
                     options.GetValueOrDefault("id", "Steam_" + (role == "admin" ? "2" : "1")),
-                    options.GetValueOrDefault("name", role == "admin" ? "Admin" : "Player"), options.GetValueOrDefault("world", "Dedicated"));
+                    options.GetValueOrDefault("name", role == "admin" ? "Admin" : "Player"));
         }
         catch (Exception e)
         {
