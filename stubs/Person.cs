@@ -27,8 +27,8 @@ namespace ALIVE.Stubs
 
         // Input for the coming frame: a key down, a click, a text to type.
         private static KeyCode _key = KeyCode.None;
-        private static string _click, _typeLabel, _typeText;
-        private static bool _done, _labelSeen;
+        private static string _click, _typeLabel, _typeText, _clickRow;
+        private static bool _done, _labelSeen, _rowSeen;
 
         [ModuleInitializer]
         internal static void AddSteps()
@@ -71,7 +71,7 @@ namespace ALIVE.Stubs
         {
             if (e.type == EventType.Repaint) _drawn.Clear();
             _windows = 0;
-            _labelSeen = false;
+            _labelSeen = _rowSeen = false;
         }
 
         /// <summary>The frame's passes are over.</summary>
@@ -95,6 +95,7 @@ namespace ALIVE.Stubs
             if (string.IsNullOrEmpty(text)) return;
             Record("label: " + text);
             if (_typeLabel != null && Contains(text, _typeLabel)) _labelSeen = true;
+            if (_clickRow != null && Contains(text, _clickRow)) _rowSeen = true;
         }
 
         /// <summary>A button: true in the click's pass when its text is the one clicked.</summary>
@@ -129,6 +130,7 @@ namespace ALIVE.Stubs
         {
             var e = Event.current;
             if (_click == null || _done || !GUI.enabled || e == null || e.type != EventType.MouseUp || !Contains(text, _click)) return false;
+            if (_clickRow != null && !_rowSeen) return false;
             _done = true;
             GUI.changed = true;
             e.Use();
@@ -164,10 +166,13 @@ namespace ALIVE.Stubs
             if (run.State == null)
             {
                 run.State = text;
-                _click = text;
+                // "click ROW > TEXT": the button holding TEXT drawn after a label holding ROW.
+                int row = text.IndexOf(" > ", StringComparison.Ordinal);
+                _clickRow = row > 0 ? text.Substring(0, row).Trim() : null;
+                _click = row > 0 ? text.Substring(row + 3).Trim() : text;
                 _done = false;
             }
-            if (!_done)
+            if (!_done && _clickRow == null)
             {
                 // The event system hands a click to an active uGUI button at once.
                 var button = Buttons().FirstOrDefault(b => b.interactable && Contains(Words(b), text));
@@ -182,7 +187,7 @@ namespace ALIVE.Stubs
                 run.Why = "no button or toggle '" + text + "' was drawn";
                 return false;
             }
-            _click = null;
+            _click = _clickRow = null;
             return true;
         }
 
