@@ -118,7 +118,6 @@ namespace ALIVE.Stubs
             {
                 text = _typeText;
                 _done = true;
-                GUI.changed = true;
                 if (name.Length > 0) GUI.FocusControl(name);
             }
             _labelSeen = false;
@@ -132,7 +131,6 @@ namespace ALIVE.Stubs
             if (_click == null || _done || !GUI.enabled || e == null || e.type != EventType.MouseUp || !Contains(text, _click)) return false;
             if (_clickRow != null && !_rowSeen) return false;
             _done = true;
-            GUI.changed = true;
             e.Use();
             return true;
         }
