@@ -76,7 +76,9 @@ public class EnemyHud : MonoBehaviour
     public void Awake()
     {
         instance = this;
+        // On the hud's canvas, as the game's is: what stands on it is on the screen.
         m_hudRoot = new GameObject("EnemyHudRoot");
+        m_hudRoot.AddComponent<Canvas>();
     }
 }
 
@@ -188,6 +190,14 @@ public class GameCamera : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake() => instance = this;
+
+    /// <summary>Each frame the camera stands at the local player's eyes and looks the way they face.</summary>
+    public void LateUpdate()
+    {
+        if (!Player.m_localPlayer) return;
+        transform.position = Player.m_localPlayer.transform.position + Vector3.up * 1.7f;
+        transform.rotation = Player.m_localPlayer.transform.rotation;
+    }
 }
 
 public class Localization
