@@ -337,7 +337,7 @@ public class Humanoid : Character
     public void SetBeard(string beard) => m_beardItem = beard ?? string.Empty;
 }
 
-public class Player : Humanoid
+public partial class Player : Humanoid
 {
     public static Player m_localPlayer;
     private static readonly List<Player> s_players = new List<Player>();
@@ -388,7 +388,7 @@ public class Player : Humanoid
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool TryPlacePiece(Piece piece) => piece != null;
+    public bool TryPlacePiece(Piece piece) => piece != null && PlacePiece(piece);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdatePlacementGhost(bool flashGuardStone) { }

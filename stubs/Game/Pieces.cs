@@ -24,6 +24,15 @@ public class Piece : MonoBehaviour
     private ZNetView m_nview;
 
     public void Awake() => m_nview = GetComponent<ZNetView>();
+
+    // What a use did, in the log.
+    internal static bool Used(Component thing, Humanoid who, string what)
+    {
+        Debug.Log("[game] " + Who(who) + " " + what + " " + thing.GetComponent<ZNetView>()?.GetZDO()?.m_uid);
+        return true;
+    }
+
+    internal static string Who(Humanoid who) => who is Player player ? player.GetPlayerName() : who.GetHoverName();
 }
 
 public class WearNTear : MonoBehaviour
@@ -68,8 +77,16 @@ public class Door : MonoBehaviour, Interactable
 {
     public string m_name = "door";
 
+    // Opens a shut door and shuts an open one.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Interact(Humanoid character, bool hold, bool alt) => !hold;
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        var zdo = hold ? null : GetComponent<ZNetView>()?.GetZDO();
+        if (zdo == null) return false;
+        zdo.Set(ZDOVars.s_state, zdo.GetInt(ZDOVars.s_state) == 0 ? 1 : 0);
+        Debug.Log("[game] " + Piece.Who(character) + (zdo.GetInt(ZDOVars.s_state) != 0 ? " opens " : " shuts ") + m_name + " " + zdo.m_uid);
+        return true;
+    }
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
@@ -86,7 +103,7 @@ public class Container : MonoBehaviour, Interactable
     public Inventory GetInventory() => m_inventory;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Interact(Humanoid character, bool hold, bool alt) => !hold;
+    public bool Interact(Humanoid character, bool hold, bool alt) => !hold && Piece.Used(this, character, "opens " + m_name);
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
@@ -96,16 +113,16 @@ public class ItemStand : MonoBehaviour, Interactable
     public string m_name = string.Empty;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Interact(Humanoid user, bool hold, bool alt) => !hold;
+    public bool Interact(Humanoid user, bool hold, bool alt) => !hold && Piece.Used(this, user, "takes from the item stand");
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => item != null;
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => item != null && Piece.Used(this, user, "puts an item on the item stand");
 }
 
 public class TeleportWorld : MonoBehaviour, Interactable
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Interact(Humanoid human, bool hold, bool alt) => !hold;
+    public bool Interact(Humanoid human, bool hold, bool alt) => !hold && Piece.Used(this, human, "sets the portal's tag");
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 

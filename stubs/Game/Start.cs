@@ -209,6 +209,8 @@ namespace ALIVE.Stubs
             boar.GetComponent<ZNetView>().m_persistent = true;
             boar.GetComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = meat });
 
+            BuildSteps.Pieces(Prefab);
+
             ObjectDB.instance.m_items.Add(hammer);
             ObjectDB.instance.m_items.Add(coins);
             ObjectDB.instance.m_items.Add(club);

@@ -180,6 +180,7 @@ public partial class ZDOMan
             if (isNew) zdo = new ZDO { m_uid = id };
             zdo.Read(pkg, isNew, out uint dataRevision, out ushort ownerRevision);
             if (isNew) m_objectsByID[id] = zdo;
+            Refile(zdo);
             if (has != null) has[id] = (dataRevision, ownerRevision);
         }
     }

@@ -31,7 +31,7 @@ public partial class ZDO
     public bool Valid => ZDOMan.instance != null && ZDOMan.instance.GetZDO(m_uid) == this;
 
     public Vector3 GetPosition() => m_position;
-    public void SetPosition(Vector3 pos) { m_position = pos; DataRevision++; }
+    public void SetPosition(Vector3 pos) { m_position = pos; DataRevision++; ZDOMan.instance?.Refile(this); }
     public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rot) { m_rotation = rot; DataRevision++; }
     public Vector2i GetSector() => ZoneSystem.GetZone(m_position);
@@ -170,6 +170,7 @@ public partial class ZDOMan
         var zdo = new ZDO { m_uid = uid };
         zdo.SetPosition(position);
         m_objectsByID[uid] = zdo;
+        Refile(zdo);
         return zdo;
     }
 
@@ -178,6 +179,7 @@ public partial class ZDOMan
     public void DestroyZDO(ZDO zdo)
     {
         if (zdo == null || !m_objectsByID.Remove(zdo.m_uid)) return;
+        Refile(zdo);
         Forget(zdo);
         m_onZDODestroyed?.Invoke(zdo);
     }
