@@ -361,14 +361,14 @@ namespace ALIVE.Server.Admin
         {
             var reason = Reason(request.Reason);
             var instance = Instance(request.InstanceId, ctx);
-            if (instance.RewardGroupId.Length == 0)
+            if (_store.LedgerGroup(PaidGroup(instance)).Count == 0)
             {
                 throw ctx.Refuse(ErrorCode.UnknownTarget, "this quest never paid anything");
             }
 
             // Only credits count: debits already in the group are ignored, so rows of +500, +250
             // and -100 give a total of 750.
-            var paid = _store.LedgerGroup(instance.RewardGroupId).Where(r => r.Posting.DeltaMinor > 0).ToList();
+            var paid = _store.LedgerGroup(PaidGroup(instance)).Where(r => r.Posting.DeltaMinor > 0).ToList();
             var total = paid.Sum(r => r.Posting.DeltaMinor);
             // Refused when the currency flag is off or nothing positive was paid; no pending op or
             // audit row is written then.
@@ -479,7 +479,7 @@ namespace ALIVE.Server.Admin
                 {
                     throw ctx.Refuse(ErrorCode.InstanceNotFound, "the quest instance is gone");
                 }
-                var paid = _store.LedgerGroup(instance.RewardGroupId).Where(r => r.Posting.DeltaMinor > 0).ToList();
+                var paid = _store.LedgerGroup(PaidGroup(instance)).Where(r => r.Posting.DeltaMinor > 0).ToList();
                 var total = paid.Sum(r => r.Posting.DeltaMinor);
                 if (total == 0) throw ctx.Refuse(ErrorCode.NothingToRevoke, "there is nothing left to take back");
                 // The revoke runs in the requester's name and with the requester's reason; the
@@ -613,6 +613,13 @@ namespace ALIVE.Server.Admin
             return _store.QuestInstance((long)instanceId)
                 ?? throw ctx.Refuse(ErrorCode.InstanceNotFound, $"no quest instance {instanceId}");
         }
+
+        /// <summary>
+        /// The ledger group a quest's rewards were paid in: its own, or the one the reward payer uses for an instance
+        /// that has none.
+        /// </summary>
+        private static string PaidGroup(QuestInstanceRecord instance) => instance.RewardGroupId.Length > 0
+            ? instance.RewardGroupId : "reward-" + instance.InstanceId.ToString(CultureInfo.InvariantCulture);
 
         /// <summary>
         /// A null reason becomes empty.
