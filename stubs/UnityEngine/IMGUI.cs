@@ -222,14 +222,15 @@ namespace UnityEngine
         public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent content) => Window(id, clientRect, func, content, skin.window);
         public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent title, GUIStyle style)
         {
+            Drag.Begin();
             Person.Window(title?.text ?? string.Empty, () => func?.Invoke(id));
-            return clientRect;
+            return Drag.End(clientRect);
         }
         public static Rect ModalWindow(int id, Rect clientRect, WindowFunction func, string text) => Window(id, clientRect, func, text);
         public static Rect ModalWindow(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style) => Window(id, clientRect, func, text, style);
         public static Rect ModalWindow(int id, Rect clientRect, WindowFunction func, GUIContent content, GUIStyle style) => Window(id, clientRect, func, content, style);
-        public static void DragWindow() { }
-        public static void DragWindow(Rect position) { }
+        public static void DragWindow() => Drag.Mark();
+        public static void DragWindow(Rect position) => Drag.Mark();
         public static void BringWindowToFront(int windowID) { }
         public static void FocusWindow(int windowID) { }
 
