@@ -592,6 +592,7 @@ public sealed class ServerHost : IDisposable
         gateway.SessionStarted = (who, name) =>
         {
             Store.RecordSessionStart(who, name, UnixMs(clock));
+            Ledger.OpenWallets(who);
             Lifecycle.SessionStarted(who);
             Watch.SessionStarted(who);
             Places.SessionStarted(who);

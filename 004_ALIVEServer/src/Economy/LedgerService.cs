@@ -171,6 +171,21 @@ namespace ALIVE.Server.Economy
         }
 
         /// <summary>
+        /// A player's wallets as they are first made: each ledger currency with a starting
+        /// balance that the player holds no wallet of yet starts there, one row each.
+        /// </summary>
+        public void OpenWallets(string platformId)
+        {
+            var held = new HashSet<string>(_store.Wallets(platformId).Select(w => w.CurrencyId), StringComparer.Ordinal);
+            foreach (CurrencyDefinition currency in LedgerCurrencies().Where(c => c.Ledger.StartingBalance.Minor != 0 && !held.Contains(c.Id.ToString())))
+                Post(new[] { new LedgerPosting
+                {
+                    GroupId = Guid.NewGuid().ToString("D"), PlatformId = platformId, CurrencyId = currency.Id.ToString(),
+                    DeltaMinor = currency.Ledger.StartingBalance.Minor, Reason = LedgerReason.StartingBalance, SourceKind = LedgerSourceKind.System
+                } }, string.Empty);
+        }
+
+        /// <summary>
         /// The startup reconcile: every wallet that is not the sum of its
         /// ledger rows is repaired in one ledger row each, and reported.
         /// </summary>

@@ -1,0 +1,251 @@
+using System.Collections.Concurrent;
+using ALIVE.Core.Abstractions;
+using ALIVE.Core.Client;
+using ALIVE.Core.Protocol;
+using ALIVE.Core.Protocol.Messages;
+using ALIVE.Core.Storage;
+using ALIVE.Server;
+using ALIVE.Server.Sessions;
+using ALIVE.Server.World;
+using ALIVE.Server.Economy;
+using Microsoft.Data.Sqlite;
+using Xunit;
+
+namespace ALIVE.Tests.Server;
+
+/// <summary>
+/// Hilda's shop, her till and the mail, with a player's game joined as ClientHost joins it: the session and the shop,
+/// grant and till clients fed its results; the server's gateway as the plug-in makes it. Everyone stands at the world's
+/// middle, beside Hilda; the pack and the till are shared the way the game's world shares them.
+/// </summary>
+public class ShopTests : IDisposable
+{
+    private const string Marks = "alive:currency/marks";
+    private const string Hilda = "alive:npc/hilda";
+    private readonly string _root = Directory.CreateTempSubdirectory("alive-shop").FullName;
+    private readonly TestLog _log = new();
+    private readonly ConcurrentQueue<(long Peer, bool ToServer, byte[] Frame)> _wire = new();
+    private readonly Dictionary<long, Game> _games = new();
+    private readonly Dictionary<(long, uint), Dictionary<string, int>> _tills = new();
+    private ServerHost _host = null!;
+    private SessionGateway _gateway = null!;
+
+    public void Dispose()
+    {
+        _host?.Dispose();
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_root, true);
+    }
+
+    private static long Now() => Environment.TickCount64;
+
+    /// <summary>The server on the example pack, its marks given a starting balance of <paramref name="start"/>.</summary>
+    private void StartServer(int start)
+    {
+        var content = Path.Combine(_root, "content");
+        if (!Directory.Exists(content))
+        {
+            TestLog.CopyExamplePack(content);
+            var marks = Path.Combine(content, "example_village", "currencies", "marks.json");
+            File.WriteAllText(marks, File.ReadAllText(marks).Replace("\"settlement\": \"ledger\"", "\"settlement\": \"ledger\", \"starting_balance\": " + start));
+        }
+        _host = ServerHost.Start(_root, _log, SystemClock.Instance);
+        _host.World = new Middle();
+        _host.Payments.Port = new Till(_tills);
+        _gateway = _host.CreateGateway(new Link(_wire), new SecurityOptions
+        {
+            SameReleaseOnly = true, Attestation = AttestationMode.Audit, RequireAliveClient = true, HelloTimeoutMs = 15_000,
+            Plugins = new PluginPolicy { Mode = PluginPolicyMode.Audit }
+        }, _log, SystemClock.Instance, new CryptoRandom());
+        _host.Roster.Update(new[] { "Steam_2" }, "adminlist.txt");
+    }
+
+    /// <summary>A player's game joins as peer <paramref name="peer"/>, its clients fed as ClientHost feeds them.</summary>
+    private Game Join(long peer, string platformId, Game? before = null)
+    {
+        var game = new Game(new Link(_wire, peer), _log, before);
+        _games[peer] = game;
+        _gateway.PeerConnected(peer, platformId, Now());
+        game.Session.Start(Now());
+        Frames(() => game.Session.State == ClientState.Ready);
+        return game;
+    }
+
+    private void Leave(long peer)
+    {
+        _gateway.PeerDisconnected(peer);
+        _games.Remove(peer);
+    }
+
+    private void Frames(Func<bool> done)
+    {
+        var until = DateTime.UtcNow.AddSeconds(20);
+        while (!done() && DateTime.UtcNow < until)
+        {
+            foreach (var game in _games.Values) game.Tick(Now());
+            while (_wire.TryDequeue(out var sent))
+            {
+                if (!_games.TryGetValue(sent.Peer, out var game)) continue;
+                if (!sent.ToServer) game.Session.Receive(sent.Frame, true, Now());
+                else _gateway.Receive(new InboundRpc
+                {
+                    SocketPeerId = sent.Peer, ClaimedSenderId = sent.Peer, TargetsServer = true, Channel = game.Session.Channel, Payload = sent.Frame
+                }, Now());
+            }
+            _gateway.Tick(Now());
+            _host.Payments.Tick();
+            Thread.Sleep(2);
+        }
+    }
+
+    /// <summary>The player talks to Hilda and picks "Show me your goods."</summary>
+    private void OpenShop(Game game)
+    {
+        game.Shop.Expect();
+        game.Player.Talk(Hilda);
+        Frames(() => game.Player.InConversation && !game.Player.Waiting);
+        game.Player.Choose("trade");
+        Frames(() => game.Shop.IsOpen);
+    }
+
+    private IReadOnlyList<string> Reasons(string platformId) =>
+        _host.Store.SearchLedger(new LedgerQuery { PlatformId = platformId, CurrencyId = Marks, Limit = 50 }).Select(r => LedgerService.ReasonName(r.Posting.Reason)).ToList();
+
+    [Fact]
+    public void A_new_player_starts_with_the_starting_balance_buys_from_Hilda_and_the_ledger_balances_at_the_next_start()
+    {
+        StartServer(25);
+        Join(2, "Steam_2");
+        Assert.NotNull(_host.Placements.PlaceAt(Hilda, "by the gate", "Steam_2", out _));
+        var bob = Join(1, "Steam_1");
+
+        OpenShop(bob);
+        Assert.Equal(2500, _host.Ledger.Balance("Steam_1", Marks));
+        Assert.Equal(new[] { "arrows_wood", "cooked_meat" }, bob.Shop.State.Lines.Select(l => l.EntryId));
+        Assert.Equal("25 Marks", bob.Shop.State.Balances.Single().Label);
+        bob.Shop.Buy("cooked_meat");
+        Frames(() => bob.Pack.GetValueOrDefault("CookedMeat") == 2 && _host.Grants.Waiting("Steam_1") == 0 && !bob.Shop.Waiting);
+
+        Assert.True(bob.Shop.LastOk, bob.Shop.Message);
+        Assert.Equal(2000, _host.Ledger.Balance("Steam_1", Marks));
+        Assert.Equal(9, bob.Shop.State.Lines.Single(l => l.EntryId == "cooked_meat").Stock);
+        Assert.Equal(new[] { "starting_balance", "shop_buy" }, Reasons("Steam_1").OrderByDescending(r => r));
+        Leave(1);
+        Join(1, "Steam_1", bob);
+        Assert.Single(Reasons("Steam_1"), "starting_balance");
+
+        _host.Dispose();
+        _host = ServerHost.Start(_root, _log, SystemClock.Instance);
+        Assert.Equal("ALIVE ledger: 2 wallet(s), all balanced against the ledger.", _log.Lines.Last(l => l.StartsWith("ALIVE ledger:")));
+    }
+
+    /// <summary>One player's game: its session and the clients ClientHost feeds, over a pack and a till shared with the server.</summary>
+    private sealed class Game : IPurse, IInventoryPort, IDeliveredSet
+    {
+        private readonly HashSet<string> _delivered;
+
+        public Game(Link link, IAliveLog log, Game? before)
+        {
+            _delivered = before?._delivered ?? new HashSet<string>(StringComparer.Ordinal);
+            Pack = before?.Pack ?? new Dictionary<string, int>(StringComparer.Ordinal);
+            Func<IWireMessage, bool, uint> send = (message, mutation) => Session.Request(message, mutation);
+            Player = new PlayerClient(send);
+            Grants = new GrantInbox(send, this, (_, _, _, _) => { }) { Inventory = this };
+            Shop = new ShopClient(send) { Purse = this };
+            Session = new ClientSession(new ClientIdentity { Role = ClientRole.Player, ModVersion = "0.61.0" }, link, log)
+            {
+                OnReady = _ => { Shop.SessionReady(); Grants.RefreshMail(); },
+                OnResult = (type, payload) =>
+                {
+                    Player.Handle(type, payload);
+                    Grants.Handle(type, payload);
+                    Shop.Handle(type, payload);
+                },
+                OnError = e => { if (Shop.Waiting || Shop.IsOpen) Shop.HandleError(e); else Player.HandleError(e); },
+            };
+        }
+
+        public ClientSession Session { get; }
+        public PlayerClient Player { get; }
+        public GrantInbox Grants { get; }
+        public ShopClient Shop { get; }
+        public Dictionary<string, int> Pack { get; }
+
+        public void Tick(long now)
+        {
+            Session.Tick(now);
+            Player.Tick(now);
+            Shop.Tick(now);
+        }
+
+        public int Count(string itemId) => Pack.GetValueOrDefault(itemId);
+
+        public bool Remove(string itemId, int count, out string detail)
+        {
+            detail = string.Empty;
+            if (Count(itemId) < count) return false;
+            Pack[itemId] -= count;
+            return true;
+        }
+
+        public string NameOf(string itemId) => itemId;
+
+        public bool Fits(IReadOnlyList<GrantItemView> items) => true;
+
+        public bool Add(IReadOnlyList<GrantItemView> items, out string detail)
+        {
+            detail = string.Empty;
+            foreach (var item in items) Pack[item.ItemId] = Count(item.ItemId) + item.Qty;
+            return true;
+        }
+
+        public bool Contains(string grantId) => _delivered.Contains(grantId);
+
+        void IDeliveredSet.Add(string grantId) => _delivered.Add(grantId);
+    }
+
+    /// <summary>Everyone stands at the world's middle.</summary>
+    private sealed class Middle : IWorldView
+    {
+        public bool TryGetPlayer(string platformId, out double x, out double y, out double z, out double facing)
+        {
+            x = y = z = facing = 0;
+            return true;
+        }
+
+        public bool TryGroundHeight(double x, double z, out double y) { y = 0; return true; }
+        public string BiomeAt(double x, double z) => "Meadows";
+        public string WeatherAt(double x, double z) => "Clear";
+        public bool? OverWater(double x, double z) => false;
+        public WorldPlace PlaceAt(double x, double z) => new(string.Empty, string.Empty);
+        public WorldRaid Raid() => new(string.Empty, 0, 0, 0, 0);
+    }
+
+    /// <summary>The tills by placement, as the game's world holds them for the server and the games alike.</summary>
+    private sealed class Till(Dictionary<(long, uint), Dictionary<string, int>> tills) : ALIVE.Server.Tills.ITillPort
+    {
+        public ALIVE.Server.Tills.TillRef TillOf(long placementId) => new(placementId, 1);
+        public IReadOnlyDictionary<string, int> Contents(ALIVE.Server.Tills.TillRef till) => Of(till);
+        public uint Revision(ALIVE.Server.Tills.TillRef till) => (uint)Of(till).Values.Sum();
+        public string Describe(ALIVE.Server.Tills.TillRef till) => "till " + till;
+
+        public bool Take(ALIVE.Server.Tills.TillRef till, IReadOnlyDictionary<string, int> items)
+        {
+            var held = Of(till);
+            if (items.Any(i => held.GetValueOrDefault(i.Key) < i.Value)) return false;
+            foreach (var i in items) held[i.Key] -= i.Value;
+            return true;
+        }
+
+        private Dictionary<string, int> Of(ALIVE.Server.Tills.TillRef till) =>
+            tills.TryGetValue((till.User, till.Id), out var held) ? held : tills[(till.User, till.Id)] = new(StringComparer.Ordinal);
+    }
+
+    /// <summary>The game's connection, in memory.</summary>
+    private sealed class Link(ConcurrentQueue<(long Peer, bool ToServer, byte[] Frame)> wire, long peerId = 0) : IClientTransport, IPeerTransport
+    {
+        public void SendToServer(byte[] frame) => wire.Enqueue((peerId, true, frame));
+        public void Send(long peer, byte[] frame) => wire.Enqueue((peer, false, frame));
+        public void Disconnect(long peer) => throw new InvalidOperationException("The server sent peer " + peer + " away.");
+    }
+}
