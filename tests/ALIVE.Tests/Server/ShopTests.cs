@@ -48,6 +48,16 @@ public class ShopTests : IDisposable
             TestLog.CopyExamplePack(content);
             var marks = Path.Combine(content, "example_village", "currencies", "marks.json");
             File.WriteAllText(marks, File.ReadAllText(marks).Replace("\"settlement\": \"ledger\"", "\"settlement\": \"ledger\", \"starting_balance\": " + start));
+            var shop = Path.Combine(content, "example_village", "shops", "hilda_goods.json");
+            File.WriteAllText(shop, File.ReadAllText(shop).Replace("\"buy_entries\"", "\"sell_policy\": { \"enabled\": true },\n  \"buy_entries\""));
+            var pack = Path.Combine(content, "example_village", "pack.json");
+            File.WriteAllText(pack, File.ReadAllText(pack).Replace("\"currencies\": [", "\"trade_recipes\": [\"trade_recipes/*.json\"],\n    \"currencies\": ["));
+            Directory.CreateDirectory(Path.Combine(content, "example_village", "trade_recipes"));
+            File.WriteAllText(Path.Combine(content, "example_village", "trade_recipes", "hides_for_arrows.json"), """
+                { "kind": "trade_recipe", "id": "alive:trade_recipe/hides_for_arrows", "schema_version": 1, "display_name": "Hides for arrows",
+                  "inputs": [ { "item": "DeerHide", "count": 2 } ], "outputs": [ { "item": "ArrowWood", "count": 10 } ],
+                  "available_at": [ "alive:shop/hilda_goods" ] }
+                """);
         }
         _host = ServerHost.Start(_root, _log, SystemClock.Instance);
         _host.World = new Middle();
@@ -63,7 +73,7 @@ public class ShopTests : IDisposable
     /// <summary>A player's game joins as peer <paramref name="peer"/>, its clients fed as ClientHost feeds them.</summary>
     private Game Join(long peer, string platformId, Game? before = null)
     {
-        var game = new Game(new Link(_wire, peer), _log, before);
+        var game = new Game(new Link(_wire, peer), _log, _tills, before);
         _games[peer] = game;
         _gateway.PeerConnected(peer, platformId, Now());
         game.Session.Start(Now());
@@ -129,7 +139,17 @@ public class ShopTests : IDisposable
         Assert.True(bob.Shop.LastOk, bob.Shop.Message);
         Assert.Equal(2000, _host.Ledger.Balance("Steam_1", Marks));
         Assert.Equal(9, bob.Shop.State.Lines.Single(l => l.EntryId == "cooked_meat").Stock);
-        Assert.Equal(new[] { "starting_balance", "shop_buy" }, Reasons("Steam_1").OrderByDescending(r => r));
+        bob.Pack["DeerHide"] = 5;
+        bob.Shop.Sell("DeerHide", 1);
+        Frames(() => !bob.Shop.Waiting);
+        Assert.True(bob.Shop.LastOk, bob.Shop.Message);
+        Assert.Equal(4, bob.Pack["DeerHide"]);
+        Assert.True(_host.Ledger.Balance("Steam_1", Marks) > 2000);
+        bob.Shop.Trade("alive:trade_recipe/hides_for_arrows");
+        Frames(() => bob.Pack.GetValueOrDefault("ArrowWood") == 10 && !bob.Shop.Waiting);
+        Assert.True(bob.Shop.LastOk, bob.Shop.Message);
+        Assert.Equal(2, bob.Pack["DeerHide"]);
+        Assert.Equal(new[] { "starting_balance", "shop_sell", "shop_buy" }, Reasons("Steam_1").OrderByDescending(r => r));
         Leave(1);
         Join(1, "Steam_1", bob);
         Assert.Single(Reasons("Steam_1"), "starting_balance");
@@ -140,18 +160,21 @@ public class ShopTests : IDisposable
     }
 
     /// <summary>One player's game: its session and the clients ClientHost feeds, over a pack and a till shared with the server.</summary>
-    private sealed class Game : IPurse, IInventoryPort, IDeliveredSet
+    private sealed class Game : IPurse, IInventoryPort, IDeliveredSet, ITillSlot
     {
         private readonly HashSet<string> _delivered;
+        private readonly Dictionary<(long, uint), Dictionary<string, int>> _tills;
 
-        public Game(Link link, IAliveLog log, Game? before)
+        public Game(Link link, IAliveLog log, Dictionary<(long, uint), Dictionary<string, int>> tills, Game? before)
         {
+            _tills = tills;
             _delivered = before?._delivered ?? new HashSet<string>(StringComparer.Ordinal);
             Pack = before?.Pack ?? new Dictionary<string, int>(StringComparer.Ordinal);
             Func<IWireMessage, bool, uint> send = (message, mutation) => Session.Request(message, mutation);
             Player = new PlayerClient(send);
             Grants = new GrantInbox(send, this, (_, _, _, _) => { }) { Inventory = this };
             Shop = new ShopClient(send) { Purse = this };
+            Till = new TillPayer(send) { Till = this };
             Session = new ClientSession(new ClientIdentity { Role = ClientRole.Player, ModVersion = "0.61.0" }, link, log)
             {
                 OnReady = _ => { Shop.SessionReady(); Grants.RefreshMail(); },
@@ -160,6 +183,7 @@ public class ShopTests : IDisposable
                     Player.Handle(type, payload);
                     Grants.Handle(type, payload);
                     Shop.Handle(type, payload);
+                    Till.Handle(type, payload);
                 },
                 OnError = e => { if (Shop.Waiting || Shop.IsOpen) Shop.HandleError(e); else Player.HandleError(e); },
             };
@@ -169,6 +193,7 @@ public class ShopTests : IDisposable
         public PlayerClient Player { get; }
         public GrantInbox Grants { get; }
         public ShopClient Shop { get; }
+        public TillPayer Till { get; }
         public Dictionary<string, int> Pack { get; }
 
         public void Tick(long now)
@@ -176,6 +201,23 @@ public class ShopTests : IDisposable
             Session.Tick(now);
             Player.Tick(now);
             Shop.Tick(now);
+            Till.Tick(now);
+        }
+
+        public uint? RevisionOf(long tillUser, uint tillId) =>
+            _tills.TryGetValue((tillUser, tillId), out var held) ? (uint)held.Values.Sum() : null;
+
+        public int Carried(string itemId) => Count(itemId);
+
+        public bool PayInto(long tillUser, uint tillId, IReadOnlyList<ShopCost> items, out string detail, out IReadOnlyList<ShopCost> marked)
+        {
+            marked = Array.Empty<ShopCost>();
+            detail = "not carried";
+            if (!items.All(i => Remove(i.Id, (int)i.Amount, out _))) return false;
+            var till = _tills[(tillUser, tillId)];
+            foreach (var i in items) till[i.Id] = till.GetValueOrDefault(i.Id) + (int)i.Amount;
+            detail = string.Empty;
+            return true;
         }
 
         public int Count(string itemId) => Pack.GetValueOrDefault(itemId);
