@@ -40,14 +40,16 @@ public class ShopTests : IDisposable
     private static long Now() => Environment.TickCount64;
 
     /// <summary>The server on the example pack, its marks given a starting balance of <paramref name="start"/>.</summary>
-    private void StartServer(int start)
+    private void StartServer(int start, string marksAlso = "", string sigridAlso = "")
     {
         var content = Path.Combine(_root, "content");
         if (!Directory.Exists(content))
         {
             TestLog.CopyExamplePack(content);
             var marks = Path.Combine(content, "example_village", "currencies", "marks.json");
-            File.WriteAllText(marks, File.ReadAllText(marks).Replace("\"settlement\": \"ledger\"", "\"settlement\": \"ledger\", \"starting_balance\": " + start));
+            File.WriteAllText(marks, File.ReadAllText(marks).Replace("\"settlement\": \"ledger\"", "\"settlement\": \"ledger\", \"starting_balance\": " + start + marksAlso));
+            var sigrid = Path.Combine(content, "example_village", "npcs", "sigrid.json");
+            File.WriteAllText(sigrid, File.ReadAllText(sigrid).Replace("\"subtitle\"", sigridAlso + "\"subtitle\""));
             var shop = Path.Combine(content, "example_village", "shops", "hilda_goods.json");
             File.WriteAllText(shop, File.ReadAllText(shop).Replace("\"buy_entries\"", "\"sell_policy\": { \"enabled\": true },\n  \"buy_entries\""));
             var pack = Path.Combine(content, "example_village", "pack.json");
@@ -125,7 +127,7 @@ public class ShopTests : IDisposable
     public void A_new_player_starts_with_the_starting_balance_buys_from_Hilda_and_the_ledger_balances_at_the_next_start()
     {
         StartServer(25);
-        Join(2, "Steam_2");
+        var ann = Join(2, "Steam_2");
         Assert.NotNull(_host.Placements.PlaceAt(Hilda, "by the gate", "Steam_2", out _));
         var bob = Join(1, "Steam_1");
 
@@ -153,10 +155,64 @@ public class ShopTests : IDisposable
         Leave(1);
         Join(1, "Steam_1", bob);
         Assert.Single(Reasons("Steam_1"), "starting_balance");
+        ann.Session.Request(new AdminLedgerRequest { PlatformId = "Steam_1", CurrencyId = Marks, ToUnixMs = long.MaxValue }, false);
+        Frames(() => ann.Results.Any(r => r.Type == 263));
+        Assert.True(WireMessage.TryParse(ann.Results.Single(r => r.Type == 263).Payload, AdminLedgerResult.Read, out var ledger, out _, out _));
+        Assert.True(ledger.Reconciles);
+        Assert.Equal(new[] { LedgerReason.ShopSell, LedgerReason.ShopBuy, LedgerReason.StartingBalance }, ledger.Rows.Select(r => (LedgerReason)r.Reason));
+        Assert.Equal(_host.Ledger.Balance("Steam_1", Marks), ledger.ClosingMinor);
 
         _host.Dispose();
         _host = ServerHost.Start(_root, _log, SystemClock.Instance);
         Assert.Equal("ALIVE ledger: 2 wallet(s), all balanced against the ledger.", _log.Lines.Last(l => l.StartsWith("ALIVE ledger:")));
+    }
+
+    [Fact]
+    public void A_withdrawal_that_finds_no_room_waits_in_the_mail_is_collected_once_and_the_bank_pays_the_shop()
+    {
+        StartServer(25, ", \"bank_item\": \"Coins\"", "\"banker\": true, \"mailbox\": true, ");
+        Join(2, "Steam_2");
+        _host.Placements.PlaceAt(Hilda, "by the gate", "Steam_2", out _);
+        _host.Placements.PlaceAt("alive:npc/sigrid", "in the field", "Steam_2", out _);
+        var bob = Join(1, "Steam_1");
+        bob.Full = true;
+
+        bob.Player.Talk("alive:npc/sigrid");
+        Frames(() => bob.Player.InConversation && !bob.Player.Waiting);
+        bob.Bank.Expect();
+        bob.Player.Choose("alive_bank");
+        Frames(() => bob.Bank.IsOpen);
+        Assert.Equal(25, bob.Bank.State.Accounts.Single().Units);
+        bob.Bank.Withdraw(Marks, 5);
+        Frames(() => !bob.Bank.Waiting && _host.Grants.Waiting("Steam_1") == 1);
+        Assert.Equal("Here are 5 Marks.", bob.Bank.Message);
+        Assert.Equal(2000, _host.Ledger.Balance("Steam_1", Marks));
+
+        Leave(1);
+        bob = Join(1, "Steam_1", bob);
+        Frames(() => bob.Grants.MailLoaded);
+        Assert.Equal(1, bob.MailCount);
+        Assert.Equal(1, bob.Grants.MailWaiting);
+        bob.Full = false;
+        bob.Player.Talk("alive:npc/sigrid");
+        Frames(() => bob.Player.InConversation && !bob.Player.Waiting);
+        bob.Player.Choose("alive_mail");
+        Frames(() => _host.Grants.Waiting("Steam_1") == 0 && bob.Pack.GetValueOrDefault("Coins") == 5);
+        Leave(1);
+        bob = Join(1, "Steam_1", bob);
+        Frames(() => bob.Grants.MailLoaded);
+        Assert.Equal(5, bob.Pack["Coins"]);
+        Assert.Equal(0, bob.Grants.MailWaiting);
+
+        OpenShop(bob);
+        bob.Shop.Buy("arrows_wood");
+        Assert.Equal("You cannot pay for that: 10 Coins.", bob.Shop.Message);
+        bob.Shop.SetPayFromBank(true);
+        Frames(() => bob.Shop.State.PayFromBank);
+        bob.Shop.Buy("arrows_wood");
+        Frames(() => bob.Pack.GetValueOrDefault("ArrowWood") == 20);
+        Assert.Equal(1000, _host.Ledger.Balance("Steam_1", Marks));
+        Assert.Equal(new[] { "withdrawal", "starting_balance", "shop_buy" }, Reasons("Steam_1").OrderByDescending(r => r));
     }
 
     /// <summary>One player's game: its session and the clients ClientHost feeds, over a pack and a till shared with the server.</summary>
@@ -173,13 +229,17 @@ public class ShopTests : IDisposable
             Func<IWireMessage, bool, uint> send = (message, mutation) => Session.Request(message, mutation);
             Player = new PlayerClient(send);
             Grants = new GrantInbox(send, this, (_, _, _, _) => { }) { Inventory = this };
+            Bank = new BankClient(send) { Purse = this };
             Shop = new ShopClient(send) { Purse = this };
             Till = new TillPayer(send) { Till = this };
             Session = new ClientSession(new ClientIdentity { Role = ClientRole.Player, ModVersion = "0.61.0" }, link, log)
             {
-                OnReady = _ => { Shop.SessionReady(); Grants.RefreshMail(); },
+                OnReady = ready => { MailCount = ready.MailCount; Shop.SessionReady(); Grants.RefreshMail(); },
+                OnNotice = n => Grants.HandleNotice(n),
                 OnResult = (type, payload) =>
                 {
+                    Results.Add((type, payload));
+                    Bank.Handle(type, payload);
                     Player.Handle(type, payload);
                     Grants.Handle(type, payload);
                     Shop.Handle(type, payload);
@@ -194,6 +254,10 @@ public class ShopTests : IDisposable
         public GrantInbox Grants { get; }
         public ShopClient Shop { get; }
         public TillPayer Till { get; }
+        public BankClient Bank { get; }
+        public bool Full { get; set; }
+        public List<(ushort Type, ByteString Payload)> Results { get; } = new();
+        public int MailCount { get; private set; }
         public Dictionary<string, int> Pack { get; }
 
         public void Tick(long now)
@@ -232,7 +296,7 @@ public class ShopTests : IDisposable
 
         public string NameOf(string itemId) => itemId;
 
-        public bool Fits(IReadOnlyList<GrantItemView> items) => true;
+        public bool Fits(IReadOnlyList<GrantItemView> items) => !Full;
 
         public bool Add(IReadOnlyList<GrantItemView> items, out string detail)
         {
