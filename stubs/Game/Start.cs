@@ -205,6 +205,17 @@ namespace ALIVE.Stubs
             ObjectDB.instance.m_items.Add(coins);
             ObjectDB.instance.m_items.Add(club);
             ObjectDB.instance.m_items.Add(meat);
+            // Hilda's goods in the example pack: arrows and cooked meat.
+            foreach (var (name, shared, stack) in new[] { ("ArrowWood", "$item_arrow_wood", 100), ("CookedMeat", "$item_meat_cooked", 20) })
+            {
+                var goods = Prefab(name, typeof(ZNetView), typeof(Rigidbody), typeof(ItemDrop));
+                var data = goods.GetComponent<ItemDrop>().m_itemData;
+                data.m_shared.m_name = shared;
+                data.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
+                data.m_shared.m_maxStackSize = stack;
+                data.m_dropPrefab = goods;
+                ObjectDB.instance.m_items.Add(goods);
+            }
         }
 
         private static GameObject Prefab(string name, params Type[] components)
