@@ -54,6 +54,11 @@ namespace ALIVE.Stubs
             _join = _joinAgain = () =>
             {
                 net.m_network = Network.Connect(address, uid, platformId, characterName, player.GetZDOID(), player.transform.position, out net.m_netTime);
+                // The character stands on the ground of the server's world, as at the game's spawn point.
+                var at = player.transform.position;
+                at.y = Mathf.Max(at.y, ZoneSystem.instance.GetGroundHeight(at));
+                player.transform.position = at;
+                player.GetNView()?.GetZDO()?.SetPosition(at);
                 Debug.Log("Joined " + address + " as " + platformId + " (" + characterName + ", peer " + uid + ")");
             };
             TryJoin();
@@ -108,6 +113,9 @@ namespace ALIVE.Stubs
             foreach (var part in new[] { typeof(Game), typeof(ObjectDB), typeof(EnvMan), typeof(ZoneSystem), typeof(RandEventSystem), typeof(Pathfinding) })
                 main.AddComponent(part);
             BasePrefabs();
+            // What the game draws of each: a blank placeholder where the stand-in made nothing to draw.
+            foreach (Transform prefab in _prefabRoot.transform)
+                if (prefab.GetComponentsInChildren<Renderer>(true).Length == 0) prefab.gameObject.AddComponent<MeshRenderer>();
             // The scene wakes after the item database is filled, as a world's scene does.
             var scene = new GameObject("_NetScene");
             scene.SetActive(false);
