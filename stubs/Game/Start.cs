@@ -113,6 +113,7 @@ namespace ALIVE.Stubs
             foreach (var part in new[] { typeof(Game), typeof(ObjectDB), typeof(EnvMan), typeof(ZoneSystem), typeof(RandEventSystem), typeof(Pathfinding) })
                 main.AddComponent(part);
             BasePrefabs();
+            BuildSteps.Pieces(Prefab);
             // What the game draws of each: a blank placeholder where the stand-in made nothing to draw.
             foreach (Transform prefab in _prefabRoot.transform)
                 if (prefab.GetComponentsInChildren<Renderer>(true).Length == 0) prefab.gameObject.AddComponent<MeshRenderer>();
@@ -208,8 +209,6 @@ namespace ALIVE.Stubs
             boar.GetComponent<Character>().m_health = 10f;
             boar.GetComponent<ZNetView>().m_persistent = true;
             boar.GetComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = meat });
-
-            BuildSteps.Pieces(Prefab);
 
             ObjectDB.instance.m_items.Add(hammer);
             ObjectDB.instance.m_items.Add(coins);
