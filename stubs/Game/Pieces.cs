@@ -77,15 +77,30 @@ public class Door : MonoBehaviour, Interactable
 {
     public string m_name = "door";
 
-    // Opens a shut door and shuts an open one.
+    private ZNetView m_nview;
+
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_nview?.Register("UseDoor", (sender, pkg) => RPC_UseDoor(sender, pkg.ReadBool()));
+    }
+
+    // A use asks the door's owner to open it (the way the user faces) or shut it.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
-        var zdo = hold ? null : GetComponent<ZNetView>()?.GetZDO();
-        if (zdo == null) return false;
-        zdo.Set(ZDOVars.s_state, zdo.GetInt(ZDOVars.s_state) == 0 ? 1 : 0);
-        Debug.Log("[game] " + Piece.Who(character) + (zdo.GetInt(ZDOVars.s_state) != 0 ? " opens " : " shuts ") + m_name + " " + zdo.m_uid);
+        if (hold || m_nview == null || !m_nview.IsValid()) return false;
+        Debug.Log("[game] " + Piece.Who(character) + " uses " + m_name + " " + m_nview.GetZDO().m_uid);
+        m_nview.InvokeRPC("UseDoor", Vector3.Dot(transform.forward, character.transform.position - transform.position) < 0f);
         return true;
+    }
+
+    // Opens a shut door and shuts an open one.
+    private void RPC_UseDoor(long sender, bool forward)
+    {
+        var zdo = m_nview.GetZDO();
+        zdo.Set(ZDOVars.s_state, zdo.GetInt(ZDOVars.s_state) == 0 ? (forward ? 1 : -1) : 0);
+        Debug.Log("[game] " + m_name + " " + zdo.m_uid + (zdo.GetInt(ZDOVars.s_state) != 0 ? " opens" : " shuts"));
     }
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
