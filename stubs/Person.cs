@@ -94,7 +94,7 @@ namespace ALIVE.Stubs
         {
             if (string.IsNullOrEmpty(text)) return;
             Record("label: " + text);
-            if (_typeLabel != null && Contains(text, _typeLabel)) _labelSeen = true;
+            if (_typeLabel != null && (_clickRow == null || _rowSeen) && Contains(text, _typeLabel)) _labelSeen = true;
             if (_clickRow != null && Contains(text, _clickRow)) _rowSeen = true;
         }
 
@@ -196,7 +196,10 @@ namespace ALIVE.Stubs
             if (run.State == null)
             {
                 run.State = text;
-                _typeLabel = text.Substring(0, equals).Trim();
+                // "type ROW > LABEL = TEXT": the field after a label holding LABEL, drawn after a label holding ROW.
+                int row = text.LastIndexOf(" > ", equals, StringComparison.Ordinal);
+                _clickRow = row > 0 ? text.Substring(0, row).Trim() : null;
+                _typeLabel = text.Substring(row > 0 ? row + 3 : 0, equals - (row > 0 ? row + 3 : 0)).Trim();
                 _typeText = text.Substring(equals + 1).Trim();
                 _done = false;
             }
@@ -205,7 +208,7 @@ namespace ALIVE.Stubs
                 run.Why = "no text field after a label or named '" + _typeLabel + "' was drawn";
                 return false;
             }
-            _typeLabel = _typeText = null;
+            _typeLabel = _typeText = _clickRow = null;
             return true;
         }
 
