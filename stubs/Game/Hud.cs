@@ -191,12 +191,13 @@ public class GameCamera : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake() => instance = this;
 
-    /// <summary>Each frame the camera stands at the local player's eyes and looks the way they face.</summary>
+    /// <summary>Each frame the camera stands at the local player's eyes and looks the way they face, as far down as a
+    /// script's aim has it.</summary>
     public void LateUpdate()
     {
         if (!Player.m_localPlayer) return;
-        transform.position = Player.m_localPlayer.transform.position + Vector3.up * 1.7f;
-        transform.rotation = Player.m_localPlayer.transform.rotation;
+        transform.position = Player.m_localPlayer.transform.position + Vector3.up * ALIVE.Stubs.Aim.Eyes;
+        transform.rotation = Player.m_localPlayer.transform.rotation * Quaternion.Euler(ALIVE.Stubs.Aim.Pitch, 0f, 0f);
     }
 }
 

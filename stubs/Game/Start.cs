@@ -146,6 +146,7 @@ namespace ALIVE.Stubs
             player.GetComponent<Player>().m_name = "Human";
             player.GetComponent<Player>().m_faction = Character.Faction.Players;
             player.GetComponent<ZNetView>().m_persistent = true;
+            player.layer = LayerMask.NameToLayer("character");
             var visual = new GameObject("Visual");
             visual.transform.SetParent(player.transform, false);
             visual.AddComponent<Animator>();
@@ -207,6 +208,7 @@ namespace ALIVE.Stubs
             boar.GetComponent<Character>().m_faction = Character.Faction.AnimalsVeg;
             boar.GetComponent<Character>().m_health = 10f;
             boar.GetComponent<ZNetView>().m_persistent = true;
+            boar.layer = player.layer;
             boar.GetComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = meat });
 
             ObjectDB.instance.m_items.Add(hammer);

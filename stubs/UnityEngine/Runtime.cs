@@ -1,5 +1,6 @@
 // Stand-in for the host: Unity's runtime services (Time, Application, Screen, Cursor, Input, Debug, Resources)
-// and the physics queries. Time advances with the host's frame loop; there is no physics world, so queries find nothing.
+// and the physics queries. Time advances with the host's frame loop; there is no physics world: a ray and a capsule
+// meet the ground and colliders as stubs/Game/Aim.cs reckons them, the other queries find nothing.
 using System;
 using System.Linq;
 using ALIVE.Stubs;
@@ -80,8 +81,8 @@ namespace UnityEngine
         // A script's key goes down and comes up within one frame.
         public static bool GetKey(KeyCode key) => Person.KeyDown(key);
         public static bool GetKeyDown(KeyCode key) => Person.KeyDown(key);
-        public static bool GetMouseButton(int button) => false;
-        public static bool GetMouseButtonDown(int button) => false;
+        public static bool GetMouseButton(int button) => Aim.ButtonDown(button);
+        public static bool GetMouseButtonDown(int button) => Aim.ButtonDown(button);
     }
 
     public static class Debug
@@ -109,20 +110,20 @@ namespace UnityEngine
         public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
 
-    /// <summary>No physics world runs in the stand-in: nothing is ever hit.</summary>
+    /// <summary>No physics world runs in the stand-in: rays and capsules are reckoned by Aim, the rest meet nothing.</summary>
     public static class Physics
     {
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) { hitInfo = default; return false; }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) { hitInfo = default; return false; }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance) { hitInfo = default; return false; }
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => false;
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask) { hitInfo = default; return false; }
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Aim.Cast(origin, direction, maxDistance, layerMask, out hitInfo);
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) => Aim.Cast(origin, direction, maxDistance, layerMask, out hitInfo);
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance) => Aim.Cast(origin, direction, maxDistance, -1, out hitInfo);
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => Aim.Cast(origin, direction, maxDistance, layerMask, out _);
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask) => Aim.Cast(ray.origin, ray.direction, maxDistance, layerMask, out hitInfo);
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask) { hitInfo = default; return false; }
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask, QueryTriggerInteraction queryTriggerInteraction) { hitInfo = default; return false; }
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask) => false;
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => false;
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask) => false;
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => false;
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask) => Aim.Overlaps(start, end, radius, layerMask);
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Aim.Overlaps(start, end, radius, layerMask);
         public static Collider[] OverlapSphere(Vector3 position, float radius) => Array.Empty<Collider>();
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) => Array.Empty<Collider>();
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Array.Empty<Collider>();
