@@ -2,7 +2,7 @@
 // Script steps (stubs/Script.cs): `attack` (the primary button, down for one frame; the player attacks with what is in
 // hand, as the game's controls do), `secondary` (the secondary button, down for one frame) and `aim X Z` or
 // `aim X Y Z` (the player turns to the spot and the camera looks down at it, as a person moves the mouse; the ground
-// when Y is left out). There is no physics world: a ray meets the world's ground (layer "terrain") and the enabled
+// when Y is left out; `aim` alone keeps the aim and says where the player stands and faces). There is no physics world: a ray meets the world's ground (layer "terrain") and the enabled
 // colliders of live objects on the mask's layers, each taken as the upright box its size, or its capsule, fills.
 using System;
 using System.Globalization;
@@ -57,25 +57,32 @@ namespace ALIVE.Stubs
             return false;
         }
 
-        // aim X Z | aim X Y Z: the player turns to the spot, the camera looks at it, and the log says what the aim meets.
+        // aim X Z | aim X Y Z | aim: the player turns to the spot and the camera looks at it; the log says where the player
+        // stands and faces, and what the aim meets.
         private static bool AimAt(string text, StepRun run)
         {
             var player = Me();
             var n = text.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
-            if (n.Length != 2 && n.Length != 3) throw new ScriptException("say 'aim X Z' or 'aim X Y Z'");
-            var at = n.Length == 3 ? new Vector3(n[0], n[1], n[2]) : new Vector3(n[0], 0f, n[1]);
-            if (n.Length == 2) at.y = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(at) : 0f;
-            var eyes = player.transform.position + Vector3.up * Eyes;
-            var flat = new Vector3(at.x - eyes.x, 0f, at.z - eyes.z);
-            if (flat.sqrMagnitude > 0f) player.transform.rotation = Quaternion.LookRotation(flat);
-            Pitch = Mathf.Atan2(eyes.y - at.y, flat.magnitude) * Mathf.Rad2Deg;
+            if (n.Length != 0 && n.Length != 2 && n.Length != 3) throw new ScriptException("say 'aim X Z' or 'aim X Y Z', or 'aim' to read the aim");
+            string aims = "keeps the aim";
+            if (n.Length > 0)
+            {
+                var at = n.Length == 3 ? new Vector3(n[0], n[1], n[2]) : new Vector3(n[0], 0f, n[1]);
+                if (n.Length == 2) at.y = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(at) : 0f;
+                var eyes = player.transform.position + Vector3.up * Eyes;
+                var flat = new Vector3(at.x - eyes.x, 0f, at.z - eyes.z);
+                if (flat.sqrMagnitude > 0f) player.transform.rotation = Quaternion.LookRotation(flat);
+                Pitch = Mathf.Atan2(eyes.y - at.y, flat.magnitude) * Mathf.Rad2Deg;
+                aims = "aims at " + at;
+            }
             var camera = GameCamera.instance;
             if (camera != null) camera.LateUpdate();
             var look = camera != null ? camera.transform : null;
             string meets = look != null && Cast(look.position, look.forward, 1000f, -1, out var hit)
                 ? Utils.GetPrefabName(hit.collider.gameObject) + " at " + hit.point
                 : "nothing";
-            Debug.Log("[script] " + player.GetPlayerName() + " aims at " + at + ": the aim meets " + meets);
+            Debug.Log("[script] " + player.GetPlayerName() + " stands at " + player.transform.position + " facing "
+                + player.transform.eulerAngles.y.ToString("0", CultureInfo.InvariantCulture) + "° and " + aims + ": the aim meets " + meets);
             return true;
         }
 
