@@ -1,6 +1,6 @@
 // Stand-in for the host: the mouse's two buttons and the camera's aim, with the physics queries that follow the aim.
 // Script steps (stubs/Script.cs): `attack` (the primary button, down for one frame; the player attacks with what is in
-// hand, as the game's controls do), `secondary` (the secondary button, down for one frame) and `aim X Z` or
+// hand, as the game's controls do unless a window blocks their input), `secondary` (the secondary button, down for one frame) and `aim X Z` or
 // `aim X Y Z` (the player turns to the spot and the camera looks down at it, as a person moves the mouse; the ground
 // when Y is left out; `aim` alone keeps the aim and says where the player stands and faces). There is no physics world: a ray meets the world's ground (layer "terrain") and the enabled
 // colliders of live objects on the mask's layers, each taken as the upright box its size, or its capsule, fills.
@@ -34,7 +34,7 @@ namespace ALIVE.Stubs
         /// <summary>Whether the mouse button is down this frame (0 primary, 1 secondary).</summary>
         public static bool ButtonDown(int button) => button == _down;
 
-        // Down for the frame after the step, then up; the primary button is also the game's attack.
+        // Down for the frame after the step, then up; the primary button is also the game's attack, when its input is not blocked.
         private static bool Press(int button, StepRun run)
         {
             if (run.State != null)
@@ -53,7 +53,8 @@ namespace ALIVE.Stubs
             var weapon = player.GetCurrentWeapon();
             string what = weapon == null ? "bare hands" : Localization.instance.Localize(weapon.m_shared.m_name);
             Debug.Log("[script] " + player.GetPlayerName() + " presses the primary button: "
-                + (player.StartAttack(null, false) ? "the game attacks with " + what : "the game's attack does not run (" + what + ")"));
+                + (Jotunn.Managers.GUIManager.InputBlocked ? "the game reads no input (a window holds it)"
+                    : player.StartAttack(null, false) ? "the game attacks with " + what : "the game's attack does not run (" + what + ")"));
             return false;
         }
 
