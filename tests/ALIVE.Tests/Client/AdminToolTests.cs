@@ -24,7 +24,10 @@ public class AdminToolTests(ServerPluginFixture plugin) : IDisposable
     public async Task The_tool_places_an_NPC_where_the_admin_aims_and_moves_them_and_the_game_does_not_swing_it()
     {
         File.WriteAllText(Path.Combine(plugin.Root, "adminlist.txt"), "Steam_2\n");
-        string port = Regex.Match(plugin.Log, @"listening on 127\.0\.0\.1:(\d+)").Groups[1].Value;
+        // The server's world listens a moment after its plug-in is ready.
+        var listening = new Regex(@"listening on 127\.0\.0\.1:(\d+)");
+        for (var until = DateTime.UtcNow.AddSeconds(30); !listening.IsMatch(plugin.Log) && DateTime.UtcNow < until;) await Task.Delay(50);
+        string port = listening.Match(plugin.Log).Groups[1].Value;
         string script = Path.Combine(_root, "tool.txt");
         File.WriteAllLines(script, new[]
         {
