@@ -1,9 +1,11 @@
 // Stand-in for the host: the mouse's two buttons and the camera's aim, with the physics queries that follow the aim.
 // Script steps (stubs/Script.cs): `attack` (the primary button, down for one frame; the player attacks with what is in
-// hand, as the game's controls do unless a window blocks their input), `secondary` (the secondary button, down for one frame) and `aim X Z` or
-// `aim X Y Z` (the player turns to the spot and the camera looks down at it, as a person moves the mouse; the ground
-// when Y is left out; `aim` alone keeps the aim and says where the player stands and faces). There is no physics world: a ray meets the world's ground (layer "terrain") and the enabled
-// colliders of live objects on the mask's layers, each taken as the upright box its size, or its capsule, fills.
+// hand, as the game's controls do unless a window blocks their input), `secondary` (the secondary button, down for one
+// frame) and `aim X Z` or `aim X Y Z` (the player turns to the spot and the camera looks down at it, as a person moves
+// the mouse; the ground when Y is left out; `aim` alone keeps the aim and says where the player stands and faces).
+// There is no physics world: a ray meets the world's objects as stubs/Game/Sight.cs reckons them, or the world's
+// ground (layer "terrain"); a capsule meets the enabled colliders on the mask's layers, each taken as the upright box
+// its size, or its capsule, fills.
 using System;
 using System.Globalization;
 using System.Linq;
@@ -87,25 +89,14 @@ namespace ALIVE.Stubs
             return true;
         }
 
-        /// <summary>The first thing a ray meets within maxDistance: the ground or a collider on the mask's layers.</summary>
+        /// <summary>The first thing a ray meets within maxDistance: one of the world's objects on the mask's layers, as
+        /// Sight reckons them, or the ground.</summary>
         public static bool Cast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, out RaycastHit hit)
         {
-            hit = default;
-            direction = direction.normalized;
-            if (direction == Vector3.zero) return false;
-            float best = maxDistance;
-            bool found = false;
-            foreach (var collider in Colliders(layerMask))
+            bool found = Sight.Hit(origin, direction, maxDistance, layerMask, out hit);
+            if (OnLayers(layerMask, "terrain") && Ground(origin, direction.normalized, found ? hit.distance : maxDistance, out float g))
             {
-                Box(collider, out var centre, out var half);
-                if (!Enter(origin, direction, centre, half, out float t, out var normal) || t > best) continue;
-                best = t;
-                found = true;
-                hit = new RaycastHit { point = origin + direction * t, normal = normal, distance = t, collider = collider };
-            }
-            if (OnLayers(layerMask, "terrain") && Ground(origin, direction, best, out float g))
-            {
-                var point = origin + direction * g;
+                var point = origin + direction.normalized * g;
                 hit = new RaycastHit { point = point, normal = GroundNormal(point), distance = g, collider = Terrain() };
                 found = true;
             }
@@ -151,35 +142,6 @@ namespace ALIVE.Stubs
             centre = t.TransformPoint(capsule.center);
             float r = capsule.radius * Mathf.Max(scale.x, scale.z);
             half = new Vector3(r, Mathf.Max(capsule.height * scale.y * 0.5f, r), r);
-        }
-
-        // Where a ray enters a box (not from inside it: the collider a ray starts in is not met), and the face's normal.
-        private static bool Enter(Vector3 origin, Vector3 direction, Vector3 centre, Vector3 half, out float enter, out Vector3 normal)
-        {
-            enter = 0f;
-            normal = Vector3.up;
-            float near = float.NegativeInfinity, far = float.PositiveInfinity;
-            float[] o = { origin.x, origin.y, origin.z }, d = { direction.x, direction.y, direction.z };
-            float[] lo = { centre.x - half.x, centre.y - half.y, centre.z - half.z }, hi = { centre.x + half.x, centre.y + half.y, centre.z + half.z };
-            for (int i = 0; i < 3; i++)
-            {
-                if (Mathf.Abs(d[i]) < 1e-6f)
-                {
-                    if (o[i] < lo[i] || o[i] > hi[i]) return false;
-                    continue;
-                }
-                float a = (lo[i] - o[i]) / d[i], b = (hi[i] - o[i]) / d[i];
-                if (a > b) (a, b) = (b, a);
-                if (a > near)
-                {
-                    near = a;
-                    normal = new Vector3(i == 0 ? -Mathf.Sign(d[i]) : 0f, i == 1 ? -Mathf.Sign(d[i]) : 0f, i == 2 ? -Mathf.Sign(d[i]) : 0f);
-                }
-                far = Mathf.Min(far, b);
-            }
-            if (near < 0f || near > far) return false;
-            enter = near;
-            return true;
         }
 
         // The ground along the ray: stepped half a metre at a time, then narrowed down. A ray that starts under the

@@ -24,6 +24,15 @@ public class Piece : MonoBehaviour
     private ZNetView m_nview;
 
     public void Awake() => m_nview = GetComponent<ZNetView>();
+
+    // What a use did, in the log.
+    internal static bool Used(Component thing, Humanoid who, string what)
+    {
+        Debug.Log("[game] " + Who(who) + " " + what + " " + thing.GetComponent<ZNetView>()?.GetZDO()?.m_uid);
+        return true;
+    }
+
+    internal static string Who(Humanoid who) => who is Player player ? player.GetPlayerName() : who.GetHoverName();
 }
 
 public class WearNTear : MonoBehaviour
@@ -68,8 +77,31 @@ public class Door : MonoBehaviour, Interactable
 {
     public string m_name = "door";
 
+    private ZNetView m_nview;
+
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_nview?.Register("UseDoor", (sender, pkg) => RPC_UseDoor(sender, pkg.ReadBool()));
+    }
+
+    // A use asks the door's owner to open it (the way the user faces) or shut it.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Interact(Humanoid character, bool hold, bool alt) => !hold;
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold || m_nview == null || !m_nview.IsValid()) return false;
+        Debug.Log("[game] " + Piece.Who(character) + " uses " + m_name + " " + m_nview.GetZDO().m_uid);
+        m_nview.InvokeRPC("UseDoor", Vector3.Dot(transform.forward, character.transform.position - transform.position) < 0f);
+        return true;
+    }
+
+    // Opens a shut door and shuts an open one.
+    private void RPC_UseDoor(long sender, bool forward)
+    {
+        var zdo = m_nview.GetZDO();
+        zdo.Set(ZDOVars.s_state, zdo.GetInt(ZDOVars.s_state) == 0 ? (forward ? 1 : -1) : 0);
+        Debug.Log("[game] " + m_name + " " + zdo.m_uid + (zdo.GetInt(ZDOVars.s_state) != 0 ? " opens" : " shuts"));
+    }
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
@@ -86,7 +118,7 @@ public class Container : MonoBehaviour, Interactable
     public Inventory GetInventory() => m_inventory;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Interact(Humanoid character, bool hold, bool alt) => !hold;
+    public bool Interact(Humanoid character, bool hold, bool alt) => !hold && Piece.Used(this, character, "opens " + m_name);
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
@@ -96,16 +128,16 @@ public class ItemStand : MonoBehaviour, Interactable
     public string m_name = string.Empty;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Interact(Humanoid user, bool hold, bool alt) => !hold;
+    public bool Interact(Humanoid user, bool hold, bool alt) => !hold && Piece.Used(this, user, "takes from the item stand");
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => item != null;
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => item != null && Piece.Used(this, user, "puts an item on the item stand");
 }
 
 public class TeleportWorld : MonoBehaviour, Interactable
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Interact(Humanoid human, bool hold, bool alt) => !hold;
+    public bool Interact(Humanoid human, bool hold, bool alt) => !hold && Piece.Used(this, human, "sets the portal's tag");
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 

@@ -113,6 +113,7 @@ namespace ALIVE.Stubs
             foreach (var part in new[] { typeof(Game), typeof(ObjectDB), typeof(EnvMan), typeof(ZoneSystem), typeof(RandEventSystem), typeof(Pathfinding) })
                 main.AddComponent(part);
             BasePrefabs();
+            BuildSteps.Pieces(Prefab);
             // What the game draws of each: a blank placeholder where the stand-in made nothing to draw.
             foreach (Transform prefab in _prefabRoot.transform)
                 if (prefab.GetComponentsInChildren<Renderer>(true).Length == 0) prefab.gameObject.AddComponent<MeshRenderer>();

@@ -1,6 +1,6 @@
 // Stand-in for the host: Unity's runtime services (Time, Application, Screen, Cursor, Input, Debug, Resources)
-// and the physics queries. Time advances with the host's frame loop; there is no physics world: a ray and a capsule
-// meet the ground and colliders as stubs/Game/Aim.cs reckons them, the other queries find nothing.
+// and the physics queries. Time advances with the host's frame loop; there is no physics world: a ray meets what
+// stubs/Game/Sight.cs and stubs/Game/Aim.cs reckon it meets, a capsule what Aim reckons; the other queries find nothing.
 using System;
 using System.Linq;
 using ALIVE.Stubs;
@@ -81,8 +81,8 @@ namespace UnityEngine
         // A script's key goes down and comes up within one frame.
         public static bool GetKey(KeyCode key) => Person.KeyDown(key);
         public static bool GetKeyDown(KeyCode key) => Person.KeyDown(key);
-        public static bool GetMouseButton(int button) => Aim.ButtonDown(button);
-        public static bool GetMouseButtonDown(int button) => Aim.ButtonDown(button);
+        public static bool GetMouseButton(int button) => Person.KeyDown(KeyCode.Mouse0 + button) || Aim.ButtonDown(button);
+        public static bool GetMouseButtonDown(int button) => Person.KeyDown(KeyCode.Mouse0 + button) || Aim.ButtonDown(button);
     }
 
     public static class Debug
@@ -110,7 +110,7 @@ namespace UnityEngine
         public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
 
-    /// <summary>No physics world runs in the stand-in: rays and capsules are reckoned by Aim, the rest meet nothing.</summary>
+    /// <summary>No physics world runs in the stand-in: a ray meets the world's objects (stubs/Game/Sight.cs) and its ground, and a capsule its colliders (stubs/Game/Aim.cs); the rest meet nothing.</summary>
     public static class Physics
     {
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Aim.Cast(origin, direction, maxDistance, layerMask, out hitInfo);
