@@ -17,6 +17,8 @@ public class ItemDrop : MonoBehaviour
         [Serializable]
         public class SharedData
         {
+            internal SharedData Clone() => (SharedData)MemberwiseClone();
+
             public string m_name = string.Empty;
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = Array.Empty<Sprite>();

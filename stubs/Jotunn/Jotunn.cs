@@ -74,6 +74,13 @@ namespace Jotunn.Entities
         {
             ItemPrefab = Managers.PrefabManager.Instance.CreateClonedPrefab(name, basePrefabName);
             ItemDrop = ItemPrefab == null ? null : ItemPrefab.GetComponent<ItemDrop>();
+            // The engine's copy of a prefab holds its own item data, shared part too: the new item's changes stay its own.
+            if (ItemDrop != null)
+            {
+                ItemDrop.m_itemData = ItemDrop.m_itemData.Clone();
+                ItemDrop.m_itemData.m_shared = ItemDrop.m_itemData.m_shared.Clone();
+                ItemDrop.m_itemData.m_dropPrefab = ItemPrefab;
+            }
         }
 
         public CustomItem(GameObject itemPrefab, bool fixReference)
