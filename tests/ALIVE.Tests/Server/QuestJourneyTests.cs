@@ -1,0 +1,87 @@
+using ALIVE.Core.Abstractions;
+using ALIVE.Core.Protocol;
+using ALIVE.Core.Protocol.Messages;
+using ALIVE.Core.Storage;
+using ALIVE.Server;
+using ALIVE.Server.Runtime;
+using ALIVE.Server.World;
+using Microsoft.Data.Sqlite;
+using Xunit;
+
+namespace ALIVE.Tests.Server;
+
+/// <summary>
+/// The example pack's "Boar trouble" as a player meets it on the headless server: taken from Arne in his dialogue,
+/// read in the journal, handed in too early, then its first step done by talking to Sigrid.
+/// </summary>
+public class QuestJourneyTests : IDisposable
+{
+    private const string Bob = "Steam_1";
+    private readonly string _root = Directory.CreateTempSubdirectory("alive-quests").FullName;
+    private readonly TestLog _log = new();
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_root, true);
+    }
+
+    [Fact]
+    public void Boar_trouble_is_taken_from_Arne_listed_refused_early_and_advanced_by_talking_to_Sigrid()
+    {
+        TestLog.CopyExamplePack(Path.Combine(_root, "content"));
+        using var host = ServerHost.Start(_root, _log, SystemClock.Instance);
+        var world = new Where { ["Steam_2"] = (10, 0, 10), [Bob] = (11, 0, 11) };
+        host.Placements.World = world;
+        host.Store.RecordSessionStart(Bob, "Bob", 1);
+        Assert.NotNull(host.Placements.PlaceAtSpot("alive:npc/arne", "", "Steam_2", 10, 0, 10, 0, out _));
+        Assert.NotNull(host.Placements.PlaceAtSpot("alive:npc/sigrid", "", "Steam_2", 30, 0, 10, 0, out _));
+
+        // Arne offers it by name; the offer is taken with its first answer.
+        var greeting = host.Dialogue.Open(Bob, "alive:npc/arne", "c1").Node!;
+        var offer = Choose(host, greeting, "Boar trouble").Node!;
+        Choose(host, offer, "I will do it");
+
+        var journal = host.QuestViews.Render(host.Quests.Search(new QuestInstanceQuery { PlatformId = Bob, Limit = 10 }));
+        var quest = Assert.Single(journal);
+        Assert.Equal("Boar trouble", quest.Title);
+        Assert.Equal((byte)QuestState.Active, quest.State);
+        Assert.Equal(new[] { "ask_sigrid", "bring_meat" }, quest.Objectives.Select(o => o.ObjectiveId));
+
+        // Too early: refused with its reason, and nothing is paid.
+        Assert.Equal(ErrorCode.QuestObjectivesIncomplete, host.TurnIns.TurnIn(Bob, quest.InstanceId, "c2", out var reason));
+        Assert.Equal("not finished yet", reason);
+        Assert.Equal(0, host.Ledger.Balance(Bob, "alive:currency/marks"));
+
+        // Sigrid is asked where the boars root: the first step is done and the meat is next.
+        world[Bob] = (31, 0, 11);
+        host.Dialogue.Open(Bob, "alive:npc/sigrid", "c3");
+        var now = host.QuestViews.Render(host.Store.QuestInstance((long)quest.InstanceId)!);
+        Assert.Equal(1, now.Objectives[0].Current);
+        Assert.Equal(0, now.Objectives[1].Current);
+    }
+
+    private static DialogueStep Choose(ServerHost host, DialogueNodeView node, string label)
+    {
+        var option = node.Options.First(o => o.Label.Contains(label, StringComparison.Ordinal));
+        return host.Dialogue.Choose(Bob, node.ConversationId, node.NodeId, option.OptionId, "c", out _);
+    }
+
+    /// <summary>Where each player stands, as the game's world tells the server.</summary>
+    private sealed class Where : Dictionary<string, (double X, double Y, double Z)>, IWorldView
+    {
+        public bool TryGetPlayer(string platformId, out double x, out double y, out double z, out double facing)
+        {
+            var found = TryGetValue(platformId, out var at);
+            (x, y, z, facing) = (at.X, at.Y, at.Z, 0);
+            return found;
+        }
+
+        public bool TryGroundHeight(double x, double z, out double y) { y = 0; return true; }
+        public string BiomeAt(double x, double z) => "Meadows";
+        public string WeatherAt(double x, double z) => "Clear";
+        public bool? OverWater(double x, double z) => false;
+        public WorldPlace PlaceAt(double x, double z) => null!;
+        public WorldRaid Raid() => null!;
+    }
+}
