@@ -201,6 +201,9 @@ namespace ALIVE.Stubs
             boar.GetComponent<ZNetView>().m_persistent = true;
             boar.GetComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = meat });
 
+            // The game's interface sounds, loaded with it: blank clips under their names.
+            foreach (var sound in new[] { "sfx_gui_select", "sfx_gui_craft" }) Engine.Track(new AudioClip { name = sound });
+
             ObjectDB.instance.m_items.Add(hammer);
             ObjectDB.instance.m_items.Add(coins);
             ObjectDB.instance.m_items.Add(club);

@@ -214,11 +214,13 @@ public partial class ZNetView : MonoBehaviour
     public bool m_persistent;
     public bool m_distant;
     internal ZDO m_zdo;
-    private readonly Dictionary<int, Action<long, ZPackage>> m_functions = new Dictionary<int, Action<long, ZPackage>>();
+    private Dictionary<int, Action<long, ZPackage>> m_functions = new Dictionary<int, Action<long, ZPackage>>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
     {
+        // Each object answers its own calls: the engine does not copy a private field into a copy of its prefab.
+        m_functions = new Dictionary<int, Action<long, ZPackage>>();
         if (m_forceDisableInit || ZDOMan.instance == null) return;
         if (s_initZDO != null)
         {

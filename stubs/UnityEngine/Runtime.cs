@@ -209,7 +209,8 @@ namespace UnityEngine
         public bool isPlaying => false;
         public void Play() { }
         public void Stop() { }
-        public void PlayOneShot(AudioClip clip) { }
-        public void PlayOneShot(AudioClip clip, float volumeScale) { }
+        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
+        // Nothing is heard: the log says what would be.
+        public void PlayOneShot(AudioClip clip, float volumeScale) => Debug.Log("[Sound] " + clip?.name + " at " + volumeScale.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture));
     }
 }

@@ -69,6 +69,7 @@ public sealed class QuestNotifier : IDisposable
         QuestEventKind.ObjectiveProgressed => QuestUpdateChange.ObjectiveProgressed,
         QuestEventKind.ObjectiveCompleted => QuestUpdateChange.ObjectiveCompleted,
         QuestEventKind.ObjectiveDelivered => QuestUpdateChange.ObjectiveCompleted,
+        QuestEventKind.ReadyForTurnIn => QuestUpdateChange.ObjectiveCompleted,
         QuestEventKind.QuestCompleted => QuestUpdateChange.QuestCompleted,
         QuestEventKind.Abandoned => QuestUpdateChange.Abandoned,
         QuestEventKind.HandedIn => QuestUpdateChange.HandedIn,

@@ -543,7 +543,7 @@ namespace ALIVE.Server.Runtime
             {
                 // Nothing written: the shared line, only on the last hand-in and
                 // only at the NPC the quest is handed in to.
-                if (!handed.Last || instance.State != QuestState.Complete) return null;
+                if (!handed.Last || instance.State != QuestState.ReadyToTurnIn) return null;
                 AliveId? was = QuestFlow.HandInNpc(quest, instance);
                 if (!was.HasValue || !string.Equals(was.Value.ToString(), handed.NpcId, StringComparison.Ordinal)) return null;
                 return Carry(handed.PlatformId, handed.NpcId, LastHandedLine, handed.Correlation, null, null, handInContext);
@@ -1785,7 +1785,7 @@ namespace ALIVE.Server.Runtime
             {
                 PlatformId = conversation.PlatformId,
                 QuestId = questId.ToString(),
-                States = new[] { QuestState.Complete },
+                States = new[] { QuestState.ReadyToTurnIn },
                 Limit = 1,
             });
             if (ready.Count == 0)
@@ -1842,7 +1842,7 @@ namespace ALIVE.Server.Runtime
             {
                 PlatformId = conversation.PlatformId,
                 QuestId = questId.ToString(),
-                States = new[] { QuestState.Complete },
+                States = new[] { QuestState.ReadyToTurnIn },
                 Limit = 1,
             });
             QuestEnding ending = ready.Count == 0 ? null : QuestFlow.EndingOf(quest, ready[0]);
