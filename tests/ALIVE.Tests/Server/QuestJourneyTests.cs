@@ -3,6 +3,7 @@ using ALIVE.Core.Protocol;
 using ALIVE.Core.Protocol.Messages;
 using ALIVE.Core.Storage;
 using ALIVE.Server;
+using ALIVE.Server.Quests;
 using ALIVE.Server.Runtime;
 using ALIVE.Server.World;
 using Microsoft.Data.Sqlite;
@@ -12,7 +13,8 @@ namespace ALIVE.Tests.Server;
 
 /// <summary>
 /// The example pack's "Boar trouble" as a player meets it on the headless server: taken from Arne in his dialogue,
-/// read in the journal, handed in too early, then its first step done by talking to Sigrid.
+/// read in the journal, handed in too early, its first step done by talking to Sigrid, and handed in to Arne in his
+/// dialogue once the meat is brought, which pays.
 /// </summary>
 public class QuestJourneyTests : IDisposable
 {
@@ -27,7 +29,7 @@ public class QuestJourneyTests : IDisposable
     }
 
     [Fact]
-    public void Boar_trouble_is_taken_from_Arne_listed_refused_early_and_advanced_by_talking_to_Sigrid()
+    public void Boar_trouble_is_taken_from_Arne_refused_early_advanced_by_talking_and_paid_when_handed_in_to_him()
     {
         TestLog.CopyExamplePack(Path.Combine(_root, "content"));
         using var host = ServerHost.Start(_root, _log, SystemClock.Instance);
@@ -59,6 +61,21 @@ public class QuestJourneyTests : IDisposable
         var now = host.QuestViews.Render(host.Store.QuestInstance((long)quest.InstanceId)!);
         Assert.Equal(1, now.Objectives[0].Current);
         Assert.Equal(0, now.Objectives[1].Current);
+
+        // The meat is handed over (the till's hand-over records it so): the step that readies the quest reaches the
+        // player's journal and tracker as an update.
+        var moves = new List<QuestMovedEventArgs>();
+        host.Quests.Moved += (_, e) => moves.Add(e);
+        Assert.True(host.Quests.Progress((long)quest.InstanceId, "bring_meat", 3, true, "c4").Ok);
+        Assert.Equal(QuestState.ReadyToTurnIn, Assert.Single(moves).Instance.State);
+        Assert.NotEqual(QuestUpdateChange.Nothing, QuestNotifier.ChangeOf(moves[0]));
+
+        // Arne takes it in: paid into the ledger, and the journal shows it done.
+        world[Bob] = (11, 0, 11);
+        greeting = host.Dialogue.Open(Bob, "alive:npc/arne", "c5").Node!;
+        Choose(host, greeting, "it is done");
+        Assert.Equal(3000, host.Ledger.Balance(Bob, "alive:currency/marks"));
+        Assert.Equal((byte)QuestState.Completed, host.QuestViews.Render(host.Store.QuestInstance((long)quest.InstanceId)!).State);
     }
 
     private static DialogueStep Choose(ServerHost host, DialogueNodeView node, string label)
