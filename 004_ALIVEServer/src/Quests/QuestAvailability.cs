@@ -83,6 +83,7 @@ public static class QuestAvailability
                 return false;
             case QuestState.Aborted:
             case QuestState.ReturnedUnfinished:
+            case QuestState.Cooldown:
             {
                 // A null or past cooldown lets the quest be taken again.
                 if (existing.CooldownUntilMs != null && existing.CooldownUntilMs > nowMs)

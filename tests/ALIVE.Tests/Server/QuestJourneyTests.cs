@@ -78,6 +78,44 @@ public class QuestJourneyTests : IDisposable
         Assert.Equal((byte)QuestState.Completed, host.QuestViews.Render(host.Store.QuestInstance((long)quest.InstanceId)!).State);
     }
 
+    [Fact]
+    public void A_repeatable_quest_handed_in_is_not_taken_again_until_its_cooldown_has_passed()
+    {
+        var content = Path.Combine(_root, "content");
+        TestLog.CopyExamplePack(content);
+        var village = Path.Combine(content, "example_village");
+        File.WriteAllText(Path.Combine(village, "quests", "daily_boar.json"), """
+            { "kind": "quest", "id": "alive:quest/daily_boar", "schema_version": 1, "display_name": "Daily boar",
+              "summary": "One boar a day.", "description": "Again.", "giver_npc": "alive:npc/arne",
+              "objectives": [ { "objective_id": "kill", "type": "kill", "description": "Boar", "target": "Boar", "count": 1 } ],
+              "repeatable": { "mode": "cooldown", "cooldown_seconds": 60 },
+              "rewards": { "currency": [ { "currency": "alive:currency/marks", "amount": 2 } ] } }
+            """);
+        var arne = Path.Combine(village, "npcs", "arne.json");
+        File.WriteAllText(arne, File.ReadAllText(arne).Replace("\"quests_offered\": [", "\"quests_offered\": [\"alive:quest/daily_boar\", "));
+        var clock = new Clock();
+        using var host = ServerHost.Start(_root, _log, clock);
+        host.Placements.World = new Where { ["Steam_2"] = (10, 0, 10), [Bob] = (11, 0, 11) };
+        host.Store.RecordSessionStart(Bob, "Bob", 1);
+        Assert.NotNull(host.Placements.PlaceAtSpot("alive:npc/arne", "", "Steam_2", 10, 0, 10, 0, out _));
+
+        const string daily = "alive:quest/daily_boar";
+        var taken = host.Lifecycle.Take(Bob, daily, true, "c1");
+        Assert.True(host.Quests.Progress(taken.Instance!.InstanceId, "kill", 1, true, "c2").Ok);
+        Assert.Null(host.TurnIns.TurnIn(Bob, (ulong)taken.Instance.InstanceId, "c3", out _));
+
+        clock.UtcNow += TimeSpan.FromSeconds(30);
+        Assert.False(host.Gates.Available(Bob, daily));
+        Assert.False(host.Lifecycle.Take(Bob, daily, true, "c4").Ok);
+        clock.UtcNow += TimeSpan.FromSeconds(31);
+        Assert.True(host.Gates.Available(Bob, daily));
+    }
+
+    private sealed class Clock : IClock
+    {
+        public DateTime UtcNow { get; set; } = DateTime.UtcNow;
+    }
+
     private static DialogueStep Choose(ServerHost host, DialogueNodeView node, string label)
     {
         var option = node.Options.First(o => o.Label.Contains(label, StringComparison.Ordinal));
