@@ -230,6 +230,8 @@ public class Character : MonoBehaviour
     public void OnDeath()
     {
         m_nview?.GetZDO()?.Set(ZDOVars.s_dead, true);
+        // A player lies where they fell, dead, for the server to see (the stand-in has no respawn).
+        if (this is Player) return;
         GetComponent<CharacterDrop>()?.OnDeath();
         if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else Destroy(gameObject);
