@@ -1287,11 +1287,12 @@ namespace ALIVE.Server.Runtime
             var pitch = new StringBuilder(description.Length > 0 && !string.Equals(description, name, StringComparison.OrdinalIgnoreCase)
                 ? description : summary);
             // Hidden and empty steps are left out. A quest laid out as a map shows only the steps
-            // with nothing before them.
+            // with nothing before them. Nothing is done yet, so a step's count reads from zero.
             foreach (Objective objective in quest.Objectives.Where(o =>
                 !o.HiddenUntilActive && o.Description.Length > 0 && (!quest.ByMap || o.After.Count == 0)))
             {
-                pitch.Append(pitch.Length > 0 ? "\n" : string.Empty).Append("— ").Append(objective.Description);
+                pitch.Append(pitch.Length > 0 ? "\n" : string.Empty).Append("— ").Append(DialogueText.Fill(objective.Description,
+                    new Dictionary<string, string> { ["current"] = "0", ["required"] = Required(objective).ToString(CultureInfo.InvariantCulture) }));
             }
 
             var pay = new List<string>();

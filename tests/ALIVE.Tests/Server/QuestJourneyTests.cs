@@ -42,6 +42,7 @@ public class QuestJourneyTests : IDisposable
         // Arne offers it by name; the offer is taken with its first answer.
         var greeting = host.Dialogue.Open(Bob, "alive:npc/arne", "c1").Node!;
         var offer = Choose(host, greeting, "Boar trouble").Node!;
+        Assert.Contains("Boar meat brought: 0/3", offer.Text);
         Choose(host, offer, "I will do it");
 
         var journal = host.QuestViews.Render(host.Quests.Search(new QuestInstanceQuery { PlatformId = Bob, Limit = 10 }));
