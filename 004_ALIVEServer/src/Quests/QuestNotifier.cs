@@ -74,6 +74,8 @@ public sealed class QuestNotifier : IDisposable
         QuestEventKind.Abandoned => QuestUpdateChange.Abandoned,
         QuestEventKind.HandedIn => QuestUpdateChange.HandedIn,
         QuestEventKind.Failed => QuestUpdateChange.Failed,
+        QuestEventKind.Paused => QuestUpdateChange.Paused,
+        QuestEventKind.Resumed => QuestUpdateChange.Resumed,
         QuestEventKind.Returned => QuestUpdateChange.Returned,
         QuestEventKind.Restarted => QuestUpdateChange.Restarted,
         QuestEventKind.Reset => QuestUpdateChange.Restarted,

@@ -13,6 +13,8 @@ public static class QuestUpdateChange
     public const byte QuestCompleted = 4;
     public const byte Failed = 5;
     public const byte Abandoned = 6;
+    public const byte Paused = 7;
+    public const byte Resumed = 8;
 
     /// <summary>The client reads a completion after ready-to-turn-in as a hand-in.</summary>
     public const byte HandedIn = QuestCompleted;

@@ -112,6 +112,13 @@ public class QuestJourneyTests : IDisposable
         Assert.True(host.Gates.Available(Bob, daily));
     }
 
+    [Fact]
+    public void A_quest_put_on_hold_or_resumed_is_told_to_the_journal_as_the_client_reads_it()
+    {
+        Assert.Equal((byte)ALIVE.Core.Client.QuestChange.Paused, QuestNotifier.ChangeOf(QuestEventKind.Paused));
+        Assert.Equal((byte)ALIVE.Core.Client.QuestChange.Resumed, QuestNotifier.ChangeOf(QuestEventKind.Resumed));
+    }
+
     private sealed class Clock : IClock
     {
         public DateTime UtcNow { get; set; } = DateTime.UtcNow;
