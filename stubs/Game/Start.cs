@@ -113,6 +113,7 @@ namespace ALIVE.Stubs
             foreach (var part in new[] { typeof(Game), typeof(ObjectDB), typeof(EnvMan), typeof(ZoneSystem), typeof(RandEventSystem), typeof(Pathfinding) })
                 main.AddComponent(part);
             BasePrefabs();
+            BuildSteps.Pieces(Prefab);
             // What the game draws of each: a blank placeholder where the stand-in made nothing to draw.
             foreach (Transform prefab in _prefabRoot.transform)
                 if (prefab.GetComponentsInChildren<Renderer>(true).Length == 0) prefab.gameObject.AddComponent<MeshRenderer>();
@@ -146,6 +147,7 @@ namespace ALIVE.Stubs
             player.GetComponent<Player>().m_name = "Human";
             player.GetComponent<Player>().m_faction = Character.Faction.Players;
             player.GetComponent<ZNetView>().m_persistent = true;
+            player.layer = LayerMask.NameToLayer("character");
             var visual = new GameObject("Visual");
             visual.transform.SetParent(player.transform, false);
             visual.AddComponent<Animator>();
@@ -207,6 +209,7 @@ namespace ALIVE.Stubs
             boar.GetComponent<Character>().m_faction = Character.Faction.AnimalsVeg;
             boar.GetComponent<Character>().m_health = 10f;
             boar.GetComponent<ZNetView>().m_persistent = true;
+            boar.layer = player.layer;
             boar.GetComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = meat });
 
             // The game's interface sounds, loaded with it: blank clips under their names.
