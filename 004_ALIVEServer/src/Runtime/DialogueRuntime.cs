@@ -543,7 +543,7 @@ namespace ALIVE.Server.Runtime
             {
                 // Nothing written: the shared line, only on the last hand-in and
                 // only at the NPC the quest is handed in to.
-                if (!handed.Last || instance.State != QuestState.Complete) return null;
+                if (!handed.Last || instance.State != QuestState.ReadyToTurnIn) return null;
                 AliveId? was = QuestFlow.HandInNpc(quest, instance);
                 if (!was.HasValue || !string.Equals(was.Value.ToString(), handed.NpcId, StringComparison.Ordinal)) return null;
                 return Carry(handed.PlatformId, handed.NpcId, LastHandedLine, handed.Correlation, null, null, handInContext);
@@ -1287,11 +1287,12 @@ namespace ALIVE.Server.Runtime
             var pitch = new StringBuilder(description.Length > 0 && !string.Equals(description, name, StringComparison.OrdinalIgnoreCase)
                 ? description : summary);
             // Hidden and empty steps are left out. A quest laid out as a map shows only the steps
-            // with nothing before them.
+            // with nothing before them. Nothing is done yet, so a step's count reads from zero.
             foreach (Objective objective in quest.Objectives.Where(o =>
                 !o.HiddenUntilActive && o.Description.Length > 0 && (!quest.ByMap || o.After.Count == 0)))
             {
-                pitch.Append(pitch.Length > 0 ? "\n" : string.Empty).Append("— ").Append(objective.Description);
+                pitch.Append(pitch.Length > 0 ? "\n" : string.Empty).Append("— ").Append(DialogueText.Fill(objective.Description,
+                    new Dictionary<string, string> { ["current"] = "0", ["required"] = Required(objective).ToString(CultureInfo.InvariantCulture) }));
             }
 
             var pay = new List<string>();
@@ -1785,7 +1786,7 @@ namespace ALIVE.Server.Runtime
             {
                 PlatformId = conversation.PlatformId,
                 QuestId = questId.ToString(),
-                States = new[] { QuestState.Complete },
+                States = new[] { QuestState.ReadyToTurnIn },
                 Limit = 1,
             });
             if (ready.Count == 0)
@@ -1842,7 +1843,7 @@ namespace ALIVE.Server.Runtime
             {
                 PlatformId = conversation.PlatformId,
                 QuestId = questId.ToString(),
-                States = new[] { QuestState.Complete },
+                States = new[] { QuestState.ReadyToTurnIn },
                 Limit = 1,
             });
             QuestEnding ending = ready.Count == 0 ? null : QuestFlow.EndingOf(quest, ready[0]);
