@@ -255,6 +255,7 @@ namespace ALIVE.Stubs
                     if (Shown(panel.gameObject)) lines.AddRange(Panel(panel.gameObject));
             var hover = global::Hud.instance != null && global::Hud.instance.m_hoverName != null ? global::Hud.instance.m_hoverName.text : string.Empty;
             if (hover.Length > 0) lines.Add("[hover] " + hover);
+            lines.AddRange(global::EnemyHud.Lines());
             lines.AddRange(_hud.Select(m => "[hud] " + m));
             _hud.Clear();
             System.Console.WriteLine("[Screen] ---- frame " + Time.frameCount);

@@ -166,7 +166,7 @@ public class Character : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
         m_baseAI = GetComponent<BaseAI>();
         if (m_nview != null && m_nview.GetZDO() != null && m_nview.GetZDO().GetFloat(ZDOVars.s_maxHealth, -1f) < 0f)
-            m_nview.GetZDO().Set(ZDOVars.s_maxHealth, m_health);
+            m_nview.GetZDO().Set(ZDOVars.s_maxHealth, m_health * Math.Max(1, GetLevel()));
         m_nview?.Register("RPC_Damage", (sender, pkg) =>
         {
             var hit = new HitData();

@@ -3,6 +3,8 @@
 // none of the game's own screens is open.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.UI;
@@ -77,6 +79,17 @@ public class EnemyHud : MonoBehaviour
     {
         instance = this;
         m_hudRoot = new GameObject("EnemyHudRoot");
+    }
+
+    /// <summary>What the bars over the creatures near the local player read: name, stars, health, and a size other than their kind's.</summary>
+    internal static IEnumerable<string> Lines()
+    {
+        var me = Player.m_localPlayer;
+        if (instance == null || !me) yield break;
+        foreach (var c in Character.GetAllCharacters().Where(c => !c.IsPlayer() && !c.IsDead() && Vector3.Distance(c.transform.position, me.transform.position) <= 30f))
+            yield return "[enemy] " + c.GetHoverName() + (c.GetLevel() > 1 ? " " + new string('*', c.GetLevel() - 1) : string.Empty)
+                + " " + c.GetHealth().ToString("0", CultureInfo.InvariantCulture) + "/" + c.GetMaxHealth().ToString("0", CultureInfo.InvariantCulture)
+                + (Mathf.Abs(c.transform.localScale.x - 1f) > 0.001f ? " size " + c.transform.localScale.x.ToString("0.##", CultureInfo.InvariantCulture) : string.Empty);
     }
 }
 

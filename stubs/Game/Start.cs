@@ -205,6 +205,15 @@ namespace ALIVE.Stubs
             boar.GetComponent<Character>().m_health = 10f;
             boar.GetComponent<ZNetView>().m_persistent = true;
             boar.GetComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = meat });
+            // Its body is drawn with the creature shader, whose hue, saturation and value the game's star levels shift.
+            var skin = new Shader { name = "Custom/Creature" };
+            skin.m_properties.Add(("_Hue", UnityEngine.Rendering.ShaderPropertyType.Range, new Vector2(-0.5f, 0.5f)));
+            skin.m_properties.Add(("_Saturation", UnityEngine.Rendering.ShaderPropertyType.Range, new Vector2(-1f, 1f)));
+            skin.m_properties.Add(("_Value", UnityEngine.Rendering.ShaderPropertyType.Range, new Vector2(-1f, 1f)));
+            skin.m_properties.Add(("_EmissionColor", UnityEngine.Rendering.ShaderPropertyType.Color, Vector2.zero));
+            var hide = new GameObject("Visual");
+            hide.transform.SetParent(boar.transform, false);
+            hide.AddComponent<SkinnedMeshRenderer>().sharedMaterial = new Material(skin) { name = "boar" };
 
             ObjectDB.instance.m_items.Add(hammer);
             ObjectDB.instance.m_items.Add(coins);

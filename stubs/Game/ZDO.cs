@@ -226,6 +226,7 @@ public partial class ZNetView : MonoBehaviour
             m_zdo = s_initZDO;
             s_initZDO = null;
             ZNetScene.instance?.AddInstance(m_zdo, this);
+            LoadFields();
             return;
         }
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
