@@ -110,7 +110,8 @@ namespace ALIVE.Stubs
             for (var type = from.GetType(); type != null && type != typeof(UnityEngine.Object); type = type.BaseType)
                 foreach (var f in type.GetFields(Any | BindingFlags.DeclaredOnly))
                     if (!f.IsInitOnly || f.DeclaringType.Namespace?.StartsWith("UnityEngine") != true)
-                        if (f.Name != "m_gameObject") f.SetValue(to, f.GetValue(from));
+                        // A dictionary is never serialized, so each copy keeps its own (a view's handlers are its own).
+                        if (f.Name != "m_gameObject" && !typeof(System.Collections.IDictionary).IsAssignableFrom(f.FieldType)) f.SetValue(to, f.GetValue(from));
         }
 
         private static MethodInfo Message(Type type, string name)
