@@ -1,5 +1,6 @@
 // Stand-in for the host: the ground under a ray and under a person's aim. No physics world runs here, so a ray cast
-// at the terrain layer meets the world's ground (ZoneSystem's height) where it first goes below it. The script step
+// at the terrain layer meets the world's ground (ZoneSystem's height) where it first goes below it, unless one of the
+// world's objects (Sight.cs) stands nearer on it. The script step
 // `aim X Z` turns the game's camera from the player's eyes to that spot of ground, as a person does with the mouse.
 using System.Globalization;
 using System.Linq;
@@ -17,14 +18,15 @@ namespace ALIVE.Stubs
         [ModuleInitializer]
         internal static void Add() => Script.Steps["aim"] = Aim;
 
-        /// <summary>Where a ray meets the ground within maxDistance, when its layers hold the terrain.</summary>
+        /// <summary>What a ray meets first within maxDistance: one of the world's objects (Sight), or the ground when its
+        /// layers hold the terrain.</summary>
         public static bool Hit(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, out RaycastHit hit)
         {
-            hit = default;
+            bool seen = Sight.Hit(origin, direction, maxDistance, layerMask, out hit);
             var zones = ZoneSystem.instance;
-            if (zones == null || (layerMask & LayerMask.GetMask("terrain")) == 0 || direction.sqrMagnitude <= 0f) return false;
+            if (zones == null || (layerMask & LayerMask.GetMask("terrain")) == 0 || direction.sqrMagnitude <= 0f) return seen;
             direction = direction.normalized;
-            for (float d = 0f; d <= maxDistance; d += Step)
+            for (float d = 0f; d <= (seen ? hit.distance : maxDistance); d += Step)
             {
                 var at = origin + direction * d;
                 float height = zones.GetGroundHeight(at);
@@ -33,7 +35,7 @@ namespace ALIVE.Stubs
                 hit = new RaycastHit { point = new Vector3(at.x, height, at.z), normal = Vector3.up, distance = d, collider = _terrain };
                 return true;
             }
-            return false;
+            return seen;
         }
 
         // aim X Z: the camera looks from the player's eyes at the ground at X, Z.

@@ -109,7 +109,7 @@ namespace UnityEngine
         public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
 
-    /// <summary>No physics world runs in the stand-in: nothing is ever hit but the ground (stubs/Game/Ground.cs).</summary>
+    /// <summary>No physics world runs in the stand-in: nothing is ever hit but the world's objects (stubs/Game/Sight.cs) and the ground (stubs/Game/Ground.cs).</summary>
     public static class Physics
     {
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => ALIVE.Stubs.Ground.Hit(origin, direction, maxDistance, layerMask, out hitInfo);
