@@ -1,7 +1,8 @@
 // Stand-in for the host: the ground under a ray and under a person's aim. No physics world runs here, so a ray cast
 // at the terrain layer meets the world's ground (ZoneSystem's height) where it first goes below it, unless one of the
 // world's objects (Sight.cs) stands nearer on it. The script step
-// `aim X Z` turns the game's camera from the player's eyes to that spot of ground, as a person does with the mouse.
+// `aim X Z` turns the player and tips the game's camera from their eyes to that spot of ground, as a person does with the
+// mouse.
 using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -12,7 +13,7 @@ namespace ALIVE.Stubs
     public static class Ground
     {
         private const float Step = 0.05f;
-        private const float Eyes = 1.6f;
+        private const float Eyes = 1.7f;
         private static Collider _terrain;
 
         [ModuleInitializer]
@@ -53,8 +54,12 @@ namespace ALIVE.Stubs
             var spot = new Vector3(n[0], 0f, n[1]);
             spot.y = ZoneSystem.instance.GetGroundHeight(spot);
             var eyes = player.transform.position + Vector3.up * Eyes;
+            var flat = spot - eyes;
+            flat.y = 0f;
+            if (flat.sqrMagnitude > 0f) player.transform.rotation = Quaternion.LookRotation(flat);
+            camera.Pitch = Mathf.Atan2(eyes.y - spot.y, flat.magnitude) * Mathf.Rad2Deg;
             camera.transform.position = eyes;
-            camera.transform.rotation = Quaternion.LookRotation(spot - eyes);
+            camera.transform.rotation = player.transform.rotation * Quaternion.Euler(camera.Pitch, 0f, 0f);
             Debug.Log("[script] " + player.GetPlayerName() + " aims at " + spot);
             return true;
         }

@@ -204,12 +204,15 @@ public class GameCamera : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake() => instance = this;
 
-    /// <summary>Each frame the camera stands at the local player's eyes and looks the way they face.</summary>
+    /// <summary>How far down the person looks, in degrees (a script's aim).</summary>
+    internal float Pitch;
+
+    /// <summary>Each frame the camera stands at the local player's eyes and looks the way they face, tipped by the pitch.</summary>
     public void LateUpdate()
     {
         if (!Player.m_localPlayer) return;
         transform.position = Player.m_localPlayer.transform.position + Vector3.up * 1.7f;
-        transform.rotation = Player.m_localPlayer.transform.rotation;
+        transform.rotation = Player.m_localPlayer.transform.rotation * Quaternion.Euler(Pitch, 0f, 0f);
     }
 }
 

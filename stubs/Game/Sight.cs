@@ -28,7 +28,7 @@ namespace ALIVE.Stubs
             float nearest = float.MaxValue;
             foreach (var collider in Engine.Live.OfType<Collider>().ToList())
             {
-                if (!collider || !collider.gameObject.activeInHierarchy || collider.gameObject == me
+                if (!collider || !collider.enabled || !collider.gameObject.activeInHierarchy || collider.gameObject == me
                     || (layerMask & (1 << collider.gameObject.layer)) == 0 || collider.GetComponentInParent<ZNetView>() == null) continue;
                 var middle = collider.transform.position + Vector3.up * Middle;
                 float along = Vector3.Dot(middle - origin, direction);
