@@ -204,15 +204,13 @@ public class GameCamera : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake() => instance = this;
 
-    /// <summary>How far down the person looks, in degrees (a script's aim).</summary>
-    internal float Pitch;
-
-    /// <summary>Each frame the camera stands at the local player's eyes and looks the way they face, tipped by the pitch.</summary>
+    /// <summary>Each frame the camera stands at the local player's eyes and looks the way they face, as far down as a
+    /// script's aim has it.</summary>
     public void LateUpdate()
     {
         if (!Player.m_localPlayer) return;
-        transform.position = Player.m_localPlayer.transform.position + Vector3.up * 1.7f;
-        transform.rotation = Player.m_localPlayer.transform.rotation * Quaternion.Euler(Pitch, 0f, 0f);
+        transform.position = Player.m_localPlayer.transform.position + Vector3.up * ALIVE.Stubs.Aim.Eyes;
+        transform.rotation = Player.m_localPlayer.transform.rotation * Quaternion.Euler(ALIVE.Stubs.Aim.Pitch, 0f, 0f);
     }
 }
 

@@ -1,5 +1,5 @@
 // Stand-in for the host: what a ray meets among the world's objects, and a person's look. No physics world runs here,
-// so a ray cast at an object's layer meets the nearest live object with a collider (and a network identity) that it
+// so a ray cast at an object's layer meets the nearest live object with an enabled collider (and a network identity) that it
 // passes within a metre of, a metre over the object's foot. The script step `look NAME` turns the game's camera from
 // the player's eyes to the nearest object NAME within reach, as a person does with the mouse.
 using System.Globalization;

@@ -147,6 +147,7 @@ namespace ALIVE.Stubs
             player.GetComponent<Player>().m_name = "Human";
             player.GetComponent<Player>().m_faction = Character.Faction.Players;
             player.GetComponent<ZNetView>().m_persistent = true;
+            player.layer = LayerMask.NameToLayer("character");
             var visual = new GameObject("Visual");
             visual.transform.SetParent(player.transform, false);
             visual.AddComponent<Animator>();
@@ -208,6 +209,7 @@ namespace ALIVE.Stubs
             boar.GetComponent<Character>().m_faction = Character.Faction.AnimalsVeg;
             boar.GetComponent<Character>().m_health = 10f;
             boar.GetComponent<ZNetView>().m_persistent = true;
+            boar.layer = player.layer;
             boar.GetComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = meat });
             // Its body is drawn with the creature shader, whose hue, saturation and value the game's star levels shift.
             var skin = new Shader { name = "Custom/Creature" };
@@ -218,6 +220,9 @@ namespace ALIVE.Stubs
             var hide = new GameObject("Visual");
             hide.transform.SetParent(boar.transform, false);
             hide.AddComponent<SkinnedMeshRenderer>().sharedMaterial = new Material(skin) { name = "boar" };
+
+            // The game's interface sounds, loaded with it: blank clips under their names.
+            foreach (var sound in new[] { "sfx_gui_select", "sfx_gui_craft" }) Engine.Track(new AudioClip { name = sound });
 
             ObjectDB.instance.m_items.Add(hammer);
             ObjectDB.instance.m_items.Add(coins);
