@@ -80,8 +80,8 @@ namespace UnityEngine
         // A script's key goes down and comes up within one frame.
         public static bool GetKey(KeyCode key) => Person.KeyDown(key);
         public static bool GetKeyDown(KeyCode key) => Person.KeyDown(key);
-        public static bool GetMouseButton(int button) => false;
-        public static bool GetMouseButtonDown(int button) => false;
+        public static bool GetMouseButton(int button) => Person.KeyDown(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonDown(int button) => Person.KeyDown(KeyCode.Mouse0 + button);
     }
 
     public static class Debug
@@ -109,10 +109,10 @@ namespace UnityEngine
         public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
 
-    /// <summary>No physics world runs in the stand-in: nothing is ever hit.</summary>
+    /// <summary>No physics world runs in the stand-in: nothing is ever hit, but the ground a build step aims at.</summary>
     public static class Physics
     {
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) { hitInfo = default; return false; }
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => BuildStep.Ground(origin, direction, maxDistance, out hitInfo);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) { hitInfo = default; return false; }
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance) { hitInfo = default; return false; }
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => false;

@@ -64,11 +64,11 @@ public sealed class QuestFlow : IQuestFlow
         return instance.Objectives.All(o => o.Optional || o.IsDone);
     }
 
-    /// <summary>Whether the finished quest is handed in to someone. Null for an unknown quest.</summary>
+    /// <summary>Whether the finished quest is handed in to someone, or at the job board it was taken from. Null for an unknown quest.</summary>
     public bool? HandsIn(QuestInstanceRecord instance)
     {
         QuestDefinition? quest = Of(instance);
-        return quest is null ? null : HandInNpc(quest, instance) is not null;
+        return quest is null ? null : HandInNpc(quest, instance) is not null || instance.Job is { HandIn.Length: 0 };
     }
 
     /// <summary>The steps live now; null for an unknown quest.</summary>

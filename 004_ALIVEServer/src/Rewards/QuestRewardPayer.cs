@@ -208,10 +208,11 @@ public sealed class QuestRewardPayer : IDisposable
                 var settled = CoinSettles(instance, kv.Key, group, id);
                 if (settled != CoinSettled.InTheBank)
                 {
-                    // Whole authored units become items and the remainder stays in minor units. If
-                    // the unit is 100, a value of 250 gives 2 items and 50 left for the ledger.
+                    // The amount is authored; whole coins (100 minor units each) become items and the
+                    // rest stays authored for the ledger. With no decimals 250 gives 250 items; with
+                    // two decimals 250 (2.50) gives 2 items and 50 left for the ledger.
                     var unit = CurrencyUnits.MinorPerAuthoredUnit(currency.Decimals);
-                    var authored = kv.Value / unit;
+                    var authored = kv.Value * unit / 100;
                     if (settled == CoinSettled.AsItems && authored > 0)
                     {
                         // The "#coin" suffix is the key CoinSettles counts, which is how a later
@@ -223,7 +224,7 @@ public sealed class QuestRewardPayer : IDisposable
 
                     // Only what went the other way, so a carried part and a bagged part ADD rather than being the same number twice, and "paid
                     // already" is the one row the credit is keyed on (CoinSettles).
-                    minor = kv.Value - authored * unit;
+                    minor = kv.Value - authored * 100 / unit;
                     // With no remainder there is nothing for the ledger for this currency.
                     if (minor <= 0) continue;
                 }

@@ -1,0 +1,70 @@
+// Stand-in for the host: the script step `build PIECE` (stubs/Script.cs), a person building what they hold: they look
+// at the ground a few metres ahead and click, as the game's build mode (or a mod's placing tool) reads the aim and the
+// click. The ground answers the engine's ray cast only while a build step aims at it; the step waits until a piece
+// PIECE stands near the person.
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+namespace ALIVE.Stubs
+{
+    public static class BuildStep
+    {
+        /// <summary>How far ahead of the person they build.</summary>
+        public const float Ahead = 3f;
+
+        private static GameObject _ground;
+
+        [ModuleInitializer]
+        internal static void Add() => Script.Steps["build"] = Build;
+
+        /// <summary>The engine's ray cast: the ground (its height from the world) where the ray meets it, while a build
+        /// step aims; else nothing is hit.</summary>
+        public static bool Ground(Vector3 origin, Vector3 direction, float maxDistance, out RaycastHit hit)
+        {
+            hit = default;
+            if (_ground == null || direction.sqrMagnitude <= 0f || ZoneSystem.instance == null) return false;
+            direction = direction.normalized;
+            for (float along = 0f; along <= maxDistance; along += 0.05f)
+            {
+                var at = origin + direction * along;
+                float height = ZoneSystem.instance.GetGroundHeight(at);
+                if (at.y > height) continue;
+                at.y = height;
+                hit = new RaycastHit { point = at, normal = Vector3.up, distance = along, collider = _ground.GetComponent<BoxCollider>() };
+                return true;
+            }
+            return false;
+        }
+
+        // build PIECE: looks at the ground ahead and clicks, until a piece PIECE stands within reach.
+        private static bool Build(string text, StepRun run)
+        {
+            var player = Player.m_localPlayer;
+            if (player == null || GameCamera.instance == null) throw new ScriptException("there is no player to build");
+            if (text.Length == 0) throw new ScriptException("build what?");
+            if (_ground == null)
+            {
+                _ground = new GameObject("Ground");
+                _ground.AddComponent<BoxCollider>();
+            }
+            var spot = player.transform.position + player.transform.forward * Ahead;
+            spot.y = ZoneSystem.instance.GetGroundHeight(spot);
+            var eye = player.transform.position + Vector3.up * 1.8f;
+            GameCamera.instance.transform.position = eye;
+            GameCamera.instance.transform.rotation = Quaternion.LookRotation(spot - eye);
+            var built = Script.Nearest<ZNetView>(text);
+            if (built != null && Vector3.Distance(built.transform.position, spot) <= Person.Reach)
+            {
+                Debug.Log("[script] " + player.GetPlayerName() + " built " + text + " " + built.GetZDO()?.m_uid);
+                Object.Destroy(_ground);
+                _ground = null;
+                return true;
+            }
+            // A click each second, the first once the aim has been read: the key goes down for one frame.
+            if (run.Frame % 30 == 1) Script.Steps["key"]("Mouse0", (StepRun)(run.State = new StepRun()));
+            else if (run.Frame % 30 == 2) Script.Steps["key"]("Mouse0", (StepRun)run.State);
+            run.Why = "no " + text + " stands where the person clicked";
+            return false;
+        }
+    }
+}
