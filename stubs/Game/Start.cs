@@ -113,6 +113,10 @@ namespace ALIVE.Stubs
             foreach (var part in new[] { typeof(Game), typeof(ObjectDB), typeof(EnvMan), typeof(ZoneSystem), typeof(RandEventSystem), typeof(Pathfinding) })
                 main.AddComponent(part);
             BasePrefabs();
+            BuildSteps.Pieces(Prefab);
+            // What the game draws of each: a blank placeholder where the stand-in made nothing to draw.
+            foreach (Transform prefab in _prefabRoot.transform)
+                if (prefab.GetComponentsInChildren<Renderer>(true).Length == 0) prefab.gameObject.AddComponent<MeshRenderer>();
             // The scene wakes after the item database is filled, as a world's scene does.
             var scene = new GameObject("_NetScene");
             scene.SetActive(false);
@@ -210,6 +214,17 @@ namespace ALIVE.Stubs
             ObjectDB.instance.m_items.Add(coins);
             ObjectDB.instance.m_items.Add(club);
             ObjectDB.instance.m_items.Add(meat);
+            // Hilda's goods in the example pack: arrows and cooked meat.
+            foreach (var (name, shared, stack) in new[] { ("ArrowWood", "$item_arrow_wood", 100), ("CookedMeat", "$item_meat_cooked", 20) })
+            {
+                var goods = Prefab(name, typeof(ZNetView), typeof(Rigidbody), typeof(ItemDrop));
+                var data = goods.GetComponent<ItemDrop>().m_itemData;
+                data.m_shared.m_name = shared;
+                data.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
+                data.m_shared.m_maxStackSize = stack;
+                data.m_dropPrefab = goods;
+                ObjectDB.instance.m_items.Add(goods);
+            }
         }
 
         private static GameObject Prefab(string name, params Type[] components)

@@ -109,10 +109,10 @@ namespace UnityEngine
         public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
 
-    /// <summary>No physics world runs in the stand-in: nothing is ever hit, but the ground a build step aims at.</summary>
+    /// <summary>No physics world runs in the stand-in: nothing is ever hit but the world's objects (stubs/Game/Sight.cs), and the ground a place step aims at (stubs/Game/Place.cs).</summary>
     public static class Physics
     {
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => BuildStep.Ground(origin, direction, maxDistance, out hitInfo);
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => ALIVE.Stubs.Sight.Hit(origin, direction, maxDistance, layerMask, out hitInfo) || PlaceStep.Ground(origin, direction, maxDistance, out hitInfo);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) { hitInfo = default; return false; }
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance) { hitInfo = default; return false; }
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => false;

@@ -1,23 +1,22 @@
-// Stand-in for the host: the script step `build PIECE` (stubs/Script.cs), a person building what they hold: they look
-// at the ground a few metres ahead and click, as the game's build mode (or a mod's placing tool) reads the aim and the
-// click. The ground answers the engine's ray cast only while a build step aims at it; the step waits until a piece
-// PIECE stands near the person.
+// Stand-in for the host: the script step `place NAME` (stubs/Script.cs), a person putting down what a mod's placing tool
+// carries: they look at the ground a few metres ahead and click, as the tool reads the aim and the click. The ground
+// answers the engine's ray cast only while a place step aims at it; the step waits until a NAME stands near the spot.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
 namespace ALIVE.Stubs
 {
-    public static class BuildStep
+    public static class PlaceStep
     {
-        /// <summary>How far ahead of the person they build.</summary>
+        /// <summary>How far ahead of the person they put it down.</summary>
         public const float Ahead = 3f;
 
         private static GameObject _ground;
 
         [ModuleInitializer]
-        internal static void Add() => Script.Steps["build"] = Build;
+        internal static void Add() => Script.Steps["place"] = Place;
 
-        /// <summary>The engine's ray cast: the ground (its height from the world) where the ray meets it, while a build
+        /// <summary>The engine's ray cast: the ground (its height from the world) where the ray meets it, while a place
         /// step aims; else nothing is hit.</summary>
         public static bool Ground(Vector3 origin, Vector3 direction, float maxDistance, out RaycastHit hit)
         {
@@ -36,12 +35,12 @@ namespace ALIVE.Stubs
             return false;
         }
 
-        // build PIECE: looks at the ground ahead and clicks, until a piece PIECE stands within reach.
-        private static bool Build(string text, StepRun run)
+        // place NAME: looks at the ground ahead and clicks, until a NAME stands within reach of the spot.
+        private static bool Place(string text, StepRun run)
         {
             var player = Player.m_localPlayer;
-            if (player == null || GameCamera.instance == null) throw new ScriptException("there is no player to build");
-            if (text.Length == 0) throw new ScriptException("build what?");
+            if (player == null || GameCamera.instance == null) throw new ScriptException("there is no player to place it");
+            if (text.Length == 0) throw new ScriptException("place what?");
             if (_ground == null)
             {
                 _ground = new GameObject("Ground");
@@ -55,7 +54,7 @@ namespace ALIVE.Stubs
             var built = Script.Nearest<ZNetView>(text);
             if (built != null && Vector3.Distance(built.transform.position, spot) <= Person.Reach)
             {
-                Debug.Log("[script] " + player.GetPlayerName() + " built " + text + " " + built.GetZDO()?.m_uid);
+                Debug.Log("[script] " + player.GetPlayerName() + " placed " + text + " " + built.GetZDO()?.m_uid);
                 Object.Destroy(_ground);
                 _ground = null;
                 return true;
