@@ -211,6 +211,15 @@ namespace ALIVE.Stubs
             boar.GetComponent<ZNetView>().m_persistent = true;
             boar.layer = player.layer;
             boar.GetComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = meat });
+            // Its body is drawn with the creature shader, whose hue, saturation and value the game's star levels shift.
+            var skin = new Shader { name = "Custom/Creature" };
+            skin.m_properties.Add(("_Hue", UnityEngine.Rendering.ShaderPropertyType.Range, new Vector2(-0.5f, 0.5f)));
+            skin.m_properties.Add(("_Saturation", UnityEngine.Rendering.ShaderPropertyType.Range, new Vector2(-1f, 1f)));
+            skin.m_properties.Add(("_Value", UnityEngine.Rendering.ShaderPropertyType.Range, new Vector2(-1f, 1f)));
+            skin.m_properties.Add(("_EmissionColor", UnityEngine.Rendering.ShaderPropertyType.Color, Vector2.zero));
+            var hide = new GameObject("Visual");
+            hide.transform.SetParent(boar.transform, false);
+            hide.AddComponent<SkinnedMeshRenderer>().sharedMaterial = new Material(skin) { name = "boar" };
 
             // The game's interface sounds, loaded with it: blank clips under their names.
             foreach (var sound in new[] { "sfx_gui_select", "sfx_gui_craft" }) Engine.Track(new AudioClip { name = sound });
