@@ -29,7 +29,7 @@ public class ContentFromTheGameTests : IDisposable
     private const string Shop = "alive:shop/hilda_goods";
     private readonly string _root = Directory.CreateTempSubdirectory("alive-content").FullName;
     private readonly TestLog _log = new();
-    private readonly ConcurrentQueue<(bool ToServer, byte[] Frame)> _wire = new();
+    private readonly ConcurrentQueue<(long Peer, bool ToServer, byte[] Frame)> _wire = new();
     private readonly Clock _clock = new();
     private ServerHost _host = null!;
     private SessionGateway _gateway = null!;
@@ -205,15 +205,5 @@ public class ContentFromTheGameTests : IDisposable
         public TimeSpan Ahead { get; set; }
 
         public DateTime UtcNow => DateTime.UtcNow + Ahead;
-    }
-
-    /// <summary>The game's connection, in memory: Ann's frames to the server, and the server's to her game, in the order sent.</summary>
-    private sealed class Link(ConcurrentQueue<(bool ToServer, byte[] Frame)> wire) : IClientTransport, IPeerTransport
-    {
-        public void SendToServer(byte[] frame) => wire.Enqueue((true, frame));
-
-        public void Send(long peer, byte[] frame) => wire.Enqueue((false, frame));
-
-        public void Disconnect(long peer) => throw new InvalidOperationException("The server sent peer " + peer + " away.");
     }
 }

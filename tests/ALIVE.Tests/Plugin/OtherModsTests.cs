@@ -59,7 +59,7 @@ public class OtherModsTests : IDisposable
     [Fact]
     public void Pov_xp_is_paid_to_a_player_whose_game_has_the_mod()
     {
-        var wire = new ConcurrentQueue<(bool ToServer, byte[] Frame)>();
+        var wire = new ConcurrentQueue<(long Peer, bool ToServer, byte[] Frame)>();
         var log = new TestLog();
         using var host = ServerHost.Start(_root, log, SystemClock.Instance);
         var gateway = host.CreateGateway(new Link(wire), new SecurityOptions { SameReleaseOnly = true, HelloTimeoutMs = 15_000 },
@@ -86,15 +86,5 @@ public class OtherModsTests : IDisposable
 
         Assert.Equal(ClientState.Ready, game.State);
         Assert.True(host.PovXpTo("Steam_1"));
-    }
-
-    /// <summary>The game's connection, in memory, for one game.</summary>
-    private sealed class Link(ConcurrentQueue<(bool ToServer, byte[] Frame)> wire) : IClientTransport, IPeerTransport
-    {
-        public void SendToServer(byte[] frame) => wire.Enqueue((true, frame));
-
-        public void Send(long peer, byte[] frame) => wire.Enqueue((false, frame));
-
-        public void Disconnect(long peer) => throw new InvalidOperationException("The server sent peer " + peer + " away.");
     }
 }

@@ -23,7 +23,7 @@ public class CreatureTests : IDisposable
 
     private readonly string _root = Directory.CreateTempSubdirectory("alive-creatures").FullName;
     private readonly TestLog _log = new();
-    private readonly ConcurrentQueue<(bool ToServer, byte[] Frame)> _wire = new();
+    private readonly ConcurrentQueue<(long Peer, bool ToServer, byte[] Frame)> _wire = new();
     private readonly Game _game = new();
     private ServerHost _host = null!;
     private SessionGateway _gateway = null!;
@@ -174,15 +174,5 @@ public class CreatureTests : IDisposable
         public bool? OverWater(double x, double z) => false;
         public WorldPlace PlaceAt(double x, double z) => null!;
         public WorldRaid Raid() => null!;
-    }
-
-    /// <summary>The game's connection, in memory: a game's frames to the server, and the server's to the game.</summary>
-    private sealed class Link(ConcurrentQueue<(bool ToServer, byte[] Frame)> wire) : IClientTransport, IPeerTransport
-    {
-        public void SendToServer(byte[] frame) => wire.Enqueue((true, frame));
-
-        public void Send(long peer, byte[] frame) => wire.Enqueue((false, frame));
-
-        public void Disconnect(long peer) => throw new InvalidOperationException("The server sent peer " + peer + " away.");
     }
 }

@@ -197,13 +197,4 @@ public class JobBoardTests : IDisposable
 
         public bool TakeDown(string uid) => _pieces.Remove(uid);
     }
-
-    private sealed class Link(ConcurrentQueue<(long Peer, bool ToServer, byte[] Frame)> wire, long peerId = 0) : IClientTransport, IPeerTransport
-    {
-        public void SendToServer(byte[] frame) => wire.Enqueue((peerId, true, frame));
-
-        public void Send(long peer, byte[] frame) => wire.Enqueue((peer, false, frame));
-
-        public void Disconnect(long peer) => throw new InvalidOperationException("The server sent peer " + peer + " away.");
-    }
 }

@@ -231,12 +231,4 @@ public class ProtectionTests : IDisposable
         private Dictionary<string, int> Of(ALIVE.Server.Tills.TillRef till) =>
             tills.TryGetValue((till.User, till.Id), out var held) ? held : tills[(till.User, till.Id)] = new(StringComparer.Ordinal);
     }
-
-    /// <summary>The game's connection, in memory.</summary>
-    private sealed class Link(ConcurrentQueue<(long Peer, bool ToServer, byte[] Frame)> wire, long peerId = 0) : IClientTransport, IPeerTransport
-    {
-        public void SendToServer(byte[] frame) => wire.Enqueue((peerId, true, frame));
-        public void Send(long peer, byte[] frame) => wire.Enqueue((peer, false, frame));
-        public void Disconnect(long peer) => throw new InvalidOperationException("The server sent peer " + peer + " away.");
-    }
 }
