@@ -96,15 +96,7 @@ public class AdminConsoleTests : IDisposable
         while (!done() && DateTime.UtcNow < until)
         {
             foreach (var session in _games.Values) session.Tick(Now());
-            while (_wire.TryDequeue(out var sent))
-            {
-                var game = _games[sent.Peer];
-                if (!sent.ToServer) game.Receive(sent.Frame, true, Now());
-                else _gateway.Receive(new InboundRpc
-                {
-                    SocketPeerId = sent.Peer, ClaimedSenderId = sent.Peer, TargetsServer = true, Channel = game.Channel, Payload = sent.Frame
-                }, Now());
-            }
+            Link.Deliver(_wire, _gateway, peer => _games[peer], Now());
             _gateway.Tick(Now());
             Thread.Sleep(2);
         }

@@ -99,15 +99,7 @@ public class NpcTalkTests : IDisposable
                 game.Session.Tick(Now());
                 game.Player.Tick(Now());
             }
-            while (_wire.TryDequeue(out var sent))
-            {
-                var game = _games[sent.Peer].Session;
-                if (!sent.ToServer) game.Receive(sent.Frame, true, Now());
-                else _gateway.Receive(new InboundRpc
-                {
-                    SocketPeerId = sent.Peer, ClaimedSenderId = sent.Peer, TargetsServer = true, Channel = game.Channel, Payload = sent.Frame
-                }, Now());
-            }
+            Link.Deliver(_wire, _gateway, peer => _games[peer].Session, Now());
             _gateway.Tick(Now());
             Thread.Sleep(2);
         }

@@ -70,15 +70,7 @@ public class ProtectionTests : IDisposable
         while (!done() && DateTime.UtcNow < until)
         {
             foreach (var game in _games.Values) game.Tick(Now());
-            while (_wire.TryDequeue(out var sent))
-            {
-                if (!_games.TryGetValue(sent.Peer, out var game)) continue;
-                if (!sent.ToServer) game.Session.Receive(sent.Frame, true, Now());
-                else _gateway.Receive(new InboundRpc
-                {
-                    SocketPeerId = sent.Peer, ClaimedSenderId = sent.Peer, TargetsServer = true, Channel = game.Session.Channel, Payload = sent.Frame
-                }, Now());
-            }
+            Link.Deliver(_wire, _gateway, peer => _games.TryGetValue(peer, out var game) ? game.Session : null, Now());
             _gateway.Tick(Now());
             _host.Payments.Tick();
             _host.Places.Tick();
