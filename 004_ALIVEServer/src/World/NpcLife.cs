@@ -121,8 +121,8 @@ public sealed class NpcLife
     /// for what the NPC is to do there, and a spot whose piece was not found.</summary>
     public IEnumerable<string> Warnings(NpcDefinition? npc)
     {
-        // Only object NPCs that do not stay have a day to warn about.
-        if (npc is null || npc.NpcKind != NpcKind.Object || npc.Behavior.Stay) yield break;
+        // Only people that do not stay have a day to warn about: an object has none.
+        if (npc is null || npc.NpcKind == NpcKind.Object || npc.Behavior.Stay) yield break;
         var day = npc.Behavior.Day;
         var slots = npc.Behavior.Times;
         (string Word, NpcDayPlan Plan)[] steps;
@@ -190,11 +190,11 @@ public sealed class NpcLife
         {
             if (!p.Enabled) continue;
             var npc = _placements.Npc(p.NpcId);
-            // These NPCs keep no day plan and stay where placed: non-object kinds, ones that do
-            // not move, ones with no appearance, and the two appearance bases excluded here.
-            if (npc is null || npc.NpcKind != NpcKind.Object || !npc.Behavior.Moves || npc.Appearance is null || npc.Appearance.Base == "custom_prefab" || npc.Appearance.Base == "dvergr")
+            // These NPCs keep no day plan and stay where placed: objects, ones that do not move,
+            // ones with no appearance, and the two appearance bases excluded here.
+            if (npc is null || npc.NpcKind == NpcKind.Object || !npc.Behavior.Moves || npc.Appearance is null || npc.Appearance.Base == "custom_prefab" || npc.Appearance.Base == "dvergr")
             {
-                if (npc?.Behavior.Moves == true && ALIVE.Core.Diagnostics.DebugLog.Server.On(ALIVE.Core.Diagnostics.DebugArea.Life)) ALIVE.Core.Diagnostics.DebugLog.Server.Write(ALIVE.Core.Diagnostics.DebugArea.Life, Named(p, npc) + ": has a day, but stays where placed: " + (npc.NpcKind != NpcKind.Object ? "it is an object" : "it looks like " + (npc.Appearance?.Base ?? "nothing") + ", which cannot walk its day"));
+                if (npc?.Behavior.Moves == true && ALIVE.Core.Diagnostics.DebugLog.Server.On(ALIVE.Core.Diagnostics.DebugArea.Life)) ALIVE.Core.Diagnostics.DebugLog.Server.Write(ALIVE.Core.Diagnostics.DebugArea.Life, Named(p, npc) + ": has a day, but stays where placed: " + (npc.NpcKind == NpcKind.Object ? "it is an object" : "it looks like " + (npc.Appearance?.Base ?? "nothing") + ", which cannot walk its day"));
                 continue;
             }
             var times = npc.Behavior.Timetable();
