@@ -136,8 +136,9 @@ public class HitData
 
 public class Character : MonoBehaviour
 {
-    // The factions the plug-ins name, and one for hostile creatures.
-    public enum Faction { Players, AnimalsVeg, Monsters, Dverger, PlayerSpawned, TrainingDummy }
+    // The factions the plug-ins and their content name, and one for hostile creatures.
+    public enum Faction { Players, AnimalsVeg, Monsters, Dverger, PlayerSpawned, TrainingDummy, ForestMonsters, Undead, Demon, MountainMonsters,
+        SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, DeepNorth }
 
     private static readonly List<Character> s_characters = new List<Character>();
 
@@ -268,6 +269,14 @@ public class Humanoid : Character
     protected ItemDrop.ItemData m_utilityItem;
     protected string m_hairItem = string.Empty;
     protected string m_beardItem = string.Empty;
+
+    // Each body has its own inventory, not the one of the prefab it was made from.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public new void Awake()
+    {
+        base.Awake();
+        m_inventory = new Inventory("Inventory", null, 8, 4);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public new void Start() { }
@@ -518,7 +527,7 @@ public class BaseAI : MonoBehaviour
     public bool IsValidRandomMovePoint(Vector3 point) => true;
 }
 
-public class MonsterAI : BaseAI
+public partial class MonsterAI : BaseAI
 {
     public bool m_fleeIfHurtWhenTargetCantBeReached = true;
     public bool m_fleeIfNotAlerted;
@@ -554,7 +563,7 @@ public class StaticTarget : MonoBehaviour
 {
 }
 
-public class Attack
+public partial class Attack
 {
     private Humanoid m_character;
 

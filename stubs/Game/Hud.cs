@@ -91,9 +91,13 @@ public class Chat : MonoBehaviour
 
     public bool HasFocus() => false;
 
-    /// <summary>A line said above an NPC: written to the console.</summary>
-    public void SetNpcText(GameObject talker, Vector3 offset, float cullDistance, float ttl, string topic, string text, bool large) =>
+    /// <summary>A line said above an NPC: written to the console, and on a script's screen under the name it is hovered by.</summary>
+    public void SetNpcText(GameObject talker, Vector3 offset, float cullDistance, float ttl, string topic, string text, bool large)
+    {
         Debug.Log("[Npc " + (talker == null ? string.Empty : talker.name) + "] " + Localization.instance.Localize(text));
+        var named = talker == null ? null : talker.GetComponentInParent<Hoverable>();
+        ALIVE.Stubs.Person.Hud("Over " + (named != null ? Localization.instance.Localize(named.GetHoverName()) : talker?.name) + ": " + Localization.instance.Localize(text));
+    }
 }
 
 public class Console : MonoBehaviour
