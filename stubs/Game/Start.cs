@@ -147,6 +147,7 @@ namespace ALIVE.Stubs
             player.GetComponent<Player>().m_name = "Human";
             player.GetComponent<Player>().m_faction = Character.Faction.Players;
             player.GetComponent<ZNetView>().m_persistent = true;
+            player.layer = LayerMask.NameToLayer("character");
             var visual = new GameObject("Visual");
             visual.transform.SetParent(player.transform, false);
             visual.AddComponent<Animator>();
@@ -208,7 +209,11 @@ namespace ALIVE.Stubs
             boar.GetComponent<Character>().m_faction = Character.Faction.AnimalsVeg;
             boar.GetComponent<Character>().m_health = 10f;
             boar.GetComponent<ZNetView>().m_persistent = true;
+            boar.layer = player.layer;
             boar.GetComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = meat });
+
+            // The game's interface sounds, loaded with it: blank clips under their names.
+            foreach (var sound in new[] { "sfx_gui_select", "sfx_gui_craft" }) Engine.Track(new AudioClip { name = sound });
 
             ObjectDB.instance.m_items.Add(hammer);
             ObjectDB.instance.m_items.Add(coins);
