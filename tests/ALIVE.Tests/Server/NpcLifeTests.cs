@@ -107,15 +107,7 @@ public class NpcLifeTests : IDisposable
         while (!done() && DateTime.UtcNow < until)
         {
             foreach (var game in _games.Values) game.Tick(Now());
-            while (_wire.TryDequeue(out var sent))
-            {
-                var game = _games[sent.Peer];
-                if (!sent.ToServer) game.Receive(sent.Frame, true, Now());
-                else _gateway.Receive(new InboundRpc
-                {
-                    SocketPeerId = sent.Peer, ClaimedSenderId = sent.Peer, TargetsServer = true, Channel = game.Channel, Payload = sent.Frame
-                }, Now());
-            }
+            Link.Deliver(_wire, _gateway, peer => _games[peer], Now());
             _gateway.Tick(Now());
             _host.Talks!.Tick();
             Thread.Sleep(2);
@@ -188,15 +180,5 @@ public class NpcLifeTests : IDisposable
         public WorldPlace PlaceAt(double x, double z) => new(string.Empty, string.Empty);
 
         public WorldRaid Raid() => new(string.Empty, 0, 0, 0, 0);
-    }
-
-    /// <summary>The game's connection, in memory: a game's frames to the server, and the server's to a game, in the order sent.</summary>
-    private sealed class Link(ConcurrentQueue<(long Peer, bool ToServer, byte[] Frame)> wire, long peerId = 0) : IClientTransport, IPeerTransport
-    {
-        public void SendToServer(byte[] frame) => wire.Enqueue((peerId, true, frame));
-
-        public void Send(long peer, byte[] frame) => wire.Enqueue((peer, false, frame));
-
-        public void Disconnect(long peer) => throw new InvalidOperationException("The server sent peer " + peer + " away.");
     }
 }
