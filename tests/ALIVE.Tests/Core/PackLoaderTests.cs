@@ -53,4 +53,22 @@ public class PackLoaderTests : IDisposable
         Assert.Equal("/dependencies/0", refusal.JsonPointer);
         Assert.Contains("1.4.0 is installed", refusal.Message);
     }
+
+    [Fact]
+    public void A_pack_that_lists_its_npc_talks_in_its_manifest_carries_them()
+    {
+        TestLog.CopyExamplePack(_root);
+        string manifest = Path.Combine(_root, "example_village", "pack.json");
+        File.WriteAllText(manifest, File.ReadAllText(manifest).Replace("\"content\": {", "\"content\": {\n    \"npc_talks\": [\"npc_talks/*.json\"],"));
+        Write("example_village/npc_talks/boars.json", """
+            { "kind": "npc_talk", "id": "alive:npc_talk/boars", "schema_version": 1, "display_name": "Talk of boars",
+              "speakers": ["alive:npc/arne", "alive:npc/sigrid"], "plays": { "when_started": "at_once" },
+              "lines": [ { "who": "alive:npc/arne", "say": "The boars again." }, { "who": "alive:npc/sigrid", "say": "By the birches." } ] }
+            """);
+
+        var result = PackLoader.Load(Sources());
+
+        Assert.Contains(AliveId.Parse("alive:npc_talk/boars"), result.Published.Keys);
+        Assert.Equal(0, result.Report.ErrorCount);
+    }
 }

@@ -45,7 +45,7 @@ namespace ALIVE.Core.Content.Packs
 		{
 			"npcs", "dialogues", "shops", "quests",
 			"currencies", "trade_recipes", "price_rules", "item_tags", "economy",
-			"creatures", "spawners",
+			"creatures", "spawners", "npc_talks",
 		};
 
 		/// <summary>
