@@ -20,7 +20,11 @@ namespace ALIVE.Stubs
         /// <summary>The steps by their word. Each part of the stand-in adds its own.</summary>
         public static readonly Dictionary<string, Step> Steps = new Dictionary<string, Step>(StringComparer.OrdinalIgnoreCase)
         {
-            ["wait"] = (text, run) => run.Frame >= (int)(float.Parse(text, System.Globalization.CultureInfo.InvariantCulture) * 30f),
+            ["wait"] = (text, run) =>
+            {
+                run.Limit = int.MaxValue;
+                return run.Frame >= (int)(float.Parse(text, System.Globalization.CultureInfo.InvariantCulture) * 30f);
+            },
             ["say"] = (text, run) =>
             {
                 Debug.Log("[script] " + text);
@@ -72,7 +76,7 @@ namespace ALIVE.Stubs
                 }
                 if (!done)
                 {
-                    if (++_run.Frame > WaitFrames) return Fail(line, word, text, _run.Why ?? "it was still waiting after 30 s");
+                    if (++_run.Frame > _run.Limit) return Fail(line, word, text, _run.Why ?? "it was still waiting after 30 s");
                     return true;
                 }
                 _steps.Dequeue();
@@ -117,6 +121,8 @@ namespace ALIVE.Stubs
     public sealed class StepRun
     {
         public int Frame;
+        /// <summary>The frames it may wait: 30 s, unless the step itself is the waiting.</summary>
+        public int Limit = Script.WaitFrames;
         public string Why;
         public object State;
     }
