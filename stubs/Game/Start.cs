@@ -136,7 +136,7 @@ namespace ALIVE.Stubs
             if (client) Jotunn.Managers.GUIManager.CustomGUIAvailable();
         }
 
-        // The prefabs the plug-ins clone from: a player, a chest, a sign, a tool, coins, a club, meat and a boar. They sit under an
+        // The prefabs the plug-ins clone from: a player, a chest, a sign, a tool, coins, a club, meat, a boar and a bush. They sit under an
         // inactive root, so they never wake; their copies do.
         private static void BasePrefabs()
         {
@@ -229,7 +229,7 @@ namespace ALIVE.Stubs
             ObjectDB.instance.m_items.Add(club);
             ObjectDB.instance.m_items.Add(meat);
             // Hilda's goods in the example pack: arrows and cooked meat.
-            foreach (var (name, shared, stack) in new[] { ("ArrowWood", "$item_arrow_wood", 100), ("CookedMeat", "$item_meat_cooked", 20) })
+            foreach (var (name, shared, stack) in new[] { ("ArrowWood", "$item_arrow_wood", 100), ("CookedMeat", "$item_meat_cooked", 20), ("Raspberry", "$item_raspberries", 50) })
             {
                 var goods = Prefab(name, typeof(ZNetView), typeof(Rigidbody), typeof(ItemDrop));
                 var data = goods.GetComponent<ItemDrop>().m_itemData;
@@ -239,6 +239,11 @@ namespace ALIVE.Stubs
                 data.m_dropPrefab = goods;
                 ObjectDB.instance.m_items.Add(goods);
             }
+
+            // A bush of the wilds that is picked (Pickable.RPC_Pick): it gives raspberries.
+            var bush = Prefab("RaspberryBush", typeof(ZNetView), typeof(Pickable));
+            bush.GetComponent<ZNetView>().m_persistent = true;
+            bush.GetComponent<Pickable>().m_itemPrefab = ObjectDB.instance.GetItemPrefab("Raspberry");
         }
 
         private static GameObject Prefab(string name, params Type[] components)
