@@ -1,7 +1,5 @@
 using BepInEx;
-using BepInEx.Configuration;
 using ALIVE.Core.Protocol.Messages;
-using UnityEngine;
 
 namespace ALIVE.Client
 {
@@ -33,23 +31,7 @@ namespace ALIVE.Client
             ConsolePrefs.Bind(Config);
 
             // The admin plays too: the player's own settings, bound and handed on as the player plugin does.
-            ConfigEntry<bool> showTracker = Config.Bind("Quests", "ShowTracker", true,
-                "Show the quest list on screen while you play.");
-            ConfigEntry<float> trackerX = Config.Bind("Quests", "TrackerCenterX", 0.9f,
-                "Where the tracker's centre sits, as a fraction of the screen's width from the left. " +
-                "Drag the tracker and this updates itself.");
-            ConfigEntry<float> trackerY = Config.Bind("Quests", "TrackerCenterY", 0.6f,
-                "Where the tracker's centre sits, as a fraction of the screen's height from the bottom. " +
-                "Drag the tracker and this updates itself.");
-            ConfigEntry<float> trackerScale = Config.Bind("Quests", "TrackerScale", 1f,
-                "How big the tracker is, between 0.75 and 1.5.");
-            ConfigEntry<bool> sounds = Config.Bind("Quests", "Sounds", true,
-                "Play a sound when a quest is accepted, finished or lost.");
-            ConfigEntry<float> soundVolume = Config.Bind("Quests", "SoundVolume", 0.5f,
-                "How loud those sounds are, between 0 and 1.");
-            ConfigEntry<bool> fromBank = Config.Bind("Shops", "PayFromBank", false,
-                "Pay shop prices in a banked currency (Coins and the like) from your bank rather than with " +
-                "what you carry. Also switched from the shop window; a shop can refuse it.");
+            var settings = PlayerSettings.Bind(Config);
 
             _host = ClientHost.Start(ClientRole.AdminClient, "com.calronex.alive.client.admin", Info.Location, Logger);
             if (_host == null)
@@ -57,18 +39,7 @@ namespace ALIVE.Client
                 return;
             }
 
-            _host.TrackerEnabled = showTracker.Value;
-            _host.TrackerCenter = new Vector2(trackerX.Value, trackerY.Value);
-            _host.TrackerScale = trackerScale.Value;
-            _host.SoundEnabled = sounds.Value;
-            _host.SoundVolume = soundVolume.Value;
-            _host.PayFromBank = fromBank.Value;
-            _host.PayFromBankChanged = on => fromBank.Value = on;
-            _host.TrackerMoved = anchor =>
-            {
-                trackerX.Value = anchor.x;
-                trackerY.Value = anchor.y;
-            };
+            settings(_host);
         }
 
         private void OnApplicationQuit()
