@@ -152,33 +152,4 @@ public class NpcLifeTests : IDisposable
         Assert.Equal(new[] { (1L, "1:2", "The pike took my hook."), (1L, "1:1", "Use the bent one.") },
             _heard.Select(h => (h.Peer, h.Says.Uid, h.Says.Text)));
     }
-
-    /// <summary>Where each player stands, as the game tells the server; no ground, biome or raid.</summary>
-    private sealed class Spots : IWorldView
-    {
-        public readonly Dictionary<string, (double X, double Y, double Z, double Facing)> At = new();
-
-        public bool TryGetPlayer(string platformId, out double x, out double y, out double z, out double facing)
-        {
-            bool known = At.TryGetValue(platformId, out var at);
-            (x, y, z, facing) = at;
-            return known;
-        }
-
-        public bool TryGroundHeight(double x, double z, out double y)
-        {
-            y = 0;
-            return false;
-        }
-
-        public string BiomeAt(double x, double z) => "Meadows";
-
-        public string WeatherAt(double x, double z) => string.Empty;
-
-        public bool? OverWater(double x, double z) => null;
-
-        public WorldPlace PlaceAt(double x, double z) => new(string.Empty, string.Empty);
-
-        public WorldRaid Raid() => new(string.Empty, 0, 0, 0, 0);
-    }
 }

@@ -222,33 +222,4 @@ public class NpcTalkTests : IDisposable
         public AdminClient? Admin;
         public (double X, double Y, double Z)? SentTo;
     }
-
-    /// <summary>Where each player stands, as the game tells the server; no ground, biome or raid.</summary>
-    private sealed class Spots : IWorldView
-    {
-        public readonly Dictionary<string, (double X, double Y, double Z, double Facing)> At = new();
-
-        public bool TryGetPlayer(string platformId, out double x, out double y, out double z, out double facing)
-        {
-            bool known = At.TryGetValue(platformId, out var at);
-            (x, y, z, facing) = at;
-            return known;
-        }
-
-        public bool TryGroundHeight(double x, double z, out double y)
-        {
-            y = 0;
-            return false;
-        }
-
-        public string BiomeAt(double x, double z) => "Meadows";
-
-        public string WeatherAt(double x, double z) => string.Empty;
-
-        public bool? OverWater(double x, double z) => null;
-
-        public WorldPlace PlaceAt(double x, double z) => new(string.Empty, string.Empty);
-
-        public WorldRaid Raid() => new(string.Empty, 0, 0, 0, 0);
-    }
 }
