@@ -480,7 +480,7 @@ namespace ALIVE.Core.Client
                     : new QuestNotice(IsJob(quest) ? "Job given up" : "Quest given up", quest.Title, string.Empty, update.Change, nowMs),
                 (byte)QuestChange.Paused => new QuestNotice("Quest on hold", quest.Title, quest.Status, update.Change, nowMs),
                 (byte)QuestChange.Resumed => new QuestNotice("Quest resumed", quest.Title,
-                    TimeLeftLine(quest, nowMs), update.Change, nowMs),
+                    TimeLeftLine(quest, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()), update.Change, nowMs),
                 _ => null,
             };
         }

@@ -119,6 +119,21 @@ public class QuestJourneyTests : IDisposable
         Assert.Equal((byte)ALIVE.Core.Client.QuestChange.Resumed, QuestNotifier.ChangeOf(QuestEventKind.Resumed));
     }
 
+    [Fact]
+    public void A_resumed_quest_s_notice_counts_its_time_left_to_the_deadline_from_now_not_from_the_game_s_start()
+    {
+        var journal = new ALIVE.Core.Client.QuestLog((_, _) => 0);
+        var deadline = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 10 * 60_000;
+        var resumed = new QuestUpdated
+        {
+            Change = (byte)ALIVE.Core.Client.QuestChange.Resumed,
+            Quest = new QuestView { InstanceId = 1, Title = "The night watch", State = (byte)QuestState.Active, DeadlineUnixMs = (ulong)deadline },
+        };
+        // The game's own clock: 50 s since it started.
+        journal.Handle(MessageTypes.QuestUpdated, WireMessage.ToPayload(resumed), 50_000);
+        Assert.Equal("⏱ 10m left", journal.Notices.Single().Detail);
+    }
+
     private sealed class Clock : IClock
     {
         public DateTime UtcNow { get; set; } = DateTime.UtcNow;
