@@ -1,8 +1,9 @@
 // Stand-in for the host: the person at the keyboard and what they read. A script's steps (key, click, type, goto, use,
 // screen) press keys for one frame, press the IMGUI button or toggle drawn with a text (or an active uGUI Button), fill
 // the text field drawn after a label or under a control name, move the local player, use an object as the game's Use
-// key does, and print the screen: the IMGUI windows and controls of the frame's last pass, the active uGUI panels and
-// the HUD messages shown since the last print. Clicks and text reach only what is drawn.
+// key does, and print the screen: the IMGUI windows and controls of the frame's last pass, the active uGUI panels,
+// the HUD messages shown since the last print and the people near (their pose and last gesture). Clicks and text reach
+// only what is drawn.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -264,12 +265,31 @@ namespace ALIVE.Stubs
             var hover = global::Hud.instance != null && global::Hud.instance.m_hoverName != null ? global::Hud.instance.m_hoverName.text : string.Empty;
             if (hover.Length > 0) lines.Add("[hover] " + hover);
             lines.AddRange(global::EnemyHud.Lines());
+            lines.AddRange(People());
             lines.AddRange(_hud.Select(m => "[hud] " + m));
             _hud.Clear();
             System.Console.WriteLine("[Screen] ---- frame " + Time.frameCount);
             // What a person reads: no rich-text tags, one line a control.
             foreach (var line in lines) System.Console.WriteLine("[Screen] " + Tags.Replace(line, string.Empty).Replace("\n", " / "));
             System.Console.WriteLine("[Screen] ----");
+        }
+
+        // The people near who are not players: the pose their body holds (a bool of a seat, a bed or an emote, or a
+        // station's crafting) and the last gesture it made.
+        private static IEnumerable<string> People()
+        {
+            var me = Player.m_localPlayer;
+            if (!me) yield break;
+            foreach (var body in Engine.Live.OfType<Animator>().Where(a => a && a.gameObject.activeInHierarchy && !a.GetComponentInParent<Player>()
+                && Vector3.Distance(a.transform.position, me.transform.position) <= 30f))
+            {
+                var named = body.GetComponentInParent<Hoverable>();
+                var pose = body.parameters.Where(p => p.type == AnimatorControllerParameterType.Bool && (p.name.StartsWith("attach_") || p.name.StartsWith("emote_"))
+                    && body.GetBool(p.name)).Select(p => "pose " + p.name).FirstOrDefault()
+                    ?? (body.GetInteger("crafting") > 0 ? "pose crafting " + body.GetInteger("crafting").ToString(CultureInfo.InvariantCulture) : "standing");
+                var gesture = body.m_fired.LastOrDefault(t => t != "emote_stop");
+                yield return "[npc] " + (named != null ? Localization.instance.Localize(named.GetHoverName()) : body.transform.root.name) + ": " + pose + (gesture != null ? ", last gesture " + gesture : string.Empty);
+            }
         }
 
         private static IEnumerable<string> Panel(GameObject panel)

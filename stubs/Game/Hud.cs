@@ -83,7 +83,8 @@ public class EnemyHud : MonoBehaviour
         m_hudRoot.AddComponent<Canvas>();
     }
 
-    /// <summary>What the bars over the creatures near the local player read: name, stars, health, and a size other than their kind's.</summary>
+    /// <summary>What the bars over the creatures near the local player read: name, stars, health, a size other than their kind's,
+    /// and beside it the colours its body is drawn in where ALIVE coloured it.</summary>
     internal static IEnumerable<string> Lines()
     {
         var me = Player.m_localPlayer;
@@ -91,7 +92,18 @@ public class EnemyHud : MonoBehaviour
         foreach (var c in Character.GetAllCharacters().Where(c => !c.IsPlayer() && !c.IsDead() && Vector3.Distance(c.transform.position, me.transform.position) <= 30f))
             yield return "[enemy] " + c.GetHoverName() + (c.GetLevel() > 1 ? " " + new string('*', c.GetLevel() - 1) : string.Empty)
                 + " " + c.GetHealth().ToString("0", CultureInfo.InvariantCulture) + "/" + c.GetMaxHealth().ToString("0", CultureInfo.InvariantCulture)
-                + (Mathf.Abs(c.transform.localScale.x - 1f) > 0.001f ? " size " + c.transform.localScale.x.ToString("0.##", CultureInfo.InvariantCulture) : string.Empty);
+                + (Mathf.Abs(c.transform.localScale.x - 1f) > 0.001f ? " size " + c.transform.localScale.x.ToString("0.##", CultureInfo.InvariantCulture) : string.Empty)
+                + string.Concat(c.GetComponentsInChildren<Renderer>(true).SelectMany(r => r.sharedMaterials)
+                    .Where(m => m != null && m.name.EndsWith(" (ALIVE colours)", StringComparison.Ordinal)).Distinct().Select(Colours));
+    }
+
+    // A coloured material's hue, saturation and value, and its glow where it gives one off.
+    private static string Colours(Material m)
+    {
+        string N(float v) => v.ToString("0.###", CultureInfo.InvariantCulture);
+        var glow = m.GetColor("_EmissionColor");
+        return " [colours hue " + N(m.GetFloat("_Hue")) + ", saturation " + N(m.GetFloat("_Saturation")) + ", value " + N(m.GetFloat("_Value"))
+            + (m.shaderKeywords.Contains("_EMISSION") ? ", glow " + N(glow.r) + " " + N(glow.g) + " " + N(glow.b) : string.Empty) + "]";
     }
 }
 

@@ -3,6 +3,7 @@
 // (a listening server, or a client that joins with its platform id and character), then raises the modding
 // library's events. On a client it also makes the screens and the local player.
 using System;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
 
@@ -150,7 +151,16 @@ namespace ALIVE.Stubs
             player.layer = LayerMask.NameToLayer("character");
             var visual = new GameObject("Visual");
             visual.transform.SetParent(player.transform, false);
-            visual.AddComponent<Animator>();
+            // A player's animator: walking, the poses of a seat, a bed, a station and a sit on the ground (held), the emotes
+            // (each plays once) and the stop that ends one.
+            var moves = new[] { ("forward_speed", AnimatorControllerParameterType.Float), ("onGround", AnimatorControllerParameterType.Bool),
+                ("inWater", AnimatorControllerParameterType.Bool), ("attach_chair", AnimatorControllerParameterType.Bool),
+                ("attach_bed", AnimatorControllerParameterType.Bool), ("crafting", AnimatorControllerParameterType.Int),
+                ("emote_sit", AnimatorControllerParameterType.Bool), ("emote_stop", AnimatorControllerParameterType.Trigger) }
+                .Concat(new[] { "wave", "challenge", "cheer", "nonono", "thumbsup", "point", "blowkiss", "bow", "cower", "cry", "despair", "flex",
+                    "comehere", "headbang", "kneel", "laugh", "roar", "shrug", "dance", "relax", "toast", "rest", "vibe", "loveyou", "count" }
+                    .Select(emote => ("emote_" + emote, AnimatorControllerParameterType.Trigger)));
+            visual.AddComponent<Animator>().m_parameters = moves.Select(m => new AnimatorControllerParameter { name = m.Item1, type = m.Item2 }).ToArray();
             visual.AddComponent<SkinnedMeshRenderer>();
 
             var chest = Prefab("piece_chest_wood", typeof(ZNetView), typeof(BoxCollider), typeof(Piece), typeof(Container), typeof(WearNTear));

@@ -174,23 +174,31 @@ namespace UnityEngine
         public AnimatorControllerParameterType type { get; set; }
     }
 
-    /// <summary>Keeps the parameters it is given; no animation plays.</summary>
+    /// <summary>Keeps the values it is given and the triggers fired; no animation plays. Its controller's parameters
+    /// are the body's (a player's: stubs/Game/Start.cs).</summary>
     public class Animator : Behaviour
     {
         private readonly System.Collections.Generic.Dictionary<string, object> _values = new System.Collections.Generic.Dictionary<string, object>();
+        internal AnimatorControllerParameter[] m_parameters = Array.Empty<AnimatorControllerParameter>();
+        internal readonly System.Collections.Generic.List<string> m_fired = new System.Collections.Generic.List<string>();
 
-        public AnimatorControllerParameter[] parameters => Array.Empty<AnimatorControllerParameter>();
+        public AnimatorControllerParameter[] parameters => m_parameters.ToArray();
         public bool applyRootMotion { get; set; }
         public AnimatorCullingMode cullingMode { get; set; }
         public float speed { get; set; } = 1f;
 
-        public void SetTrigger(string name) => _values[name] = true;
+        public void SetTrigger(string name)
+        {
+            _values[name] = true;
+            m_fired.Add(name);
+        }
         public void ResetTrigger(string name) => _values.Remove(name);
         public void SetBool(string name, bool value) => _values[name] = value;
         public void SetFloat(string name, float value) => _values[name] = value;
         public void SetInteger(string name, int value) => _values[name] = value;
         public bool GetBool(string name) => _values.TryGetValue(name, out var v) && v is bool b && b;
         public float GetFloat(string name) => _values.TryGetValue(name, out var v) && v is float f ? f : 0f;
+        public int GetInteger(string name) => _values.TryGetValue(name, out var v) && v is int i ? i : 0;
         public void Update(float deltaTime) { }
     }
 
