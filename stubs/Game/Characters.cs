@@ -261,6 +261,7 @@ public class Humanoid : Character
     public GameObject[] m_randomShield = Array.Empty<GameObject>();
     public ItemSet[] m_randomSets = Array.Empty<ItemSet>();
     public RandomItem[] m_randomItems = Array.Empty<RandomItem>();
+    public ItemDrop m_unarmedWeapon;
     protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
     protected ItemDrop.ItemData m_rightItem;
     protected ItemDrop.ItemData m_leftItem;
@@ -280,8 +281,13 @@ public class Humanoid : Character
         m_inventory = new Inventory("Inventory", null, 8, 4);
     }
 
+    // A creature's own attacks are in hand from its start, on its owner.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public new void Start() { }
+    public new void Start()
+    {
+        if (m_nview != null && m_nview.IsOwner() && m_inventory.NrOfItems() == 0)
+            foreach (var item in m_defaultItems) PickupPrefab(item);
+    }
 
     public Inventory GetInventory() => m_inventory;
 
@@ -317,10 +323,11 @@ public class Humanoid : Character
     }
 
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && item.m_equipped;
-    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem;
+    // With nothing in hand, the bare hands.
+    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? (m_unarmedWeapon != null ? m_unarmedWeapon.m_itemData : null);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool StartAttack(Character target, bool secondaryAttack) => m_rightItem != null;
+    public bool StartAttack(Character target, bool secondaryAttack) => GetCurrentWeapon() != null;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
@@ -378,8 +385,13 @@ public partial class Player : Humanoid
     }
 
     public override bool IsPlayer() => true;
-    public string GetPlayerName() => m_playerName;
-    public void SetPlayerName(string name) => m_playerName = name ?? string.Empty;
+    // Another game's player is known by the name its object carries.
+    public string GetPlayerName() => m_playerName.Length > 0 ? m_playerName : m_nview?.GetZDO()?.GetString("playerName") ?? string.Empty;
+    public void SetPlayerName(string name)
+    {
+        m_playerName = name ?? string.Empty;
+        m_nview?.GetZDO()?.Set("playerName", m_playerName);
+    }
     public GameObject GetHoverObject() => m_hovering;
     /// <summary>Whether everything carried may pass a portal, or everything at all.</summary>
     public bool IsTeleportable(bool teleportAll = false) => teleportAll || m_inventory.GetAllItems().All(i => i.m_shared.m_teleportable);
@@ -434,9 +446,29 @@ public class Tameable : MonoBehaviour
 {
     private ZNetView m_nview;
 
-    public void Awake() => m_nview = GetComponent<ZNetView>();
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        // The owner keeps the creature's data: taming ends there, and the tame follows the player named.
+        m_nview?.Register("RPC_Tame", (sender, pkg) =>
+        {
+            Tame();
+            m_nview.GetZDO()?.Set(ZDOVars.s_follow, pkg.ReadString());
+        });
+    }
+
     public bool IsTamed() => m_nview != null && m_nview.GetZDO() != null && m_nview.GetZDO().GetBool(ZDOVars.s_tamed);
     public void Tame() => m_nview?.GetZDO()?.Set(ZDOVars.s_tamed, true);
+
+    /// <summary>The taming ends, and the tame follows the player.</summary>
+    public void TameFor(Player player) => m_nview?.InvokeRPC("RPC_Tame", player.GetPlayerName());
+
+    /// <summary>The player the tame follows, when one is in the world here.</summary>
+    public Player GetFollowTarget()
+    {
+        string follow = IsTamed() ? m_nview.GetZDO().GetString(ZDOVars.s_follow) : string.Empty;
+        return follow.Length == 0 ? null : Player.GetAllPlayers().FirstOrDefault(p => p.GetPlayerName() == follow);
+    }
 }
 
 public class Pathfinding : MonoBehaviour
@@ -499,7 +531,8 @@ public class BaseAI : MonoBehaviour
         if (a == b || a == null || b == null) return false;
         var fa = a.GetFaction();
         var fb = b.GetFaction();
-        if (fa == fb || fa == Character.Faction.AnimalsVeg || fb == Character.Faction.AnimalsVeg) return false;
+        // A tame is on the players' side, whatever its kind.
+        if (fa == fb || (fa == Character.Faction.AnimalsVeg && !a.IsTamed()) || (fb == Character.Faction.AnimalsVeg && !b.IsTamed())) return false;
         bool aPlayers = fa == Character.Faction.Players || fa == Character.Faction.PlayerSpawned || a.IsTamed();
         bool bPlayers = fb == Character.Faction.Players || fb == Character.Faction.PlayerSpawned || b.IsTamed();
         return aPlayers != bPlayers;
@@ -553,6 +586,13 @@ public partial class MonsterAI : BaseAI
         canHearTarget = false;
         canSeeTarget = false;
         m_timeSinceSensedTargetCreature += dt;
+        // A tame turns on the nearest foe near the player it follows.
+        var leader = m_character != null ? m_character.GetComponent<Tameable>()?.GetFollowTarget() : null;
+        if (leader == null || m_targetCreature != null && !m_targetCreature.IsDead()) return;
+        m_targetCreature = Character.GetAllCharacters()
+            .Where(c => !c.IsDead() && IsEnemy(m_character, c) && Vector3.Distance(c.transform.position, leader.transform.position) <= m_viewRange)
+            .OrderBy(c => Vector3.Distance(c.transform.position, transform.position)).FirstOrDefault();
+        canSeeTarget = m_targetCreature != null;
     }
 }
 

@@ -1,6 +1,8 @@
 // Stand-in for the game's creature AI in a fight: a monster's mind with a target closes on it in a straight line and
-// strikes it with what its body holds, as often as the weapon's AI interval lets it; with no target it walks back to
-// its patrol point. Only the owner of the body drives it. No pathfinding, no animation, no dodging or blocking.
+// strikes it with what its body holds (its bare hands, or a creature's own attack), as often as the weapon's AI interval
+// lets it; with no target a tame follows its player, others walk back to their patrol point. A tame takes as its
+// target the nearest foe near the player it follows (UpdateTarget). Only the owner of the body drives it. No
+// pathfinding, no animation, no dodging or blocking.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -14,11 +16,12 @@ public partial class MonsterAI
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || m_character == null || m_character.IsDead()) return;
         float dt = Time.deltaTime;
         m_attackTimer -= dt;
+        var humanoid = m_character as Humanoid;
+        UpdateTarget(humanoid, dt, out _, out _);
         var target = m_targetCreature;
         if (target != null && !target.IsDead())
         {
             m_timeSinceSensedTargetCreature = 0f;
-            var humanoid = m_character as Humanoid;
             var weapon = humanoid != null ? humanoid.GetCurrentWeapon() : null;
             if (Step(target.transform.position, weapon != null ? weapon.m_shared.m_aiAttackRange : 2f, dt)) return;
             if (m_attackTimer > 0f || weapon == null || !humanoid.StartAttack(target, false)) return;
@@ -43,7 +46,9 @@ public partial class MonsterAI
             target.Damage(hit);
             return;
         }
-        if (m_patrol) Step(m_patrolPoint, 0.5f, dt);
+        var leader = GetComponent<Tameable>()?.GetFollowTarget();
+        if (leader != null) Step(leader.transform.position, 3f, dt);
+        else if (m_patrol) Step(m_patrolPoint, 0.5f, dt);
     }
 
     // A step at run speed along the ground toward a point, facing it; false once within reach of it.

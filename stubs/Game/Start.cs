@@ -136,8 +136,8 @@ namespace ALIVE.Stubs
             if (client) Jotunn.Managers.GUIManager.CustomGUIAvailable();
         }
 
-        // The prefabs the plug-ins clone from: a player, a chest, a sign, a tool, coins, a club, meat, a boar and a bush. They sit under an
-        // inactive root, so they never wake; their copies do.
+        // The prefabs the plug-ins clone from: a player, a chest, a sign, a tool, coins, a club, meat, a boar, a greydwarf and a bush.
+        // They sit under an inactive root, so they never wake; their copies do.
         private static void BasePrefabs()
         {
             _prefabRoot = new GameObject("_Prefabs");
@@ -203,8 +203,8 @@ namespace ALIVE.Stubs
             raw.m_shared.m_maxStackSize = 50;
             raw.m_dropPrefab = meat;
 
-            // A creature of the wilds, for the content's hunts: it drops meat.
-            var boar = Prefab("Boar", typeof(ZNetView), typeof(Rigidbody), typeof(CapsuleCollider), typeof(Character), typeof(MonsterAI), typeof(CharacterDrop));
+            // A creature of the wilds, for the content's hunts: it drops meat, and can be tamed.
+            var boar = Prefab("Boar", typeof(ZNetView), typeof(Rigidbody), typeof(CapsuleCollider), typeof(Humanoid), typeof(MonsterAI), typeof(CharacterDrop), typeof(Tameable));
             boar.GetComponent<Character>().m_name = "$enemy_boar";
             boar.GetComponent<Character>().m_faction = Character.Faction.AnimalsVeg;
             boar.GetComponent<Character>().m_health = 10f;
@@ -220,6 +220,18 @@ namespace ALIVE.Stubs
             var hide = new GameObject("Visual");
             hide.transform.SetParent(boar.transform, false);
             hide.AddComponent<SkinnedMeshRenderer>().sharedMaterial = new Material(skin) { name = "boar" };
+
+            // Bare hands, a boar's tusks and a greydwarf's claws: what each body strikes with when nothing is in its hand.
+            player.GetComponent<Player>().m_unarmedWeapon = Attack("PlayerUnarmed", Skills.SkillType.Unarmed, 6f);
+            boar.GetComponent<Humanoid>().m_defaultItems = new[] { Attack("Boar_attack", Skills.SkillType.Unarmed, 5f).gameObject };
+            // A hostile creature of the forest, for the sentries and the tames to fight.
+            var greydwarf = Prefab("Greydwarf", typeof(ZNetView), typeof(Rigidbody), typeof(CapsuleCollider), typeof(Humanoid), typeof(MonsterAI));
+            greydwarf.GetComponent<Humanoid>().m_name = "$enemy_greydwarf";
+            greydwarf.GetComponent<Humanoid>().m_faction = Character.Faction.ForestMonsters;
+            greydwarf.GetComponent<Humanoid>().m_health = 20f;
+            greydwarf.GetComponent<Humanoid>().m_defaultItems = new[] { Attack("Greydwarf_attack", Skills.SkillType.Unarmed, 4f).gameObject };
+            greydwarf.GetComponent<ZNetView>().m_persistent = true;
+            greydwarf.layer = player.layer;
 
             // The game's interface sounds, loaded with it: blank clips under their names.
             foreach (var sound in new[] { "sfx_gui_select", "sfx_gui_craft" }) Engine.Track(new AudioClip { name = sound });
@@ -244,6 +256,18 @@ namespace ALIVE.Stubs
             var bush = Prefab("RaspberryBush", typeof(ZNetView), typeof(Pickable));
             bush.GetComponent<ZNetView>().m_persistent = true;
             bush.GetComponent<Pickable>().m_itemPrefab = ObjectDB.instance.GetItemPrefab("Raspberry");
+        }
+
+        // A body's own attack: an item that hits for its blunt damage.
+        private static ItemDrop Attack(string name, Skills.SkillType skill, float blunt)
+        {
+            var attack = Prefab(name, typeof(ItemDrop)).GetComponent<ItemDrop>();
+            attack.m_itemData.m_shared.m_name = name;
+            attack.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+            attack.m_itemData.m_shared.m_skillType = skill;
+            attack.m_itemData.m_shared.m_damages.m_blunt = blunt;
+            attack.m_itemData.m_dropPrefab = attack.gameObject;
+            return attack;
         }
 
         private static GameObject Prefab(string name, params Type[] components)

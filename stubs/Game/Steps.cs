@@ -1,5 +1,5 @@
 // Stand-in for the host: the script steps (stubs/Script.cs) that act in the shared world. A player strikes, picks up,
-// is given, drops and equips items through the game's own paths; the server moves the world's clock on.
+// is given, drops and equips items and tames creatures through the game's own paths; the server moves the world's clock on.
 using System;
 using System.Globalization;
 using System.Linq;
@@ -19,6 +19,7 @@ namespace ALIVE.Stubs
             Script.Steps["drop"] = Drop;
             Script.Steps["equip"] = Equip;
             Script.Steps["skiptime"] = SkipTime;
+            Script.Steps["tame"] = Tame;
         }
 
         // hit NAME [TIMES]: strikes the nearest creature or object NAME with what the player holds, a blow a frame,
@@ -155,6 +156,23 @@ namespace ALIVE.Stubs
             net.SetNetTime(net.GetTimeSeconds() + seconds);
             Debug.Log("[script] the world's clock moves on " + seconds.ToString(CultureInfo.InvariantCulture) + " s to "
                 + net.GetTimeSeconds().ToString("0", CultureInfo.InvariantCulture) + " s (day " + (long)(net.GetTimeSeconds() / EnvMan.instance.m_dayLengthSec) + ")");
+            return true;
+        }
+
+        // tame NAME: the nearest creature NAME is tamed, as the game's taming ends, and follows the player.
+        private static bool Tame(string text, StepRun run)
+        {
+            var player = Me();
+            var creature = Alive(Script.Nearest<Character>(text));
+            if (creature == null)
+            {
+                run.Why = "there is no " + text + " near the player";
+                return false;
+            }
+            if (!InReach(player, creature, text, run)) return false;
+            var tameable = creature.GetComponent<Tameable>() ?? throw new ScriptException("the game does not tame " + text);
+            tameable.TameFor(player);
+            Debug.Log("[script] " + player.GetPlayerName() + " tames " + Utils.GetPrefabName(creature.gameObject) + " " + creature.GetZDOID());
             return true;
         }
 
