@@ -1,7 +1,8 @@
 // Stand-in for the game: building and taking down pieces. The pieces a player builds (a wall, a door, an item stand, a
-// portal, and levelling the ground), the placing of a piece where its ghost stands (Player.TryPlacePiece) and the
-// taking down of the piece looked at (Player.RemovePiece, through CheckCanRemovePiece); and the script steps (see
-// stubs/Script.cs) that do both as a person does with the hammer: build PIECE [X Z] and remove NAME.
+// portal, levelling the ground, and a smelter, a cooking station and a fermenter with the items they work), the
+// placing of a piece where its ghost stands (Player.TryPlacePiece) and the taking down of the piece looked at
+// (Player.RemovePiece, through CheckCanRemovePiece); and the script steps (see stubs/Script.cs) that do both as a
+// person does with the hammer: build PIECE [X Z] and remove NAME.
 using System;
 using System.Globalization;
 using System.Linq;
@@ -59,6 +60,33 @@ namespace ALIVE.Stubs
             Named("portal_wood", "$piece_portal", prefab("portal_wood", new[] { typeof(ZNetView), typeof(BoxCollider), typeof(Piece), typeof(TeleportWorld), typeof(WearNTear) }));
             // Levelling the ground changes the ground where it is placed, and is no object of its own.
             Named("level_ground", "$piece_levelground", prefab("level_ground", new[] { typeof(Piece), typeof(TerrainOp) }));
+            // The stations, each with one conversion of the game's items.
+            var smelter = prefab("smelter", new[] { typeof(ZNetView), typeof(BoxCollider), typeof(Piece), typeof(Smelter), typeof(WearNTear) });
+            Named("smelter", "$piece_smelter", smelter);
+            smelter.GetComponent<Smelter>().m_conversion.Add(new Smelter.ItemConversion { m_from = Item(prefab, "CopperOre", "$item_copperore"), m_to = Item(prefab, "Copper", "$item_copper") });
+            var cooking = prefab("piece_cookingstation", new[] { typeof(ZNetView), typeof(BoxCollider), typeof(Piece), typeof(CookingStation), typeof(WearNTear) });
+            Named("piece_cookingstation", "$piece_cookingstation", cooking);
+            // Two slots; nothing is drawn on them.
+            cooking.GetComponent<CookingStation>().m_slots = new Transform[2];
+            cooking.GetComponent<CookingStation>().m_conversion.Add(new CookingStation.ItemConversion { m_from = Item(prefab, "RawMeat", "$item_meat_raw"), m_to = Item(prefab, "CookedMeat", "$item_meat_cooked") });
+            var fermenter = prefab("fermenter", new[] { typeof(ZNetView), typeof(BoxCollider), typeof(Piece), typeof(Fermenter), typeof(WearNTear) });
+            Named("fermenter", "$piece_fermenter", fermenter);
+            fermenter.GetComponent<Fermenter>().m_conversion.Add(new Fermenter.ItemConversion { m_from = Item(prefab, "MeadBaseTasty", "$item_meadbasetasty"), m_to = Item(prefab, "MeadTasty", "$item_mead_tasty") });
+        }
+
+        // An item a station takes or makes: the item database's, or made there as a plain material.
+        private static ItemDrop Item(Func<string, Type[], GameObject> prefab, string name, string shown)
+        {
+            var known = ObjectDB.instance.GetItemPrefab(name);
+            if (known != null) return known.GetComponent<ItemDrop>();
+            var made = prefab(name, new[] { typeof(ZNetView), typeof(Rigidbody), typeof(ItemDrop) });
+            var data = made.GetComponent<ItemDrop>().m_itemData;
+            data.m_shared.m_name = shown;
+            data.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Material;
+            data.m_shared.m_maxStackSize = 50;
+            data.m_dropPrefab = made;
+            ObjectDB.instance.m_items.Add(made);
+            return made.GetComponent<ItemDrop>();
         }
 
         private static void Named(string prefab, string name, GameObject made)

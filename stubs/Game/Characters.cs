@@ -327,6 +327,13 @@ public class Humanoid : Character
     {
         var drop = go == null ? null : go.GetComponent<ItemDrop>();
         if (drop == null || !m_inventory.CanAddItem(drop.m_itemData)) return false;
+        // The picker takes the item's object first, and the item in a later frame, once the world has been told the object is its.
+        var view = drop.GetNView();
+        if (view != null && view.IsValid() && !view.IsOwner())
+        {
+            view.GetZDO().SetOwner(ZDOMan.GetSessionID());
+            return false;
+        }
         m_inventory.AddItem(drop.m_itemData);
         if (ZNetScene.instance != null) ZNetScene.instance.Destroy(go);
         return true;

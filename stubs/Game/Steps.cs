@@ -85,7 +85,13 @@ namespace ALIVE.Stubs
             if (item != null)
             {
                 string what = item.m_itemData.m_stack + " " + Utils.GetPrefabName(item.gameObject) + " " + item.GetNView()?.GetZDO()?.m_uid;
-                if (!player.Pickup(item.gameObject)) throw new ScriptException("the player cannot pick up " + what);
+                if (!player.Pickup(item.gameObject))
+                {
+                    // The first try may only take the item's object; the next frame's picks it up.
+                    if (run.State != null) throw new ScriptException("the player cannot pick up " + what);
+                    run.State = what;
+                    return false;
+                }
                 Debug.Log("[script] " + player.GetPlayerName() + " picks up " + what);
                 return true;
             }
