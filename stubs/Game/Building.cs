@@ -63,31 +63,19 @@ namespace ALIVE.Stubs
             // The stations, each with one conversion of the game's items.
             var smelter = prefab("smelter", new[] { typeof(ZNetView), typeof(BoxCollider), typeof(Piece), typeof(Smelter), typeof(WearNTear) });
             Named("smelter", "$piece_smelter", smelter);
-            smelter.GetComponent<Smelter>().m_conversion.Add(new Smelter.ItemConversion { m_from = Item(prefab, "CopperOre", "$item_copperore"), m_to = Item(prefab, "Copper", "$item_copper") });
+            smelter.GetComponent<Smelter>().m_conversion.Add(new Smelter.ItemConversion { m_from = Item("CopperOre"), m_to = Item("Copper") });
             var cooking = prefab("piece_cookingstation", new[] { typeof(ZNetView), typeof(BoxCollider), typeof(Piece), typeof(CookingStation), typeof(WearNTear) });
             Named("piece_cookingstation", "$piece_cookingstation", cooking);
             // Two slots; nothing is drawn on them.
             cooking.GetComponent<CookingStation>().m_slots = new Transform[2];
-            cooking.GetComponent<CookingStation>().m_conversion.Add(new CookingStation.ItemConversion { m_from = Item(prefab, "RawMeat", "$item_meat_raw"), m_to = Item(prefab, "CookedMeat", "$item_meat_cooked") });
+            cooking.GetComponent<CookingStation>().m_conversion.Add(new CookingStation.ItemConversion { m_from = Item("RawMeat"), m_to = Item("CookedMeat") });
             var fermenter = prefab("fermenter", new[] { typeof(ZNetView), typeof(BoxCollider), typeof(Piece), typeof(Fermenter), typeof(WearNTear) });
             Named("fermenter", "$piece_fermenter", fermenter);
-            fermenter.GetComponent<Fermenter>().m_conversion.Add(new Fermenter.ItemConversion { m_from = Item(prefab, "MeadBaseTasty", "$item_meadbasetasty"), m_to = Item(prefab, "MeadTasty", "$item_mead_tasty") });
+            fermenter.GetComponent<Fermenter>().m_conversion.Add(new Fermenter.ItemConversion { m_from = Item("MeadBaseTasty"), m_to = Item("MeadTasty") });
         }
 
-        // An item a station takes or makes: the item database's, or made there as a plain material.
-        private static ItemDrop Item(Func<string, Type[], GameObject> prefab, string name, string shown)
-        {
-            var known = ObjectDB.instance.GetItemPrefab(name);
-            if (known != null) return known.GetComponent<ItemDrop>();
-            var made = prefab(name, new[] { typeof(ZNetView), typeof(Rigidbody), typeof(ItemDrop) });
-            var data = made.GetComponent<ItemDrop>().m_itemData;
-            data.m_shared.m_name = shown;
-            data.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Material;
-            data.m_shared.m_maxStackSize = 50;
-            data.m_dropPrefab = made;
-            ObjectDB.instance.m_items.Add(made);
-            return made.GetComponent<ItemDrop>();
-        }
+        // An item a station takes or makes, from the item database.
+        private static ItemDrop Item(string name) => ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>();
 
         private static void Named(string prefab, string name, GameObject made)
         {

@@ -250,13 +250,16 @@ namespace ALIVE.Stubs
             ObjectDB.instance.m_items.Add(coins);
             ObjectDB.instance.m_items.Add(club);
             ObjectDB.instance.m_items.Add(meat);
-            // Hilda's goods in the example pack: arrows and cooked meat.
-            foreach (var (name, shared, stack) in new[] { ("ArrowWood", "$item_arrow_wood", 100), ("CookedMeat", "$item_meat_cooked", 20), ("Raspberry", "$item_raspberries", 50) })
+            // Hilda's goods in the example pack (arrows and cooked meat), berries, and what the stations take and make.
+            const ItemDrop.ItemData.ItemType Consumable = ItemDrop.ItemData.ItemType.Consumable, Materials = ItemDrop.ItemData.ItemType.Material;
+            foreach (var (name, shared, stack, type) in new[] { ("ArrowWood", "$item_arrow_wood", 100, Consumable), ("CookedMeat", "$item_meat_cooked", 20, Consumable),
+                ("Raspberry", "$item_raspberries", 50, Consumable), ("CopperOre", "$item_copperore", 50, Materials), ("Copper", "$item_copper", 50, Materials),
+                ("MeadBaseTasty", "$item_meadbasetasty", 50, Materials), ("MeadTasty", "$item_mead_tasty", 50, Materials) })
             {
                 var goods = Prefab(name, typeof(ZNetView), typeof(Rigidbody), typeof(ItemDrop));
                 var data = goods.GetComponent<ItemDrop>().m_itemData;
                 data.m_shared.m_name = shared;
-                data.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
+                data.m_shared.m_itemType = type;
                 data.m_shared.m_maxStackSize = stack;
                 data.m_dropPrefab = goods;
                 ObjectDB.instance.m_items.Add(goods);
