@@ -132,10 +132,14 @@ namespace ALIVE.Client
 
                 var state = _board.State;
                 // A different board or posting starts again at the first page. A new state for the
-                // same board keeps the page the player is on.
+                // same board keeps the page the player is on, or its last page if that one is gone.
                 if (_shown == null || _shown.ObjectId != state.ObjectId || _shown.Posting != state.Posting)
                 {
                     _first = 0;
+                }
+                else
+                {
+                    _first = Math.Min(_first, Math.Max(0, state.Notices.Count - 1) / Rows * Rows);
                 }
 
                 _shown = state;
