@@ -119,6 +119,8 @@ internal sealed class ConsolePopups
     private float _height;
     private Vector2 _origin;
     private Vector2 _lastDown;
+    // Whether this event came in as a MouseDown, before any control used it.
+    private bool _down;
     private Vector2 _realMouse;
     private bool _hidMouse;
 
@@ -155,7 +157,8 @@ internal sealed class ConsolePopups
         Event? e = Event.current;
         if (e is null) return;
         // This is recorded before any hiding, so a newly opened menu anchors at the real click.
-        if (e.type == EventType.MouseDown) _lastDown = e.mousePosition;
+        _down = e.type == EventType.MouseDown;
+        if (_down) _lastDown = e.mousePosition;
         _hidMouse = false;
         // Covers reads the rects and show flags from this frame's Layout pass.
         if ((e.isMouse || e.type == EventType.ScrollWheel) && Covers(e.mousePosition))
@@ -189,7 +192,7 @@ internal sealed class ConsolePopups
 
         // Only a MouseDown outside the menu closes it, and never while a dialog is up, since the
         // dialog covers everything.
-        if (_menuKey.Length > 0 && _dialogKey.Length == 0 && e.type == EventType.MouseDown && !_menuRect.Contains(e.mousePosition))
+        if (_menuKey.Length > 0 && _dialogKey.Length == 0 && _down && !_menuRect.Contains(e.mousePosition))
         {
             _justClosed = _menuKey;
             CloseMenu(true);
