@@ -76,7 +76,7 @@ internal sealed partial class ShopEditorView
                 // The first effect of a "When reached" block starts as set_flag. Every other new
                 // effect starts as start_quest.
                 string kind = effects.Count == 0 && label == "When reached" ? "set_flag" : "start_quest";
-                effects.Add(EffectRow.Start(kind, quest));
+                effects.Add(EffectRow.Start(kind, EffectRow.FieldOf(kind) == "quest" ? quest : string.Empty));
                 save(effects);
             });
         }
@@ -546,8 +546,8 @@ internal sealed partial class ShopEditorView
             {
                 // Chance is stored as a fraction and edited as a whole percent: 0.25 shows as 25,
                 // and typing 50 stores 0.5.
-                long percent = Number(key + "pct", (long)(condition.Chance * 100), 0, 100, 40f);
-                if (percent != (long)(condition.Chance * 100))
+                long percent = Number(key + "pct", (long)Math.Floor(condition.Chance * 100 + 0.5), 0, 100, 40f);
+                if (percent != (long)Math.Floor(condition.Chance * 100 + 0.5))
                 {
                     Change(() =>
                     {
