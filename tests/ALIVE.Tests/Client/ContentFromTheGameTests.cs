@@ -126,6 +126,14 @@ public class ContentFromTheGameTests : IDisposable
     }
 
     [Fact]
+    public void Effects_saved_unchanged_keep_a_teleport_to_a_landmark()
+    {
+        var node = JObject.Parse("""{ "effects": [ { "type": "teleport", "landmark": "alive:landmark/fort_alpha" } ] }""");
+        EffectRow.ListTo(node, "effects", EffectRow.ListFrom(node["effects"]));
+        Assert.Equal("""[{"type":"teleport","landmark":"alive:landmark/fort_alpha"}]""", node["effects"]!.ToString(Newtonsoft.Json.Formatting.None));
+    }
+
+    [Fact]
     public void The_story_tools_give_and_take_the_admins_flag_and_switch_a_switch_for_everyone()
     {
         var admin = StartAndJoinAnn();

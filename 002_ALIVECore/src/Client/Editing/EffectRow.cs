@@ -147,7 +147,9 @@ namespace ALIVE.Core.Client.Editing
             var o = _source != null && S(_source, "type") == Type ? (JObject)_source.DeepClone() : new JObject { ["type"] = Type };
             if (Type == "teleport")
             {
-                // A `landmark` key is dropped, so x/y/z are the only location written.
+                // Coordinates left as loaded keep the loaded location, `landmark` included, as it was.
+                if (_source != null && S(_source, "type") == Type && X == D(_source, "x") && Y == D(_source, "y") && Z == D(_source, "z")) return o;
+                // Otherwise a `landmark` key is dropped, so x/y/z are the only location written.
                 o.Remove("landmark");
                 o["x"] = X;
                 o["y"] = Y;
