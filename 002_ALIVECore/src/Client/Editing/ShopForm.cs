@@ -471,10 +471,10 @@ namespace ALIVE.Core.Client.Editing
             get { return Number(Child(Root, "sell_policy", false), "daily_limit", 0L); }
             set
             {
-                JObject body = Child(Root, "sell_policy", true);
+                JObject body = Child(Root, "sell_policy", value > 0L);
                 // Zero or less removes the limit, and larger values are capped: 250,000 is stored
                 // as 100,000.
-                if (value <= 0L) { body.Remove("daily_limit"); return; }
+                if (value <= 0L) { body?.Remove("daily_limit"); return; }
                 body["daily_limit"] = Math.Min(100000L, value);
             }
         }
@@ -497,13 +497,13 @@ namespace ALIVE.Core.Client.Editing
             }
             set
             {
-                JObject body = Child(Root, "sell_policy", true);
+                JObject body = Child(Root, "sell_policy", false);
                 // Rows without an item are dropped, and for a repeated item only the first row is
                 // kept.
                 List<BuyItemRow> rows = (value ?? new List<BuyItemRow>())
                     .Where(r => !string.IsNullOrEmpty(r.Item)).GroupBy(r => r.Item, StringComparer.Ordinal).Select(g => g.First()).ToList();
-                if (rows.Count == 0) { body.Remove("items"); return; }
-                body["items"] = new JArray(rows.Select(r =>
+                if (rows.Count == 0) { body?.Remove("items"); return; }
+                (body ?? Child(Root, "sell_policy", true))["items"] = new JArray(rows.Select(r =>
                 {
                     JObject entry = new JObject { ["item"] = r.Item };
                     // A null amount is left out, and a negative one is stored as 0.
@@ -530,15 +530,15 @@ namespace ALIVE.Core.Client.Editing
             }
             set
             {
-                JObject body = Child(Root, "sell_policy", true);
-                JArray deny = body["deny"] as JArray;
+                JObject body = Child(Root, "sell_policy", false);
+                JArray deny = body?["deny"] as JArray;
                 List<JObject> kept = deny == null ? new List<JObject>()
                     : deny.OfType<JObject>().Where(d => d["prefab_prefix"] == null).ToList();
                 List<JObject> entries = kept.Concat((value ?? new List<string>())
                     .Where(v => !string.IsNullOrEmpty(v)).Distinct(StringComparer.Ordinal)
                     .Select(v => new JObject { ["prefab_prefix"] = v })).ToList();
-                if (entries.Count == 0) { body.Remove("deny"); return; }
-                body["deny"] = new JArray(entries);
+                if (entries.Count == 0) { body?.Remove("deny"); return; }
+                (body ?? Child(Root, "sell_policy", true))["deny"] = new JArray(entries);
             }
         }
 
@@ -549,8 +549,8 @@ namespace ALIVE.Core.Client.Editing
             get { return Real(Child(Root, "sell_policy", false), "rate"); }
             set
             {
-                JObject body = Child(Root, "sell_policy", true);
-                if (value == null) { body.Remove("rate"); return; }
+                JObject body = Child(Root, "sell_policy", value != null);
+                if (value == null) { body?.Remove("rate"); return; }
                 body["rate"] = value.Value;
             }
         }
@@ -561,8 +561,8 @@ namespace ALIVE.Core.Client.Editing
             get { return Number(Child(Root, "sell_policy", false), "daily_budget", 0L); }
             set
             {
-                JObject body = Child(Root, "sell_policy", true);
-                if (value <= 0L) { body.Remove("daily_budget"); return; }
+                JObject body = Child(Root, "sell_policy", value > 0L);
+                if (value <= 0L) { body?.Remove("daily_budget"); return; }
                 // Unlike the daily limit, the budget is stored without an upper cap.
                 body["daily_budget"] = value;
             }
@@ -572,7 +572,7 @@ namespace ALIVE.Core.Client.Editing
         public string RefuseMessage
         {
             get { return Text(Child(Root, "sell_policy", false), "refuse_message"); }
-            set { SetText(Child(Root, "sell_policy", true), "refuse_message", value); }
+            set { if (Child(Root, "sell_policy", !string.IsNullOrEmpty(value)) is JObject body) SetText(body, "refuse_message", value); }
         }
 
         /// <summary>The refused prefabs; deny entries of any other shape are
@@ -587,14 +587,14 @@ namespace ALIVE.Core.Client.Editing
             }
             set
             {
-                JObject body = Child(Root, "sell_policy", true);
-                JArray deny = body["deny"] as JArray;
+                JObject body = Child(Root, "sell_policy", false);
+                JArray deny = body?["deny"] as JArray;
                 List<JObject> kept = deny == null ? new List<JObject>()
                     : deny.OfType<JObject>().Where(d => d["prefab"] == null).ToList();
                 List<JObject> entries = (value ?? new List<string>()).Where(v => !string.IsNullOrEmpty(v))
                     .Distinct(StringComparer.Ordinal).Select(v => new JObject { ["prefab"] = v }).Concat(kept).ToList();
-                if (entries.Count == 0) { body.Remove("deny"); return; }
-                body["deny"] = new JArray(entries);
+                if (entries.Count == 0) { body?.Remove("deny"); return; }
+                (body ?? Child(Root, "sell_policy", true))["deny"] = new JArray(entries);
             }
         }
 
