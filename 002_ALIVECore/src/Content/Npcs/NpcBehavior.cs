@@ -87,7 +87,7 @@ namespace ALIVE.Core.Content.Npcs
             if (!Moves) return NpcDayPlan.StandWherePlaced;
             // Times takes precedence over Day. Each part looks up an hour just after its start,
             // for example 12.01 for the afternoon.
-            if (Times != null) return PlanAtHour(DayParts.Starts(part) + 0.01);
+            if (Times is { Count: > 0 }) return PlanAtHour(DayParts.Starts(part) + 0.01);
             // A Day list shorter than four parts leaves the later parts to the profile fallback
             // below.
             if (Day != null && (int)part < Day.Count) return Day[(int)part];
