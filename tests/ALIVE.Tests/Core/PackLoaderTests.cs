@@ -71,4 +71,20 @@ public class PackLoaderTests : IDisposable
         Assert.Contains(AliveId.Parse("alive:npc_talk/boars"), result.Published.Keys);
         Assert.Equal(0, result.Report.ErrorCount);
     }
+
+    [Fact]
+    public void A_quest_area_whose_radius_is_null_is_refused_as_missing_its_radius()
+    {
+        TestLog.CopyExamplePack(_root);
+        string quest = Path.Combine(_root, "example_village", "quests", "boar_trouble.json");
+        File.WriteAllText(quest, File.ReadAllText(quest).Replace("\"objectives\": [", """
+            "objectives": [ { "objective_id": "see_field", "type": "visit_area", "description": "See the field",
+              "area": { "center": [10, 30, -20], "radius": null } },
+            """));
+
+        var result = PackLoader.Load(Sources());
+
+        Assert.DoesNotContain(AliveId.Parse("alive:quest/boar_trouble"), result.Published.Keys);
+        Assert.Contains(result.Report.WithCode("VE_S1-001"), d => d.JsonPointer == "/objectives/0/area/radius");
+    }
 }

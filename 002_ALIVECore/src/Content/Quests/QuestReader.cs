@@ -837,8 +837,9 @@ namespace ALIVE.Core.Content.Quests
 
             double[] centre = ReadPoint(r, a["center"], "center", impact);
             // A center with no radius is reported and the area refused; there is no default here.
-            if (a["radius"] == null) r.Missing(a, "radius", "how far from the center counts");
-            double? radius = a["radius"] == null ? null : Radius(r, a, 0, impact);
+            bool noRadius = a["radius"] == null || a["radius"].Type == JTokenType.Null;
+            if (noRadius) r.Missing(a, "radius", "how far from the center counts");
+            double? radius = noRadius ? null : Radius(r, a, 0, impact);
 
             return centre != null && radius.HasValue ? new ObjectiveArea(centre, radius.Value, null, null) : null;
         }
