@@ -428,8 +428,16 @@ namespace ALIVE.Server.Admin
             }
 
             var warnings = new List<string>();
-            var after = ApplyRevoke(instance, paid, total, ctx.PlatformId, reason, ctx.CorrelationId, warnings,
-                request.RevokeItems);
+            QuestInstanceRecord after;
+            try
+            {
+                after = ApplyRevoke(instance, paid, total, ctx.PlatformId, reason, ctx.CorrelationId, warnings,
+                    request.RevokeItems);
+            }
+            catch (RevokeRefused e)
+            {
+                throw ctx.Refuse(ErrorCode.StoreFailed, e.Message);
+            }
             return Done(ctx, "quest.revoke", instance, after, reason, warnings);
         }
 
@@ -484,10 +492,17 @@ namespace ALIVE.Server.Admin
                 if (total == 0) throw ctx.Refuse(ErrorCode.NothingToRevoke, "there is nothing left to take back");
                 // The revoke runs in the requester's name and with the requester's reason; the
                 // approver's reason goes only into the audit row below.
-                after = InstanceJson(ApplyRevoke(instance, paid, total, op.Requester, op.Reason, ctx.CorrelationId,
-                    warnings, (bool?)payload["revokeItems"] ?? false));
-                // Marked applied once ApplyRevoke returns, including when the ledger refused the
-                // posting; that refusal reaches the caller only as a warning.
+                try
+                {
+                    after = InstanceJson(ApplyRevoke(instance, paid, total, op.Requester, op.Reason, ctx.CorrelationId,
+                        warnings, (bool?)payload["revokeItems"] ?? false));
+                }
+                catch (RevokeRefused e)
+                {
+                    throw ctx.Refuse(ErrorCode.StoreFailed, e.Message);
+                }
+                // Marked applied once ApplyRevoke returns; a ledger refusal is answered as a
+                // refusal and leaves the operation unmarked.
                 _store.MarkPendingOpApplied(op.OpId, UnixMs());
             }
 
@@ -532,7 +547,7 @@ namespace ALIVE.Server.Admin
             var posted = _ledger.Post(postings, correlationId);
             if (!posted.Accepted)
             {
-                warnings.Add($"The currency could not be taken back: {posted.Detail}.");
+                throw new RevokeRefused($"The currency could not be taken back: {posted.Detail}.");
             }
             else if (posted.Outcome == PostOutcome.Duplicate)
             {
@@ -548,6 +563,12 @@ namespace ALIVE.Server.Admin
                 $"revoked {total.ToString(CultureInfo.InvariantCulture)} minor units: {reason}", correlationId);
             // Falls back to the record from before the revoke when the note returns no instance.
             return closed.Instance ?? before;
+        }
+
+        /// <summary>Raised when the ledger refuses a reversal, so nothing is noted on the instance.</summary>
+        private sealed class RevokeRefused : Exception
+        {
+            public RevokeRefused(string message) : base(message) { }
         }
 
         /// <summary>Audits one quest mutation and builds its result. <paramref name="flagsCleared"/>, when there are any, is folded into the

@@ -148,11 +148,18 @@ public class AdminConsoleTests : IDisposable
         ulong id = Assert.Single(admin.Quests).InstanceId;
         Assert.StartsWith("Done", Answer(admin, () => admin.CompleteQuest(id)));
         Assert.Equal(3000, _host.Ledger.Balance("Steam_1", "alive:currency/marks"));
+        // Spent, the marks cannot be taken back: refused, and once they are back the revoke is taken again.
+        Spend(-3000);
+        Assert.StartsWith("Refused: The currency could not be taken back", Answer(admin, () => admin.RevokeQuest(id)));
+        Spend(3000);
 
         Assert.StartsWith("Done", Answer(admin, () => admin.RevokeQuest(id)));
 
         Assert.Equal(0, _host.Ledger.Balance("Steam_1", "alive:currency/marks"));
     }
+
+    private void Spend(long delta) => _host.Ledger.Post(new[] { new LedgerPosting { GroupId = Guid.NewGuid().ToString("D"), PlatformId = "Steam_1",
+        CurrencyId = "alive:currency/marks", DeltaMinor = delta, Reason = LedgerReason.AdminGrant, SourceKind = LedgerSourceKind.System } }, "");
 
     [Fact]
     public void The_admin_plug_in_binds_the_players_own_settings_and_keeps_what_its_file_says()
