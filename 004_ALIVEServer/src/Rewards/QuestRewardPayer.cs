@@ -98,11 +98,19 @@ public sealed class QuestRewardPayer : IDisposable
     /// </remarks>
     public int PayOutstanding()
     {
-        // At most 1000 completed rows per call. The count returned is rows visited, including
-        // those whose payment found everything already paid.
-        var rows = _store.SearchQuestInstances(new QuestInstanceQuery { States = new[] { QuestState.Completed }, Limit = 1000 });
-        foreach (var row in rows) Pay(row);
-        return rows.Count;
+        // Every completed row is visited, 1000 per page, each page the next older one after the
+        // smallest id of the last. The count returned is rows visited, including those whose
+        // payment found everything already paid.
+        var visited = 0;
+        long? before = null;
+        while (true)
+        {
+            var rows = _store.SearchQuestInstances(new QuestInstanceQuery { States = new[] { QuestState.Completed }, BeforeId = before, Limit = 1000 });
+            foreach (var row in rows) Pay(row);
+            visited += rows.Count;
+            if (rows.Count < 1000) return visited;
+            before = rows[rows.Count - 1].InstanceId;
+        }
     }
 
     /// <summary>
