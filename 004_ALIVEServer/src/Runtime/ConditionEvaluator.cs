@@ -562,7 +562,7 @@ namespace ALIVE.Server.Runtime
             "is_admin", "player_flag", "player_counter", "npc_relationship_at_least",
             "place_relationship_at_least", "world_key", "in_biome", "time_of_day",
             "real_time_window", "random", "server_switch", "npc_visits", "first_meeting",
-            "heard_line", "chose_answer", "in_place",
+            "heard_line", "chose_answer", "in_place", "creature_alive", "var_is",
             "pov_level_at_least", "pov_path", "pov_node",
             "jobs_done_at_board", "jobs_done_in_place",
         };
