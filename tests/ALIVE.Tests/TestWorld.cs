@@ -23,7 +23,8 @@ public sealed class Middle : IWorldView
 public sealed class Till(Dictionary<(long, uint), Dictionary<string, int>> tills) : ALIVE.Server.Tills.ITillPort
 {
     public ALIVE.Server.Tills.TillRef TillOf(long placementId) => new(placementId, 1);
-    public IReadOnlyDictionary<string, int> Contents(ALIVE.Server.Tills.TillRef till) => Of(till);
+    // A fresh count on every read, as the game's till gives it.
+    public IReadOnlyDictionary<string, int> Contents(ALIVE.Server.Tills.TillRef till) => new Dictionary<string, int>(Of(till), StringComparer.Ordinal);
     public uint Revision(ALIVE.Server.Tills.TillRef till) => (uint)Of(till).Values.Sum();
     public string Describe(ALIVE.Server.Tills.TillRef till) => "till " + till;
 

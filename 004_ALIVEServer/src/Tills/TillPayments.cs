@@ -149,6 +149,14 @@ namespace ALIVE.Server.Tills
                 Finish(earlier, arrived: false);
             }
 
+            // Read again now that lapsed and earlier payments have had their arrived goods taken out.
+            baseline = port!.Contents(till);
+            if (baseline is null)
+            {
+                refusal = "Goods cannot be paid here yet. Try again in a moment.";
+                return null;
+            }
+
             // The baseline is copied so it stays as read even if the port's dictionary changes
             // later. Counts of zero or less are left out of the load.
             var pending = new Pending(Guid.NewGuid().ToString("D"), platformId, till, Copy(baseline),

@@ -207,6 +207,22 @@ public class ShopTests : IDisposable
         Assert.Equal(new[] { "withdrawal", "starting_balance", "shop_buy" }, Reasons("Steam_1").OrderByDescending(r => r));
     }
 
+    [Fact]
+    public void Asking_again_at_a_till_gives_back_what_of_the_earlier_payment_arrived_and_the_new_payment_is_counted_from_the_emptied_till()
+    {
+        var payments = new ALIVE.Server.Tills.TillPayments(_log, SystemClock.Instance) { Port = new Till(_tills) };
+        var back = new List<int>();
+        var paid = false;
+        payments.Returns = (_, items, _) => back.Add(items["Coins"]);
+        var coins = new Dictionary<string, int> { ["Coins"] = 5 };
+        payments.Ask("Steam_1", 1, coins, null, 1, _ => false, out _);
+        _tills[(1, 1)]["Coins"] = 3;
+        var again = payments.Ask("Steam_1", 1, coins, null, 2, arrived => paid = arrived, out _)!;
+        _tills[(1, 1)]["Coins"] += 5;
+        payments.Made("Steam_1", new PaymentMade { PaymentId = again.PaymentId, Moved = true });
+        Assert.Equal(("3", true, 0), (string.Join(",", back), paid, _tills[(1, 1)]["Coins"]));
+    }
+
     /// <summary>One player's game: its session and the clients ClientHost feeds, over a pack and a till shared with the server.</summary>
     private sealed class Game : IPurse, IInventoryPort, IDeliveredSet, ITillSlot
     {
