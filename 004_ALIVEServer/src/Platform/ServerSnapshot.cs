@@ -69,7 +69,7 @@ public static class ServerSnapshot
             // An object gets no day, chatter or turning text.
             string living = npc is null ? "NOT PUBLISHED"
                 : npc.NpcKind == NpcKind.Object ? "an object"
-                : (npc.Behavior.Moves ? "day: " + Short(host.Life.PlanText2(p.PlacementId)) : "stays where placed")
+                : (npc.Behavior.Moves ? "day: " + Short(host.Life.PlanTimetableText(p.PlacementId)) : "stays where placed")
                   + (npc.Behavior.Lines.Count > 0
                       ? "; " + npc.Behavior.Lines.Count.ToString(CultureInfo.InvariantCulture) + " line(s) "
                         + (npc.Behavior.ChatterAlways ? "whether or not a player is near"

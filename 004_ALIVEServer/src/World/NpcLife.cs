@@ -82,13 +82,13 @@ public sealed class NpcLife
     public string PlanText(long placementId) => Plans().TryGetValue(placementId, out var at) ? at.Text : string.Empty;
 
     /// <summary>The plan's timetable as text.</summary>
-    public string PlanText2(long placementId) => Plans().TryGetValue(placementId, out var at) ? at.Text2 : string.Empty;
+    public string PlanTimetableText(long placementId) => Plans().TryGetValue(placementId, out var at) ? at.TimetableText : string.Empty;
 
     /// <summary>The plan's ways as text.</summary>
-    public string PlanText3(long placementId) => Plans().TryGetValue(placementId, out var at) ? at.Text3 : string.Empty;
+    public string PlanWaysText(long placementId) => Plans().TryGetValue(placementId, out var at) ? at.WaysText : string.Empty;
 
     /// <summary>The plan's sides as text.</summary>
-    public string PlanText4(long placementId) => Plans().TryGetValue(placementId, out var at) ? at.Text4 : string.Empty;
+    public string PlanSidesText(long placementId) => Plans().TryGetValue(placementId, out var at) ? at.SidesText : string.Empty;
 
     /// <summary>The spot a name stands for in this world, or null.</summary>
     public SpotRecord? Spot(string key) => _places.DaySpot(key);
@@ -106,15 +106,15 @@ public sealed class NpcLife
     {
         if (placement is null || Where is null) return null;
         if (!Plans().TryGetValue(placement.PlacementId, out var at)) return null;
-        var at2 = Where(placement.PlacementId);
-        if (at2 is null) return null;
-        var dx = at2.Value.X - placement.X;
-        var dz = at2.Value.Z - placement.Z;
+        var reported = Where(placement.PlacementId);
+        if (reported is null) return null;
+        var dx = reported.Value.X - placement.X;
+        var dz = reported.Value.Z - placement.Z;
         var home = at.Reach + Slack;
         // Only the horizontal distance is compared, and as squares. With Reach 20 and Slack 10 the
         // limit is 30 m: a report 18 m east and 24 m north gives 324 + 576 = 900, which is exactly
         // 30² and still accepted.
-        return dx * dx + dz * dz <= home * home ? at2 : null;
+        return dx * dx + dz * dz <= home * home ? reported : null;
     }
 
     /// <summary>Warnings about an NPC's day: a route or spot named that is not in this world yet, a spot of the wrong kind
@@ -152,14 +152,14 @@ public sealed class NpcLife
             }
             if (plan.At is not null)
             {
-                var spot2 = _places.DaySpot(plan.At.Value.ToString());
+                var spot = _places.DaySpot(plan.At.Value.ToString());
                 var named = "“" + plan.At.Value.Name + "”";
-                if (spot2 is null)
+                if (spot is null)
                     yield return "Warning /behavior/day/" + word + ": " + named + " is not a spot in this world yet; they stay where they are placed then. Make it on the World map or in game with the ALIVE Admin Tool.";
-                else if (!Fits(plan.Do, spot2.Kind))
-                    yield return "Warning /behavior/day/" + word + ": “" + spot2.Name + "” is " + KindPhrase(spot2.Kind) + ", where they cannot " + DoPhrase(plan.Do) + "; they stay where they are placed then.";
-                else if (_places.SpotMissing(spot2))
-                    yield return "Warning /behavior/day/" + word + ": the " + KindPhrase(spot2.Kind)[2..] + " “" + spot2.Name + "” was not found where it stood; they stand where it was.";
+                else if (!Fits(plan.Do, spot.Kind))
+                    yield return "Warning /behavior/day/" + word + ": “" + spot.Name + "” is " + KindPhrase(spot.Kind) + ", where they cannot " + DoPhrase(plan.Do) + "; they stay where they are placed then.";
+                else if (_places.SpotMissing(spot))
+                    yield return "Warning /behavior/day/" + word + ": the " + KindPhrase(spot.Kind)[2..] + " “" + spot.Name + "” was not found where it stood; they stand where it was.";
             }
         }
     }
@@ -249,9 +249,9 @@ public sealed class NpcLife
         {
             var plan = new LifePlan { HomeX = placement.X, HomeY = placement.Y, HomeZ = placement.Z, Times = steps, StopForPlayers = stopForPlayers };
             // The first plan carries no Steps. It is used only for its At, which fills one step
-            // per day part on at2. at2 is the plan that is stored and turned into text.
-            var at2 = new LifePlan { HomeX = placement.X, HomeY = placement.Y, HomeZ = placement.Z, Times = steps, StopForPlayers = stopForPlayers, Steps = DayParts.All.Select(plan.At).ToArray() };
-            res[placement.PlacementId] = new Planned(at2, at2.ToText(), at2.ToTimetableText(), at2.ToWaysText(), at2.ToSidesText(), at2.Reach(), at);
+            // per day part on dayPlan. dayPlan is the plan that is stored and turned into text.
+            var dayPlan = new LifePlan { HomeX = placement.X, HomeY = placement.Y, HomeZ = placement.Z, Times = steps, StopForPlayers = stopForPlayers, Steps = DayParts.All.Select(plan.At).ToArray() };
+            res[placement.PlacementId] = new Planned(dayPlan, dayPlan.ToText(), dayPlan.ToTimetableText(), dayPlan.ToWaysText(), dayPlan.ToSidesText(), dayPlan.Reach(), at);
         }
         _plans = res;
         _plannedAt = stamp;
@@ -259,7 +259,7 @@ public sealed class NpcLife
         {
             ALIVE.Core.Diagnostics.DebugLog.Server.Write(ALIVE.Core.Diagnostics.DebugArea.Life, "day plans made again (content " + stamp.Item1.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", placements " + stamp.Item2.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", spots " + stamp.Item3.ToString(System.Globalization.CultureInfo.InvariantCulture) + "): " + res.Count.ToString(System.Globalization.CultureInfo.InvariantCulture) + " NPC(s) with a day");
             foreach (var entry in res)
-                ALIVE.Core.Diagnostics.DebugLog.Server.Write(ALIVE.Core.Diagnostics.DebugArea.Life, "day plan for #" + entry.Key.ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + made[entry.Key].P.NpcId + ": " + entry.Value.Text4);
+                ALIVE.Core.Diagnostics.DebugLog.Server.Write(ALIVE.Core.Diagnostics.DebugArea.Life, "day plan for #" + entry.Key.ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + made[entry.Key].P.NpcId + ": " + entry.Value.SidesText);
         }
         return res;
     }
@@ -413,8 +413,8 @@ public sealed class NpcLife
         }
         if (ALIVE.Core.Diagnostics.DebugLog.Server.On(ALIVE.Core.Diagnostics.DebugArea.Life))
             ALIVE.Core.Diagnostics.DebugLog.Server.Changed(ALIVE.Core.Diagnostics.DebugArea.Life, "life:" + p.PlacementId.ToString(System.Globalization.CultureInfo.InvariantCulture), Named(p, npc) + ": a player is near; a line about every " + npc.Behavior.ChatterEvery.ToString(System.Globalization.CultureInfo.InvariantCulture) + " s");
-        if (!_nextLineMs.TryGetValue(p.PlacementId, out var at2)) { _nextLineMs[p.PlacementId] = now + 2000 + (long)(Random.NextDouble() * interval); return; }
-        if (now < at2) return;
+        if (!_nextLineMs.TryGetValue(p.PlacementId, out var dueMs)) { _nextLineMs[p.PlacementId] = now + 2000 + (long)(Random.NextDouble() * interval); return; }
+        if (now < dueMs) return;
         Say(p, npc, at, nearestn, listeners, push);
         _nextLineMs[p.PlacementId] = now + (long)(interval * (0.75 + Random.NextDouble() * 0.5));
     }
@@ -589,22 +589,22 @@ public sealed class NpcLife
     /// </summary>
     private sealed class Planned
     {
-        internal Planned(LifePlan plan, string text, string text2, string text3, string text4, double reach, string[] gatherAt)
+        internal Planned(LifePlan plan, string text, string timetableText, string waysText, string sidesText, double reach, string[] gatherAt)
         {
             Plan = plan;
             Text = text;
-            Text2 = text2;
-            Text3 = text3;
-            Text4 = text4;
+            TimetableText = timetableText;
+            WaysText = waysText;
+            SidesText = sidesText;
             Reach = reach;
             GatherAt = gatherAt;
         }
 
         internal LifePlan Plan { get; }
         internal string Text { get; }
-        internal string Text2 { get; }
-        internal string Text3 { get; }
-        internal string Text4 { get; }
+        internal string TimetableText { get; }
+        internal string WaysText { get; }
+        internal string SidesText { get; }
         internal double Reach { get; }
         internal string[] GatherAt { get; }
     }

@@ -135,7 +135,7 @@ public class NpcLifeTests : IDisposable
         var notice = Place("alive:npc/notice", 90, 90, 3);
 
         // What NpcSpawner writes on the body, in the newest form the games read: from 8 at the well, from 16 back home.
-        var day = LifePlan.Parse(_host.Life!.PlanText4(tove.PlacementId));
+        var day = LifePlan.Parse(_host.Life!.PlanSidesText(tove.PlacementId));
         Assert.NotNull(day);
         var morning = day!.Timetable[day.IndexAt(9)].How;
         Assert.Equal((true, 120d, 125d), (morning.AtSpot, morning.X, morning.Z));

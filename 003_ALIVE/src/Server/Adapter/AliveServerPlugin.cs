@@ -224,9 +224,9 @@ namespace ALIVE.Server.Adapter
                 {
                     Away = _host.Shops.AwayWhileShut,
                     Life = _host.Life.PlanText,
-                    Life2 = _host.Life.PlanText2,
-                    Life3 = _host.Life.PlanText3,
-                    Life4 = _host.Life.PlanText4
+                    Life2 = _host.Life.PlanTimetableText,
+                    Life3 = _host.Life.PlanWaysText,
+                    Life4 = _host.Life.PlanSidesText
                 };
                 _host.Life.Where = _npcs.Where;
                 _npcs.Lives = peer =>
