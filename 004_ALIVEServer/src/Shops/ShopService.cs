@@ -639,9 +639,9 @@ public sealed class ShopService
         var now = NowMs();
         // A sale pays before anything is taken, so a payment the purse cannot hold refuses the sale while the goods are still in the player's hand (docs/SHOP_AUTHORING.md §14.8).
         if (deal.Kind == ShopTradeKind.Sell
-            && !PaySale(deal, tradeId, out var short0))
+            && !PaySale(deal, tradeId, out var refusal))
         {
-            return Refused(deal, seq, short0);
+            return Refused(deal, seq, refusal);
         }
         // For a buy, the shop is the ledger source and the entry the sub. For barter and sale it
         // is the other way round: the recipe or item is the source and the shop the sub.
@@ -1553,7 +1553,7 @@ public sealed class ShopService
         }
         // The order of refusals is: a recipe that cannot be built here, then its requirements,
         // then the limit, then the cooldown. An empty reason enables the trade.
-        var reason2 = why.Length > 0
+        var refusal = why.Length > 0
             ? "This trade is not open yet."
             : gate.Met
                 ? limit == 0
@@ -1568,8 +1568,8 @@ public sealed class ShopService
             Gives = gives,
             Gets = gets,
             LimitLeft = limit,
-            Enabled = reason2.Length == 0,
-            Reason = reason2
+            Enabled = refusal.Length == 0,
+            Reason = refusal
         };
     }
 
@@ -1917,37 +1917,37 @@ public sealed class ShopService
         if (!_placements.InReach(platformId, npc.Envelope.Id.ToString()))
         {
             _visits.Remove(platformId);
-            return Refuse2("You walked away from " + npc.Envelope.DisplayName + ".");
+            return Refuse("You walked away from " + npc.Envelope.DisplayName + ".");
         }
         state = Build(platformId, shop, npc, seq);
         if (request.Etag != Etag(shop))
         {
-            return Refuse2(npc.Envelope.DisplayName + "'s wares have changed. Have another look.");
+            return Refuse(npc.Envelope.DisplayName + "'s wares have changed. Have another look.");
         }
         if (Closed(shop, platformId, out var closing))
         {
             _visits.Remove(platformId);
             state = null;
-            return Refuse2(closing);
+            return Refuse(closing);
         }
         var quote = Quote(platformId, shop, npc, request.ItemId, request.Qty);
         if (quote.Why.Length > 0)
         {
-            return Refuse2(quote.Why);
+            return Refuse(quote.Why);
         }
         // The quoted value must match exactly.
         if (quote.Vu != request.QuotedVu)
         {
             // The quote the player saw is refused (docs/SHOP_AUTHORING.md
             // §12.10): the keeper's offer or the clock moved since.
-            return Refuse2("The price has changed. Have another look.");
+            return Refuse("The price has changed. Have another look.");
         }
         var credit = _store.ShopCredit(platformId, shopId);
         // Credit is read now, at the quote. Reprice reads it again when the goods arrive.
         var deal = SaleDeal(platformId, shop, npc, request.ItemId, request.Qty, quote, credit, correlationId);
-        return Pay(deal, seq, text => Refuse2(text), out state);
+        return Pay(deal, seq, text => Refuse(text), out state);
 
-        ShopResult Refuse2(string text)
+        ShopResult Refuse(string text)
         {
             Record(platformId, "shop.sell.refused", shopId, request.ItemId, text, correlationId, 1);
             return Result(69, seq, false, shopId, request.ItemId, request.Qty, text);
