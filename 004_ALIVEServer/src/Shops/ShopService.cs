@@ -395,7 +395,7 @@ public sealed class ShopService
                 Shop = shop,
                 Npc = npc,
                 Kind = ShopTradeKind.Buy,
-                ResultType = 67,
+                ResultType = MessageTypes.ShopBuyResult,
                 RefId = entry.EntryId,
                 TradeRef = ShopService.RefOf(shopId, entry.EntryId),
                 Qty = request.Qty,
@@ -434,7 +434,7 @@ public sealed class ShopService
         ShopResult Refuse(string text)
         {
             Record(platformId, "shop.buy.refused", shopId, entry.EntryId, text, correlationId, 1);
-            return Result(67, seq, false, shopId, entry.EntryId, request.Qty, text);
+            return Result(MessageTypes.ShopBuyResult, seq, false, shopId, entry.EntryId, request.Qty, text);
         }
     }
 
@@ -501,7 +501,7 @@ public sealed class ShopService
                 Shop = shop,
                 Npc = npc,
                 Kind = ShopTradeKind.Barter,
-                ResultType = 71,
+                ResultType = MessageTypes.ShopBarterResult,
                 RefId = recipeId,
                 TradeRef = recipeId,
                 Qty = request.Multiplier,
@@ -535,7 +535,7 @@ public sealed class ShopService
         ShopResult Refuse(string text)
         {
             Record(platformId, "shop.barter.refused", shopId, recipeId, text, correlationId, 1);
-            return Result(71, seq, false, shopId, recipeId, request.Multiplier, text);
+            return Result(MessageTypes.ShopBarterResult, seq, false, shopId, recipeId, request.Multiplier, text);
         }
     }
 
@@ -1950,7 +1950,7 @@ public sealed class ShopService
         ShopResult Refuse(string text)
         {
             Record(platformId, "shop.sell.refused", shopId, request.ItemId, text, correlationId, 1);
-            return Result(69, seq, false, shopId, request.ItemId, request.Qty, text);
+            return Result(MessageTypes.ShopSellResult, seq, false, shopId, request.ItemId, request.Qty, text);
         }
     }
 
@@ -2132,7 +2132,7 @@ public sealed class ShopService
             Shop = shop,
             Npc = npc,
             Kind = ShopTradeKind.Sell,
-            ResultType = 69,
+            ResultType = MessageTypes.ShopSellResult,
             RefId = item,
             TradeRef = item,
             Qty = qty,
