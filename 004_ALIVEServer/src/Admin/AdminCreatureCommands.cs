@@ -48,28 +48,28 @@ namespace ALIVE.Server.Admin
             if (gateway == null) throw new ArgumentNullException(nameof(gateway));
 
             // The list request is parsed only to consume its payload; List uses nothing from it.
-            gateway.Register((ushort)MessageTypes.AdminCreatureListReq, "npc.read", ReadPerMinute, "creature.list",
+            gateway.Register(MessageTypes.AdminCreatureListReq, "npc.read", ReadPerMinute, "creature.list",
                 ctx =>
                 {
                     ctx.Parse(AdminCreatureListRequest.Read);
                     return List(ctx);
                 });
 
-            gateway.Register((ushort)MessageTypes.AdminCreatureSpawnReq, "npc.write", SpawnPerMinute, "creature.spawn",
+            gateway.Register(MessageTypes.AdminCreatureSpawnReq, "npc.write", SpawnPerMinute, "creature.spawn",
                 mutation: true,
                 ctx => Spawn(ctx.Parse(AdminCreatureSpawnRequest.Read), ctx));
 
-            gateway.Register((ushort)MessageTypes.AdminCreatureClearReq, "npc.write", WritePerMinute, "creature.clear",
+            gateway.Register(MessageTypes.AdminCreatureClearReq, "npc.write", WritePerMinute, "creature.clear",
                 mutation: true,
                 ctx => Clear(ctx.Parse(AdminCreatureClearRequest.Read), ctx));
 
-            gateway.Register((ushort)MessageTypes.AdminSpawnerPlaceReq, "npc.write", WritePerMinute, "spawner.place",
+            gateway.Register(MessageTypes.AdminSpawnerPlaceReq, "npc.write", WritePerMinute, "spawner.place",
                 mutation: true,
                 ctx => Place(ctx.Parse(AdminSpawnerPlaceRequest.Read), ctx));
 
             // Registered with no permission, so the only limit on this route is the rate of 20 per
             // minute.
-            gateway.Register((ushort)MessageTypes.AltarOpenReq, permission: null, perMinute: AltarOpenPerMinute, "altar.open",
+            gateway.Register(MessageTypes.AltarOpenReq, permission: null, perMinute: AltarOpenPerMinute, "altar.open",
                 ctx =>
                 {
                     var req = ctx.Parse(AltarOpenRequest.Read);
@@ -81,7 +81,7 @@ namespace ALIVE.Server.Admin
                     return state ?? Refused(ctx, req.PlacementId, why);
                 });
 
-            gateway.Register((ushort)MessageTypes.AltarOfferReq, permission: null, perMinute: AltarOfferPerMinute, "altar.offer",
+            gateway.Register(MessageTypes.AltarOfferReq, permission: null, perMinute: AltarOfferPerMinute, "altar.offer",
                 mutation: true,
                 ctx =>
                 {

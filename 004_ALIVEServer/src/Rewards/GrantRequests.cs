@@ -24,7 +24,7 @@ public static class GrantRequests
         }
 
         gateway.Register(
-            (ushort)MessageTypes.GrantAck,
+            MessageTypes.GrantAck,
             permission: null, AckPerMinute, "grant.ack",
             ctx =>
             {
@@ -48,7 +48,7 @@ public static class GrantRequests
             });
 
         gateway.Register(
-            (ushort)MessageTypes.MailListReq,
+            MessageTypes.MailListReq,
             permission: null, MailListPerMinute, "mail.list",
             ctx =>
             {

@@ -69,7 +69,7 @@ public static partial class PlayerRequests
 
         // No floor: any client may open a tree.
         gateway.Register(
-            (ushort)MessageTypes.DialogueOpenReq,
+            MessageTypes.DialogueOpenReq,
             permission: null, DialogueOpenPerMinute, "dialogue.open",
             ctx =>
             {
@@ -86,7 +86,7 @@ public static partial class PlayerRequests
 
         // No floor, and authenticated because a choice is the player acting.
         gateway.Register(
-            (ushort)MessageTypes.DialogueChooseReq,
+            MessageTypes.DialogueChooseReq,
             permission: null, DialogueChoosePerMinute, "dialogue.choose", mutation: true,
             ctx =>
             {
@@ -116,7 +116,7 @@ public static partial class PlayerRequests
 
         // No floor. Any scope other than the town's is answered as the hint list.
         gateway.Register(
-            (ushort)MessageTypes.QuestListReq,
+            MessageTypes.QuestListReq,
             permission: null, QuestListPerMinute, "quest.list",
             ctx =>
             {
@@ -133,7 +133,7 @@ public static partial class PlayerRequests
         // they carry. Ten a minute: a hand-in is the one call that pays, so it is the
         // tightest seat ceiling there is, with headroom for a queue.
         gateway.Register(
-            (ushort)MessageTypes.QuestTurnInReq,
+            MessageTypes.QuestTurnInReq,
             permission: null, QuestTurnInPerMinute, "quest.turn_in", mutation: true,
             ctx =>
             {
@@ -165,7 +165,7 @@ public static partial class PlayerRequests
         }
 
         gateway.Register(
-            (ushort)MessageTypes.QuestPickups,
+            MessageTypes.QuestPickups,
             permission: null, QuestPickupsPerMinute, "quest.pickups",
             ctx =>
             {
@@ -198,7 +198,7 @@ public static partial class PlayerRequests
         }
 
         gateway.Register(
-            (ushort)MessageTypes.SentryKill,
+            MessageTypes.SentryKill,
             permission: null, SentryKillsPerMinute, "sentry.kill",
             ctx =>
             {

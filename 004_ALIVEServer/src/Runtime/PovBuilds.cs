@@ -70,7 +70,7 @@ public sealed class PovBuilds
         {
             throw new ArgumentNullException(nameof(gateway));
         }
-        gateway.Register((ushort)MessageTypes.PovBuild, null, PerMinute, "pov.build", ctx =>
+        gateway.Register(MessageTypes.PovBuild, null, PerMinute, "pov.build", ctx =>
         {
             Report(ctx.PlatformId, ctx.Parse(PovBuildReport.Read));
             return null; // no reply: the report is the answer, and the next one supersedes it

@@ -30,7 +30,7 @@ namespace ALIVE.Server.Shops
             if (shops == null) throw new System.ArgumentNullException(nameof(shops));
             // Unlike buy, sell and barter, this registration passes no trailing true. The summary
             // requires the idempotency key only of the mutating calls.
-            gateway.Register((ushort)MessageTypes.ShopOpenReq, null, OpenPerMinute, "shop.open",
+            gateway.Register(MessageTypes.ShopOpenReq, null, OpenPerMinute, "shop.open",
                 ctx =>
                 {
                     var request = ctx.Parse(ShopOpenRequest.Read);
@@ -70,7 +70,7 @@ namespace ALIVE.Server.Shops
                         BankOff = state.BankOff,
                     };
                 });
-            gateway.Register((ushort)MessageTypes.ShopBuyReq, null, BuyPerMinute, "shop.buy", true, ctx =>
+            gateway.Register(MessageTypes.ShopBuyReq, null, BuyPerMinute, "shop.buy", true, ctx =>
             {
                 var request = ctx.Parse(ShopBuyRequest.Read);
                 try
@@ -86,7 +86,7 @@ namespace ALIVE.Server.Shops
                     throw ctx.Refuse(refusal.Code, refusal.Message);
                 }
             });
-            gateway.Register((ushort)MessageTypes.ShopSellReq, null, SellPerMinute, "shop.sell", true, ctx =>
+            gateway.Register(MessageTypes.ShopSellReq, null, SellPerMinute, "shop.sell", true, ctx =>
             {
                 var request = ctx.Parse(ShopSellRequest.Read);
                 try
@@ -100,7 +100,7 @@ namespace ALIVE.Server.Shops
                     throw ctx.Refuse(refusal.Code, refusal.Message);
                 }
             });
-            gateway.Register((ushort)MessageTypes.ShopBarterReq, null, BarterPerMinute, "shop.barter", true, ctx =>
+            gateway.Register(MessageTypes.ShopBarterReq, null, BarterPerMinute, "shop.barter", true, ctx =>
             {
                 var request = ctx.Parse(ShopBarterRequest.Read);
                 try
@@ -115,7 +115,7 @@ namespace ALIVE.Server.Shops
                 }
             });
             gateway.Register(
-                (ushort)MessageTypes.ShopClose, null, ClosePerMinute, "shop.close", ctx =>
+                MessageTypes.ShopClose, null, ClosePerMinute, "shop.close", ctx =>
                 {
                     // Parsed only to consume the message; its content is not used.
                     ctx.Parse(ShopClose.Read);
@@ -123,7 +123,7 @@ namespace ALIVE.Server.Shops
                     return null;
                 });
             // Persist the payFromBank preference (fire-and-forget).
-            gateway.Register((ushort)MessageTypes.ShopPayPref, null, 20, "shop.pay_pref", ctx =>
+            gateway.Register(MessageTypes.ShopPayPref, null, 20, "shop.pay_pref", ctx =>
             {
                 var pref = ctx.Parse(ShopPayPreference.Read);
                 shops.SetPayFromBank(ctx.PlatformId, pref.FromBank);

@@ -36,7 +36,7 @@ public static class KillHits
         // The limit counts frames, not hits. Every valid uid in an allowed frame is passed on, and
         // a repeated uid is passed once for each time it appears.
         gateway.Register(
-            (ushort)MessageTypes.CreatureHits,
+            MessageTypes.CreatureHits,
             permission: null,
             perMinute: PerMinute,
             action: "creature.hits",
