@@ -186,12 +186,12 @@ namespace ALIVE.Server.Jobs
                         // as 1. Unnamed items and everywhere growth reach All only.
                         if (!unnamed.Contains(pick.Item) && !growth.EveryLand) Keep(land.Pickups, pick.Item, System.Math.Max(1, pick.Amount));
                     }
-                    foreach (string each2 in growth.Gathered)
+                    foreach (string item in growth.Gathered)
                     {
-                        if (string.IsNullOrEmpty(each2)) continue;
-                        land.All.Add(each2);
+                        if (string.IsNullOrEmpty(item)) continue;
+                        land.All.Add(item);
                         // Gathered items carry no amount, so each is kept at 0.
-                        if (!unnamed.Contains(each2) && !growth.EveryLand) Keep(land.Gathered, each2, 0);
+                        if (!unnamed.Contains(item) && !growth.EveryLand) Keep(land.Gathered, item, 0);
                     }
                 }
             }
@@ -283,11 +283,11 @@ namespace ALIVE.Server.Jobs
                 {
                     // Commonest first by average. Ties keep the order they were met in, because
                     // OrderByDescending is stable.
-                    System.Collections.Generic.List<LandDrop> each2 = _drops[each].OrderByDescending(d => d.Average).ToList();
+                    System.Collections.Generic.List<LandDrop> creatureDrops = _drops[each].OrderByDescending(d => d.Average).ToList();
                     string key = _keys[each];
-                    creatures.Add(new LandCreature { Prefab = each, Health = _creatures[each].Health, RequiredKey = key, Drops = each2 });
+                    creatures.Add(new LandCreature { Prefab = each, Health = _creatures[each].Health, RequiredKey = key, Drops = creatureDrops });
 
-                    foreach (LandDrop drop in each2)
+                    foreach (LandDrop drop in creatureDrops)
                     {
                         // The land's drop list holds each item once, at the highest average any
                         // creature gives it, in the order of the first creature that drops it.

@@ -64,7 +64,7 @@ namespace ALIVE.Server.Persistence
                 {
                     // Found first and written after: the reader holds its
                     // statement open while it reads.
-                    List<(long Player, string Platform, string Currency, long Balance, long Sum)> contradictions2 =
+                    List<(long Player, string Platform, string Currency, long Balance, long Sum)> mismatched =
                         new List<(long, string, string, long, long)>();
                     using (SqliteCommand cmd = _connection.CreateCommand())
                     {
@@ -76,10 +76,10 @@ namespace ALIVE.Server.Persistence
                                 checkedCount = checked(checkedCount + 1);
                                 long balance = reader.GetInt64(3);
                                 long sum = reader.GetInt64(4);
-                                if (balance != sum) contradictions2.Add((reader.GetInt64(0), reader.GetString(1), reader.GetString(2), balance, sum));
+                                if (balance != sum) mismatched.Add((reader.GetInt64(0), reader.GetString(1), reader.GetString(2), balance, sum));
                             }
                     }
-                    foreach ((long playerId, string platformId, string currencyId, long balance, long sum) in contradictions2)
+                    foreach ((long playerId, string platformId, string currencyId, long balance, long sum) in mismatched)
                     {
                         // Only mismatched rows reach this point, so the delta is never zero. It is
                         // the amount the journal lacks to reach the cached balance. For example, a

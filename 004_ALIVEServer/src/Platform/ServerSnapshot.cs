@@ -122,10 +122,10 @@ public static class ServerSnapshot
         }
 
         // Spots, and the spawners below, name at most 80 entries, while the counts cover all.
-        IReadOnlyList<SpotRecord> spots2 = host.Places.DaySpots;
-        yield return "spots: " + spots2.Count.ToString(CultureInfo.InvariantCulture)
-                     + (spots2.Count == 0 ? string.Empty : " — " + string.Join("; ",
-                         spots2.Take(80).Select(s => s.Key + " (" + s.Kind + ") at " + Where(s.X, s.Y, s.Z))));
+        IReadOnlyList<SpotRecord> daySpots = host.Places.DaySpots;
+        yield return "spots: " + daySpots.Count.ToString(CultureInfo.InvariantCulture)
+                     + (daySpots.Count == 0 ? string.Empty : " — " + string.Join("; ",
+                         daySpots.Take(80).Select(s => s.Key + " (" + s.Kind + ") at " + Where(s.X, s.Y, s.Z))));
         IReadOnlyList<SpawnerPlacementRecord> spawners = host.Store.SpawnerPlacements();
         yield return "spawner placements: " + spawners.Count.ToString(CultureInfo.InvariantCulture)
                      + (spawners.Count == 0 ? string.Empty : " — " + string.Join("; ",

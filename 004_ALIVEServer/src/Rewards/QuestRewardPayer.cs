@@ -513,14 +513,14 @@ public sealed class QuestRewardPayer : IDisposable
                 // rather than picking arbitrarily.
                 var total = candidates.Sum(i => (long)Math.Max(0, table.Entries[i].Weight));
                 if (total <= 0) break;
-                // NextDouble is in [0,1), so roll2 is in [0,total). With weights 3 and 1, values 0
+                // NextDouble is in [0,1), so draw is in [0,total). With weights 3 and 1, values 0
                 // to 2 fall on the first entry and 3 falls on the second, which is 3 in 4 against
                 // 1 in 4.
-                var roll2 = (long)(random.NextDouble() * total);
+                var draw = (long)(random.NextDouble() * total);
                 foreach (var i in candidates)
                 {
-                    roll2 -= Math.Max(0, table.Entries[i].Weight);
-                    if (roll2 < 0) { pick = i; break; }
+                    draw -= Math.Max(0, table.Entries[i].Weight);
+                    if (draw < 0) { pick = i; break; }
                 }
                 // Only reached if the subtraction never went below zero; it keeps the roll from
                 // ending without a pick.

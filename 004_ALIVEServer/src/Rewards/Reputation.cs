@@ -99,9 +99,9 @@ public sealed class Reputation
         }
 
         // Read before writing, so that a player is told what changed and not just what is there now.
-        var before2 = new Dictionary<string, int>(StringComparer.Ordinal);
+        var previous = new Dictionary<string, int>(StringComparer.Ordinal);
         // Only ids that survived the filter are read, one read each.
-        foreach (string id in order) before2[id] = _store.Relationship(change.PlatformId, id);
+        foreach (string id in order) previous[id] = _store.Relationship(change.PlatformId, id);
 
         // A change with no time of its own (zero or less) is stamped with now.
         long now = change.AtMs > 0 ? change.AtMs : _nowMs();
@@ -121,7 +121,7 @@ public sealed class Reputation
         });
         // If the store refused the change, nobody is told anything.
         if (!done) return false;
-        foreach (string id in order) Changed(change.PlatformId, id, before2[id]);
+        foreach (string id in order) Changed(change.PlatformId, id, previous[id]);
         return true;
     }
 

@@ -211,11 +211,11 @@ namespace ALIVE.Server.Web
                 // NumberStyles.None rejects signs, spaces and separators, so a negative or
                 // malformed "from" fails to parse, becomes -1 and gets 416. An offset equal to the
                 // file length is allowed and returns an empty slice.
-                var at = long.TryParse(from, NumberStyles.None, CultureInfo.InvariantCulture, out var byte0) ? byte0 : -1;
+                var at = long.TryParse(from, NumberStyles.None, CultureInfo.InvariantCulture, out var offset) ? offset : -1;
                 // "most" is held between 1 and DebugSliceMost. If it is missing or unreadable,
                 // DebugSliceMost is used.
-                var most = request.Query.TryGetValue("most", out var cap) && long.TryParse(cap, NumberStyles.None, CultureInfo.InvariantCulture, out var asked2)
-                    ? Math.Min(DebugSliceMost, Math.Max(1, asked2))
+                var most = request.Query.TryGetValue("most", out var cap) && long.TryParse(cap, NumberStyles.None, CultureInfo.InvariantCulture, out var askedMost)
+                    ? Math.Min(DebugSliceMost, Math.Max(1, askedMost))
                     : DebugSliceMost;
                 if (at < 0 || at > whole.Length)
                 {

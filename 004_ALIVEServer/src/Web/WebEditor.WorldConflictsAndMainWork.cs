@@ -91,9 +91,9 @@ private LocalResponse WorldStop(JObject body, JObject now)
         }
 
         // A row with no integer updated_ms reads as 0, so a claim of 0 matches it.
-        long now2 = shown.row["updated_ms"] is JValue updated && updated.Type == JTokenType.Integer
+        long updatedMs = shown.row["updated_ms"] is JValue updated && updated.Type == JTokenType.Integer
             ? (long)updated : 0;
-        if (now2 == (long)claimValue)
+        if (updatedMs == (long)claimValue)
         {
             continue;
         }
@@ -105,7 +105,7 @@ private LocalResponse WorldStop(JObject body, JObject now)
             ["key"] = key, ["kind"] = shown.kind,
             ["name"] = label.Length > 0 ? label : Text(shown.row, "name"),
             ["by"] = who.Length > 0 ? NameOf(who) : string.Empty,
-            ["updated_ms"] = now2, ["gone"] = false,
+            ["updated_ms"] = updatedMs, ["gone"] = false,
         });
     }
 
