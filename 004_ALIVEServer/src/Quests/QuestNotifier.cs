@@ -8,7 +8,7 @@ namespace ALIVE.Server.Quests;
 
 /// <summary>
 /// Turns the engine's moves into <see cref="QuestUpdated"/> messages to the people who hold
-/// quests (#27).
+/// quests.
 /// </summary>
 /// <remarks>
 /// A quest board that waits for its holder to ask is a board only as live as they last looked at
@@ -128,7 +128,7 @@ public sealed class QuestNotifier : IDisposable
 
     /// <summary>
     /// Push the instance as it now stands to its holder, once, for when there was nothing else
-    /// to say — the hand-in of #36 is one — so that their screen is not left standing where
+    /// to say — a hand-in is one — so that their screen is not left standing where
     /// the server's truth has already moved on.
     /// </summary>
     public void Refresh(QuestInstanceRecord? instance)

@@ -1,7 +1,7 @@
 namespace ALIVE.Server.Quests;
 
 /// <summary>
-/// What a hand-in over the wire resolved to (#36).
+/// What a hand-in over the wire resolved to.
 /// </summary>
 public sealed class HandedIn
 {
@@ -30,7 +30,7 @@ public sealed class HandedIn
 }
 
 /// <summary>
-/// One delivery objective that still wants its tally met (#37/#38): what it takes, how much
+/// One delivery objective that still wants its tally met: what it takes, how much
 /// closes it, and the quest that asked for it for the screen's sake.
 /// </summary>
 public sealed class DeliveryOffer
