@@ -413,8 +413,8 @@ public sealed class QuestRewardPayer : IDisposable
 
         if (parts.Count == 0) return "";
         // Example with six parts: "Paid 5 a, 2 b, 1 c, 3 d and more."
-        const int bagger = 4;
-        if (bagger < parts.Count) { parts.RemoveRange(bagger, parts.Count - bagger); parts.Add("more"); }
+        const int mostParts = 4;
+        if (mostParts < parts.Count) { parts.RemoveRange(mostParts, parts.Count - mostParts); parts.Add("more"); }
         // One part stands alone. Otherwise the parts are comma-joined with " and " before the
         // last: "Paid 5 a and 2 b."
         var said = parts.Count == 1 ? parts[0] : string.Join(", ", parts.Take(parts.Count - 1)) + " and " + parts[parts.Count - 1];

@@ -1413,10 +1413,10 @@ namespace ALIVE.Server.World
 
             _log.Info("ALIVE creatures: " + admin + " placed " + spawnerId + " (#" + made.PlacementId + ") at " + Where(x, y, z)
                       + (at != null ? " on the creature spot " + at.Key : string.Empty) + ".");
-            EventHandler h0 = Changed;
-            if (h0 != null)
+            EventHandler h = Changed;
+            if (h != null)
             {
-                h0(this, EventArgs.Empty);
+                h(this, EventArgs.Empty);
             }
 
             return made;

@@ -401,8 +401,8 @@ public sealed class NpcLife
         // With ChatterHeard 20 and Near 15 a player must come within 15 m, three quarters of the
         // distance a line is heard, before the lone NPC starts its lines.
         var soon = heard * Near / 20;
-        var nearestn = Nearest(at, listeners, soon);
-        if (nearestn is null)
+        var nearestSoon = Nearest(at, listeners, soon);
+        if (nearestSoon is null)
         {
             if (ALIVE.Core.Diagnostics.DebugLog.Server.On(ALIVE.Core.Diagnostics.DebugArea.Life))
                 ALIVE.Core.Diagnostics.DebugLog.Server.Changed(ALIVE.Core.Diagnostics.DebugArea.Life, "life:" + p.PlacementId.ToString(System.Globalization.CultureInfo.InvariantCulture), Named(p, npc) + ": waits for a player within " + soon.ToString("0", System.Globalization.CultureInfo.InvariantCulture) + " m before saying lines");
@@ -415,7 +415,7 @@ public sealed class NpcLife
             ALIVE.Core.Diagnostics.DebugLog.Server.Changed(ALIVE.Core.Diagnostics.DebugArea.Life, "life:" + p.PlacementId.ToString(System.Globalization.CultureInfo.InvariantCulture), Named(p, npc) + ": a player is near; a line about every " + npc.Behavior.ChatterEvery.ToString(System.Globalization.CultureInfo.InvariantCulture) + " s");
         if (!_nextLineMs.TryGetValue(p.PlacementId, out var dueMs)) { _nextLineMs[p.PlacementId] = now + 2000 + (long)(Random.NextDouble() * interval); return; }
         if (now < dueMs) return;
-        Say(p, npc, at, nearestn, listeners, push);
+        Say(p, npc, at, nearestSoon, listeners, push);
         _nextLineMs[p.PlacementId] = now + (long)(interval * (0.75 + Random.NextDouble() * 0.5));
     }
 
@@ -471,7 +471,7 @@ public sealed class NpcLife
         var trimmed = WireText.Clip(text, 1000);
         // Heard is held to 1–255 so it fits the byte field; any fraction is cut off by the cast.
         var carry = new NpcSays { Uid = uid, Text = trimmed, Seconds = seconds, Gesture = gesture.Length > 0, Named = true, GestureName = WireText.Clip(gesture, 32), Heard = (byte)Math.Max(1, Math.Min(255, heard)) };
-        var carryt = new NpcSays { Uid = uid, Text = trimmed, Seconds = seconds, Gesture = false }; // an older game: the words, no gesture it does not know
+        var plain = new NpcSays { Uid = uid, Text = trimmed, Seconds = seconds, Gesture = false }; // an older game: the words, no gesture it does not know
         var log = ALIVE.Core.Diagnostics.DebugLog.Server.On(ALIVE.Core.Diagnostics.DebugArea.Life) ? new List<string>() : null;
         foreach (var (who, x, y, z) in listeners)
         {
@@ -488,7 +488,7 @@ public sealed class NpcLife
             }
             else if (d2 <= Math.Min(heard, 20) * Math.Min(heard, 20))
             {
-                push(who, carryt);
+                push(who, plain);
                 log?.Add(who + " " + note + " (a 0.51 game: no gesture)");
             }
             else log?.Add(who + " " + note + " (too far for a 0.51 game)");
