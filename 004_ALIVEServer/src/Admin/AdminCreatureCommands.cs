@@ -87,18 +87,18 @@ namespace ALIVE.Server.Admin
                 {
                     var req = ctx.Parse(AltarOfferRequest.Read);
                     if (req.PlacementId == 0 || req.PlacementId > long.MaxValue) throw ctx.Refuse(ErrorCode.BadRequest, "That is not an altar.");
-                    var err = _creatures.AltarOffer(ctx.PlatformId, (long)req.PlacementId, ctx.Seq, out var war, out var why);
-                    // AltarOffer has three outcomes. When both err and war are null, it is a
+                    var err = _creatures.AltarOffer(ctx.PlatformId, (long)req.PlacementId, ctx.Seq, out var state, out var why);
+                    // AltarOffer has three outcomes. When both err and state are null, it is a
                     // refusal and the reason comes back in why. When err is set, it is pushed to
                     // the caller as a separate message and logged as activity. In every case other
-                    // than a refusal, the reply is war.
-                    if (err == null && war == null) return Refused(ctx, req.PlacementId, why);
+                    // than a refusal, the reply is state.
+                    if (err == null && state == null) return Refused(ctx, req.PlacementId, why);
                     if (err != null)
                     {
                         gateway.PushTo(ctx.PlatformId, err);
                         _store.AppendActivity(new ActivityEntry { AtUnixMs = NowMs(), PlatformId = ctx.PlatformId, Category = ActivityCategory.SocialEmote, Event = "altar.offer", SubjectId = req.PlacementId.ToString(CultureInfo.InvariantCulture), Detail = "asked for the offering", Correlation = ctx.CorrelationId });
                     }
-                    return war;
+                    return state;
                 });
         }
 

@@ -2595,7 +2595,7 @@ public sealed class JobBoards : IDisposable
 
         // Boards that are not villagers are checked only when the player's position is known. With
         // no position, no distance is checked.
-        if (!isVillager && _placements.World is { } juncture && juncture.TryGetPlayer(platformId, out var px, out _, out var pz, out _))
+        if (!isVillager && _placements.World is { } world && world.TryGetPlayer(platformId, out var px, out _, out var pz, out _))
         {
             var boardNpc = _placements.Npc(placed.NpcId);
 
