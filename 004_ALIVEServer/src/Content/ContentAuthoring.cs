@@ -525,7 +525,7 @@ public sealed partial class ContentAuthoring
         // through.
         if (holders == 0)
             return null;
-        ContentEnvelope envelope = ((ContentDefinition)currency).Envelope;
+        ContentEnvelope envelope = currency.Envelope;
         string name = envelope.DisplayName.Length > 0 ? envelope.DisplayName : id.ToString();
         return "Error: " + holders.ToString(CultureInfo.InvariantCulture) + " player(s) hold " + total.ToString(CultureInfo.InvariantCulture) + " " + name
             + " between them, so it cannot " + (toItems ? "be changed to items" : "have its decimals changed") + " while anyone holds some.";

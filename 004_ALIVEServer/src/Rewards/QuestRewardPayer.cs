@@ -225,7 +225,7 @@ public sealed class QuestRewardPayer : IDisposable
                     {
                         // The "#coin" suffix is the key CoinSettles counts, which is how a later
                         // pass sees the bagged coin.
-                        _grants.Give(instance.PlatformId, (byte)GrantReason.Reward, SourceKind, id + CoinSource,
+                        _grants.Give(instance.PlatformId, GrantReason.Reward, SourceKind, id + CoinSource,
                             quest.Envelope.DisplayName,
                             new[] { new GrantItem { Prefab = CoinItem!.Trim(), Count = (int)Math.Min(int.MaxValue, authored) } });
                     }
@@ -291,7 +291,7 @@ public sealed class QuestRewardPayer : IDisposable
             // id#2 and id#3. The order items are added in decides which page holds what, so a
             // retry must build the same list.
             var sourceId = i == 0 ? id : id + "#" + ((i / 16) + 1).ToString(CultureInfo.InvariantCulture);
-            var grant = _grants.Give(instance.PlatformId, (byte)GrantReason.Reward, SourceKind, sourceId, quest.Envelope.DisplayName,
+            var grant = _grants.Give(instance.PlatformId, GrantReason.Reward, SourceKind, sourceId, quest.Envelope.DisplayName,
                 items.Skip(i).Take(16).ToList());
             // With no OfferedMs the threshold is 0, and this warning is never raised.
             if (grant.CreatedMs < (instance.OfferedMs ?? 0))
@@ -312,8 +312,8 @@ public sealed class QuestRewardPayer : IDisposable
             {
                 // A separate source id, so this part never shifts the item pages above and is
                 // deduplicated on its own.
-                _grants.Give(instance.PlatformId, (byte)GrantReason.Reward, SourceKind, id + "#pov", quest.Envelope.DisplayName,
-                    paid.PovXp.Select(x => new GrantItem { Prefab = x.GrantPrefab, Count = (int)x.Amount }).ToList());
+                _grants.Give(instance.PlatformId, GrantReason.Reward, SourceKind, id + "#pov", quest.Envelope.DisplayName,
+                    paid.PovXp.Select(x => new GrantItem { Prefab = x.GrantPrefab, Count = x.Amount }).ToList());
             }
             else _log.Info("ALIVE rewards: " + instance.QuestId + " (#" + instance.InstanceId + ") pays Path of Valheiman experience, which " + instance.PlatformId +
                 " cannot be given (PoV is not on this server, or not in their game, or their ALIVE is older than 0.59); that part is not paid.");
