@@ -123,7 +123,7 @@ namespace ALIVE.Server.Shops
                     return null;
                 });
             // Persist the payFromBank preference (fire-and-forget).
-            gateway.Register(MessageTypes.ShopPayPref, null, 20, "shop.pay_pref", ctx =>
+            gateway.Register(MessageTypes.ShopPayPref, null, PayPrefPerMinute, "shop.pay_pref", ctx =>
             {
                 var pref = ctx.Parse(ShopPayPreference.Read);
                 shops.SetPayFromBank(ctx.PlatformId, pref.FromBank);

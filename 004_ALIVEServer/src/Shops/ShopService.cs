@@ -1171,10 +1171,10 @@ public sealed class ShopService
         else if (shop.RestockMode == RestockMode.Daily)
         {
             // Once at each turn of the day, never partially.
-            periods = checked(now / 86_400_000L - (row.RestockedMs / 86_400_000L));
+            periods = checked(now / DayMs - (row.RestockedMs / DayMs));
             // Next is today's UTC midnight, so a daily restock always lands on a day boundary.
             // Example: restocked on day 100 and read on day 103 gives 3 periods.
-            next = checked((now / 86_400_000L) * 86_400_000L);
+            next = checked((now / DayMs) * DayMs);
         }
         else
         {
@@ -1225,7 +1225,7 @@ public sealed class ShopService
         {
             case EntryLimitWindow.Daily:
                 // A Daily window on the real clock counts from today's UTC midnight.
-                since = checked((now / 86_400_000L) * 86_400_000L);
+                since = checked((now / DayMs) * DayMs);
                 break;
             case EntryLimitWindow.ResetWindow:
                 // One reset window: the buys since the replenishment that
@@ -1525,7 +1525,7 @@ public sealed class ShopService
                 switch (recipe.Limit.Window)
                 {
                     case TradeLimitWindow.Daily:
-                        since = checked((now / 86_400_000L) * 86_400_000L);
+                        since = checked((now / DayMs) * DayMs);
                         break;
                     case TradeLimitWindow.Weekly:
                         // A Weekly window on the real clock counts from Monday 00:00 UTC.
@@ -1787,12 +1787,12 @@ public sealed class ShopService
     /// <summary>The first moment of the current ISO week: Monday, in Unix milliseconds (docs/SHOP_AUTHORING.md §11.3).</summary>
     private static long WeekStart(long nowMs)
     {
-        var day = nowMs / 86_400_000L;
+        var day = nowMs / DayMs;
         // Day zero was a Thursday; ISO weeks begin on Monday.
         var into = checked(day + 3L) % 7L;
         // Example: day 10 (a Sunday) gives into = 13 % 7 = 6, so the week starts on day 4, a
         // Monday. Day 4 itself gives 7 % 7 = 0 and starts its own week.
-        return checked((day - into) * 86_400_000L);
+        return checked((day - into) * DayMs);
     }
 
     /// <summary>"a minute", "3 minutes": whole minutes, never zero (docs/SHOP_AUTHORING.md §10.2 worked example).</summary>
@@ -2390,7 +2390,7 @@ public sealed class ShopService
     {
         var day = Today();
         // Without a game day, the last 24 hours count.
-        return day is null ? new SellWindow { SinceMs = checked(now - 86_400_000L) } : new SellWindow { FromGameDay = day.Value };
+        return day is null ? new SellWindow { SinceMs = checked(now - RollingDayMs) } : new SellWindow { FromGameDay = day.Value };
     }
 
     private string? TypeOf(string item)
@@ -2459,7 +2459,7 @@ public sealed class ShopService
         {
             return new SellWindow { FromGameDay = day };
         }
-        return new SellWindow { SinceMs = checked(now - 86_400_000L) };
+        return new SellWindow { SinceMs = checked(now - RollingDayMs) };
     }
 
     private static readonly string[] ShutParams = { "The shop has closed." };
