@@ -265,7 +265,7 @@ namespace ALIVE.Server.Jobs
                     if (drop.Item.Length == 0) continue;
                     // A chance of exactly 0.5 is kept. Anything below it, or unnamed, is left out
                     // of the ranking but stays in All.
-                    if (drop.Chance < 0.5 || unnamed.Contains(drop.Item)) continue;
+                    if (drop.Chance < LeastChance || unnamed.Contains(drop.Item)) continue;
                     // Within one creature an item is kept once, from the first spawn that drops
                     // it, even if a later spawn gives it a higher chance.
                     if (drops.Any(k => string.Equals(k.Item, drop.Item, System.StringComparison.Ordinal))) continue;
