@@ -569,7 +569,7 @@ namespace ALIVE.Core.Content.Dialogue
 
             // "goto" and "close" each say something different; asking for both is a
             // sign the author meant one of the others.
-            if (close && o["goto"] is JToken g2 && g2.Type != JTokenType.Null)
+            if (close && o["goto"] is JToken gotoToken && gotoToken.Type != JTokenType.Null)
             {
                 r.Add("VE_S1-010", o,
                     "Option \"" + (optionId ?? "(unnamed)") + "\" sets both \"close\": true and \"goto\". It must do one or the other.",

@@ -206,8 +206,8 @@ namespace ALIVE.Core.Content.Npcs
 
                 // The limits 1000 and 100 equal NpcBoardCoinPerRep.MaxCoin and MaxPer, and the
                 // fallbacks 1, 1 and 50 equal its defaults.
-                var pays1 = Whole(per[PaysCoin], PaysCoin, 1, 1000, 1, say);
-                var per1 = Whole(per["per"], "per", 1, 100, 1, say);
+                var coin = Whole(per[PaysCoin], PaysCoin, 1, 1000, 1, say);
+                var reputationPer = Whole(per["per"], "per", 1, 100, 1, say);
                 var most = Whole(per["most"], "most", 1, MaxCoin, 50, say);
                 // A missing or unreadable "with" falls back to the board's own NPC; an unreadable
                 // one is also reported.
@@ -216,7 +216,7 @@ namespace ALIVE.Core.Content.Npcs
                     ReputationWith(withToken, "with", say) is { } named)
                     aimAt = named;
 
-                if (on) perRep = new NpcBoardCoinPerRep { Coin = pays1, Per = per1, With = aimAt, Most = most };
+                if (on) perRep = new NpcBoardCoinPerRep { Coin = coin, Per = reputationPer, With = aimAt, Most = most };
             }
             else if (o["coin_per_reputation"] is { Type: not JTokenType.Null } misread)
                 say(misread, "\"coin_per_reputation\" must be an object.",

@@ -1036,8 +1036,8 @@ namespace ALIVE.Core.Content.Quests
                 // The target is used as the prefab as written. When it is also an ALIVE creature
                 // id, who keeps the id as well.
                 prefab = target;
-                if (AliveId.TryParse(target, out AliveId named2, out string reason)
-                    && named2.Kind == AliveIdKind.Creature) who = named2;
+                if (AliveId.TryParse(target, out AliveId id, out string reason)
+                    && id.Kind == AliveIdKind.Creature) who = id;
             }
             else if (creature.Type == JTokenType.String && FieldReader.Str(creature).StartsWith("alive:", StringComparison.Ordinal))
             {
@@ -1334,10 +1334,10 @@ namespace ALIVE.Core.Content.Quests
 
             // A missing or refused "tier" keeps the best tier.
             VerificationTier tier = best;
-            string t1 = r.Enum(v, "tier", Tiers, null, false, "Rewards could be claimed without the server being able to confirm the work was done.", "the verification tier");
-            if (t1 != null)
+            string tierText = r.Enum(v, "tier", Tiers, null, false, "Rewards could be claimed without the server being able to confirm the work was done.", "the verification tier");
+            if (tierText != null)
             {
-                tier = t1 == "A" ? VerificationTier.A : t1 == "B" ? VerificationTier.B : t1 == "C" ? VerificationTier.C : VerificationTier.Attested;
+                tier = tierText == "A" ? VerificationTier.A : tierText == "B" ? VerificationTier.B : tierText == "C" ? VerificationTier.C : VerificationTier.Attested;
                 // Attested is accepted only where the type's best is itself Attested, and a best
                 // of Attested accepts every tier. Otherwise the test goes by VerificationTier's
                 // declared order, and a tier above best is reported.
@@ -1346,19 +1346,19 @@ namespace ALIVE.Core.Content.Quests
                 if (!notClaimed || !notStronger)
                     r.Add("VE_S1-003", v["tier"],
                         "A \"" + type + "\" objective" + (type == "custom_manual" ? " with this resolution" : string.Empty)
-                        + " can be verified at tier " + TierWord(best) + " at best, so \"tier\": \"" + t1
+                        + " can be verified at tier " + TierWord(best) + " at best, so \"tier\": \"" + tierText
                         + "\" claims more certainty than the server has.",
                         "Rewards could be claimed without the server being able to confirm the work was done.",
                         "Set \"tier\": \"" + TierWord(best) + "\", or remove \"tier\" to use the best the type allows.");
             }
 
-            string f1 = r.Enum(v, "fallback", Fallbacks, null, false, "Rewards could be claimed without the server being able to confirm the work was done.", "the fallback");
+            string fallbackText = r.Enum(v, "fallback", Fallbacks, null, false, "Rewards could be claimed without the server being able to confirm the work was done.", "the fallback");
             bool allowFallback = fallback;
-            if (f1 != null)
+            if (fallbackText != null)
             {
                 // "C" allows a client claim and "none" forbids it. A type whose rule is
                 // Unavailable cannot allow it, and one whose rule is Mandatory cannot forbid it.
-                allowFallback = f1 == "C";
+                allowFallback = fallbackText == "C";
                 if (allowFallback && offer == ObjectiveCatalog.Fallback.Unavailable)
                     r.Add("VE_S1-003", v["fallback"],
                         "A \"" + type + "\" objective has no client-claim fallback, so \"fallback\": \"C\" is not allowed.",

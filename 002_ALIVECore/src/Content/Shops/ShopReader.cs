@@ -767,15 +767,15 @@ namespace ALIVE.Core.Content.Shops
                         "\"biome\": [ \"Meadows\", \"BlackForest\" ]");
                     return (mode, biomes, items, false);
                 }
-                bool good0 = true;
+                bool allKnown = true;
                 foreach (JToken tok in tokens)
                 {
                     string named = r.EnumValue(tok, "biome", ConditionReader.Biomes, impact);
-                    if (named == null) good0 = false;
+                    if (named == null) allKnown = false;
                     else if (!names.Contains(named)) names.Add(named);
                 }
                 // On any bad biome, the empty list is returned together with Good = false.
-                return (mode, good0 ? names : biomes, items, good0);
+                return (mode, allKnown ? names : biomes, items, allKnown);
             }
 
             JArray list = r.Array(o, "items", 0, MaxSellItems, false, "the items the merchant buys",
