@@ -204,11 +204,9 @@ namespace ALIVE.Core.Content.Npcs
                         "Set \"enabled\": true, or remove \"coin_per_reputation\".");
                 }
 
-                // The limits 1000 and 100 equal NpcBoardCoinPerRep.MaxCoin and MaxPer, and the
-                // fallbacks 1, 1 and 50 equal its defaults.
-                var coin = Whole(per[PaysCoin], PaysCoin, 1, 1000, 1, say);
-                var reputationPer = Whole(per["per"], "per", 1, 100, 1, say);
-                var most = Whole(per["most"], "most", 1, MaxCoin, 50, say);
+                var coin = Whole(per[PaysCoin], PaysCoin, 1, NpcBoardCoinPerRep.MaxCoin, NpcBoardCoinPerRep.DefaultCoin, say);
+                var reputationPer = Whole(per["per"], "per", 1, NpcBoardCoinPerRep.MaxPer, NpcBoardCoinPerRep.DefaultPer, say);
+                var most = Whole(per["most"], "most", 1, MaxCoin, NpcBoardCoinPerRep.DefaultMost, say);
                 // A missing or unreadable "with" falls back to the board's own NPC; an unreadable
                 // one is also reported.
                 AliveId aimAt = JobInfo.BoardNpc;
@@ -282,7 +280,7 @@ namespace ALIVE.Core.Content.Npcs
             if (o["count"] is { Type: not JTokenType.Null } c)
                 Range(c, "count", 1, MaxItemCount, again, out from, out to);
 
-            var weight = Whole(o["weight"], "weight", 1, MaxWeight, DefaultWeight, again);
+            var weight = Whole(o["weight"], "weight", MinWeight, MaxWeight, DefaultWeight, again);
             // A missing quality means 0, an untiered item. When quality is given, it must be 1 to
             // 4.
             var quality = Whole(o["quality"], "quality", 1, MaxQuality, 0, again);
