@@ -212,11 +212,11 @@ internal sealed class AliveNpcLabel : MonoBehaviour
         var canvas = _root.GetComponentInParent<Canvas>();
         // Dividing by the canvas scale makes the font size the pixels actually seen.
         var scale = canvas != null && canvas.scaleFactor > 0.01f ? canvas.scaleFactor : 1f;
-        var distance2 = Mathf.Tan(camera.fieldOfView * 0.5f * Mathf.Deg2Rad);
+        var tan = Mathf.Tan(camera.fieldOfView * 0.5f * Mathf.Deg2Rad);
         // On a 1080-high screen with a 60-degree field of view (tan 30 is 0.577) at 10 m, this is
         // 1080 / (2 × 10 × 0.577), about 93.5 px per metre. The name then asks for 0.256 × 93.5,
         // about 24, which steps to 24.
-        var pixelsPerMetre = Screen.height / (2f * Mathf.Max(0.1f, place.z) * distance2);
+        var pixelsPerMetre = Screen.height / (2f * Mathf.Max(0.1f, place.z) * tan);
 
         // The size the distance asks for, snapped to one of the sizes that
         // exist, so the text is only resized when the step changes.

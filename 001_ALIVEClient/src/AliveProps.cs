@@ -143,9 +143,9 @@ internal static class AliveProps
 
             // Rigidbody is not a MonoBehaviour, so the passes above never reach it. Removing it
             // last means nothing that might require it is still there.
-            foreach (var body2 in body.GetComponentsInChildren<Rigidbody>(true))
+            foreach (var rigidbody in body.GetComponentsInChildren<Rigidbody>(true))
             {
-                UnityEngine.Object.DestroyImmediate(body2);
+                UnityEngine.Object.DestroyImmediate(rigidbody);
             }
 
             foreach (var part in body.GetComponentsInChildren<MonoBehaviour>(true))

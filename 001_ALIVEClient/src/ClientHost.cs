@@ -1324,11 +1324,11 @@ namespace ALIVE.Client
 
             // The fallback shows the banner's two lines in an ordinary message. Any style other
             // than "top_left" goes to the centre.
-            string line2      = line.Length > 0 ? text + "\n" + line : text;
+            string message = line.Length > 0 ? text + "\n" + line : text;
             MessageHud.MessageType shows = string.Equals(style, "top_left", StringComparison.Ordinal)
                 ? MessageHud.MessageType.TopLeft
                 : MessageHud.MessageType.Center;
-            player.Message(shows, line2);
+            player.Message(shows, message);
         }
 
         /// <summary>
