@@ -55,16 +55,16 @@ namespace ALIVE.Server.Adapter
             {
                 _damageHash = "RPC_Damage".GetStableHashCode();
                 var peer = AccessTools.Method(typeof(global::ZNet), "GetPeer", new[] { typeof(global::ZRpc) });
-                var pack3 = AccessTools.Method(typeof(global::ZRpc), "Serialize", new[] { typeof(object[]), typeof(global::ZPackage).MakeByRefType() });
+                var serialize = AccessTools.Method(typeof(global::ZRpc), "Serialize", new[] { typeof(object[]), typeof(global::ZPackage).MakeByRefType() });
                 var deser = AccessTools.Method(typeof(global::HitData), "Deserialize", new[] { typeof(global::ZPackage).MakeByRefType() });
-                if (peer != null && pack3 != null && deser != null)
+                if (peer != null && serialize != null && deser != null)
                 {
                     _peerByRpc = AccessTools.MethodDelegate<Func<global::ZNet, global::ZRpc, global::ZNetPeer>>(peer, null, true);
                     _deserialize = deser;
                     // Both probes must pass: the fixed offsets Peek reads, and a HitData round
                     // trip. If a game build moved either one, _on stays false and Peek does
                     // nothing.
-                    _on = LayoutHolds() && BlowHolds(pack3);
+                    _on = LayoutHolds() && BlowHolds(serialize);
                 }
             }
             catch (Exception)
