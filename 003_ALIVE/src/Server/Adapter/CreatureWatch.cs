@@ -6,7 +6,6 @@ using ALIVE.Core.Abstractions;
 using ALIVE.Server.Sessions;
 using ALIVE.Server.World;
 using UnityEngine;
-using AliveTime = UnityEngine.Time;
 
 namespace ALIVE.Server.Adapter
 {
@@ -309,7 +308,7 @@ namespace ALIVE.Server.Adapter
                 // The time is taken from realtimeSinceStartup, while Judge and LookForSigns
                 // compare it with the value passed to Update, so Update must be given that same
                 // clock or every delay is off.
-                _dying.Add((gone, zdo.GetPosition(), AliveTime.realtimeSinceStartup));
+                _dying.Add((gone, zdo.GetPosition(), Time.realtimeSinceStartup));
             }
             catch (Exception ex)
             {
