@@ -7,7 +7,7 @@ namespace ALIVE.Core.Content.Ids
     /// <summary>
     /// A global content identifier: "alive:&lt;kind&gt;/&lt;name&gt;".
     /// The kind in the text selects the registry, so no global table of naming
-    /// rules exists (Plan v1, 7.1).
+    /// rules exists.
     /// </summary>
     public readonly struct AliveId : IEquatable<AliveId>
     {
