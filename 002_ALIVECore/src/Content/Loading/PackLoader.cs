@@ -523,7 +523,7 @@ namespace ALIVE.Core.Content.Loading
         {
             // The pointer is turned into a path only to find a line and column. With no tree, or
             // no token at that path, the diagnostic carries neither.
-            JToken? at = ((JToken?)p.ManifestTree)?.SelectToken(PointerToPath(pointer));
+            JToken? at = p.ManifestTree?.SelectToken(PointerToPath(pointer));
             report.Add(new Diagnostic(
                 code, p.Folder, "pack.json", pointer, what, impact, fix,
                 at is IJsonLineInfo li && li.HasLineInfo() ? li.LineNumber : null,
