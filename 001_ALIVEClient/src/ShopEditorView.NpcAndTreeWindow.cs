@@ -336,7 +336,7 @@ namespace ALIVE.Client
             GUILayout.EndHorizontal();
 
             // A preview of the label, so the size and colours are judged rather than guessed at.
-            var preview = npc.LabelText.Length > 0 ? npc.LabelText : ((JsonForm)npc).DisplayName;
+            var preview = npc.LabelText.Length > 0 ? npc.LabelText : npc.DisplayName;
             // The height follows the same test as the subtitle line below: 62 fits the 32-high
             // name row plus a 26-high subtitle row at 32, and 40 fits the name alone.
             var box = GUILayoutUtility.GetRect(420f, npc.LabelSubtitle && npc.Subtitle.Length > 0 ? 62f : 40f,
