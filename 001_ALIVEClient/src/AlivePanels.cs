@@ -544,7 +544,7 @@ namespace ALIVE.Client
             _leave.gameObject.SetActive(true);
 
             IReadOnlyList<DialogueOptionView> options = _player.Answers;
-            bool named = false;
+            bool usable = false;
             for (int i = 0; i < _options.Count; i++)
             {
                 // Answers are shown only during a conversation. The closing words appear alone
@@ -557,12 +557,12 @@ namespace ALIVE.Client
                 // a delivery option names how much of its item they hold, so
                 // the cost is visible before choosing
                 string label = ItemNames(DeliveryWords.Label(option.OptionId, option.Label,
-                    Carried, out named));
+                    Carried, out usable));
                 UiKit.Say(_options[i],
                     option.Enabled ? label : label + "   (" + Reason(option) + ")");
                 // An answer stays unclickable while a choice is still waiting on the server, as
                 // well as when the server has disabled it.
-                _options[i].interactable = option.Enabled && named && !_player.Waiting;
+                _options[i].interactable = option.Enabled && usable && !_player.Waiting;
             }
             // Layout counts no more answers than there are buttons, and none once the conversation
             // is closing.
