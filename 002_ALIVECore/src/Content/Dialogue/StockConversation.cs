@@ -287,11 +287,11 @@ public static class StockConversation
 
             // With waiting text the option stays visible, greyed out, until the quest is
             // completed; without it the option is hidden until the quest is ready.
-            bool needsEnding = q.Waits.Length > 0;
-            bool turnInSought = !needsEnding;
+            bool waiting = q.Waits.Length > 0;
+            bool turnInSought = !waiting;
             // This value fills the unavailable-text slot, not navigation. The option's Goto is
             // always ThanksNode.
-            string? turnInGoto = needsEnding ? q.Waits : null;
+            string? turnInGoto = waiting ? q.Waits : null;
 
             // Ids use the quest's list index, not its order. The quest at index 3 gets
             // "alive_done_3" however many quests were skipped before it.
@@ -299,7 +299,7 @@ public static class StockConversation
                 new DialogueOption(
                     DonePrefix + i.ToString( CultureInfo.InvariantCulture ),
                     "◆ " + q.Title + " — it is done.",
-                    needsEnding ? QuestIs( q.Quest, "completed" ) : ReadyHere( q ),
+                    waiting ? QuestIs( q.Quest, "completed" ) : ReadyHere( q ),
                     turnInSought,
                     turnInGoto,
                     ThanksNode,
