@@ -428,16 +428,8 @@ namespace ALIVE.Server.Admin
             }
 
             var warnings = new List<string>();
-            QuestInstanceRecord after;
-            try
-            {
-                after = ApplyRevoke(instance, paid, total, ctx.PlatformId, reason, ctx.CorrelationId, warnings,
-                    request.RevokeItems);
-            }
-            catch (RevokeRefused e)
-            {
-                throw ctx.Refuse(ErrorCode.StoreFailed, e.Message);
-            }
+            var after = ApplyRevoke(instance, paid, total, ctx.PlatformId, reason, ctx, warnings,
+                request.RevokeItems);
             return Done(ctx, "quest.revoke", instance, after, reason, warnings);
         }
 
@@ -492,15 +484,8 @@ namespace ALIVE.Server.Admin
                 if (total == 0) throw ctx.Refuse(ErrorCode.NothingToRevoke, "there is nothing left to take back");
                 // The revoke runs in the requester's name and with the requester's reason; the
                 // approver's reason goes only into the audit row below.
-                try
-                {
-                    after = InstanceJson(ApplyRevoke(instance, paid, total, op.Requester, op.Reason, ctx.CorrelationId,
-                        warnings, (bool?)payload["revokeItems"] ?? false));
-                }
-                catch (RevokeRefused e)
-                {
-                    throw ctx.Refuse(ErrorCode.StoreFailed, e.Message);
-                }
+                after = InstanceJson(ApplyRevoke(instance, paid, total, op.Requester, op.Reason, ctx,
+                    warnings, (bool?)payload["revokeItems"] ?? false));
                 // Marked applied once ApplyRevoke returns; a ledger refusal is answered as a
                 // refusal and leaves the operation unmarked.
                 _store.MarkPendingOpApplied(op.OpId, UnixMs());
@@ -523,7 +508,7 @@ namespace ALIVE.Server.Admin
         /// <summary>Posts the reversal and records it on the instance. Compensating, by design: the original row is the record that this
         /// player earned something, and erasing it is exactly what the ledger will not do.</summary>
         private QuestInstanceRecord ApplyRevoke(QuestInstanceRecord before, IReadOnlyList<LedgerRecord> paid, long total,
-            string actor, string reason, string correlationId, List<string> warnings, bool revokeItems)
+            string actor, string reason, RequestContext ctx, List<string> warnings, bool revokeItems)
         {
             // One posting per player and currency: the rows are grouped on both ids joined by a
             // unit separator, so the pair "ab"+"c" cannot merge with "a"+"bc". Each posting is the
@@ -544,10 +529,10 @@ namespace ALIVE.Server.Admin
                 })
                 .ToList();
 
-            var posted = _ledger.Post(postings, correlationId);
+            var posted = _ledger.Post(postings, ctx.CorrelationId);
             if (!posted.Accepted)
             {
-                throw new RevokeRefused($"The currency could not be taken back: {posted.Detail}.");
+                throw ctx.Refuse(ErrorCode.StoreFailed, $"The currency could not be taken back: {posted.Detail}.");
             }
             else if (posted.Outcome == PostOutcome.Duplicate)
             {
@@ -560,15 +545,9 @@ namespace ALIVE.Server.Admin
             }
 
             var closed = _quests.AdminNoteRevoke(before.InstanceId, actor,
-                $"revoked {total.ToString(CultureInfo.InvariantCulture)} minor units: {reason}", correlationId);
+                $"revoked {total.ToString(CultureInfo.InvariantCulture)} minor units: {reason}", ctx.CorrelationId);
             // Falls back to the record from before the revoke when the note returns no instance.
             return closed.Instance ?? before;
-        }
-
-        /// <summary>Raised when the ledger refuses a reversal, so nothing is noted on the instance.</summary>
-        private sealed class RevokeRefused : Exception
-        {
-            public RevokeRefused(string message) : base(message) { }
         }
 
         /// <summary>Audits one quest mutation and builds its result. <paramref name="flagsCleared"/>, when there are any, is folded into the
