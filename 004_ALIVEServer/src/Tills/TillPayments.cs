@@ -33,6 +33,11 @@ namespace ALIVE.Server.Tills
         /// </summary>
         public const long ArriveMs = 10 * 1000;
 
+        /// <summary>
+        /// The refusal for a till that is missing or cannot be read.
+        /// </summary>
+        private const string CannotPay = "Goods cannot be paid here yet. Try again in a moment.";
+
         private readonly IAliveLog _log;
         private readonly IClock _clock;
         /// <summary>
@@ -118,12 +123,11 @@ namespace ALIVE.Server.Tills
             refusal = string.Empty;
             var port = Port;
             var till = port?.TillOf(placementId);
-            // The baseline is read now, at the ask, so a till that exists but cannot be read is
-            // refused just as a missing one is.
-            var baseline = till is null ? null : port!.Contents(till);
-            if (till is null || baseline is null)
+            // The till is read now, at the ask, so a till that exists but cannot be read is
+            // refused just as a missing one is, before any earlier payment is closed.
+            if (till is null || port!.Contents(till) is null)
             {
-                refusal = "Goods cannot be paid here yet. Try again in a moment.";
+                refusal = CannotPay;
                 return null;
             }
 
@@ -149,11 +153,11 @@ namespace ALIVE.Server.Tills
                 Finish(earlier, arrived: false);
             }
 
-            // Read again now that lapsed and earlier payments have had their arrived goods taken out.
-            baseline = port!.Contents(till);
+            // The baseline is read once lapsed and earlier payments have had their arrived goods taken out.
+            var baseline = port.Contents(till);
             if (baseline is null)
             {
-                refusal = "Goods cannot be paid here yet. Try again in a moment.";
+                refusal = CannotPay;
                 return null;
             }
 
