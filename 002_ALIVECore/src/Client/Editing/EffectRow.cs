@@ -144,11 +144,12 @@ namespace ALIVE.Core.Client.Editing
             // Edited in place on the row this was read from, so whatever the table doesn't show —
             // and whatever a version of this table hasn't learned about yet — is written back as it
             // was. Same `type`: a loader switches on it, so retyping a row rebuilds it small.
-            var o = _source != null && S(_source, "type") == Type ? (JObject)_source.DeepClone() : new JObject { ["type"] = Type };
+            bool sameType = _source != null && S(_source, "type") == Type;
+            var o = sameType ? (JObject)_source.DeepClone() : new JObject { ["type"] = Type };
             if (Type == "teleport")
             {
                 // Coordinates left as loaded keep the loaded location, `landmark` included, as it was.
-                if (_source != null && S(_source, "type") == Type && X == D(_source, "x") && Y == D(_source, "y") && Z == D(_source, "z")) return o;
+                if (sameType && X == D(_source, "x") && Y == D(_source, "y") && Z == D(_source, "z")) return o;
                 // Otherwise a `landmark` key is dropped, so x/y/z are the only location written.
                 o.Remove("landmark");
                 o["x"] = X;
