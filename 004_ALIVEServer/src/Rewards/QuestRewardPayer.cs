@@ -101,14 +101,15 @@ public sealed class QuestRewardPayer : IDisposable
         // Every completed row is visited, 1000 per page, each page the next older one after the
         // smallest id of the last. The count returned is rows visited, including those whose
         // payment found everything already paid.
+        const int page = 1000;
         var visited = 0;
         long? before = null;
         while (true)
         {
-            var rows = _store.SearchQuestInstances(new QuestInstanceQuery { States = new[] { QuestState.Completed }, BeforeId = before, Limit = 1000 });
+            var rows = _store.SearchQuestInstances(new QuestInstanceQuery { States = new[] { QuestState.Completed }, BeforeId = before, Limit = page });
             foreach (var row in rows) Pay(row);
             visited += rows.Count;
-            if (rows.Count < 1000) return visited;
+            if (rows.Count < page) return visited;
             before = rows[rows.Count - 1].InstanceId;
         }
     }
